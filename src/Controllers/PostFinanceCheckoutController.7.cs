@@ -1,0 +1,62 @@
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Core.Domain.Customers;
+using Nop.Web.Framework.Controllers;
+using System;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
+{
+    public partial class PostFinanceCheckoutController : BasePaymentController
+    {
+        private async Task<IActionResult> ReturnHandler(Customer customer, Guid orderGuid, Guid customerGuid)
+        {
+            var store = await _storeContext.GetCurrentStoreAsync();
+            var pfPendingCheckout = await _postFinanceCheckoutService.GetPendingCheckoutAsync(customer, store.Id);
+            if (pfPendingCheckout is null || pfPendingCheckout.OrderGuid != orderGuid)
+            {
+                var order = await _orderService.GetOrderByGuidAsync(orderGuid);
+                if (order is not null && !order.Deleted)
+                    return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
+
+                var message = string.Format(await _localizationService.GetResourceAsync("Payment.PostFinanceCheckout.ReturnHandler.Errors.OrderNotFound"), orderGuid);
+                var applicationPath = GetApplicationPath();
+                var checkoutCompletedUrl = await GetCheckoutCompletedUrlAsync();
+
+                return await RedirectToErrorPageAsync(message, applicationPath, checkoutCompletedUrl);
+            }
+
+            var transactionPayload = default(PostFinanceTransaction);
+            var transactionState = PostFinanceTransactionState.Unknown;
+
+            if (pfPendingCheckout.TransactionId > 0)
+            {
+                try
+                {
+                    transactionPayload = await _postFinanceCheckoutService.GetTransactionAsync(pfPendingCheckout.TransactionId, store.Id);
+                    transactionState = _postFinanceCheckoutService.ResolveState(transactionPayload);
+                }
+                catch (Exception exc)
+                {
+                    await _logger.WarningAsync($"PostFinance transaction #{pfPendingCheckout.TransactionId} could not be verified for order {orderGuid} on the return page: {exc.Message}", exc);
+                }
+
+                if (IsSuccessState(transactionState) && TransactionBelongsToOrder(transactionPayload, orderGuid))
+                    return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
+
+                await UpdateStatusCheckoutAsync(customer, store.Id, orderGuid, pfPendingCheckout.TransactionId);
+            }
+
+            if (_debugMode)
+                await LogWarningAsync($"Return for order {orderGuid}, customer #{customer.Id}, PostFinance transaction #{pfPendingCheckout.TransactionId} in status {transactionPayload?.State ?? "unknown"}.");
+
+            var note = transactionState is PostFinanceTransactionState.Failed or PostFinanceTransactionState.Decline
+                ? await PostFinanceFormatErrorsAsync(transactionState, transactionPayload)
+                : await _localizationService.GetResourceAsync("Payment.PostFinanceCheckout.Unconfirmed");
+
+            _notificationService.WarningNotification(note, false);
+            return RedirectToRoute("ShoppingCart");
+        }
+    }
+}

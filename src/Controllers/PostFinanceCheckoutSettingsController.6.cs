@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Services.Configuration;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Web.Areas.Admin.Controllers;
+
+namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
+{
+	public partial class PostFinanceCheckoutSettingsController : BaseAdminController
+	{
+        public async Task<IActionResult> RegisterWebhook()
+        {
+            var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            var settings = await _settingService.LoadSettingAsync<PostFinanceCheckoutSettings>(storeScope);
+            var storeId = await GetStoreIdForScopeAsync(storeScope);
+
+            if (!_postFinanceCheckoutService.HasCredentials(settings))
+            {
+                ShowErrorNotification(
+                    await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.EnterCredentialsFirst"),
+                    true
+                );
+
+                return RedirectToConfigure();
+            }
+
+            try
+			{
+                var webhookIds = await _postFinanceCheckoutService.RegisterWebhookAsync(settings, storeId);
+
+                settings.WebhookUrlId = webhookIds.WebhookUrlId;
+				settings.WebhookListenerTransactionId = webhookIds.WebhookListenerTransactionId;
+				settings.WebhookListenerRefundId = webhookIds.WebhookListenerRefundId;
+
+                var overrideSetting = storeScope > 0;
+
+                await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.WebhookUrlId, overrideSetting, storeScope, false);
+				await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.WebhookListenerTransactionId, overrideSetting, storeScope, false);
+				await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.WebhookListenerRefundId, overrideSetting, storeScope, false);
+
+				await _settingService.ClearCacheAsync();
+				await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+
+                var webhookUrl = await _postFinanceCheckoutService.GetWebhookUrlAsync(settings, storeId);
+
+                await LogInformationAsync(
+                    string.Format(
+                        "PostFinance Checkout plugin configured for store {0} (store scope: {1}). " +
+                        "Webhook registered: {5} (urlId: {2}, entityIds: [{3}, {4}]).",
+                        storeId,
+                        storeScope,
+                        webhookIds.WebhookUrlId,
+                        webhookIds.WebhookListenerTransactionId,
+                        webhookIds.WebhookListenerRefundId,
+                        webhookUrl)
+                );
+
+                ShowSuccessNotification(
+                    string.Format(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"),
+                        webhookIds.WebhookUrlId,
+                        webhookIds.WebhookListenerTransactionId,
+                        webhookIds.WebhookListenerRefundId),
+                    true
+                );
+
+                foreach (var deletedSpaceId in webhookIds.DeletedSpaceIds ?? new List<long>())
+                {
+                    ShowWarningNotification(
+                        string.Format(
+                            await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.WebhookDeleted"),
+                            deletedSpaceId
+                        ),
+                        true
+                    );
+                }
+            }
+            catch (PostFinanceException ex)
+			{
+				await _logger.ErrorAsync(
+                    $"PostFinance Checkout configuration error for space {settings.SpaceId}: {ex.Message}",
+					ex);
+
+                var displayError = ex.IsForbidden
+					? ex.Message + " The API user needs admin permissions for this space."
+					: PostFinanceCheckoutSettingsController.BuildPostFinanceSetupErrorMessage(ex, settings.SpaceId);
+
+				ShowErrorNotification(
+					string.Format(await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.ConfigurationError"),
+						displayError),
+					true
+				);
+			}
+            catch (Exception ex)
+            {
+                await _logger.ErrorAsync("PostFinance Checkout configuration error: " + ex.Message, ex);
+
+                ShowErrorNotification(
+                    string.Format(await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.ConfigurationError"),
+                        ex.Message),
+                    true
+                );
+            }
+
+            return RedirectToConfigure();
+        }
+	}
+}

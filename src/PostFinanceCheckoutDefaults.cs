@@ -1,0 +1,99 @@
+namespace MelveVo.Plugin.Payments.PostFinanceCheckout;
+
+public static class PostFinanceCheckoutDefaults
+{
+    public static string ApiBaseUrl => "https://app-wallee.com/api/";
+    public static string ApiPathPrefix => "api/";
+
+    public static string UserAgent => "Payments.PostFinanceCheckout/" + PluginLog.ReleaseVersion + " (nopCommerce)";
+    public static int RequestTimeoutSeconds => 30;
+
+    public static string ReadExpand => "labels,metaData";
+    public static string RefundExpand => "labels";
+
+    public static string PaymentPageIntegrationMode => "paymentPage";
+    public static string LightboxIntegrationMode => "lightbox";
+
+    public static long TransactionEntityId => 1472041829003;
+    public static long RefundEntityId => 1472041839405;
+
+    public static string[] TransactionListenerStates =>
+        ["OmissionStateTransition", "ForceCreate", "Confirmed", "Processing", "Authorized", "Fulfill"];
+
+    public static string[] RefundListenerStates => ["Successful", "Failed"];
+
+    public static string WebhookUrlName => "FoxPostFinanceCheckout";
+    public static string WebhookListenerNameTransaction => "FoxPostFinanceCheckout Transaction";
+    public static string WebhookListenerNameRefund => "FoxPostFinanceCheckout Refund";
+    public static int WebhookNameMaxLength => 50;
+
+    public static string SignatureHeader => "x-signature";
+    public static string SignatureAlgorithm => "X25519";
+
+    public static string PublicKeyCacheKey => "Payments.PostFinanceCheckout.publickey.{0}";
+    public static int PublicKeyCacheMinutes => 1440;
+
+    public static string RedirectHandlerRoute => "Plugins/PostFinanceCheckout/Redirect";
+    public static string RedirectHandlerUrl => "/Plugins/PostFinanceCheckout/Redirect";
+    public static string ReturnHandlerRoute => "Plugins/PostFinanceCheckout/Return";
+    public static string ReturnHandlerUrl => "/Plugins/PostFinanceCheckout/Return";
+    public static string CancelHandlerRoute => "Plugins/PostFinanceCheckout/Cancel";
+    public static string CancelHandlerUrl => "/Plugins/PostFinanceCheckout/Cancel";
+    public static string WebhookRoute => "Plugins/PostFinanceCheckout/WebHook";
+    public static string WebhookUrl => "/Plugins/PostFinanceCheckout/WebHook";
+    public static string WebhookStoreParameter => "storeId";
+    public static string StartPaymentRoute => "Plugins/PostFinanceCheckout/StartPayment";
+    public static string StartPaymentUrl => "/Plugins/PostFinanceCheckout/StartPayment";
+    public static string LightboxRoute => "Plugins/PostFinanceCheckout/Lightbox";
+    public static string LightboxUrl => "/Plugins/PostFinanceCheckout/Lightbox";
+
+    public static string PendingCheckoutAttribute => "Payments.PostFinanceCheckout.PendingCheckout";
+    public static int PendingCheckoutMaxAgeDays => 30;
+
+    public static string TransactionAmountAttribute => "Payments.PostFinanceCheckout.TransactionAmount";
+    public static string TransactionCurrencyAttribute => "Payments.PostFinanceCheckout.TransactionCurrency";
+    public static string CurrencyRateAttribute => "Payments.PostFinanceCheckout.CurrencyRate";
+    public static string RefundedAmountAttribute => "Payments.PostFinanceCheckout.RefundedAmount";
+    public static string SpaceIdAttribute => "Payments.PostFinanceCheckout.SpaceId";
+
+    public static string PreviousTransactionsAttribute => "Payments.PostFinanceCheckout.PreviousTransactions";
+    public static int PreviousTransactionsMax => 5;
+
+    public static string CreatedAfterPaymentAttribute => "Payments.PostFinanceCheckout.CreatedAfterPayment";
+    public static string CreatedAfterPaymentNotePrefix => "PaymentReference:";
+
+    public static string MetadataOrderGuid => "OrderGuid";
+    public static string MetadataOrderId => "OrderId";
+    public static string MetadataStoreId => "StoreId";
+    public static string MetadataCustomerGuid => "CustomerGuid";
+    public static string MetadataPlugin => "Plugin";
+    public static string MetadataCreateOrderMode => "CreateOrderMode";
+
+    public static string PaymentReferenceCustomValueResource => "PaymentReference: {0}.";
+
+    public static string ReversalExternalIdPrefix => "Payments.PostFinanceCheckout.reversal.";
+
+    public static string RefundInProgressCacheKey => "Payments.PostFinanceCheckout.refund-inprogress.{0}";
+
+    public static string CaptureInProgressCacheKey => "Payments.PostFinanceCheckout.capture-inprogress.{0}";
+
+    public static int OrderLookupRetries => 6;
+    public static int OrderLookupDelayMs => 500;
+
+    public static int ReturnStatusRetries => 3;
+    public static int ReturnStatusDelayMs => 1500;
+
+    public static int MerchantReferenceMaxLength => 100;
+    public static int LineItemNameMaxLength => 150;
+    public static int LineItemUniqueIdMaxLength => 200;
+    public static int SkuMaxLength => 200;
+    public static int TaxTitleMaxLength => 40;
+    public static int AddressNameMaxLength => 100;
+    public static int StreetMaxLength => 300;
+    public static int PostcodeMaxLength => 40;
+    public static int EmailMaxLength => 254;
+    public static int UrlMaxLength => 2000;
+    public static int ShippingMethodMaxLength => 200;
+    public static string RoundingLineUniqueId => "rounding";
+    public static string PayByPrefix => "Pay by ";
+}

@@ -1,0 +1,184 @@
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Orders;
+using Nop.Services.Stores;
+using Nop.Web.Framework.Menu;
+using static MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers.PostFinanceCreateTransactionHelper;
+using static MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers.PostFinanceSearchFilterHelper;
+
+namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
+{
+    public partial class PostFinancePaymentManager : IPostFinancePaymentManager
+    {
+        #region LineItems
+        public async Task<List<PostFinanceLineSource>> BuildOrderLineItemsAsync(IList<ShoppingCartItem> cart, Customer customer, int storeId, int languageId)
+        {
+            var sources = new List<PostFinanceLineSource>();
+            decimal itemsInclSum = 0m, itemsExclSum = 0m;
+
+            foreach (var item in cart)
+            {
+                var product = await _productService.GetProductByIdAsync(item.ProductId);
+
+                if (product is null)
+                    continue;
+
+                var (subInclTax, _, _, _) = await _shoppingCartService.GetSubTotalAsync(item, true);
+                var priceIncl = (await _taxService.GetProductPriceAsync(product, subInclTax, true, customer)).price;
+                var priceExcl = (await _taxService.GetProductPriceAsync(product, subInclTax, false, customer)).price;
+                var localizedName = await _localizationService.GetLocalizedAsync(product, p => p.Name, languageId, true, true);
+
+                sources.Add(new PostFinanceLineSource
+                {
+                    UniqueId = $"{PostFinanceHelper.productPrefix}{FormatId(item.Id)}",
+                    Name = !string.IsNullOrWhiteSpace(localizedName) ? localizedName : $"Product id: {item.ProductId}",
+                    Quantity = item.Quantity,
+                    AmountInclTax = priceIncl,
+                    AmountExclTax = priceExcl,
+                    Type = OrderItemTypes.Product,
+                    Sku = product.Sku,
+                    ShippingRequired = product.IsShipEnabled
+                });
+
+                itemsInclSum += priceIncl;
+                itemsExclSum += priceExcl;
+            }
+
+            var totals = await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
+            var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalWithoutDiscountInclTax, subTotalWithoutDiscountExclTax, _, _, _) = totals;
+
+            var discountInclDiff = subTotalWithoutDiscountInclTax - itemsInclSum;
+
+            if (discountInclDiff > 0.005m)
+            {
+                var discountDescription = await _localizationService.GetResourceAsync(
+                PostFinanceHelper.PM_SUBTOTAL_DISCOUNT_LF);
+
+                sources.Add(new PostFinanceLineSource
+                {
+                    UniqueId = $"{PostFinanceHelper.PM_SUBTOTAL_DISCOUNT_PREFIX}",
+                    Name = discountDescription,
+                    Quantity = 1,
+                    AmountInclTax = discountInclDiff,
+                    AmountExclTax = Math.Max(0m, subTotalWithoutDiscountExclTax - itemsExclSum),
+                    Type = OrderItemTypes.PostPayment
+                });
+            }
+
+            if (subTotalDiscountInclTax > 0)
+            {
+                var discountDescription = await _localizationService.GetResourceAsync(
+                PostFinanceHelper.SUBTOTAL_DISCOUNT_LF);
+
+                sources.Add(new PostFinanceLineSource
+                {
+                    UniqueId = $"{PostFinanceHelper.SUBTOTAL_DISCOUNT_PREFIX}",
+                    Name = discountDescription,
+                    Quantity = 1,
+                    AmountInclTax = -subTotalDiscountInclTax,
+                    AmountExclTax = -subTotalDiscountExclTax,
+                    Type = OrderItemTypes.Discount
+                });
+            }
+
+            var (shippingInclTax, shippingExclTax, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
+
+            if (shippingInclTax.HasValue && shippingInclTax.Value > 0)
+            {
+                var shippingName = await GetShippingMethodNameAsync(customer, storeId);
+
+                if (string.IsNullOrWhiteSpace(shippingName))
+                    shippingName = await _localizationService.GetResourceAsync(PostFinanceHelper.SHIPPING_LF);
+
+                sources.Add(new PostFinanceLineSource
+                {
+                    UniqueId = PostFinanceHelper.SHIPPING,
+                    Name = shippingName,
+                    Quantity = 1,
+                    AmountInclTax = shippingInclTax.Value,
+                    AmountExclTax = shippingExclTax ?? shippingInclTax.Value,
+                    Type = OrderItemTypes.Shipping
+                });
+            }
+
+            var handlingFee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
+
+            if (handlingFee > 0)
+            {
+                var (paymentFeeInclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(handlingFee, true, customer);
+                var (paymentFeeExclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(handlingFee, false, customer);
+
+                if (paymentFeeInclTax > 0)
+                {
+                    sources.Add(new PostFinanceLineSource
+                    {
+                        UniqueId = PostFinanceHelper.HANDLING,
+                        Name = await _localizationService.GetResourceAsync(PostFinanceHelper.PAYMENT_FEE_LF),
+                        Quantity = 1,
+                        AmountInclTax = paymentFeeInclTax,
+                        AmountExclTax = paymentFeeExclTax,
+                        Type = OrderItemTypes.PostPayment
+                    });
+                }
+            }
+
+            var (_, orderTotalDiscountAmount, _, appliedGiftCards, _, redeemedRewardPointsAmount) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
+
+            if (orderTotalDiscountAmount > 0)
+            {
+                sources.Add(new PostFinanceLineSource
+                {
+                    UniqueId = PostFinanceHelper.GIFT_CARD,
+                    Name = await _localizationService.GetResourceAsync(PostFinanceHelper.GIFT_CARD_LF),
+                    Quantity = 1,
+                    AmountInclTax = -orderTotalDiscountAmount,
+                    AmountExclTax = -orderTotalDiscountAmount,
+                    Type = OrderItemTypes.Discount
+                });
+            }
+
+            var rewardDescription = await _localizationService.GetResourceAsync(PostFinanceHelper.GIFT_CARD_PM_LF);
+
+            foreach (var giftCard in appliedGiftCards ?? [])
+            {
+                if (giftCard?.GiftCard is not null && giftCard.AmountCanBeUsed > 0)
+                {
+                    sources.Add(new PostFinanceLineSource
+                    {
+                        UniqueId = $"{PostFinanceHelper.giftCardsPrefix}{FormatId(giftCard.GiftCard.Id)}",
+                        Name = rewardDescription,
+                        Quantity = 1,
+                        AmountInclTax = -giftCard.AmountCanBeUsed,
+                        AmountExclTax = -giftCard.AmountCanBeUsed,
+                        Type = OrderItemTypes.Discount
+                    });
+                }
+            }
+
+            if (redeemedRewardPointsAmount > 0)
+            {
+                sources.Add(new PostFinanceLineSource
+                {
+                    UniqueId = PostFinanceHelper.REWARD_POINTS,
+                    Name = await _localizationService.GetResourceAsync(PostFinanceHelper.REWARD_POINTS_LF),
+                    Quantity = 1,
+                    AmountInclTax = -redeemedRewardPointsAmount,
+                    AmountExclTax = -redeemedRewardPointsAmount,
+                    Type = OrderItemTypes.Discount
+                });
+            }
+            return sources;
+        }
+        #endregion
+    }
+}

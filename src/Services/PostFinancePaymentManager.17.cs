@@ -1,0 +1,148 @@
+using System.Linq.Expressions;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Localization;
+
+namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
+
+public partial class PostFinancePaymentManager : IPostFinancePaymentManager
+{
+    private async Task<List<PostFinanceLineSource>> BuildLineItemsAsync(Order order)
+    {
+        var result = new List<PostFinanceLineSource>();
+        var productsTotal = decimal.Zero;
+        var productsExclTax = decimal.Zero;
+
+        var orderItems = await orderService.GetOrderItemsAsync(order.Id);
+        foreach (var orderItem in orderItems)
+        {
+            var product = await productService.GetProductByIdAsync(orderItem.ProductId);
+
+            var name = product != null
+                ? await localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId)
+                : null;
+
+            result.Add(new PostFinanceLineSource
+            {
+                UniqueId = $"{OrderProcessingDefaults.OrderItemAttributePrefix}{orderItem.Id}",
+                Name = !string.IsNullOrWhiteSpace(name) ? name : $"Product #{orderItem.ProductId}",
+                Quantity = orderItem.Quantity,
+                AmountInclTax = orderItem.PriceInclTax,
+                AmountExclTax = orderItem.PriceExclTax,
+                Type = PostFinanceLineItemType.Product,
+                Sku = product?.Sku,
+                ShippingRequired = product?.IsShipEnabled
+            });
+
+            productsTotal += orderItem.PriceInclTax;
+            productsExclTax += orderItem.PriceExclTax;
+        }
+
+        // Rounding adjustment
+        var difference = order.OrderSubtotalInclTax - productsTotal;
+        if (difference > 0.005m)
+        {
+            result.Add(new PostFinanceLineSource
+            {
+                UniqueId = "rounding_adjustment",
+                Name = await localizationService.GetResourceAsync("rounding.closed"),
+                Quantity = 1,
+                AmountInclTax = difference,
+                AmountExclTax = Math.Max(0, order.OrderSubtotalExclTax - productsExclTax),
+                Type = PostFinanceLineItemType.Fee
+            });
+        }
+
+        if (order.OrderSubTotalDiscountInclTax > 0)
+        {
+            result.Add(new PostFinanceLineSource
+            {
+                UniqueId = "order_total_discount",
+                Name = await localizationService.GetResourceAsync("order.summary.orderdiscount"),
+                Quantity = 1,
+                AmountInclTax = -order.OrderSubTotalDiscountInclTax,
+                AmountExclTax = -order.OrderSubTotalDiscountExclTax,
+                Type = PostFinanceLineItemType.Discount,
+            });
+        }
+
+        if (order.OrderShippingInclTax > 0)
+        {
+            result.Add(new PostFinanceLineSource
+            {
+                UniqueId = "shipping",
+                Name = string.IsNullOrWhiteSpace(order.ShippingMethod)
+                    ? await localizationService.GetResourceAsync("order.summary.shipping")
+                    : order.ShippingMethod,
+                Quantity = 1,
+                AmountInclTax = order.OrderShippingInclTax,
+                AmountExclTax = order.OrderShippingExclTax,
+                Type = PostFinanceLineItemType.Shipping
+            });
+        }
+
+        if (order.PaymentMethodAdditionalFeeInclTax > 0)
+        {
+            result.Add(new PostFinanceLineSource
+            {
+                UniqueId = "payment_method_fee",
+                Name = await localizationService.GetResourceAsync("order.summary.paymentmethodadditionalfee"),
+                Quantity = 1,
+                AmountInclTax = order.PaymentMethodAdditionalFeeInclTax,
+                AmountExclTax = order.PaymentMethodAdditionalFeeExclTax,
+                Type = PostFinanceLineItemType.Fee,
+            });
+        }
+
+        if (order.OrderDiscount > 0)
+        {
+            result.Add(new PostFinanceLineSource
+            {
+                UniqueId = "order_discount",
+                Name = await localizationService.GetResourceAsync("plugins.payments.postfinancecheckout.fields.orderDiscount"),
+                Quantity = 1,
+                AmountInclTax = -order.OrderDiscount,
+                AmountExclTax = -order.OrderDiscount,
+                Type = PostFinanceLineItemType.Discount
+            });
+        }
+
+        var giftCardLabel = await localizationService.GetResourceAsync($"plugins.payments.postfinancecheckout.fields.{PaymentDefaults.GiftCard.ToLowerInvariant()}");
+        var giftCardHistory = await giftCardService.GetGiftCardUsageHistoryAsync(order);
+        foreach (var usage in giftCardHistory)
+        {
+            if (usage.UsedValue > 0)
+            {
+                result.Add(new PostFinanceLineSource
+                {
+                    UniqueId = $"{PaymentDefaults.GiftCard}_{usage.Id}",
+                    Name = giftCardLabel,
+                    Quantity = 1,
+                    AmountInclTax = -usage.UsedValue,
+                    AmountExclTax = -usage.UsedValue,
+                    Type = PostFinanceLineItemType.Discount
+                });
+            }
+        }
+
+        if (order.RedeemedRewardPointsEntryId != null)
+        {
+            var redeemedRewardEntry =
+                await rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
+            if (redeemedRewardEntry != null && redeemedRewardEntry.UsedAmount > 0)
+            {
+                result.Add(new PostFinanceLineSource
+                {
+                    UniqueId = PaymentDefaults.RewardPoints,
+                    Name = await localizationService.GetResourceAsync($"plugins.payments.postfinancecheckout.fields.{PaymentDefaults.RewardPoints.ToLowerInvariant()}"),
+                    Quantity = 1,
+                    AmountInclTax = -redeemedRewardEntry.UsedAmount,
+                    AmountExclTax = -redeemedRewardEntry.UsedAmount,
+                    Type = PostFinanceLineItemType.Discount
+                });
+            }
+        }
+
+        return result;
+    }
+}

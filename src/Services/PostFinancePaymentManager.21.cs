@@ -1,0 +1,66 @@
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+
+namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
+
+public partial class PostFinancePaymentManager : IPostFinancePaymentManager
+{
+    private async Task ProcessPendingOrAuthorizedOrderAsync(Nop.Core.Domain.Orders.Order order, PostFinanceTransaction transaction)
+    {
+        order = await _orderService.GetOrderByIdAsync(order.Id);
+
+        if (order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized && _orderProcessingService.CanMarkOrderAsPaid(order))
+        {
+            var paymentAuthorized = order.PaymentStatus == PaymentStatus.Authorized && await IsAuthorizationOnlyAsync(order);
+            if (paymentAuthorized)
+            {
+                if (_debugMode)
+                    await LogDebugAsync($"ProcessWebhook: authorized order found, the order stays authorized. Order ID: {order.Id}");
+            }
+            else
+            {
+                await ApplyTransactionToOrderAsync(transaction, order);
+
+                if (string.IsNullOrWhiteSpace(order.CaptureTransactionId))
+                {
+                    order.CaptureTransactionId = FormatTransactionId(transaction.Id);
+                    order.CaptureTransactionResult = SerializeTransaction(transaction);
+                    await _orderService.UpdateOrderAsync(order);
+                }
+
+                await _orderProcessingService.MarkOrderAsPaidAsync(order);
+            }
+        }
+    }
+
+    private async Task VoidAuthorizedOrderAsync(Nop.Core.Domain.Orders.Order order, PostFinanceTransaction transaction)
+    {
+        order = await _orderService.GetOrderByIdAsync(order.Id);
+
+        if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order))
+        {
+            var isAlreadyAuthorized = await IsAuthorizationOnlyAsync(order);
+            if (!isAlreadyAuthorized)
+            {
+                await _orderProcessingService.VoidOfflineAsync(order);
+                await SaveOrderNoteAsync(order, $"Paid order voided. Transaction '{transaction.Id}' is fulfilled, no further actions are performed on it.", false, false);
+            }
+        }
+    }
+
+    private async Task RefreshOrderPaymentDataAsync(Nop.Core.Domain.Orders.Order order)
+    {
+        var current = await GetOrderPaymentDataAsync(order);
+        if (current.orderId <= 0)
+            return;
+
+        var uploaded = await GetStoredOrderPaymentDataAsync(order);
+        var otherOrderData = uploaded
+            .Where(t => t.orderId > 0 && t.orderId != current.orderId)
+            .ToList();
+        otherOrderData.Insert(0, current);
+
+        await SaveOrderPaymentDataAsync(order, otherOrderData);
+    }
+}

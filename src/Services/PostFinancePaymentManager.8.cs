@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers;
+using Microsoft.AspNetCore.Http;
+using Nop.Core;
+using Nop.Core.Caching;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Payments;
+
+namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
+{
+    public partial class PostFinancePaymentManager : IPostFinancePaymentManager
+    {
+        public virtual async Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest)
+        {
+            var result = new VoidPaymentResult();
+            var order = voidPaymentRequest.Order;
+
+            var settings = await LoadSettingsAsync(order.StoreId);
+            var transactionId = ToTransactionId(order.AuthorizationTransactionId);
+            if (transactionId <= 0)
+            {
+                result.AddError("Order missing PostFinance transaction id.");
+                return result;
+            }
+
+            var key = new CacheKey(string.Format(PostFinanceCheckoutDefaults.CaptureInProgressCacheKey, order.Id)) { CacheTime = 1 };
+            await xd.SetAsync(key, true);
+
+            try
+            {
+                var transaction = await GetTransactionAsync(transactionId, order.StoreId);
+                if (transaction == null)
+                {
+                    result.AddError($"Unable to void PostFinance authorization {transactionId}.");
+                    return result;
+                }
+
+                var transactionState = ResolveState(transaction);
+
+                if (xp)
+                {
+                    await _procLog($"Marking failed authorization order {order.Id}, transaction {transactionId}, state {transaction.State}");
+                }
+
+                if (transactionState == PostFinanceTransactionState.Authorized)
+                {
+                    PostFinanceTransactionVoid transactionVoid = null;
+                    try
+                    {
+                        transactionVoid = await wh.VoidOnlineAsync(transactionId, settings);
+                    }
+                    catch (PostFinanceException ex) when (ex.IsConflict)
+                    {
+                        transaction = await GetTransactionAsync(transactionId, order.StoreId);
+                        transactionState = ResolveState(transaction);
+                        if (transactionState == PostFinanceTransactionState.Voided ||
+                            transactionState == PostFinanceTransactionState.Failed)
+                        {
+                            result.NewPaymentStatus = PaymentStatus.Voided;
+                            await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {MapTransactionState(transaction)}.", false, false);
+                        }
+                        else if (IsCompletedState(transactionState))
+                        {
+                            result.AddError($"Unable to void PostFinance authorization {transactionId}. Transaction already completed.");
+                        }
+                        else
+                        {
+                            result.AddError($"Unable to void PostFinance authorization {transactionId}: {ex.Message} Last state: {transaction?.State ?? "Unknown"}.");
+                        }
+                    }
+
+                    if (transactionVoid != null)
+                    {
+                        if (PostFinanceOperationState.IsSuccess(transactionVoid.State) ||
+                            PostFinanceOperationState.IsPending(transactionVoid.State))
+                        {
+                            result.NewPaymentStatus = PaymentStatus.Voided;
+                            await SaveOrderNoteAsync(order, $"PostFinance void request {transactionVoid.Id} for transaction {transactionId}: {transactionVoid.State}.", false, false);
+                        }
+                        else if (PostFinanceOperationState.IsFailed(transactionVoid.State))
+                        {
+                            var failureReason = transactionVoid.GetFailureText("Unknown failure.");
+                            result.AddError($"PostFinance void request {transactionVoid.Id} for transaction {transactionId} failed: {(string.IsNullOrWhiteSpace(failureReason) ? string.Empty : $" Reason: {failureReason}")}.");
+                        }
+                        else
+                        {
+                            result.AddError($"PostFinance void request {transactionVoid.Id} for transaction {transactionId} returned unexpected state: {transactionVoid.State}.");
+                        }
+                    }
+                }
+                else if (transactionState == PostFinanceTransactionState.Voided ||
+                         transactionState == PostFinanceTransactionState.Failed)
+                {
+                    result.NewPaymentStatus = PaymentStatus.Voided;
+                    await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {MapTransactionState(transaction)}.", false, false);
+                }
+                else if (IsCompletedState(transactionState) || transactionState == PostFinanceTransactionState.Decline)
+                {
+                    result.AddError($"Unable to void PostFinance authorization {transactionId}. Transaction already completed.");
+                }
+                else
+                {
+                    result.AddError($"Unable to void PostFinance authorization {transactionId} in state {MapTransactionState(transaction)}.");
+                }
+
+                if (result.Success)
+                {
+                    await AppendAdminNoteAsync(order, transactionId, "[SR_C_002]");
+                }
+            }
+            catch (PostFinanceException ex)
+            {
+                if (xp)
+                {
+                    await _procLog($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
+                }
+
+                result.AddError(ex.Message);
+            }
+            catch (Exception ex)
+            {
+                if (xp)
+                {
+                    await _procLog($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
+                }
+
+                result.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
+            }
+            finally
+            {
+                if (!result.Success)
+                {
+                    await xd.RemoveAsync(key);
+                }
+            }
+
+            return result;
+        }
+
+        public virtual async Task<IList<PostFinancePaymentMethodConfiguration>> GetPaymentMethodConfigurationsAsync(
+            PostFinanceCheckoutSettings settings)
+        {
+            return (await wh.GetPaymentMethodConfigurationsAsync(settings))
+                .Where(m => m != null && m.Id > 0)
+                .OrderBy(m => m.SortOrder)
+                .ThenBy(m => m.DisplayName)
+                .ToList();
+        }
+
+        private static bool IsAlreadyCompletedState(string state)
+        {
+            return PostFinanceTransactionStatus.Is(state, "Completed");
+        }
+
+        public virtual async Task<(long WebhookUrlId, long TransactionListenerId, long RefundListenerId, IList<long> UnsignedEntities)>
+            RegisterWebhookAsync(PostFinanceCheckoutSettings settings, int storeId)
+        {
+            var url = await GetWebhookUrlAsync(settings, storeId);
+            var unsignedEntities = new List<long>();
+
+            var webhookUrls = await wh.GetWebhookUrlsAsync(settings);
+            var webhookUrl = webhookUrls
+                .Where(u => string.Equals(u.Url, url, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(u => u.Id)
+                .FirstOrDefault();
+
+            if (webhookUrl == null)
+            {
+                var created = await wh.CreateWebhookUrlAsync(new PostFinanceWebhookUrlCreate
+                {
+                    Name = PostFinanceAmountHelper.Truncate(
+                        $"{PostFinanceCheckoutDefaults.WebhookUrlName} Store {storeId}",
+                        PostFinanceCheckoutDefaults.WebhookNameMaxLength),
+                    Url = url,
+                    State = PostFinanceCheckoutDefaults.WebhookStateActive
+                }, settings);
+
+                webhookUrl = created;
+                if (webhookUrl == null || webhookUrl.Id <= 0)
+                {
+                    throw new PostFinanceException("PostFinance returned an invalid webhook URL id.", null);
+                }
+
+                await _procLog($"PostFinance webhook URL {webhookUrl.Id} created for {url}");
+            }
+            else
+            {
+                await _procLog($"PostFinance webhook URL {webhookUrl.Id} reused for {url}");
+            }
+
+            var listeners = await wh.GetWebhookListenersAsync(settings);
+
+            long TryResolveListener(long entityId, string name, string[] eventStates)
+            {
+                var (_, listenerId) = PostFinanceWebhookListenerSelector.FindExisting(
+                    listeners,
+                    webhookUrl.Id,
+                    entityId,
+                    PostFinanceCheckoutDefaults.StatesPropagation,
+                    PostFinanceCheckoutDefaults.WebhookListenerKeyStorePrefix,
+                    storeId);
+
+                return listenerId;
+            }
+
+            var transactionListenerId = TryResolveListener(
+                PostFinanceCheckoutDefaults.TransactionEntityId,
+                PostFinanceCheckoutDefaults.WebhookListenerNameTransaction,
+                PostFinanceCheckoutDefaults.TransactionListenerStates);
+
+            var refundListenerId = TryResolveListener(
+                PostFinanceCheckoutDefaults.RefundEntityId,
+                PostFinanceCheckoutDefaults.WebhookListenerNameRefund,
+                PostFinanceCheckoutDefaults.RefundListenerStates);
+
+            return (webhookUrl.Id, transactionListenerId, refundListenerId, unsignedEntities);
+        }
+    }
+}
