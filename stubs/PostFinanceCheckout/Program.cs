@@ -1,2 +1,3 @@
-var app = WebApplication.CreateBuilder(args).Build();
-app.Run();
+// Stand-in for the PostFinance Checkout REST API (no real payments): starts the loopback server
+// configured in appsettings.json (section "PostFinanceStub").
+PostFinanceCheckout.Stub.StubServer.Build(args).Run();
