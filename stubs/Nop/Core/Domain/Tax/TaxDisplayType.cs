@@ -1,0 +1,8 @@
+// Stand-in for nopCommerce: Nop.Core.Domain.Tax.TaxDisplayType.
+namespace Nop.Core.Domain.Tax;
+
+public enum TaxDisplayType
+{
+    IncludingTax = 0,
+    ExcludingTax = 10
+}
