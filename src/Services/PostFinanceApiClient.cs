@@ -119,6 +119,17 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             return prefix + id.ToString(CultureInfo.InvariantCulture) + suffix;
         }
 
+        private Task<T> SendAsync<T>(HttpMethod method, string relativePath, object body, PostFinanceCheckoutSettings settings,
+            bool spaceScoped = true, bool textResponse = false)
+        {
+            return SendCoreAsync<T>(method, relativePath, body, settings, spaceScoped, textResponse, _versionAsString, true);
+        }
+
+        private Task<T> SendWithExpandAsync<T>(HttpMethod method, string relativePath, string expand, object body, PostFinanceCheckoutSettings settings)
+        {
+            return SendAsync<T>(method, Path(relativePath, "expand", expand), body, settings);
+        }
+
         private async Task<T> SendCoreAsync<T>(HttpMethod method,
             string relativePath,
             object body,
@@ -130,12 +141,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
         {
             PostFinanceApiClient.ValidateSettings(settings);
 
-            var uri = new Uri(PostFinanceCheckoutDefaults.ApiBaseUrl + relativePath);
+            var uri = new Uri(PostFinanceCheckoutDefaults.ApiBaseUrl.TrimEnd('/') + relativePath);
             var json = body != null ? JsonConvert.SerializeObject(body, PostFinanceApiClient.JsonSettings) : null;
             if (_developerMode)
             {
                 await LogToZendatraAsync(
-                    $"{PostFinanceCheckoutDefaults.PluginDisplayName} API {method} {uri} spaceId={(spaceScoped ? settings.SpaceId.ToString(CultureInfo.InvariantCulture) : "none")} applicationUserId={settings.ApplicationUserId} key={PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}{(versionAsString ? " versionAsString" : string.Empty)}{Environment.NewLine}{Truncate(json, LogTruncateBodyLength)}");
+                    $"{PluginLog.Name} API {method} {uri} spaceId={(spaceScoped ? settings.SpaceId.ToString(CultureInfo.InvariantCulture) : "none")} applicationUserId={settings.ApplicationUserId} key={PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}{(versionAsString ? " versionAsString" : string.Empty)}{Environment.NewLine}{Truncate(json, LogTruncateBodyLength)}");
             }
 
             HttpResponseMessage response;
@@ -154,7 +165,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 catch (FormatException)
                 {
                     throw new PostFinanceException(401, "InvalidCredentials",
-                        $"{PostFinanceCheckoutDefaults.PluginDisplayName}: the authentication key is not valid Base64 – set it on the admin configuration page.");
+                        $"{PluginLog.Name}: the authentication key is not valid Base64 – set it on the admin configuration page.");
                 }
 
                 request.Headers.TryAddWithoutValidation("x-mac-authorization", $"MAC {token}");
@@ -189,17 +200,17 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 if (_developerMode)
                 {
                     await LogToZendatraAsync(
-                        $"{PostFinanceCheckoutDefaults.PluginDisplayName} API {method} {uri} transport error: {ex.Message}");
+                        $"{PluginLog.Name} API {method} {uri} transport error: {ex.Message}");
                 }
 
-                throw new PostFinanceException($"{PostFinanceCheckoutDefaults.PluginDisplayName}: unable to reach the PostFinance API – {ex.Message}", ex);
+                throw new PostFinanceException($"{PluginLog.Name}: unable to reach the PostFinance API – {ex.Message}", ex);
             }
 
             var statusCode = (int)response.StatusCode;
             if (_developerMode)
             {
                 await LogToZendatraAsync(
-                    $"{PostFinanceCheckoutDefaults.PluginDisplayName} API {method} {uri} -> HTTP {statusCode}{Environment.NewLine}{Truncate(raw, LogTruncateBodyLength)}");
+                    $"{PluginLog.Name} API {method} {uri} -> HTTP {statusCode}{Environment.NewLine}{Truncate(raw, LogTruncateBodyLength)}");
             }
 
             //a bounded Retry-After reduces hammering of PostFinance on rate limiting
@@ -250,7 +261,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             }
             catch (Exception ex)
             {
-                throw new PostFinanceException($"{PostFinanceCheckoutDefaults.PluginDisplayName}: invalid API response – {ex.Message}", ex);
+                throw new PostFinanceException($"{PluginLog.Name}: invalid API response – {ex.Message}", ex);
             }
         }
 
@@ -455,7 +466,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             //the key arrives as text – request text/plain, not JSON
             if (!PostFinanceWebhookSignatureHelper.IsValidKeyId(keyId))
                 throw new PostFinanceException(400, "InvalidArgument",
-                    $"{PostFinanceCheckoutDefaults.PluginDisplayName}: webhook signature key id has an invalid format.");
+                    $"{PluginLog.Name}: webhook signature key id has an invalid format.");
 
             return await SendAsync<string>(HttpMethod.Get,
                 "/webhook/signature/key/" + Uri.EscapeDataString(keyId.Trim()), null, settings, spaceScoped: false,

@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 /// </summary>
 public class PostFinanceException : Exception
 {
-    public PostFinanceException(int status, string code, string message, IDictionary<string, string> errors, string rawBody)
+    public PostFinanceException(int status, string code, string message, IDictionary<string, string> errors = null, string rawBody = null)
         : base(Compose(status, code, message, errors))
     {
         Status = status;
@@ -67,7 +67,7 @@ public class PostFinanceException : Exception
     private static string Compose(int status, string code, string message, IDictionary<string, string> errors)
     {
         string m = string.IsNullOrWhiteSpace(message)
-            ? $"PostFinance API returned HTTP {status})"
+            ? $"PostFinance API returned HTTP {status}"
             : message.Trim();
 
         if (!string.IsNullOrWhiteSpace(code))
