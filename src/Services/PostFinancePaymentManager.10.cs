@@ -20,43 +20,43 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var submittedCurrency = string.IsNullOrWhiteSpace(attempt.currency) ? (transaction.Currency ?? "").Trim().ToUpperInvariant() : attempt.currency!.Trim().ToUpperInvariant();
         var rate = attempt.currencyRate ?? Decimal.One;
 
-        var currentOrder = await orderService.GetOrderByIdAsync(order.Id);
-        currentOrder.AuthorizationTransactionId = FormatTransactionId(transaction.Id);
+        var currentOrder = await _orderService.GetOrderByIdAsync(order.Id);
+        currentOrder.AuthorizationTransactionId = FormatInt64(transaction.Id);
         currentOrder.AuthorizationTransactionResult = "";
         currentOrder.AuthorizationTransactionCode = null;
-        await orderService.UpdateOrderAsync(currentOrder);
+        await _orderService.UpdateOrderAsync(currentOrder);
 
-        await SaveDecimalAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionAmountAttribute, submittedAmount);
-        await genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute, submittedCurrency);
-        await SaveDecimalAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.CurrencyRateAttribute, rate);
-        await genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.SpaceIdAttribute, pending.SpaceId.ToString(CultureInfo.InvariantCulture));
-        await SaveDecimalAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.RefundedAmountAttribute, 0M);
+        await SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionAmountAttribute, submittedAmount);
+        await _genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute, submittedCurrency);
+        await SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.CurrencyRateAttribute, rate);
+        await _genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.SpaceIdAttribute, pending.SpaceId.ToString(CultureInfo.InvariantCulture));
+        await SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.RefundedAmountAttribute, 0M);
 
         var others = pending.OtherAttempts(transaction.Id);
         if (!string.IsNullOrWhiteSpace(others))
-            await genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.PreviousTransactionsAttribute, others);
+            await _genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.PreviousTransactionsAttribute, others);
 
-        await SaveOrderNoteAsync(currentOrder, $"{PostFinanceCheckoutDefaults.CreatedAfterPaymentNotePrefix}{source}" + $". Transaction ID: {transaction.Id}" + $". Submitted Amount: {PostFinancePaymentManager.Amount(submittedAmount, submittedCurrency)}" + $". Space ID: {PostFinancePaymentManager.GetLinkedSpaceId(transaction)}" + $". Merchant Reference: {pending.MerchantReference}" + ".");
-        var (baseAmount, baseCurrency, _) = await GetCurrencyAmountFromOrderAsync(currentOrder.OrderTotal, currentOrder, settings.SupportMultiCurrency);
+        await SaveOrderNoteAsync(currentOrder, $"{PostFinanceCheckoutDefaults.CreatedAfterPaymentNotePrefix}{source}" + $". Transaction ID: {transaction.Id}" + $". Submitted Amount: {FormatAmount(submittedAmount, submittedCurrency)}" + $". Space ID: {pending.SpaceId}" + $". Merchant Reference: {pending.MerchantReference}" + ".");
+        var (baseAmount, baseCurrency, _) = await AmountCalculationAsync(currentOrder.OrderTotal, currentOrder, settings.SupportMultiCurrency);
         var capturedAmount = baseAmount;
         var capturedCurrency = baseCurrency.CurrencyCode.Trim().ToUpperInvariant();
         var currencyMatches = PostFinanceAmountHelper.AreEqual(capturedAmount, submittedAmount, submittedCurrency) && string.Equals(capturedCurrency, submittedCurrency, StringComparison.OrdinalIgnoreCase);
         if (!currencyMatches)
         {
-            await SaveOrderNoteAsync(currentOrder, "PostFinance transaction " + $"{transaction.Id} " + $"was created for {PostFinancePaymentManager.Amount(submittedAmount, submittedCurrency)}." + $" The final order total is {PostFinancePaymentManager.Amount(capturedAmount, capturedCurrency)}" + $" {currentOrder.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}." + $"{(cartChanged ? " The cart changed during checkout." : "")}", true);
-            await SaveDecimalAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionAmountAttribute, capturedAmount);
-            await genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute, capturedCurrency);
+            await SaveOrderNoteAsync(currentOrder, "PostFinance transaction " + $"{transaction.Id} " + $"was created for {FormatAmount(submittedAmount, submittedCurrency)}." + $" The final order total is {FormatAmount(capturedAmount, capturedCurrency)}" + $" {currentOrder.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}." + $"{(cartChanged ? " The cart changed during checkout." : "")}", true);
+            await SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionAmountAttribute, capturedAmount);
+            await _genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute, capturedCurrency);
         }
         else if (cartChanged)
         {
-            await SaveOrderNoteAsync(currentOrder, "PostFinance transaction " + $"{transaction.Id} " + $"was created for {PostFinancePaymentManager.Amount(submittedAmount, submittedCurrency)}" + " while the payment page was open. nopCommerce recalculates and confirms the final order total after the redirect returns. Provider authorization is not performed until fulfillment.");
+            await SaveOrderNoteAsync(currentOrder, "PostFinance transaction " + $"{transaction.Id} " + $"was created for {FormatAmount(submittedAmount, submittedCurrency)}" + " while the payment page was open. nopCommerce recalculates and confirms the final order total after the redirect returns. Provider authorization is not performed until fulfillment.");
         }
     }
 
     private async Task<List<PostFinanceLineItemCreate>> BuildLineItemsAsync(Order order, decimal rate, decimal amount, string currencyCode)
     {
-        var sources = await GetLineSourcesAsync(order);
-        var roundingDescription = await localizationService.GetResourceAsync(PostFinanceCheckoutDefaults.RoundingResourceName);
+        var sources = await BuildLineItemsAsync(order);
+        var roundingDescription = await _localizationService.GetResourceAsync(PostFinanceCheckoutDefaults.RoundingResourceName);
         return PostFinanceLineItemBuilder.Build(sources, rate, amount, currencyCode, roundingDescription);
     }
 }

@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             decimal amount,
             string currencyCode)
         {
-            var sources = await CollectLineSources(cart, customer, storeId, languageId);
+            var sources = await BuildOrderLineItemsAsync(cart, customer, storeId, languageId);
             string itemName = await _localizationService.GetResourceAsync("PostFinance.PluginName");
             return PostFinanceLineItemBuilder.Build(sources, rate, amount, currencyCode, itemName);
         }

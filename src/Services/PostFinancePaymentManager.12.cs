@@ -57,8 +57,8 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var order = await _orderService.GetOrderByGuidAsync(orderGuid);
         if (order is not null)
         {
-            if (_logPfEvents)
-                await LogAsync($"PostFinancePayment_Information_LF_1002:{order.Id},{orderGuid},{source},{transaction.Id}");
+            if (_customerDebugLogging)
+                await LogDebugAsync($"PostFinancePayment_Information_LF_1002:{order.Id},{orderGuid},{source},{transaction.Id}");
 
             result.Status = PostFinanceCreateOrderStatus.Existing;
             result.Order = await _orderService.GetOrderByIdAsync(order.Id);
@@ -71,9 +71,9 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var state = ResolveState(tx);
 
         //if it cannot find the order, and the transaction is not fulfilled or authorized, then abort
-        if (tx is null || !IsApprovedTransactionState(state))
+        if (tx is null || !IsSuccessfullyPaidState(state))
         {
-            await LogAsync($"PostFinancePayment_Information_LF_1003:{transaction.Id},{(tx is null ? "null" : GetStateName(tx))},{source},{orderGuid}");
+            await LogDebugAsync($"PostFinancePayment_Information_LF_1003:{transaction.Id},{(tx is null ? "null" : GetNormalizedTransactionState(tx))},{source},{orderGuid}");
 
             result.Status = PostFinanceCreateOrderStatus.NotPaid;
             return result;
@@ -130,11 +130,11 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             if (fromWebhook || differentCustomer)
             {
                 //read the important customer fields from the pending checkout
-                await ApplyPendingCheckoutToCustomerAsync(customer, pendingCheckout, fromWebhook);
+                await CompleteCheckoutAsync(pendingCheckout, customer, fromWebhook);
             }
 
             //only created when error is null
-            var (pfOrder, warnings) = await CreateOrderAsync(customer, store, pendingCheckout, tx, source);
+            var (pfOrder, warnings) = await CreateOrderFromCheckoutTransactionAsync(pendingCheckout, tx, customer, store, source);
 
             if (pfOrder is not null)
             {
@@ -152,7 +152,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         //add log message
         var sb = new StringBuilder();
-        sb.AppendLine($"PostFinancePayment_Error_LF_1006:{tx.Id},{tx},{GetStateName(tx)},{customer?.Id.ToString(CultureInfo.InvariantCulture) ?? "null"},{orderGuid},{store.Id},{source},{error}");
+        sb.AppendLine($"PostFinancePayment_Error_LF_1006:{tx.Id},{tx},{GetNormalizedTransactionState(tx)},{customer?.Id.ToString(CultureInfo.InvariantCulture) ?? "null"},{orderGuid},{store.Id},{source},{error}");
 
         //automatic refunding is additional and therefore optional
         var refunded = false;
@@ -181,7 +181,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         await _logger.ErrorAsync(sb.ToString());
 
-        await LogAsync(sb.ToString());
+        await LogDebugAsync(sb.ToString());
 
         result.Status = refunded
             ? PostFinanceCreateOrderStatus.Failed

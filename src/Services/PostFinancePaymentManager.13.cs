@@ -28,10 +28,10 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 				throw new ArgumentNullException(nameof(order));
 
 			PostFinanceCheckoutSettings settings = await LoadSettingsAsync(order.StoreId);
-			(decimal paymentCurrencyAmount, Currency paymentCurrency, decimal exchangeRate) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
+			(decimal paymentCurrencyAmount, Currency paymentCurrency, decimal exchangeRate) = await AmountCalculationAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
 			string currencyCode = paymentCurrency.CurrencyCode.Trim().ToUpperInvariant();
 			if (paymentCurrencyAmount <= decimal.Zero)
-				throw new NopException($"PostFinance Checkout cannot create a manual order transaction for order #{order.CustomOrderNumber}. Order total is {FormatLogAmount(paymentCurrencyAmount, currencyCode)}.");
+				throw new NopException($"PostFinance Checkout cannot create a manual order transaction for order #{order.CustomOrderNumber}. Order total is {FormatAmount(paymentCurrencyAmount, currencyCode)}.");
 
 			if (customer == null)
 				customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
@@ -45,37 +45,37 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 				emailAddress = customer.Email.Trim();
 			if (emailAddress != null && emailAddress.Length > PostFinanceCheckoutDefaults.EmailMaxLength)
 				emailAddress = null;
-			List<long> allowedPaymentMethodConfigurationIds = GetAllowedPaymentMethodConfigurationIds(settings.AllowedPaymentMethodConfigurationIds);
-			PostFinanceTransactionCreate transactionCreate = CreateTransactionCreate(settings, allowedPaymentMethodConfigurationIds);
-			transactionCreate.LineItems = settings.SendOrderLines ? await CreateLineItemsAsync(order, currencyCode, exchangeRate, paymentCurrencyAmount) : CreateDefaultLineItems(order, paymentCurrencyAmount, currencyCode);
+			List<long> allowedPaymentMethodConfigurationIds = ParseIdList(settings.AllowedPaymentMethodConfigurationIds);
+			PostFinanceTransactionCreate transactionCreate = CreateTransactionRequest(settings, allowedPaymentMethodConfigurationIds);
+			transactionCreate.LineItems = settings.SendOrderLines ? await BuildLineItemsAsync(order, exchangeRate, paymentCurrencyAmount, currencyCode) : BuildSingleOrderLine(order, paymentCurrencyAmount, currencyCode);
 			transactionCreate.Currency = currencyCode;
-			transactionCreate.Language = PostFinanceLanguageHelper.Map(await GetCustomerLanguageCodeAsync(order.CustomerLanguageId));
-			transactionCreate.MerchantReference = GetMerchantReference(settings, order.CustomOrderNumber);
+			transactionCreate.Language = PostFinanceLanguageHelper.Map(await GetCustomerCultureAsync(order.CustomerLanguageId));
+			transactionCreate.MerchantReference = BuildMerchantReference(settings, order.CustomOrderNumber);
 			transactionCreate.InvoiceMerchantReference = PostFinanceAmountHelper.SanitizeAscii(order.CustomOrderNumber, PostFinanceCheckoutDefaults.MerchantReferenceMaxLength);
 			transactionCreate.CustomerId = order.CustomerId.ToString(CultureInfo.InvariantCulture);
 			transactionCreate.CustomerEmailAddress = emailAddress;
-			transactionCreate.BillingAddress = settings.SendAddresses ? await CreateMappedAddressAsync(orderBillingAddress) : null;
-			transactionCreate.ShippingAddress = settings.SendAddresses ? await CreateMappedAddressAsync(orderShippingAddress) : null;
+			transactionCreate.BillingAddress = settings.SendAddresses ? await CreateAddressAsync(orderBillingAddress) : null;
+			transactionCreate.ShippingAddress = settings.SendAddresses ? await CreateAddressAsync(orderShippingAddress) : null;
 			transactionCreate.SuccessUrl = successUrl;
 			transactionCreate.FailedUrl = failedUrl;
 			transactionCreate.MetaData = new Dictionary<string, string>
 			{
 				[PostFinanceCheckoutDefaults.MetadataOrderGuid] = order.OrderGuid.ToString(),
-				[PostFinanceCheckoutDefaults.MetadataOrderId] = GetEntityIdString(order.Id),
+				[PostFinanceCheckoutDefaults.MetadataOrderId] = FormatInt64(order.Id),
 				[PostFinanceCheckoutDefaults.MetadataStoreId] = order.StoreId.ToString(CultureInfo.InvariantCulture),
 				[PostFinanceCheckoutDefaults.MetadataCustomerGuid] = customer?.CustomerGuid.ToString() ?? string.Empty,
 				[PostFinanceCheckoutDefaults.MetadataPlugin] = $"{PluginLog.SystemName}/{PluginLog.ReleaseVersion}"
 			};
-			transactionCreate.ShippingMethod = GetSafeText(PostFinanceAmountHelper.Truncate(order.ShippingMethod, PostFinanceCheckoutDefaults.ShippingMethodMaxLength));
+			transactionCreate.ShippingMethod = PostFinanceAmountHelper.SanitizeAscii(PostFinanceAmountHelper.Truncate(order.ShippingMethod, PostFinanceCheckoutDefaults.ShippingMethodMaxLength), PostFinanceCheckoutDefaults.ShippingMethodMaxLength);
 
-			if (_log)
+			if (_customerDebugLogging)
 			{
-				await LogAsync($"Create PostFinance Checkout transaction for order #{order.Id}. Amount: {FormatLogAmount(paymentCurrencyAmount, currencyCode)}, exchangeRate: {exchangeRate}, lines: {transactionCreate.LineItems.Count}, linesTotal: {FormatLogAmount(PostFinanceLineItemBuilder.Sum(transactionCreate.LineItems), currencyCode)}, completionBehavior: {transactionCreate.CompletionBehavior}, environmentSelectionStrategy: {transactionCreate.EnvironmentSelectionStrategy}, language: {transactionCreate.Language}, spaceId: {settings.SpaceId}, applicationUserId: {settings.ApplicationUserId}, authenticationKey: {PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}, allowedPaymentMethodConfigurationIds: {string.Join(",", allowedPaymentMethodConfigurationIds)}.");
+				await LogDebugAsync($"Create PostFinance Checkout transaction for order #{order.Id}. Amount: {FormatAmount(paymentCurrencyAmount, currencyCode)}, exchangeRate: {exchangeRate}, lines: {transactionCreate.LineItems.Count}, linesTotal: {FormatAmount(PostFinanceLineItemBuilder.Sum(transactionCreate.LineItems), currencyCode)}, completionBehavior: {transactionCreate.CompletionBehavior}, environmentSelectionStrategy: {transactionCreate.EnvironmentSelectionStrategy}, language: {transactionCreate.Language}, spaceId: {settings.SpaceId}, applicationUserId: {settings.ApplicationUserId}, authenticationKey: {PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}, allowedPaymentMethodConfigurationIds: {string.Join(",", allowedPaymentMethodConfigurationIds)}.");
 			}
 
-			PostFinanceTransaction transaction = await CreateTransactionAndHandlePaymentMethodErrorsAsync(transactionCreate, settings, order, paymentCurrencyAmount, currencyCode);
+			PostFinanceTransaction transaction = await CreateTransactionAsync(transactionCreate, order, paymentCurrencyAmount, currencyCode, settings);
 			if (transaction == null || transaction.Id <= 0)
-				throw new PostFinanceException($"PostFinance Checkout could not create a manual order transaction for order #{order.CustomOrderNumber}.");
+				throw new PostFinanceException($"PostFinance Checkout could not create a manual order transaction for order #{order.CustomOrderNumber}.", null);
 
 			decimal transactionAmount = transaction.AuthorizationAmount > decimal.Zero
 				? transaction.AuthorizationAmount
@@ -89,37 +89,37 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 				(!PostFinanceAmountHelper.AreEqual(transactionAmount, paymentCurrencyAmount, currencyCode) ||
 				 !string.Equals(transactionCurrency, currencyCode, StringComparison.OrdinalIgnoreCase)))
 			{
-				string mismatchMessage = $"PostFinance Checkout transaction {transaction.Id} was created with {FormatLogAmount(transactionAmount, transactionCurrency)} but the invoice total is {FormatLogAmount(paymentCurrencyAmount, currencyCode)}.";
+				string mismatchMessage = $"PostFinance Checkout transaction {transaction.Id} was created with {FormatAmount(transactionAmount, transactionCurrency)} but the invoice total is {FormatAmount(paymentCurrencyAmount, currencyCode)}.";
 				await SaveOrderNoteAsync(order, mismatchMessage, true, false);
 				throw new NopException(mismatchMessage);
 			}
 
 			if (transactionAmount <= decimal.Zero)
 			{
-				await LogAsync($"PostFinance Checkout transaction {transaction.Id} returned no amount. Proceeding with the invoice total.");
+				await LogDebugAsync($"PostFinance Checkout transaction {transaction.Id} returned no amount. Proceeding with the invoice total.");
 			}
 
 			using (await PostFinanceOrderLock.LockAsync(order.OrderGuid))
 			{
 				order = await _orderService.GetOrderByIdAsync(order.Id);
-				long existingTransactionId = ParseTransactionId(order.AuthorizationTransactionId);
+				long existingTransactionId = GetInt64Value(order.AuthorizationTransactionId);
 				bool replacingExistingTransaction = existingTransactionId > 0 && existingTransactionId != transaction.Id;
 
 				if (replacingExistingTransaction)
-					await TryInvalidateTransactionAsync(order);
+					await RefreshOrderPaymentDataAsync(order);
 
-				order.AuthorizationTransactionId = GetEntityIdString(transaction.Id);
-				order.AuthorizationTransactionResult = GetTransactionResult(transaction);
+				order.AuthorizationTransactionId = FormatInt64(transaction.Id);
+				order.AuthorizationTransactionResult = GetNormalizedTransactionState(transaction);
 				order.AuthorizationTransactionCode = null;
 				await _orderService.UpdateOrderAsync(order);
 
-				await SaveDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.TransactionAmountAttribute, transactionAmount > decimal.Zero ? transactionAmount : paymentCurrencyAmount);
+				await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.TransactionAmountAttribute, transactionAmount > decimal.Zero ? transactionAmount : paymentCurrencyAmount);
 				await _genericAttributeService.SaveAttributeAsync(order, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute, transactionCurrency);
-				await SaveDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute, exchangeRate);
+				await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute, exchangeRate);
 				await _genericAttributeService.SaveAttributeAsync(order, PostFinanceCheckoutDefaults.SpaceIdAttribute, settings.SpaceId.ToString(CultureInfo.InvariantCulture));
-				await SaveDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, decimal.Zero);
+				await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, decimal.Zero);
 
-				string transactionNote = $"PostFinance Checkout transaction {transaction.Id} created for {FormatLogAmount(transactionAmount > decimal.Zero ? transactionAmount : paymentCurrencyAmount, transactionCurrency)}. CompletionBehavior: {transactionCreate.CompletionBehavior}, EnvironmentSelectionStrategy: {transactionCreate.EnvironmentSelectionStrategy}, LineItems: {transactionCreate.LineItems.Count}.";
+				string transactionNote = $"PostFinance Checkout transaction {transaction.Id} created for {FormatAmount(transactionAmount > decimal.Zero ? transactionAmount : paymentCurrencyAmount, transactionCurrency)}. CompletionBehavior: {transactionCreate.CompletionBehavior}, EnvironmentSelectionStrategy: {transactionCreate.EnvironmentSelectionStrategy}, LineItems: {transactionCreate.LineItems.Count}.";
 				if (replacingExistingTransaction)
 					transactionNote += $" Replaced previous transaction {existingTransactionId}.";
 

@@ -36,7 +36,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// <param name="store">Store</param>
     /// <param name="supportMultiCurrency">Whether to apply the multi-currency rules</param>
     /// <returns>amount, roundedAmount, currency, rate, currentLanguage, currentCurrency</returns>
-    private async Task<(decimal amount, decimal roundedAmount, Currency currency, decimal rate, Language currentLanguage, Currency currentCurrency)> GetPaymentTransactionCurrencyAsync(
+    public virtual async Task<(decimal amount, decimal roundedAmount, Currency currency, decimal rate, Language currentLanguage, Currency currentCurrency)> GetPaymentTransactionCurrencyAsync(
         IList<ShoppingCartItem> cart, Customer customer, Store store, bool supportMultiCurrency)
     {
         var (shoppingCartTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, usePaymentMethodAdditionalFee: true);
@@ -91,8 +91,8 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         transactionAmount = PostFinanceAmountHelper.Round(transactionAmount, transactionCurrency.CurrencyCode);
         paymentTransactionComment.AppendLine($"Rounded according to the currency decimal digits: {FormatAmount(transactionAmount, transactionCurrency.CurrencyCode)}");
 
-        if (_logTransactions)
-            await LogTransactionAsync(paymentTransactionComment.ToString());
+        if (_customerDebugLogging)
+            await LogDebugAsync(paymentTransactionComment.ToString());
 
         return (amount, transactionAmount, transactionCurrency, multicurrencyRate, currentLanguage, currentCurrency);
     }
@@ -102,7 +102,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// </summary>
     public async Task<PostFinanceTransaction> CreateTransactionAsync(PostFinanceTransactionCreate request, Order order, decimal amount, string currencyCode, PostFinanceCheckoutSettings settings)
     {
-        return await CreateTransactionAsync(request, settings, reference: $"{order.CustomOrderNumber}", singleLine: () => GetSingleLineItem(order, amount, currencyCode));
+        return await CreateTransactionAsync(request, settings, reference: $"{order.CustomOrderNumber}", singleLine: () => BuildSingleOrderLine(order, amount, currencyCode));
     }
 
     /// <summary>
@@ -110,7 +110,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// </summary>
     private async Task<decimal> GetOrderCurrencyRateAsync(Order order)
     {
-        var currencyRate = await GetOrderDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
+        var currencyRate = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
         return currencyRate.HasValue && currencyRate.Value > decimal.Zero ? currencyRate.Value : decimal.One;
     }
 }

@@ -13,8 +13,7 @@ using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
 using Nop.Web.Framework.Menu;
-using static MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers.PostFinanceCreateTransactionHelper;
-using static MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers.PostFinanceSearchFilterHelper;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
 
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 {
@@ -40,12 +39,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
                 sources.Add(new PostFinanceLineSource
                 {
-                    UniqueId = $"{PostFinanceHelper.productPrefix}{FormatId(item.Id)}",
+                    UniqueId = $"{PostFinanceHelper.productPrefix}{FormatInt64(item.Id)}",
                     Name = !string.IsNullOrWhiteSpace(localizedName) ? localizedName : $"Product id: {item.ProductId}",
                     Quantity = item.Quantity,
                     AmountInclTax = priceIncl,
                     AmountExclTax = priceExcl,
-                    Type = OrderItemTypes.Product,
+                    Type = PostFinanceLineItem.TypeProduct,
                     Sku = product.Sku,
                     ShippingRequired = product.IsShipEnabled
                 });
@@ -71,7 +70,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     Quantity = 1,
                     AmountInclTax = discountInclDiff,
                     AmountExclTax = Math.Max(0m, subTotalWithoutDiscountExclTax - itemsExclSum),
-                    Type = OrderItemTypes.PostPayment
+                    Type = PostFinanceLineItem.TypeFee
                 });
             }
 
@@ -87,7 +86,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     Quantity = 1,
                     AmountInclTax = -subTotalDiscountInclTax,
                     AmountExclTax = -subTotalDiscountExclTax,
-                    Type = OrderItemTypes.Discount
+                    Type = PostFinanceLineItem.TypeDiscount
                 });
             }
 
@@ -95,7 +94,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             if (shippingInclTax.HasValue && shippingInclTax.Value > 0)
             {
-                var shippingName = await GetShippingMethodNameAsync(customer, storeId);
+                var shippingName = await GetSelectedShippingNameAsync(customer, storeId);
 
                 if (string.IsNullOrWhiteSpace(shippingName))
                     shippingName = await _localizationService.GetResourceAsync(PostFinanceHelper.SHIPPING_LF);
@@ -107,7 +106,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     Quantity = 1,
                     AmountInclTax = shippingInclTax.Value,
                     AmountExclTax = shippingExclTax ?? shippingInclTax.Value,
-                    Type = OrderItemTypes.Shipping
+                    Type = PostFinanceLineItem.TypeShipping
                 });
             }
 
@@ -127,7 +126,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                         Quantity = 1,
                         AmountInclTax = paymentFeeInclTax,
                         AmountExclTax = paymentFeeExclTax,
-                        Type = OrderItemTypes.PostPayment
+                        Type = PostFinanceLineItem.TypeFee
                     });
                 }
             }
@@ -143,7 +142,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     Quantity = 1,
                     AmountInclTax = -orderTotalDiscountAmount,
                     AmountExclTax = -orderTotalDiscountAmount,
-                    Type = OrderItemTypes.Discount
+                    Type = PostFinanceLineItem.TypeDiscount
                 });
             }
 
@@ -155,12 +154,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 {
                     sources.Add(new PostFinanceLineSource
                     {
-                        UniqueId = $"{PostFinanceHelper.giftCardsPrefix}{FormatId(giftCard.GiftCard.Id)}",
+                        UniqueId = $"{PostFinanceHelper.giftCardsPrefix}{FormatInt64(giftCard.GiftCard.Id)}",
                         Name = rewardDescription,
                         Quantity = 1,
                         AmountInclTax = -giftCard.AmountCanBeUsed,
                         AmountExclTax = -giftCard.AmountCanBeUsed,
-                        Type = OrderItemTypes.Discount
+                        Type = PostFinanceLineItem.TypeDiscount
                     });
                 }
             }
@@ -174,7 +173,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     Quantity = 1,
                     AmountInclTax = -redeemedRewardPointsAmount,
                     AmountExclTax = -redeemedRewardPointsAmount,
-                    Type = OrderItemTypes.Discount
+                    Type = PostFinanceLineItem.TypeDiscount
                 });
             }
             return sources;

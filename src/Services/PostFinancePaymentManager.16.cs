@@ -57,7 +57,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             }
         }
 
-        if (_catalogSettings.RoundPricesDuringCalculation)
+        if (_shoppingCartSettings.RoundPricesDuringCalculation)
         {
             amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
 
@@ -68,9 +68,9 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         sb.AppendLine($"- Updated amount after rounding according to the currency requirements: '{FormatAmount(amount, currency.CurrencyCode)}'.");
 
-        if (_writeDebugInformationIntoLog)
+        if (_customerDebugLogging)
         {
-            await LogMessageAsync(sb.ToString());
+            await LogDebugAsync(sb.ToString());
         }
 
         return (amount, currency, currencyRate);
@@ -86,7 +86,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// </returns>
     public async Task<(long transactionId, decimal? transactionAmountAttribute, string transactionCurrencyAttribute, decimal? currencyRateAttribute)> CreateOrderMetadataAsync(Order order)
     {
-        long authorizationTransactionId = ParseInt64(order.AuthorizationTransactionId);
+        long authorizationTransactionId = GetInt64Value(order.AuthorizationTransactionId);
 
         decimal? transactionAmountAttribute = await GetNullableDecimalProductAttributeSafelyAsync(
             order: order,

@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Localization;
@@ -13,23 +14,23 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var productsTotal = decimal.Zero;
         var productsExclTax = decimal.Zero;
 
-        var orderItems = await orderService.GetOrderItemsAsync(order.Id);
+        var orderItems = await _orderService.GetOrderItemsAsync(order.Id);
         foreach (var orderItem in orderItems)
         {
-            var product = await productService.GetProductByIdAsync(orderItem.ProductId);
+            var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
 
             var name = product != null
-                ? await localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId)
+                ? await _localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId)
                 : null;
 
             result.Add(new PostFinanceLineSource
             {
-                UniqueId = $"{OrderProcessingDefaults.OrderItemAttributePrefix}{orderItem.Id}",
+                UniqueId = $"{PostFinanceHelper.productPrefix}{orderItem.Id}",
                 Name = !string.IsNullOrWhiteSpace(name) ? name : $"Product #{orderItem.ProductId}",
                 Quantity = orderItem.Quantity,
                 AmountInclTax = orderItem.PriceInclTax,
                 AmountExclTax = orderItem.PriceExclTax,
-                Type = PostFinanceLineItemType.Product,
+                Type = PostFinanceLineItem.TypeProduct,
                 Sku = product?.Sku,
                 ShippingRequired = product?.IsShipEnabled
             });
@@ -45,11 +46,11 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             result.Add(new PostFinanceLineSource
             {
                 UniqueId = "rounding_adjustment",
-                Name = await localizationService.GetResourceAsync("rounding.closed"),
+                Name = await _localizationService.GetResourceAsync("rounding.closed"),
                 Quantity = 1,
                 AmountInclTax = difference,
                 AmountExclTax = Math.Max(0, order.OrderSubtotalExclTax - productsExclTax),
-                Type = PostFinanceLineItemType.Fee
+                Type = PostFinanceLineItem.TypeFee
             });
         }
 
@@ -58,11 +59,11 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             result.Add(new PostFinanceLineSource
             {
                 UniqueId = "order_total_discount",
-                Name = await localizationService.GetResourceAsync("order.summary.orderdiscount"),
+                Name = await _localizationService.GetResourceAsync("order.summary.orderdiscount"),
                 Quantity = 1,
                 AmountInclTax = -order.OrderSubTotalDiscountInclTax,
                 AmountExclTax = -order.OrderSubTotalDiscountExclTax,
-                Type = PostFinanceLineItemType.Discount,
+                Type = PostFinanceLineItem.TypeDiscount,
             });
         }
 
@@ -72,12 +73,12 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             {
                 UniqueId = "shipping",
                 Name = string.IsNullOrWhiteSpace(order.ShippingMethod)
-                    ? await localizationService.GetResourceAsync("order.summary.shipping")
+                    ? await _localizationService.GetResourceAsync("order.summary.shipping")
                     : order.ShippingMethod,
                 Quantity = 1,
                 AmountInclTax = order.OrderShippingInclTax,
                 AmountExclTax = order.OrderShippingExclTax,
-                Type = PostFinanceLineItemType.Shipping
+                Type = PostFinanceLineItem.TypeShipping
             });
         }
 
@@ -86,11 +87,11 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             result.Add(new PostFinanceLineSource
             {
                 UniqueId = "payment_method_fee",
-                Name = await localizationService.GetResourceAsync("order.summary.paymentmethodadditionalfee"),
+                Name = await _localizationService.GetResourceAsync("order.summary.paymentmethodadditionalfee"),
                 Quantity = 1,
                 AmountInclTax = order.PaymentMethodAdditionalFeeInclTax,
                 AmountExclTax = order.PaymentMethodAdditionalFeeExclTax,
-                Type = PostFinanceLineItemType.Fee,
+                Type = PostFinanceLineItem.TypeFee,
             });
         }
 
@@ -99,28 +100,28 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             result.Add(new PostFinanceLineSource
             {
                 UniqueId = "order_discount",
-                Name = await localizationService.GetResourceAsync("plugins.payments.postfinancecheckout.fields.orderDiscount"),
+                Name = await _localizationService.GetResourceAsync("plugins.payments.postfinancecheckout.fields.orderDiscount"),
                 Quantity = 1,
                 AmountInclTax = -order.OrderDiscount,
                 AmountExclTax = -order.OrderDiscount,
-                Type = PostFinanceLineItemType.Discount
+                Type = PostFinanceLineItem.TypeDiscount
             });
         }
 
-        var giftCardLabel = await localizationService.GetResourceAsync($"plugins.payments.postfinancecheckout.fields.{PaymentDefaults.GiftCard.ToLowerInvariant()}");
-        var giftCardHistory = await giftCardService.GetGiftCardUsageHistoryAsync(order);
+        var giftCardLabel = await _localizationService.GetResourceAsync($"plugins.payments.postfinancecheckout.fields.{PostFinanceHelper.giftCardsPrefix.ToLowerInvariant()}");
+        var giftCardHistory = await _giftCardService.GetGiftCardUsageHistoryAsync(order);
         foreach (var usage in giftCardHistory)
         {
             if (usage.UsedValue > 0)
             {
                 result.Add(new PostFinanceLineSource
                 {
-                    UniqueId = $"{PaymentDefaults.GiftCard}_{usage.Id}",
+                    UniqueId = $"{PostFinanceHelper.giftCardsPrefix}_{usage.Id}",
                     Name = giftCardLabel,
                     Quantity = 1,
                     AmountInclTax = -usage.UsedValue,
                     AmountExclTax = -usage.UsedValue,
-                    Type = PostFinanceLineItemType.Discount
+                    Type = PostFinanceLineItem.TypeDiscount
                 });
             }
         }
@@ -128,17 +129,17 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         if (order.RedeemedRewardPointsEntryId != null)
         {
             var redeemedRewardEntry =
-                await rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
+                await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
             if (redeemedRewardEntry != null && redeemedRewardEntry.UsedAmount > 0)
             {
                 result.Add(new PostFinanceLineSource
                 {
-                    UniqueId = PaymentDefaults.RewardPoints,
-                    Name = await localizationService.GetResourceAsync($"plugins.payments.postfinancecheckout.fields.{PaymentDefaults.RewardPoints.ToLowerInvariant()}"),
+                    UniqueId = PostFinanceHelper.REWARD_POINTS,
+                    Name = await _localizationService.GetResourceAsync($"plugins.payments.postfinancecheckout.fields.{PostFinanceHelper.REWARD_POINTS.ToLowerInvariant()}"),
                     Quantity = 1,
                     AmountInclTax = -redeemedRewardEntry.UsedAmount,
                     AmountExclTax = -redeemedRewardEntry.UsedAmount,
-                    Type = PostFinanceLineItemType.Discount
+                    Type = PostFinanceLineItem.TypeDiscount
                 });
             }
         }

@@ -22,24 +22,24 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     {
         string keyGroup = a.bzj("", 61985);
         string key = PostFinanceCheckoutDefaults.PendingCheckoutAttribute;
-        IList<GenericAttribute> attributes = await wl.GetAllAsync((IQueryable<GenericAttribute> query) =>
+        IList<GenericAttribute> attributes = await _genericAttributeRepository.GetAllAsync((IQueryable<GenericAttribute> query) =>
             query.Where((GenericAttribute ga) => ga.EntityId == customerId && ga.KeyGroup == keyGroup && ga.Key == key && (ga.StoreId == storeId || ga.StoreId == 0)),
             (Func<ICacheKeyService, CacheKey>)null, true);
         return Enumerable.ToList<GenericAttribute>(Enumerable.OrderByDescending<GenericAttribute, int>(attributes, (GenericAttribute ga) => ga.Id));
     }
 
-    private async Task<IList<(long TransactionId, decimal? Amount, string Channel, decimal? Fraction)>> GetPreviousTransactionAttemptsAsync(Order order)
+    private async Task<IList<(long TransactionId, decimal? Amount, string Currency, decimal? Rate)>> GetPreviousTransactionAttemptsAsync(Order order)
     {
-        return PostFinancePendingCheckout.ParseAttempts(await wk.GetAttributeAsync<string>((BaseEntity)order, PostFinanceCheckoutDefaults.PreviousTransactionsAttribute, 0, (string)null));
+        return PostFinancePendingCheckout.ParseAttempts(await _genericAttributeService.GetAttributeAsync<string>((BaseEntity)order, PostFinanceCheckoutDefaults.PreviousTransactionsAttribute, 0, (string)null));
     }
 
     private async Task<PickupPoint> GetSelectedPickupPointAsync(Customer customer, int storeId)
     {
-        if (!xm.AllowPickupInStore)
+        if (!_shippingSettings.AllowPickupInStore)
         {
             return null;
         }
-        return await wk.GetAttributeAsync<PickupPoint>((BaseEntity)customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId, (PickupPoint)null);
+        return await _genericAttributeService.GetAttributeAsync<PickupPoint>((BaseEntity)customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId, (PickupPoint)null);
     }
 
     private async Task<string> GetSelectedShippingNameAsync(Customer customer, int storeId)
@@ -49,27 +49,27 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         {
             return val.Name.Trim();
         }
-        ShippingOption val2 = await wk.GetAttributeAsync<ShippingOption>((BaseEntity)customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId, (ShippingOption)null);
+        ShippingOption val2 = await _genericAttributeService.GetAttributeAsync<ShippingOption>((BaseEntity)customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId, (ShippingOption)null);
         return string.IsNullOrWhiteSpace(val2?.Name) ? null : val2.Name.Trim();
     }
 
     private async Task<bool> IsCaptureInProgressAsync(Order order)
     {
         CacheKey cacheKey = new CacheKey(string.Format(PostFinanceCheckoutDefaults.CaptureInProgressCacheKey, order.Id));
-        return await xd.GetAsync<bool>(cacheKey, (Func<bool>)(() => false));
+        return await _staticCacheManager.GetAsync<bool>(cacheKey, (Func<bool>)(() => false));
     }
 
     private async Task<bool> IsRefundInProgressAsync(Order order)
     {
         CacheKey cacheKey = new CacheKey(string.Format(PostFinanceCheckoutDefaults.RefundInProgressCacheKey, order.Id));
-        return await xd.GetAsync<bool>(cacheKey, (Func<bool>)(() => false));
+        return await _staticCacheManager.GetAsync<bool>(cacheKey, (Func<bool>)(() => false));
     }
 
     private async Task LogDebugAsync(string message)
     {
-        if (xp && xq != null)
+        if (_customerDebugLogging && _zendatraLogger != null)
         {
-            await xq.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
     }
 
@@ -86,7 +86,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
         else
         {
-            ICountryService obj2 = wm;
+            ICountryService obj2 = _countryService;
             int? countryId = address.CountryId;
             obj = await obj2.GetCountryByIdAsync(countryId.Value);
         }
@@ -102,7 +102,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
         else
         {
-            IStateProvinceService obj4 = wn;
+            IStateProvinceService obj4 = _stateProvinceService;
             int? stateProvinceId = address.StateProvinceId;
             obj3 = await obj4.GetStateProvinceByIdAsync(stateProvinceId.Value);
         }
@@ -115,15 +115,15 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         return new PostFinanceAddressCreate
         {
             Country = country.TwoLetterIsoCode.Trim().ToUpperInvariant(),
-            GivenName = u(PostFinanceAmountHelper.Truncate(address.FirstName, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
-            FamilyName = u(PostFinanceAmountHelper.Truncate(address.LastName, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
-            OrganizationName = u(PostFinanceAmountHelper.Truncate(address.Company, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
-            Street = u(PostFinanceAmountHelper.Truncate(text, PostFinanceCheckoutDefaults.StreetMaxLength)),
-            Postcode = u(PostFinanceAmountHelper.Truncate(address.ZipPostalCode, PostFinanceCheckoutDefaults.PostcodeMaxLength)),
+            GivenName = NormalizeOptional(PostFinanceAmountHelper.Truncate(address.FirstName, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
+            FamilyName = NormalizeOptional(PostFinanceAmountHelper.Truncate(address.LastName, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
+            OrganizationName = NormalizeOptional(PostFinanceAmountHelper.Truncate(address.Company, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
+            Street = NormalizeOptional(PostFinanceAmountHelper.Truncate(text, PostFinanceCheckoutDefaults.StreetMaxLength)),
+            Postcode = NormalizeOptional(PostFinanceAmountHelper.Truncate(address.ZipPostalCode, PostFinanceCheckoutDefaults.PostcodeMaxLength)),
             City = PostFinanceAmountHelper.Truncate(address.City, PostFinanceCheckoutDefaults.AddressNameMaxLength),
-            PostalState = u(PostFinanceAmountHelper.Truncate(stateProvince?.Name, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
+            PostalState = NormalizeOptional(PostFinanceAmountHelper.Truncate(stateProvince?.Name, PostFinanceCheckoutDefaults.AddressNameMaxLength)),
             EmailAddress = ((CommonHelper.IsValidEmail(address.Email) && address.Email.Trim().Length <= PostFinanceCheckoutDefaults.EmailMaxLength) ? address.Email.Trim() : null),
-            PhoneNumber = u(PostFinanceAmountHelper.Truncate(address.PhoneNumber, PostFinanceCheckoutDefaults.AddressNameMaxLength))
+            PhoneNumber = NormalizeOptional(PostFinanceAmountHelper.Truncate(address.PhoneNumber, PostFinanceCheckoutDefaults.AddressNameMaxLength))
         };
     }
 }

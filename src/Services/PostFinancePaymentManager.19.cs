@@ -38,7 +38,7 @@ public partial class PostFinancePaymentManager
         try
         {
             settings = await LoadSettingsAsync(pending.StoreId);
-            var amountData = await GetCartAmountAsync(shoppingCart, customer, store, settings.SupportMultiCurrency);
+            var amountData = await GetPaymentTransactionCurrencyAsync(shoppingCart, customer, store, settings.SupportMultiCurrency);
             (orderTotal, _, currency, _, activeLanguage, _) = amountData;
             var currentFingerprint = await ComputeCartFingerprintAsync(
                 shoppingCart,
@@ -111,11 +111,11 @@ public partial class PostFinancePaymentManager
         }
 
         await _genericAttributeService.SaveAttributeAsync<string>(customer, NopCustomerDefaults.ProcessPaymentRequestAttribute, null, pending.StoreId);
-        await ApplyTransactionToOrderAsync(order, pending, attempt, transaction, versionChanged, source);
+        await RecordCartChangedPaymentAsync(order, attempt, transaction, pending, source, versionChanged);
         await ClearPendingCheckoutAsync(customer, pending.StoreId);
 
-        if (EnableLogging)
-            await LogInformationAsync($"Order {order.Id} (number {order.CustomOrderNumber}, guid {order.OrderGuid}, total {order.OrderTotal}) was created for PostFinance transaction {transaction.Id} ({transaction}). State: {transaction.State}. Version change: {versionChanged}. Source: {source}.");
+        if (_customerDebugLogging)
+            await LogDebugAsync($"Order {order.Id} (number {order.CustomOrderNumber}, guid {order.OrderGuid}, total {order.OrderTotal}) was created for PostFinance transaction {transaction.Id} ({transaction}). State: {transaction.State}. Version change: {versionChanged}. Source: {source}.");
 
         return (order, warnings);
     }

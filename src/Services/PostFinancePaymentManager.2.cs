@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             if (cart is null || !cart.Any())
             {
-                throw new NopException(await xb.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.EmptyCart"));
+                throw new NopException(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.EmptyCart"));
             }
 
             #endregion
@@ -56,11 +56,11 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             var settings = await LoadSettingsAsync(store.Id);
 
             //remember the choice
-            await wk.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
+            await _genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute,
                PluginLog.SystemName, store.Id);
 
             // cart totals -> the authorization amount
-            var (orderTotal, amount, baseCurrency, rate, language, customerCurrency) = await GetCartAmountAsync(cart, customer, store, settings.SupportMultiCurrency);
+            var (orderTotal, amount, baseCurrency, rate, language, customerCurrency) = await GetPaymentTransactionCurrencyAsync(cart, customer, store, settings.SupportMultiCurrency);
             var currencyCode                                                         = baseCurrency.CurrencyCode.Trim().ToUpperInvariant();
 
             if (amount <= decimal.Zero)
@@ -69,11 +69,11 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             }
 
             // addresses: the shipping address is only sent when the cart needs one
-            var billingAddress = await wj.GetCustomerBillingAddressAsync(customer);
-            var needsShipping  = await GetSelectedShippingOptionAsync(customer, store.Id) is null
-                                     && await wu.ShoppingCartRequiresShippingAsync(cart);
+            var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
+            var needsShipping  = await GetSelectedPickupPointAsync(customer, store.Id) is null
+                                     && await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart);
 
-            var shippingAddress = needsShipping ? await wj.GetCustomerShippingAddressAsync(customer) : null;
+            var shippingAddress = needsShipping ? await _customerService.GetCustomerShippingAddressAsync(customer) : null;
 
             // e-mail - prefer the billing address
             string? email = null;
@@ -88,31 +88,31 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             }
 
             //an over-long address would fail PostFinance's validation, so such an e-mail is simply not sent
-            if (email is { Length: > PostFinanceCheckoutDefaults.EmailMaxLength })
+            if (email != null && email.Length > PostFinanceCheckoutDefaults.EmailMaxLength)
             {
                 email = null;
             }
 
             //a short reference derived from the order GUID
             var reference = orderGuid.ToString("N").Substring(0, 8).ToUpperInvariant();
-            var allowed   = ParseAllowedIds(settings.AllowedPaymentMethodConfigurationIds);
+            var allowed   = ParseIdList(settings.AllowedPaymentMethodConfigurationIds);
 
             var request = CreateTransactionRequest(settings, allowed);
 
             //the line items: the cart itself, or a single line with the total
             request.LineItems = settings.SendOrderLines
-                ? await BuildCartLineItemsAsync(cart, customer, store.Id, language.Id, currencyCode, rate, amount)
-                : OneLine(reference, amount, currencyCode);
+                ? await BuildLineItemsAsync(cart, customer, store.Id, language.Id, rate, amount, currencyCode)
+                : BuildSingleCartLine(reference, amount, currencyCode);
             request.Currency = currencyCode;
             request.Language = PostFinanceLanguageHelper.Map(language.LanguageCulture);
 
-            request.MerchantReference = ComputeMerchantReference(settings, reference);
+            request.MerchantReference = BuildMerchantReference(settings, reference);
             request.InvoiceMerchantReference = PostFinanceAmountHelper.SanitizeAscii(reference, PostFinanceCheckoutDefaults.MerchantReferenceMaxLength);
 
             request.CustomerId             = customer.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
             request.CustomerEmailAddress   = email;
-            request.BillingAddress         = settings.SendAddresses ? await BuildAddressAsync(billingAddress)  : null;
-            request.ShippingAddress        = settings.SendAddresses ? await BuildAddressAsync(shippingAddress) : null;
+            request.BillingAddress         = settings.SendAddresses ? await CreateAddressAsync(billingAddress)  : null;
+            request.ShippingAddress        = settings.SendAddresses ? await CreateAddressAsync(shippingAddress) : null;
             request.SuccessUrl             = successUrl;
             request.FailedUrl              = failedUrl;
             request.MetaData               = new Dictionary<string, string>
@@ -125,21 +125,21 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 [PostFinanceCheckoutDefaults.MetadataCreateOrderMode] = "deferred"
             };
             //Pass shipping method as the checkout selection, sanitised and truncated.
-            request.ShippingMethod = TruncateShippingMethod(PostFinanceAmountHelper.Truncate(await GetSelectedShippingMethodNameAsync(customer, store.Id), PostFinanceCheckoutDefaults.ShippingMethodMaxLength));
+            request.ShippingMethod = PostFinanceAmountHelper.SanitizeAscii(PostFinanceAmountHelper.Truncate(await GetSelectedShippingNameAsync(customer, store.Id), PostFinanceCheckoutDefaults.ShippingMethodMaxLength), PostFinanceCheckoutDefaults.ShippingMethodMaxLength);
 
-            if (xp)
+            if (_customerDebugLogging)
             {
-                await DebugAsync($"Creating transaction for cart: customer {customer.Id}, order guid {orderGuid}, cart total {orderTotal}, authorization {FormatAmount(amount, currencyCode)} (rate {rate}), line items {request.LineItems.Count} summing {FormatAmount(PostFinanceLineItemBuilder.Sum(request.LineItems), currencyCode)}, completion {request.CompletionBehavior}, strategy {request.EnvironmentSelectionStrategy}, language {request.Language}, space {settings.SpaceId}, user {settings.ApplicationUserId}, key {PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}, methods [{string.Join(", ", allowed)}], replacing transaction {replaced?.TransactionId}");
+                await LogDebugAsync($"Creating transaction for cart: customer {customer.Id}, order guid {orderGuid}, cart total {orderTotal}, authorization {FormatAmount(amount, currencyCode)} (rate {rate}), line items {request.LineItems.Count} summing {FormatAmount(PostFinanceLineItemBuilder.Sum(request.LineItems), currencyCode)}, completion {request.CompletionBehavior}, strategy {request.EnvironmentSelectionStrategy}, language {request.Language}, space {settings.SpaceId}, user {settings.ApplicationUserId}, key {PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}, methods [{string.Join(", ", allowed)}], replacing transaction {replaced?.TransactionId}");
             }
 
             //create the transaction; the factory supplies the single-line items to fall back to
-            var transaction = await CreateOrUpdateWithOneLineFallbackAsync(request, settings, $"order guid {reference}", () => OneLine(reference, amount, currencyCode));
+            var transaction = await CreateTransactionAsync(request, settings, $"order guid {reference}", () => BuildSingleCartLine(reference, amount, currencyCode));
 
             //defensive: an incomplete response would build a pending record nothing could ever match - fail
             //loudly at checkout instead of silently
             if (transaction is not { Id: > 0 })
             {
-                throw new PostFinanceException($"PostFinance returned an unusable transaction (missing id) when creating order guid {reference}.");
+                throw new PostFinanceException($"PostFinance returned an unusable transaction (missing id) when creating order guid {reference}.", null);
             }
 
             // A transaction may be returned without its authorization amount / line items, so fall back to ours.
@@ -149,14 +149,14 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (returnedAmount > decimal.Zero && (!PostFinanceAmountHelper.AreEqual(returnedAmount, amount, currencyCode) || !string.Equals(returnedCurrency, currencyCode, StringComparison.OrdinalIgnoreCase)))
             {
                 var message = $"PostFinance returned an authorization amount that does not match the requested cart total (transaction {transaction.Id}, returned {FormatAmount(returnedAmount, returnedCurrency)}, customer {customer.Id}, guid {reference}, expected {FormatAmount(amount, currencyCode)}).";
-                await xj.ErrorAsync(message);
+                await _logger.ErrorAsync(message);
                 throw new NopException(message);
             }
 
             if (returnedAmount <= decimal.Zero)
             {
                 //no authorized ceiling to confirm against
-                await DebugAsync($"Transaction {transaction.Id} returned no authorization amount or line items; the nop-side authorization check will fail closed for it.");
+                await LogDebugAsync($"Transaction {transaction.Id} returned no authorization amount or line items; the nop-side authorization check will fail closed for it.");
             }
 
             // Keep the replaced transaction's attempt history.
@@ -213,13 +213,13 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             try
             {
-                return await wh.GetTransactionAsync(transactionId, settings);
+                return await _apiClient.GetTransactionAsync(transactionId, settings);
             }
             catch (PostFinanceException ex) when (ex.IsNotFound)
             {
-                if (xp)
+                if (_customerDebugLogging)
                 {
-                    await DebugAsync($"PostFinance reports no such transaction {transactionId} (store {storeId}, space {settings.SpaceId}): {ex.Message}");
+                    await LogDebugAsync($"PostFinance reports no such transaction {transactionId} (store {storeId}, space {settings.SpaceId}): {ex.Message}");
                 }
 
                 return null;
@@ -230,20 +230,20 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
         /// Fetches the PostFinance-hosted payment page URL for a transaction (payment page / iframe mode).
         /// </summary>
         public virtual async Task<string?> GetPaymentPageUrlAsync(long transactionId, int storeId)
-            => await wh.GetPaymentPageUrlAsync(transactionId, await LoadSettingsAsync(storeId));
+            => await _apiClient.GetPaymentPageUrlAsync(transactionId, await LoadSettingsAsync(storeId));
 
         /// <summary>
         /// Fetches the lightbox JavaScript URL for a transaction (lightbox mode).
         /// </summary>
         public virtual async Task<string?> GetLightboxJavaScriptUrlAsync(long transactionId, int storeId)
-            => await wh.GetLightboxJavaScriptUrlAsync(transactionId, await LoadSettingsAsync(storeId));
+            => await _apiClient.GetLightboxJavaScriptUrlAsync(transactionId, await LoadSettingsAsync(storeId));
 
         /// <summary>
         /// Fetches the payment method configurations available for a transaction (storefront buttons).
         /// </summary>
         public virtual async Task<IList<PostFinancePaymentMethodConfiguration>> GetTransactionPaymentMethodsAsync(
            long transactionId, string? integrationMode, int storeId)
-            => await wh.GetTransactionPaymentMethodsAsync(transactionId, integrationMode, await LoadSettingsAsync(storeId));
+            => await _apiClient.GetTransactionPaymentMethodsAsync(transactionId, integrationMode, await LoadSettingsAsync(storeId));
 
         /// <summary>
         /// Gets a refund (status and failure reason).
@@ -259,13 +259,13 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             try
             {
-                return await wh.GetRefundAsync(refundId, settings);
+                return await _apiClient.GetRefundAsync(refundId, settings);
             }
             catch (PostFinanceException ex) when (ex.IsNotFound)
             {
-                if (xp)
+                if (_customerDebugLogging)
                 {
-                    await DebugAsync($"PostFinance reports no such refund {refundId} (store {storeId}): {ex.Message}");
+                    await LogDebugAsync($"PostFinance reports no such refund {refundId} (store {storeId}): {ex.Message}");
                 }
 
                 return null;

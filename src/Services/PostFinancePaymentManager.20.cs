@@ -70,12 +70,12 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         if (_orderProcessingService.CanMarkOrderAsAuthorized(current))
         {
-            await AddPaymentSucceededNoteAsync(transaction, current);
+            await AddOrderNoteAsync(current, transaction);
             await _orderProcessingService.MarkAsAuthorizedAsync(current);
             if (PostFinanceTransactionStatus.Is(transaction.CompletionBehavior, PostFinanceTransactionStatus.Completing))
             {
                 await SaveOrderNoteAsync(current,
-                    $"PostFinance transaction {transaction.Id} for order {transaction} was authorized, but nopCommerce will not capture the order until {FormatUtc(transaction.CompletionTimeoutOn)} UTC (end of the processing period).", false, false);
+                    $"PostFinance transaction {transaction.Id} for order {transaction} was authorized, but nopCommerce will not capture the order until {FormatUtcTimestamp(transaction.CompletionTimeoutOn)} UTC (end of the processing period).", false, false);
             }
             else
             {

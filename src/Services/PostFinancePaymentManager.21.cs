@@ -12,20 +12,20 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         if (order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized && _orderProcessingService.CanMarkOrderAsPaid(order))
         {
-            var paymentAuthorized = order.PaymentStatus == PaymentStatus.Authorized && await IsAuthorizationOnlyAsync(order);
+            var paymentAuthorized = order.PaymentStatus == PaymentStatus.Authorized && await IsCaptureInProgressAsync(order);
             if (paymentAuthorized)
             {
-                if (_debugMode)
+                if (_customerDebugLogging)
                     await LogDebugAsync($"ProcessWebhook: authorized order found, the order stays authorized. Order ID: {order.Id}");
             }
             else
             {
-                await ApplyTransactionToOrderAsync(transaction, order);
+                await VerifyTransactionAmountAsync(order, transaction);
 
                 if (string.IsNullOrWhiteSpace(order.CaptureTransactionId))
                 {
-                    order.CaptureTransactionId = FormatTransactionId(transaction.Id);
-                    order.CaptureTransactionResult = SerializeTransaction(transaction);
+                    order.CaptureTransactionId = FormatInt64(transaction.Id);
+                    order.CaptureTransactionResult = GetNormalizedTransactionState(transaction);
                     await _orderService.UpdateOrderAsync(order);
                 }
 
@@ -40,7 +40,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order))
         {
-            var isAlreadyAuthorized = await IsAuthorizationOnlyAsync(order);
+            var isAlreadyAuthorized = await IsCaptureInProgressAsync(order);
             if (!isAlreadyAuthorized)
             {
                 await _orderProcessingService.VoidOfflineAsync(order);
@@ -51,16 +51,16 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
     private async Task RefreshOrderPaymentDataAsync(Nop.Core.Domain.Orders.Order order)
     {
-        var current = await GetOrderPaymentDataAsync(order);
-        if (current.orderId <= 0)
+        var current = await CreateOrderMetadataAsync(order);
+        if (current.transactionId <= 0)
             return;
 
-        var uploaded = await GetStoredOrderPaymentDataAsync(order);
+        var uploaded = await GetPreviousTransactionAttemptsAsync(order);
         var otherOrderData = uploaded
-            .Where(t => t.orderId > 0 && t.orderId != current.orderId)
+            .Where(t => t.TransactionId > 0 && t.TransactionId != current.transactionId)
             .ToList();
         otherOrderData.Insert(0, current);
 
-        await SaveOrderPaymentDataAsync(order, otherOrderData);
+        await SaveAttempts(order, otherOrderData);
     }
 }

@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
-using MelveVo.Plugin.Payments.PostFinanceCheckout.Components.Payment;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api.Enums;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers;
 using Newtonsoft.Json;
 using Nop.Core;
@@ -20,8 +18,6 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Web.Framework.Infrastructure;
-using ApiPeriod = MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api.Enums.Period;
-using Period = Nop.Core.Domain.Directory.Period;
 
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 {
@@ -41,23 +37,23 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
         public async Task<bool> ProcessPaymentConfirmationAsync(Order order, long transactionId)
         {
             order = await _orderService.GetOrderByIdAsync(order.Id);
-            if (IsTransaction(order.AuthorizationTransactionId, transactionId))
+            if (HasInt64Value(order.AuthorizationTransactionId, transactionId))
                 return true;
 
-            var attempts = await GetAttempts(order);
+            var attempts = await GetPreviousTransactionAttemptsAsync(order);
             var confirmed = attempts.FirstOrDefault(attempt => attempt.TransactionId == transactionId);
 
             if (confirmed.TransactionId <= 0)
                 return false;
 
-            var current = await GetCurrentAttempt(order);
+            var current = await CreateOrderMetadataAsync(order);
             var remaining = attempts.Where(attempt => attempt.TransactionId != transactionId).ToList();
-            if (current.TransactionId > 0)
+            if (current.transactionId > 0)
                 remaining.Insert(0, current);
 
             await SaveAttempts(order, remaining);
 
-            order.AuthorizationTransactionId = FormatTransaction(confirmed.TransactionId);
+            order.AuthorizationTransactionId = FormatInt64(confirmed.TransactionId);
             order.AuthorizationTransactionResult = "";
             order.AuthorizationTransactionCode = null;
             await _orderService.UpdateOrderAsync(order);
@@ -68,11 +64,11 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (!string.IsNullOrWhiteSpace(confirmed.Currency))
                 await _genericAttributeService.SaveAttributeAsync(order, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute, confirmed.Currency);
 
-            if (confirmed.CurrencyRate.HasValue)
-                await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute, confirmed.CurrencyRate.Value);
+            if (confirmed.Rate.HasValue)
+                await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute, confirmed.Rate.Value);
 
             await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, 0M);
-            await SaveOrderNoteAsync(order, $"PostFinance: Order {confirmed.TransactionId} has been confirmed. Superseded order {(current.TransactionId > 0 ? FormatTransaction(current.TransactionId) : "none")}.");
+            await SaveOrderNoteAsync(order, $"PostFinance: Order {confirmed.TransactionId} has been confirmed. Superseded order {(current.transactionId > 0 ? FormatInt64(current.transactionId) : "none")}.");
 
             return true;
         }
@@ -117,11 +113,11 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             try
             {
                 var transaction = await GetTransactionAsync(transactionId, order.StoreId);
-                state = GetState(transaction);
+                state = GetNormalizedTransactionState(transaction);
             }
             catch (Exception ex)
             {
-                await LogError($"Could not get transaction {transactionId}: {ex.Message}");
+                await _logger.ErrorAsync($"Could not get transaction {transactionId}: {ex.Message}");
             }
 
             if (string.IsNullOrWhiteSpace(state))
@@ -130,7 +126,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             using var _ = await PostFinanceOrderLock.LockAsync(order.OrderGuid);
 
             var persistedOrder = await _orderService.GetOrderByIdAsync(order.Id);
-            if (!IsTransaction(persistedOrder.AuthorizationTransactionId, transactionId))
+            if (!HasInt64Value(persistedOrder.AuthorizationTransactionId, transactionId))
                 return;
 
             persistedOrder.AuthorizationTransactionResult = state;

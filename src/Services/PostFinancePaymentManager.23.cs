@@ -32,28 +32,28 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             _ = stringBuilder.AppendLine($"Version: {transaction}");
 
             if (transaction.CompletedAmount > decimal.Zero)
-                _ = stringBuilder.AppendLine($"Completed Amount: {GetString(transaction.CompletedAmount, transaction.Currency)}");
+                _ = stringBuilder.AppendLine($"Completed Amount: {FormatAmount(transaction.CompletedAmount, transaction.Currency)}");
 
             if (transaction.RefundedAmount > decimal.Zero)
-                _ = stringBuilder.AppendLine($"Refunded Amount: {GetString(transaction.RefundedAmount, transaction.Currency)}");
+                _ = stringBuilder.AppendLine($"Refunded Amount: {FormatAmount(transaction.RefundedAmount, transaction.Currency)}");
 
             if (transaction.CreatedOn.HasValue)
-                _ = stringBuilder.AppendLine($"Created On: {GetString(transaction.CreatedOn)}");
+                _ = stringBuilder.AppendLine($"Created On: {FormatUtcTimestamp(transaction.CreatedOn)}");
 
             if (transaction.AuthorizedOn.HasValue)
-                _ = stringBuilder.AppendLine($"Authorized On: {GetString(transaction.AuthorizedOn)}");
+                _ = stringBuilder.AppendLine($"Authorized On: {FormatUtcTimestamp(transaction.AuthorizedOn)}");
 
             if (transaction.CompletedOn.HasValue)
-                _ = stringBuilder.AppendLine($"Completed On: {GetString(transaction.CompletedOn)}");
+                _ = stringBuilder.AppendLine($"Completed On: {FormatUtcTimestamp(transaction.CompletedOn)}");
 
             if (transaction.FailedOn.HasValue)
-                _ = stringBuilder.AppendLine($"Failed On: {GetString(transaction.FailedOn)}");
+                _ = stringBuilder.AppendLine($"Failed On: {FormatUtcTimestamp(transaction.FailedOn)}");
 
             if (transaction.AuthorizationTimeoutOn.HasValue)
-                _ = stringBuilder.AppendLine($"Authorization Timeout On: {GetString(transaction.AuthorizationTimeoutOn)}");
+                _ = stringBuilder.AppendLine($"Authorization Timeout On: {FormatUtcTimestamp(transaction.AuthorizationTimeoutOn)}");
 
             if (transaction.CompletionTimeoutOn.HasValue)
-                _ = stringBuilder.AppendLine($"Completion Timeout On: {GetString(transaction.CompletionTimeoutOn)}");
+                _ = stringBuilder.AppendLine($"Completion Timeout On: {FormatUtcTimestamp(transaction.CompletionTimeoutOn)}");
 
             if (!string.IsNullOrWhiteSpace(transaction.MerchantReference))
                 _ = stringBuilder.AppendLine($"Merchant Reference: {transaction.MerchantReference}");
@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (!string.IsNullOrWhiteSpace(orderGuid))
                 _ = stringBuilder.AppendLine($"Metadata {PostFinanceCheckoutDefaults.MetadataOrderGuid}: {orderGuid}");
 
-            long paymentConnectorId = transaction.PaymentConnectorConfiguration.GetId();
+            long paymentConnectorId = PostFinanceLocalizedText.GetId(transaction.PaymentConnectorConfiguration);
             string connectorName = transaction.GetConnectorName();
             if (paymentConnectorId > 0 || !string.IsNullOrWhiteSpace(connectorName))
                 _ = stringBuilder.AppendLine($"Payment Connector: {connectorName ?? "unknown"} (id: {paymentConnectorId})");
@@ -71,14 +71,14 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (!string.IsNullOrWhiteSpace(paymentMethodName))
                 _ = stringBuilder.AppendLine($"Payment Method: {paymentMethodName}");
 
-            string failureReason = transaction.FailureReason.DescribeFailureReason();
+            string failureReason = PostFinanceLocalizedText.DescribeFailureReason(transaction.FailureReason);
             if (!string.IsNullOrWhiteSpace(failureReason))
                 _ = stringBuilder.AppendLine($"Failure Reason: {failureReason}");
 
             if (!string.IsNullOrWhiteSpace(transaction.UserFailureMessage))
                 _ = stringBuilder.AppendLine($"User Failure Message: {transaction.UserFailureMessage}");
 
-            await SaveOrderNoteAsync(order, stringBuilder.ToString(), displayToCustomer: false, addToOrderHistory: false);
+            await SaveOrderNoteAsync(order, stringBuilder.ToString(), displayToCustomer: false);
         }
 
         private async Task SynchronizePaymentMethodCustomValueAsync(Order order, PostFinanceTransaction transaction)
@@ -97,12 +97,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             string methodLabel = PostFinanceCheckoutDefaults.PayByPrefix
                 + (candidates.Any() ? " (" + string.Join(", ", candidates) + ")" : "");
 
-            order = await this.orderService.GetOrderByIdAsync(order.Id);
+            order = await this._orderService.GetOrderByIdAsync(order.Id);
 
             var customValues = new CustomValues();
             customValues.FillByXml(order.CustomValuesXml, false);
 
-            string methodCustomValueName = await this.localizationService.GetResourceAsync(
+            string methodCustomValueName = await this._localizationService.GetResourceAsync(
                 "Plugins.Payments.PostFinanceCheckout.PaymentMethod");
 
             if (string.IsNullOrWhiteSpace(methodCustomValueName))
@@ -115,7 +115,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             customValues[methodCustomValueName] = methodLabel;
 
             order.CustomValuesXml = customValues.SerializeToXml();
-            await this.orderService.UpdateOrderAsync(order);
+            await this._orderService.UpdateOrderAsync(order);
         }
     }
 }

@@ -41,18 +41,18 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var refundedAmount = PostFinanceAmountHelper.Round(transaction.RefundedAmount, currencyCode);
         if (refundedAmount <= 0)
             return;
-        var hasRefund = await HasRefundCalculationTriggerNoteAsync(order);
+        var hasRefund = await IsRefundInProgressAsync(order);
 
         if (!hasRefund)
         {
-            var refundAmountWithTransaction = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute) ?? 0;
+            var refundAmountWithTransaction = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute) ?? 0;
             var missingRefundAmount = PostFinanceAmountHelper.Round(refundedAmount - refundAmountWithTransaction, currencyCode);
             if (missingRefundAmount < PostFinanceAmountHelper.SmallestUnit(currencyCode))
                 return;
 
             order = await _orderService.GetOrderByIdAsync(order.Id);
             var formatPostFinanceAmount = FormatAmount(refundedAmount, currencyCode);
-            var refundRatio = await GetOrderRateAsync(order);
+            var refundRatio = await GetOrderCurrencyRateAsync(order);
 
             var transactionTotal = transaction.CompletedAmount > 0 ? transaction.CompletedAmount : transaction.AuthorizationAmount;
             var isFullRefund = transactionTotal > 0
@@ -62,7 +62,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             if (isFullRefund || refundAmount > maxRefundAmount)
                 refundAmount = maxRefundAmount;
 
-            if (_debugMode)
+            if (_customerDebugLogging)
                 await LogDebugAsync($"  {order.Id} new transaction: missing refund amount: {FormatAmount(refundedAmount, currencyCode)} - {FormatAmount(refundAmountWithTransaction, currencyCode)} = {FormatAmount(missingRefundAmount, currencyCode)}, order rate: {refundRatio}, computed refund amount: {refundAmount}, full transaction: {isFullRefund}, old refunded amount: {order.RefundedAmount}, payment status: {order.PaymentStatus}");
 
             if (isFullRefund && order.RefundedAmount <= 0 && _orderProcessingService.CanRefundOffline(order))
@@ -81,7 +81,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                     $"PostFinance Checkout transaction #{transaction.Id}: Amount refunded: {FormatAmount(missingRefundAmount, currencyCode)}. It seems that the order was refunded partially. Please refund the order with the amount Order-Total - {formatPostFinanceAmount} @ the Payment Provider (if possible) or mark the order as Refunded and manually adjust the order. Payment status : {order.PaymentStatus}, Refunded amount {order.RefundedAmount.ToString(System.Globalization.CultureInfo.InvariantCulture)} Total:{order.OrderTotal.ToString(System.Globalization.CultureInfo.InvariantCulture)}", true, false);
             }
 
-            await SaveDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, refundedAmount);
+            await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, refundedAmount);
         }
     }
 }

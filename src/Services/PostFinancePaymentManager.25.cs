@@ -26,13 +26,13 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     public async Task VerifyTransactionAmountAsync(Order order, PostFinanceTransaction transaction)
     {
         //get transaction amount and currency attributes
-        var transactionAmount = await GetTransactionAmountSettingAsync(order, PostFinanceCheckoutDefaults.TransactionAmountAttribute);
+        var transactionAmount = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.TransactionAmountAttribute);
         var transactionCurrency = await _genericAttributeService.GetAttributeAsync<string>(order, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute);
         //if there is no stored amount or currency, calculate them from the order
         if (!transactionAmount.HasValue || transactionAmount <= decimal.Zero || string.IsNullOrWhiteSpace(transactionCurrency))
         {
             //get currency rate attribute that was used to convert order total to PostFinance customer currency
-            var currencyRate = await GetTransactionAmountSettingAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
+            var currencyRate = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
             if (currencyRate.HasValue && currencyRate.Value > decimal.Zero && !string.IsNullOrWhiteSpace(transactionCurrency))
             {
                 //calculate amount
@@ -44,15 +44,15 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                 var settings = await LoadSettingsAsync(order.StoreId);
 
                 //support multi currency?
-                (var orderTotalInPostFinanceCheckoutCurrency, var currency, _) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
+                (var orderTotalInPostFinanceCheckoutCurrency, var currency, _) = await AmountCalculationAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
                 transactionAmount = orderTotalInPostFinanceCheckoutCurrency;
                 transactionCurrency = currency.CurrencyCode;
             }
         }
 
         //verbose logging
-        if (_verboseLogging)
-            await LogVerboseAsync($"Order '{order.Id}': comparing settings: order total: '{order.OrderTotal}', transaction amount: '{FormatAmount(transactionAmount.Value, transactionCurrency)}', transaction retrieved: '{transaction}'");
+        if (_customerDebugLogging)
+            await LogDebugAsync($"Order '{order.Id}': comparing settings: order total: '{order.OrderTotal}', transaction amount: '{FormatAmount(transactionAmount.Value, transactionCurrency)}', transaction retrieved: '{transaction}'");
 
         //compare amounts and currencies
         if (PostFinanceAmountHelper.AreEqual(transaction.AuthorizationAmount, transactionAmount!.Value, transactionCurrency!)

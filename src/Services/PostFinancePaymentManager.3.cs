@@ -62,20 +62,20 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         if (string.IsNullOrWhiteSpace(orderGuidRaw) || !Guid.TryParse(orderGuidRaw, out var orderGuid))
             return null;
 
-        var order = await wp.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
         for (var i = 0; order == null && i < PostFinanceCheckoutDefaults.OrderLookupRetries; i++)
         {
             await Task.Delay(PostFinanceCheckoutDefaults.OrderLookupDelayMs);
-            order = await wp.GetOrderByGuidAsync(orderGuid);
+            order = await _orderService.GetOrderByGuidAsync(orderGuid);
         }
         if (order == null)
             return null;
 
-        order = await wp.GetOrderByIdAsync(order.Id);
+        order = await _orderService.GetOrderByIdAsync(order.Id);
         if (!await IsTransactionOfOrderAsync(order, transaction.Id))
         {
-            if (xp)
-                await LogAsync($"Transaction {transaction.Id} does not match Nop order {order.Id} (authorization trx {order.AuthorizationTransactionId}).");
+            if (_customerDebugLogging)
+                await LogDebugAsync($"Transaction {transaction.Id} does not match Nop order {order.Id} (authorization trx {order.AuthorizationTransactionId}).");
             return null;
         }
 

@@ -37,7 +37,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         using var _ = await PostFinanceOrderLock.LockAsync(order.OrderGuid, 30000);
 
         // Load the latest saved order after acquiring the lock.
-        order = await wp.GetOrderByIdAsync(order.Id);
+        order = await _orderService.GetOrderByIdAsync(order.Id);
         if (order is null || order.Deleted)
             return;
 
@@ -47,30 +47,30 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         var state = ResolveState(transaction);
 
-        if (!TransactionMatchesReference(order.AuthorizationTransactionId, transaction.Id))
+        if (!HasInt64Value(order.AuthorizationTransactionId, transaction.Id))
         {
-            if (!(await GetStoredTransactionIdsAsync(order)).Any(stored => stored.Item1 == transaction.Id))
+            if (!(await GetPreviousTransactionAttemptsAsync(order)).Any(stored => stored.Item1 == transaction.Id))
             {
-                if (xp)
-                    await LogAsync($"Unmatched PostFinance transaction {transaction.Id} is not stored for order {order.Id}, so it was ignored.");
+                if (_customerDebugLogging)
+                    await LogDebugAsync($"Unmatched PostFinance transaction {transaction.Id} is not stored for order {order.Id}, so it was ignored.");
 
                 return;
             }
 
-            if (!IsStrongTransactionState(state))
+            if (!IsSuccessfullyPaidState(state))
             {
-                if (xp)
-                    await LogAsync($"Unmatched PostFinance transaction {transaction.Id} on order {order.Id} was ignored because it has weak state {transaction.State}; the reference and stored transaction ids do not match {order.AuthorizationTransactionId}.");
+                if (_customerDebugLogging)
+                    await LogDebugAsync($"Unmatched PostFinance transaction {transaction.Id} on order {order.Id} was ignored because it has weak state {transaction.State}; the reference and stored transaction ids do not match {order.AuthorizationTransactionId}.");
 
                 return;
             }
 
             if (order.PaymentStatus != PaymentStatus.Pending)
             {
-                if (ShouldAcceptAlternativeTransaction(state) && !TransactionMatchesReference(order.CaptureTransactionId, transaction.Id))
+                if (IsCompleteDoneState(state) && !HasInt64Value(order.CaptureTransactionId, transaction.Id))
                 {
                     await SaveOrderNoteAsync(order,
-                        $"PostFinance transaction {transaction.Id} ({transaction}) was received while the nopCommerce order already has a final payment status. Transaction state: {GetTransactionStateText(transaction)}; stored status: {order.PaymentStatus}; stored references: {order.AuthorizationTransactionId}. The reference contains a different PostFinance transaction id, so the nopCommerce payment status was not changed.",
+                        $"PostFinance transaction {transaction.Id} ({transaction}) was received while the nopCommerce order already has a final payment status. Transaction state: {GetNormalizedTransactionState(transaction)}; stored status: {order.PaymentStatus}; stored references: {order.AuthorizationTransactionId}. The reference contains a different PostFinance transaction id, so the nopCommerce payment status was not changed.",
                         true);
                     return;
                 }
@@ -85,28 +85,28 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                 return;
             }
 
-            await RepairTransactionReferencesAsync(order, transaction.Id);
-            order = await wp.GetOrderByIdAsync(order.Id);
+            await ProcessPaymentConfirmationAsync(order, transaction.Id);
+            order = await _orderService.GetOrderByIdAsync(order.Id);
         }
 
-        var statusText = GetTransactionStateText(transaction);
+        var statusText = GetNormalizedTransactionState(transaction);
         var changed = !string.Equals(order.AuthorizationTransactionResult ?? string.Empty, statusText, StringComparison.OrdinalIgnoreCase);
         var doublePayment = false;
 
-        if (ShouldAcceptAlternativeTransaction(state)
-            && IsPaidPaymentStatus(order.PaymentStatus)
-            && HasStoredTransactionId(order.CaptureTransactionId)
-            && !TransactionMatchesReference(order.CaptureTransactionId, transaction.Id))
+        if (IsCompleteDoneState(state)
+            && IsConfirmableStatus(order.PaymentStatus)
+            && IsValidInt64(order.CaptureTransactionId)
+            && !HasInt64Value(order.CaptureTransactionId, transaction.Id))
         {
-            var captureId = GetFirstTransactionId(order.CaptureTransactionId);
-            doublePayment = (await GetStoredTransactionIdsAsync(order)).Any(stored => stored.Item1 == captureId);
+            var captureId = GetInt64Value(order.CaptureTransactionId);
+            doublePayment = (await GetPreviousTransactionAttemptsAsync(order)).Any(stored => stored.Item1 == captureId);
         }
 
         var methodName = transaction.GetPaymentMethodName();
         var connectorName = transaction.GetConnectorName();
 
-        if (xp)
-            await LogAsync($"Order {order.Id} received a PostFinance transaction. Order payment status: {order.PaymentStatus}; transaction id: {transaction.Id}; transaction Authorization: {statusText}; stored Authorization: {order.AuthorizationTransactionResult}; transaction state: {state}; changed: {changed}; double payment: {doublePayment}; transaction: {transaction}; completed amount: {transaction.CompletedAmount}; refunded amount: {transaction.RefundedAmount}");
+        if (_customerDebugLogging)
+            await LogDebugAsync($"Order {order.Id} received a PostFinance transaction. Order payment status: {order.PaymentStatus}; transaction id: {transaction.Id}; transaction Authorization: {statusText}; stored Authorization: {order.AuthorizationTransactionResult}; transaction state: {state}; changed: {changed}; double payment: {doublePayment}; transaction: {transaction}; completed amount: {transaction.CompletedAmount}; refunded amount: {transaction.RefundedAmount}");
 
         if (changed)
         {
@@ -116,38 +116,38 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             if (string.IsNullOrWhiteSpace(order.AuthorizationTransactionCode) && !string.IsNullOrWhiteSpace(methodName))
                 order.AuthorizationTransactionCode = methodName;
 
-            if (ShouldAcceptAlternativeTransaction(state) && !doublePayment)
+            if (IsCompleteDoneState(state) && !doublePayment)
             {
                 // The first Completed/Fulfill transaction becomes the nop capture transaction.
                 // In case of double payment the nop transaction reference keeps the first transaction.
                 if (string.IsNullOrWhiteSpace(order.CaptureTransactionId)
-                    || TransactionMatchesReference(order.CaptureTransactionId, transaction.Id))
+                    || HasInt64Value(order.CaptureTransactionId, transaction.Id))
                 {
-                    order.CaptureTransactionId = ToTransactionReference(transaction.Id);
+                    order.CaptureTransactionId = FormatInt64(transaction.Id);
                     order.CaptureTransactionResult = statusText;
                 }
             }
 
-            await wp.UpdateOrderAsync(order);
+            await _orderService.UpdateOrderAsync(order);
 
             var stateText =
                 $"PostFinance transaction {transaction.Id} state changed to {statusText}; " +
                 $"transaction: {transaction}; " +
-                $"completed amount: {FormatMoney(transaction.CompletedAmount, transaction.Currency)}; " +
-                $"refunded amount: {FormatMoney(transaction.RefundedAmount, transaction.Currency)}; " +
+                $"completed amount: {FormatAmount(transaction.CompletedAmount, transaction.Currency)}; " +
+                $"refunded amount: {FormatAmount(transaction.RefundedAmount, transaction.Currency)}; " +
                 $"payment method: {methodName ?? "-"}; payment connector: {connectorName ?? "-"}";
 
-            var failureText = transaction.GetFailureText();
+            var failureText = transaction.GetFailureText(null);
             if (!string.IsNullOrWhiteSpace(failureText))
                 stateText += $". Transaction failure text: {failureText}";
 
             await SaveOrderNoteAsync(order, stateText);
 
-            await SaveTransactionAsync(transaction, order);
+            await AddOrderNoteAsync(order, transaction);
 
             // Save payment method once for strong states.
-            if (IsStrongTransactionState(state))
-                await SavePaymentMethodAsync(transaction, order);
+            if (IsSuccessfullyPaidState(state))
+                await SynchronizePaymentMethodCustomValueAsync(order, transaction);
 
             if (doublePayment)
             {
@@ -163,7 +163,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         switch (state)
         {
             case PostFinanceTransactionState.Authorized:
-                await ProcessAuthorizedAsync(transaction, order);
+                await ApplyTransactionStateAsync(transaction, order);
                 break;
 
             case PostFinanceTransactionState.Completed:
@@ -184,12 +184,12 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                 break;
 
             case PostFinanceTransactionState.Voided:
-                await ProcessVoidedAsync(transaction, order);
+                await VoidAuthorizedOrderAsync(order, transaction);
                 break;
 
             case PostFinanceTransactionState.Failed:
                 if (changed)
-                    await SaveOrderNoteAsync(order, $"PostFinance transaction {transaction.Id} state changed to FAILED{(string.IsNullOrWhiteSpace(transaction.GetFailureText()) ? "" : $": {transaction.GetFailureText()}")}.");
+                    await SaveOrderNoteAsync(order, $"PostFinance transaction {transaction.Id} state changed to FAILED{(string.IsNullOrWhiteSpace(transaction.GetFailureText(null)) ? "" : $": {transaction.GetFailureText(null)}")}.");
 
                 break;
         }

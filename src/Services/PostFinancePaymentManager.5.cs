@@ -36,10 +36,10 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         if (order == null || transactionId <= 0)
             return false;
 
-        if (MatchesTransaction(order.AuthorizationTransactionId, transactionId))
+        if (HasInt64Value(order.AuthorizationTransactionId, transactionId))
             return true;
 
-        var attempts = await GetAttemptsAsync(order);
+        var attempts = await GetPreviousTransactionAttemptsAsync(order);
         return attempts.Any(a => a.TransactionId == transactionId);
     }
 
@@ -51,7 +51,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         using (await PostFinanceOrderLock.LockAsync(order.OrderGuid, 30000))
         {
-            return await TryPromoteAttemptAsync(order, transactionId);
+            return await ProcessPaymentConfirmationAsync(order, transactionId);
         }
     }
 
@@ -65,7 +65,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         if (order == null || order.PaymentStatus != PaymentStatus.Pending)
             return null;
 
-        var attempts = await GetAttemptsAsync(order);
+        var attempts = await GetPreviousTransactionAttemptsAsync(order);
         foreach (var attempt in attempts)
         {
             PostFinanceTransaction transaction;
@@ -83,7 +83,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                 continue;
 
             var state = ResolveState(transaction);
-            var reusable = IsSettled(state) || (includeOpen && state == PostFinanceTransactionState.Pending && !IsTimedOut(transaction));
+            var reusable = IsSuccessfullyPaidState(state) || (includeOpen && state == PostFinanceTransactionState.Open && !IsTimedOut(transaction));
             if (reusable)
             {
                 await RestoreAttemptAsync(order, attempt.TransactionId);
@@ -100,7 +100,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         if (customer == null)
             return null;
 
-        var value = (await GetPendingAttributesAsync(customer.Id, storeId)).FirstOrDefault()?.Value;
+        var value = (await GetPendingCheckoutAttributesAsync(customer.Id, storeId)).FirstOrDefault()?.Value;
         if (string.IsNullOrWhiteSpace(value))
             return null;
 
@@ -111,7 +111,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
         catch (Exception ex)
         {
-            await LogWarningAsync($"Invalid PostFinance pending checkout for customer {customer.Id}, store {storeId}: {ex.Message}");
+            await _logger.WarningAsync($"Invalid PostFinance pending checkout for customer {customer.Id}, store {storeId}: {ex.Message}");
             return null;
         }
     }
@@ -129,7 +129,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
 
         var value = JsonConvert.SerializeObject(pending, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
-        var rows = await GetPendingAttributesAsync(customer.Id, storeId);
+        var rows = await GetPendingCheckoutAttributesAsync(customer.Id, storeId);
         var attribute = rows.FirstOrDefault();
 
         if (attribute == null)
@@ -160,7 +160,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         if (customer == null)
             return;
 
-        foreach (var genericAttribute in await GetPendingAttributesAsync(customer.Id, storeId))
+        foreach (var genericAttribute in await GetPendingCheckoutAttributesAsync(customer.Id, storeId))
             await _genericAttributeRepository.DeleteAsync(genericAttribute, true);
     }
 

@@ -21,7 +21,6 @@ using Nop.Services.Payments;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers;
-using MelveVo.Plugin.Payments.PostFinanceCheckout.Configuration;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
 

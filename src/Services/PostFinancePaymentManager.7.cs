@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             var order = refundPaymentRequest.Order;
             var settings = await LoadSettingsAsync(order.StoreId);
 
-            var transactionId = ParseTransactionId(order.AuthorizationTransactionId);
+            var transactionId = GetInt64Value(order.AuthorizationTransactionId);
             if (transactionId <= 0)
             {
                 result.AddError(PostFinanceCheckoutDefaults.Localizable("NoTransaction"));
@@ -35,12 +35,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 //prevents double refunds caused by admin button double-clicks: a second request for the same order while
                 //one is still in flight is rejected
                 var inProgressKey = new CacheKey(string.Format(PostFinanceCheckoutDefaults.RefundInProgressCacheKey, order.Id)) { CacheTime = 5 };
-                if (await _cacheManager.GetAsync(inProgressKey, () => false))
+                if (await _staticCacheManager.GetAsync(inProgressKey, () => false))
                 {
                     result.AddError(PostFinanceCheckoutDefaults.Localizable("RefundInProgress"));
                     return result;
                 }
-                await _cacheManager.SetAsync(inProgressKey, true);
+                await _staticCacheManager.SetAsync(inProgressKey, true);
                 try
                 {
                     var transaction = await GetTransactionAsync(transactionId, order.StoreId);
@@ -51,9 +51,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     }
 
                     var state = ResolveState(transaction);
-                    if (!CanCreateRefund(state) && state != PostFinanceTransactionState.Decline)
+                    if (!IsCompleteDoneState(state))
                     {
-                        result.AddError(PostFinanceCheckoutDefaults.Localizable("CannotRefund", transactionId, GetStateLabel(transaction)));
+                        result.AddError(PostFinanceCheckoutDefaults.Localizable("CannotRefund", transactionId, GetNormalizedTransactionState(transaction)));
                         return result;
                     }
 
@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                         ? await _genericAttributeService.GetAttributeAsync<string>(order, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute)
                         : transaction.Currency.Trim().ToUpperInvariant();
                     var unit = PostFinanceAmountHelper.SmallestUnit(currencyCode);
-                    var rate = await GetConversionRateAsync(order);
+                    var rate = await GetOrderCurrencyRateAsync(order);
 
                     var paid = PostFinanceAmountHelper.Round(transaction.CompletedAmount > 0 ? transaction.CompletedAmount : transaction.AuthorizationAmount, currencyCode);
                     var refundedBefore = PostFinanceAmountHelper.Round(transaction.RefundedAmount, currencyCode);
@@ -114,7 +114,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                         MetaData = new Dictionary<string, string>
                         {
                             [PostFinanceCheckoutDefaults.MetadataOrderGuid] = order.OrderGuid.ToString(),
-                            [PostFinanceCheckoutDefaults.MetadataOrderId] = ToInvariant(order.Id),
+                            [PostFinanceCheckoutDefaults.MetadataOrderId] = FormatInt64(order.Id),
                             [PostFinanceCheckoutDefaults.MetadataPlugin] = PluginLog.SystemName + "@" + PluginLog.ReleaseVersion
                         }
                     };
@@ -122,29 +122,29 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     PostFinanceRefund refund;
                     try
                     {
-                        refund = await _refundService.CreateRefundAsync(request, settings);
+                        refund = await _apiClient.CreateRefundAsync(request, settings);
                     }
                     catch (PostFinanceException exc) when (exc.Status == 422 && (exc.MentionsField("reductions") || exc.MentionsField("amount")))
                     {
                         //refunding a transaction that still has open line items without reductions is rejected
-                        var reductions = BuildReductions(transaction.LineItems, amount, currencyCode);
+                        var reductions = BuildPartialLineItemReductions(transaction.LineItems, amount, currencyCode);
                         if (reductions == null)
                         {
                             result.AddError(PostFinanceCheckoutDefaults.Localizable("NoReductions", exc.Message, FormatAmount(amount, currencyCode)));
                             return result;
                         }
 
-                        await DebugAsync($"Refund {order.Id}: {exc.Message}, retrying with reductions {string.Join(", ", reductions.Select(r => $"{r.LineItemUniqueId}/-{r.QuantityReduction}/-{r.UnitPriceReduction}"))}");
+                        await LogDebugAsync($"Refund {order.Id}: {exc.Message}, retrying with reductions {string.Join(", ", reductions.Select(r => $"{r.LineItemUniqueId}/-{r.QuantityReduction}/-{r.UnitPriceReduction}"))}");
 
                         request.Amount = null;
                         request.Reductions = reductions;
                         request.ExternalId = PostFinanceAmountHelper.SanitizeAscii($"{order.OrderGuid:N}-{DateTime.UtcNow:yyyyMMddHHmmssfff}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(2)).ToLowerInvariant()}", 100);
-                        refund = await _refundService.CreateRefundAsync(request, settings);
+                        refund = await _apiClient.CreateRefundAsync(request, settings);
                     }
 
-                    if (Debug)
+                    if (_customerDebugLogging)
                     {
-                        await DebugAsync($"Refund {order.Id}: transaction {transactionId} created #{refund?.Id} state {refund?.State}, amount {FormatAmount(amount, currencyCode)}, refunded now {FormatAmount(refundedBefore, currencyCode)}, paid {FormatAmount(paid, currencyCode)}, rate {rate}");
+                        await LogDebugAsync($"Refund {order.Id}: transaction {transactionId} created #{refund?.Id} state {refund?.State}, amount {FormatAmount(amount, currencyCode)}, refunded now {FormatAmount(refundedBefore, currencyCode)}, paid {FormatAmount(paid, currencyCode)}, rate {rate}");
                     }
 
                     if (refund == null || refund.Id <= 0)
@@ -173,9 +173,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     }
 
                     var refundedAmount = refund.Amount > 0 ? PostFinanceAmountHelper.Round(refund.Amount, currencyCode) : amount;
-                    var stored = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute);
+                    var stored = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute);
                     var recordedBefore = stored.GetValueOrDefault();
-                    await SaveDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, recordedBefore + refundedAmount);
+                    await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, recordedBefore + refundedAmount);
 
                     result.NewPaymentStatus = refundPaymentRequest.IsPartialRefund ? PaymentStatus.PartiallyRefunded : PaymentStatus.Refunded;
                     if (order.OrderTotal == order.RefundedAmount + refundPaymentRequest.AmountToRefund)
@@ -192,23 +192,23 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 }
                 catch (PostFinanceException exc)
                 {
-                    if (Debug)
+                    if (_customerDebugLogging)
                     {
-                        await DebugAsync($"Refund {order.Id}: failed {exc.Message}");
+                        await LogDebugAsync($"Refund {order.Id}: failed {exc.Message}");
                     }
                     result.AddError(exc.Message);
                 }
                 catch (Exception exc)
                 {
-                    if (Debug)
+                    if (_customerDebugLogging)
                     {
-                        await DebugAsync($"Refund {order.Id}: failed {exc.Message}");
+                        await LogDebugAsync($"Refund {order.Id}: failed {exc.Message}");
                     }
                     result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
                 }
                 finally
                 {
-                    await _cacheManager.RemoveAsync(inProgressKey);
+                    await _staticCacheManager.RemoveAsync(inProgressKey);
                 }
             }
 

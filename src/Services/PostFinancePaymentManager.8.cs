@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             var order = voidPaymentRequest.Order;
 
             var settings = await LoadSettingsAsync(order.StoreId);
-            var transactionId = ToTransactionId(order.AuthorizationTransactionId);
+            var transactionId = GetInt64Value(order.AuthorizationTransactionId);
             if (transactionId <= 0)
             {
                 result.AddError("Order missing PostFinance transaction id.");
@@ -30,7 +30,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             }
 
             var key = new CacheKey(string.Format(PostFinanceCheckoutDefaults.CaptureInProgressCacheKey, order.Id)) { CacheTime = 1 };
-            await xd.SetAsync(key, true);
+            await _staticCacheManager.SetAsync(key, true);
 
             try
             {
@@ -43,9 +43,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
                 var transactionState = ResolveState(transaction);
 
-                if (xp)
+                if (_customerDebugLogging)
                 {
-                    await _procLog($"Marking failed authorization order {order.Id}, transaction {transactionId}, state {transaction.State}");
+                    await LogDebugAsync($"Marking failed authorization order {order.Id}, transaction {transactionId}, state {transaction.State}");
                 }
 
                 if (transactionState == PostFinanceTransactionState.Authorized)
@@ -53,7 +53,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     PostFinanceTransactionVoid transactionVoid = null;
                     try
                     {
-                        transactionVoid = await wh.VoidOnlineAsync(transactionId, settings);
+                        transactionVoid = await _apiClient.VoidOnlineAsync(transactionId, settings);
                     }
                     catch (PostFinanceException ex) when (ex.IsConflict)
                     {
@@ -63,9 +63,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                             transactionState == PostFinanceTransactionState.Failed)
                         {
                             result.NewPaymentStatus = PaymentStatus.Voided;
-                            await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {MapTransactionState(transaction)}.", false, false);
+                            await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {GetNormalizedTransactionState(transaction)}.", false, false);
                         }
-                        else if (IsCompletedState(transactionState))
+                        else if (IsCompleteDoneState(transactionState))
                         {
                             result.AddError($"Unable to void PostFinance authorization {transactionId}. Transaction already completed.");
                         }
@@ -98,36 +98,36 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                          transactionState == PostFinanceTransactionState.Failed)
                 {
                     result.NewPaymentStatus = PaymentStatus.Voided;
-                    await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {MapTransactionState(transaction)}.", false, false);
+                    await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {GetNormalizedTransactionState(transaction)}.", false, false);
                 }
-                else if (IsCompletedState(transactionState) || transactionState == PostFinanceTransactionState.Decline)
+                else if (IsCompleteDoneState(transactionState) || transactionState == PostFinanceTransactionState.Decline)
                 {
                     result.AddError($"Unable to void PostFinance authorization {transactionId}. Transaction already completed.");
                 }
                 else
                 {
-                    result.AddError($"Unable to void PostFinance authorization {transactionId} in state {MapTransactionState(transaction)}.");
+                    result.AddError($"Unable to void PostFinance authorization {transactionId} in state {GetNormalizedTransactionState(transaction)}.");
                 }
 
                 if (result.Success)
                 {
-                    await AppendAdminNoteAsync(order, transactionId, "[SR_C_002]");
+                    await SaveTransactionState(transactionId, order, "[SR_C_002]");
                 }
             }
             catch (PostFinanceException ex)
             {
-                if (xp)
+                if (_customerDebugLogging)
                 {
-                    await _procLog($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
+                    await LogDebugAsync($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
                 }
 
                 result.AddError(ex.Message);
             }
             catch (Exception ex)
             {
-                if (xp)
+                if (_customerDebugLogging)
                 {
-                    await _procLog($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
+                    await LogDebugAsync($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
                 }
 
                 result.AddError(ex.InnerException != null ? ex.InnerException.Message : ex.Message);
@@ -136,7 +136,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             {
                 if (!result.Success)
                 {
-                    await xd.RemoveAsync(key);
+                    await _staticCacheManager.RemoveAsync(key);
                 }
             }
 
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
         public virtual async Task<IList<PostFinancePaymentMethodConfiguration>> GetPaymentMethodConfigurationsAsync(
             PostFinanceCheckoutSettings settings)
         {
-            return (await wh.GetPaymentMethodConfigurationsAsync(settings))
+            return (await _apiClient.GetPaymentMethodConfigurationsAsync(settings))
                 .Where(m => m != null && m.Id > 0)
                 .OrderBy(m => m.SortOrder)
                 .ThenBy(m => m.DisplayName)
@@ -164,7 +164,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             var url = await GetWebhookUrlAsync(settings, storeId);
             var unsignedEntities = new List<long>();
 
-            var webhookUrls = await wh.GetWebhookUrlsAsync(settings);
+            var webhookUrls = await _apiClient.GetWebhookUrlsAsync(settings);
             var webhookUrl = webhookUrls
                 .Where(u => string.Equals(u.Url, url, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(u => u.Id)
@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             if (webhookUrl == null)
             {
-                var created = await wh.CreateWebhookUrlAsync(new PostFinanceWebhookUrlCreate
+                var created = await _apiClient.CreateWebhookUrlAsync(new PostFinanceWebhookUrlCreate
                 {
                     Name = PostFinanceAmountHelper.Truncate(
                         $"{PostFinanceCheckoutDefaults.WebhookUrlName} Store {storeId}",
@@ -187,37 +187,28 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     throw new PostFinanceException("PostFinance returned an invalid webhook URL id.", null);
                 }
 
-                await _procLog($"PostFinance webhook URL {webhookUrl.Id} created for {url}");
+                await LogDebugAsync($"PostFinance webhook URL {webhookUrl.Id} created for {url}");
             }
             else
             {
-                await _procLog($"PostFinance webhook URL {webhookUrl.Id} reused for {url}");
+                await LogDebugAsync($"PostFinance webhook URL {webhookUrl.Id} reused for {url}");
             }
 
-            var listeners = await wh.GetWebhookListenersAsync(settings);
+            var listeners = await _apiClient.GetWebhookListenersAsync(settings);
 
-            long TryResolveListener(long entityId, string name, string[] eventStates)
-            {
-                var (_, listenerId) = PostFinanceWebhookListenerSelector.FindExisting(
-                    listeners,
-                    webhookUrl.Id,
-                    entityId,
-                    PostFinanceCheckoutDefaults.StatesPropagation,
-                    PostFinanceCheckoutDefaults.WebhookListenerKeyStorePrefix,
-                    storeId);
-
-                return listenerId;
-            }
-
-            var transactionListenerId = TryResolveListener(
+            var transactionListenerId = await EnsureSubscribedToTransactionStateWebhook(
                 PostFinanceCheckoutDefaults.TransactionEntityId,
+                webhookUrl,
                 PostFinanceCheckoutDefaults.WebhookListenerNameTransaction,
-                PostFinanceCheckoutDefaults.TransactionListenerStates);
+                PostFinanceCheckoutDefaults.TransactionListenerStates,
+                listeners, unsignedEntities, settings);
 
-            var refundListenerId = TryResolveListener(
+            var refundListenerId = await EnsureSubscribedToTransactionStateWebhook(
                 PostFinanceCheckoutDefaults.RefundEntityId,
+                webhookUrl,
                 PostFinanceCheckoutDefaults.WebhookListenerNameRefund,
-                PostFinanceCheckoutDefaults.RefundListenerStates);
+                PostFinanceCheckoutDefaults.RefundListenerStates,
+                listeners, unsignedEntities, settings);
 
             return (webhookUrl.Id, transactionListenerId, refundListenerId, unsignedEntities);
         }

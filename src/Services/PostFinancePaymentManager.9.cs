@@ -11,16 +11,16 @@ using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services {
     public partial class PostFinancePaymentManager : IPostFinancePaymentManager {
-        private async Task<long> EnsureSubscribedToTransactionStateWebhook(long entityId, PostFinanceUrl webhookUrl, string name, string[] states) {
-            var existing = listeners.Where(l => l != null && l.Id > 0 && l.Entity == entityId && l.UrlId == webhookUrl.Id && IsActiveState(l.State))
+        private async Task<long> EnsureSubscribedToTransactionStateWebhook(long entityId, PostFinanceWebhookUrl webhookUrl, string name, string[] states, IList<PostFinanceWebhookListener> listeners, IList<long> unsigned, PostFinanceCheckoutSettings settings) {
+            var existing = listeners.Where(l => l != null && l.Id > 0 && l.Entity == entityId && l.UrlId == webhookUrl.Id && PostFinanceTransactionStatus.Is(l.State, PostFinanceCheckoutDefaults.WebhookStateActive))
                 .OrderByDescending(l => l.EnablePayloadSignatureAndState).ThenBy(l => l.Id)
                 .FirstOrDefault();
             if (existing != null) {
                 if (!existing.EnablePayloadSignatureAndState) unsigned.Add(existing.Id);
-                await log($"Webhook listener {existing.Id} for transaction {entityId}: reused. Signed: {existing.EnablePayloadSignatureAndState}");
+                await LogDebugAsync($"Webhook listener {existing.Id} for transaction {entityId}: reused. Signed: {existing.EnablePayloadSignatureAndState}");
                 return existing.Id;
             }
-            var listener = await _webhookApiClient.CreateWebhookListenerAsync(
+            var listener = await _apiClient.CreateWebhookListenerAsync(
                 new PostFinanceWebhookListenerCreate {
                     Entity = entityId,
                     Url = webhookUrl.Id,
@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services {
                 settings
             );
             if (listener is null || listener.Id <= 0) throw new PostFinanceException($"Webhook subscription for transaction {entityId} was not created.", null);
-            await log($"Webhook listener {listener.Id} for transaction {entityId}: created.");
+            await LogDebugAsync($"Webhook listener {listener.Id} for transaction {entityId}: created.");
             return listener.Id;
         }
     }

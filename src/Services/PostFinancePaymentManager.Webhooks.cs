@@ -25,11 +25,11 @@ public partial class PostFinancePaymentManager
         };
 
         if (forceRefresh)
-            await xd.RemoveAsync(cacheKey);
+            await _staticCacheManager.RemoveAsync(cacheKey);
 
-        return await xd.GetAsync(
+        return await _staticCacheManager.GetAsync(
             cacheKey,
-            async () => await wh.GetWebhookPublicKeyAsync(keyId.Trim(), settings));
+            async () => await _apiClient.GetWebhookPublicKeyAsync(keyId.Trim(), settings));
     }
 
     /// <summary>Processes a refund webhook notification.</summary>
@@ -51,9 +51,9 @@ public partial class PostFinancePaymentManager
             !int.TryParse(transactionStoreId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var originStoreId) ||
             (originStoreId != storeId && (await LoadSettingsAsync(originStoreId)).SpaceId != (await LoadSettingsAsync(storeId)).SpaceId))
         {
-            if (xp)
+            if (_customerDebugLogging)
             {
-                await LogAsync(
+                await LogDebugAsync(
                     $"PostFinance refund webhook ignored: transaction {transactionId} did not originate from this nopCommerce store/space. " +
                     $"webhookEntityId={refund.Id}, storeId={storeId}");
             }
@@ -63,18 +63,18 @@ public partial class PostFinancePaymentManager
         var order = await GetNopOrderForTransactionAsync(transaction);
         if (order is null)
         {
-            if (xp)
+            if (_customerDebugLogging)
             {
-                await LogAsync(
+                await LogDebugAsync(
                     $"PostFinance refund webhook ignored: no local nopCommerce order found for transaction {transactionId}. " +
                     $"webhookEntityId={refund.Id}");
             }
             return;
         }
 
-        if (xp)
+        if (_customerDebugLogging)
         {
-            await LogAsync(
+            await LogDebugAsync(
                 $"PostFinance refund webhook: received webhookEntityId={refund.Id}, state={refund.State}, " +
                 $"amount={refund.Amount}, transactionId={transactionId}, orderId={order.Id}, " +
                 $"linkedToPostFinanceCustomer={!string.IsNullOrWhiteSpace(refund.GetMetadata(PostFinanceCheckoutDefaults.MetadataPlugin))}");
@@ -90,10 +90,10 @@ public partial class PostFinancePaymentManager
             string.IsNullOrWhiteSpace(refund.GetMetadata(PostFinanceCheckoutDefaults.MetadataPlugin)))
             return;
 
-        var failureText = refund.GetFailureText(PostFinanceCheckoutTextDefaults.AdminRefundFailed);
+        var failureText = refund.GetFailureText(null);
         await SaveOrderNoteAsync(
             order,
-            $"PostFinance refund #{refund.Id} failed: {FormatMoney(refund.Amount, refund.TransactionCurrency ?? transaction.Currency)}{(string.IsNullOrWhiteSpace(failureText) ? string.Empty : $" ({failureText})")}",
+            $"PostFinance refund #{refund.Id} failed: {FormatAmount(refund.Amount, refund.TransactionCurrency ?? transaction.Currency)}{(string.IsNullOrWhiteSpace(failureText) ? string.Empty : $" ({failureText})")}",
             error: true);
     }
 
@@ -101,9 +101,9 @@ public partial class PostFinancePaymentManager
     public virtual async Task SaveOrderNoteAsync(Order order, string note, bool error = false, bool displayToCustomer = false)
     {
         if (error)
-            await xj.ErrorAsync(note);
+            await _logger.ErrorAsync(note);
 
-        await wp.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = note,

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using MelveVo.Plugin.Payments.PostFinanceCheckout.Data;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers;
@@ -155,16 +154,6 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         _zendatraLogger = zendatraLogger;
     }
 
-    private Task LogDebugAsync(string message)
-    {
-        if (!_customerDebugLogging)
-        {
-            return Task.CompletedTask;
-        }
-
-        return _zendatraLogger.InsertLogAsync(_logger, "[PostFinanceCheckout debug] " + message);
-    }
-
     private static long GetInt64Value(string value)
     {
         if (string.IsNullOrWhiteSpace(value))
@@ -238,8 +227,9 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     private string BuildMerchantReference(PostFinanceCheckoutSettings settings, string orderNumber)
     {
         var description = string.IsNullOrWhiteSpace(settings.Description) ? "" : settings.Description;
-        var reference = description.Contains("")
-            ? description.Replace("", orderNumber ?? string.Empty)
+        const string token = "";
+        var reference = token.Length > 0 && description.Contains(token)
+            ? description.Replace(token, orderNumber ?? string.Empty)
             : (description + "" + orderNumber).Trim();
 
         return PostFinanceAmountHelper.SanitizeAscii(reference, PostFinanceCheckoutDefaults.MerchantReferenceMaxLength);
@@ -249,10 +239,10 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     {
         if (settings.TransactMode != TransactMode.Authorize)
         {
-            return "";
+            return "COMPLETE_IMMEDIATELY";
         }
 
-        return "";
+        return "COMPLETE_DEFERRED";
     }
 
     private static string GetEnvironmentStrategy(PostFinanceCheckoutSettings settings)
@@ -260,11 +250,11 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         switch (settings.EnvironmentMode)
         {
             case EnvironmentMode.ForceTest:
-                return "";
+                return "FORCE_TEST_ENVIRONMENT";
             case EnvironmentMode.ForceProduction:
-                return "";
+                return "FORCE_PRODUCTION_ENVIRONMENT";
             default:
-                return "";
+                return "USE_CONFIGURATION";
         }
     }
 
@@ -329,7 +319,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             location += "/";
         }
 
-        return location + PostFinanceCheckoutDefaults.WebhookUrl + "?"
+        return location + PostFinanceCheckoutDefaults.WebhookUrl.TrimStart('/') + "?"
                + PostFinanceCheckoutDefaults.WebhookStoreParameter + "="
                + storeId.ToString(CultureInfo.InvariantCulture);
     }
@@ -405,97 +395,6 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         return (currentAmount, primaryAmount, currentCurrency, rate, language, primaryCurrency);
     }
 
-    private async Task<List<PostFinanceLineSource>> GetOrderLineSourcesAsync(Order order)
-    {
-        var sources = new List<PostFinanceLineSource>();
-        foreach (var orderItem in await _orderService.GetOrderItemsAsync(order.Id))
-        {
-            var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
-
-            sources.Add(new PostFinanceLineSource()
-            {
-                Id = "oi" + orderItem.Id,
-                Name = product != null
-                    ? await _localizationService.GetLocalizedAsync(product, x => x.Name, order.CustomerLanguageId)
-                    : orderItem.ProductId.ToString(),
-                ProductId = orderItem.ProductId.ToString(),
-                Quantity = orderItem.Quantity,
-                AmountIncludingTax = orderItem.UnitPriceInclTax,
-                AmountExcludingTax = orderItem.UnitPriceExclTax,
-                TaxRate = GetTaxRate(orderItem.UnitPriceInclTax, orderItem.UnitPriceExclTax)
-            });
-        }
-
-        if (order.OrderShippingInclTax > 0 || order.OrderShippingExclTax > 0)
-        {
-            sources.Add(new PostFinanceLineSource()
-            {
-                Id = "shipping",
-                Name = order.ShippingMethod,
-                Quantity = 1,
-                AmountIncludingTax = order.OrderShippingInclTax,
-                AmountExcludingTax = order.OrderShippingExclTax,
-                TaxRate = GetTaxRate(order.OrderShippingInclTax, order.OrderShippingExclTax)
-            });
-        }
-
-        var discountInclTax = order.OrderSubTotalDiscountInclTax + order.OrderDiscount;
-        var discountExclTax = order.OrderSubTotalDiscountExclTax + order.OrderDiscount;
-        if (discountInclTax > 0)
-        {
-            sources.Add(new PostFinanceLineSource()
-            {
-                Id = "discount",
-                Name = "Discount",
-                Quantity = 1,
-                AmountIncludingTax = -discountInclTax,
-                AmountExcludingTax = -discountExclTax,
-                TaxRate = GetTaxRate(discountInclTax, discountExclTax)
-            });
-        }
-
-        if (order.PaymentMethodAdditionalFeeInclTax > 0)
-        {
-            sources.Add(new PostFinanceLineSource()
-            {
-                Id = "payment",
-                Name = "Payment Method Fee",
-                Quantity = 1,
-                AmountIncludingTax = order.PaymentMethodAdditionalFeeInclTax,
-                AmountExcludingTax = order.PaymentMethodAdditionalFeeExclTax,
-                TaxRate = GetTaxRate(order.PaymentMethodAdditionalFeeInclTax, order.PaymentMethodAdditionalFeeExclTax)
-            });
-        }
-        else if (order.PaymentMethodAdditionalFeeInclTax < 0)
-        {
-            sources.Add(new PostFinanceLineSource()
-            {
-                Id = "paymentdiscount",
-                Name = "Payment Method Discount",
-                Quantity = 1,
-                AmountIncludingTax = order.PaymentMethodAdditionalFeeInclTax,
-                AmountExcludingTax = order.PaymentMethodAdditionalFeeExclTax,
-                TaxRate = GetTaxRate(order.PaymentMethodAdditionalFeeInclTax, order.PaymentMethodAdditionalFeeExclTax)
-            });
-        }
-
-        return sources;
-    }
-
-    private async Task<List<PostFinanceLineItemCreate>> BuildLineItemsFromOrderAsync(Order order, string currencyCode, decimal rate, decimal amount)
-    {
-        // Keep line totals aligned with the real order total.
-        var sources = await GetOrderLineSourcesAsync(order);
-        return PostFinanceLineItemBuilder.BuildFromSources(
-            sources,
-            amount,
-            currencyCode,
-            null,
-            1,
-            false,
-            "PostFinance order item");
-    }
-
     private static List<PostFinanceLineItemCreate> BuildSingleOrderLine(Order order, decimal amount, string currencyCode)
     {
         return PostFinanceLineItemBuilder.BuildSingleLine("oC" + order.CustomOrderNumber, amount, currencyCode);
@@ -514,162 +413,9 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             storeId);
     }
 
-    private async Task<string> GetLanguageByIdAsync(int languageId)
-    {
-        if (languageId <= 0)
-        {
-            return await _staticCacheManager.GetAsync<string>(_staticCacheManager.PrepareKeyForShortTermCache(PostFinanceCheckoutDefaults.LanguagesByIdCacheKeyKey, languageId), async () =>
-            {
-                return (await _languageService.GetAllLanguagesAsync()).OrderBy(x => x.Id).FirstOrDefault()?.LanguageCulture.Substring(0, 2) ?? "en";
-            });
-        }
-        else
-        {
-            return await _staticCacheManager.GetAsync<string>(_staticCacheManager.PrepareKeyForShortTermCache(PostFinanceCheckoutDefaults.LanguagesByIdCacheKeyKey, languageId), async () =>
-            {
-                return (await _languageService.GetLanguageByIdAsync(languageId))?.LanguageCulture.Substring(0, 2) ?? "en";
-            });
-        }
-    }
-
-    /// <summary>
-    /// Build API addresses from nopCommerce address entity
-    /// </summary>
-    private async Task<PostFinanceAddressCreate> BuildApiAddressAsync(Address address)
-    {
-        var country = await _countryService.GetCountryByIdAsync(address.CountryId ?? 0);
-        var state = await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId ?? 0);
-
-        return new PostFinanceAddressCreate
-        {
-            City = NormalizeOptional(address.City),
-            Country = country?.TwoLetterIsoCode ?? NormalizeOptional(PostFinanceCheckoutDefaults.DefaultAddressCountry),
-            FamilyName = NormalizeOptional(address.LastName),
-            GivenName = NormalizeOptional(address.FirstName),
-            OrganizationName = NormalizeOptional(address.Company),
-            PostCode = NormalizeOptional(address.ZipPostalCode),
-            PostBoxNumber = NormalizeOptional(address.Address2),
-            Street = NormalizeOptional(address.Address1),
-            State = state?.Name
-        };
-    }
-
     private static string NormalizeOptional(string value)
     {
         return string.IsNullOrWhiteSpace(value) ? null : value;
-    }
-
-    /// <summary>
-    /// Build line sources from a shopping cart.
-    /// </summary>
-    private async Task<List<PostFinanceLineSource>> GetCartLineSourcesAsync(
-        IList<ShoppingCartItem> cart,
-        Customer customer,
-        int storeId,
-        int languageId)
-    {
-        var sources = new List<PostFinanceLineSource>();
-        foreach (var cartItem in cart)
-        {
-            var product = await _productService.GetProductByIdAsync(cartItem.ProductId);
-            if (product == null)
-            {
-                continue;
-            }
-
-            var (unitPrice, _, _) = await _shoppingCartService.GetUnitPriceAsync(cartItem, true);
-            var (unitPriceInclTax, _) = await _taxService.GetProductPriceAsync(product, unitPrice, true, customer);
-            var (unitPriceExclTax, _) = await _taxService.GetProductPriceAsync(product, unitPrice, false, customer);
-
-            sources.Add(new PostFinanceLineSource()
-            {
-                Id = "oi" + cartItem.Id,
-                Name = await _localizationService.GetLocalizedAsync(product, x => x.Name, languageId),
-                ProductId = cartItem.ProductId.ToString(),
-                Quantity = cartItem.Quantity,
-                AmountIncludingTax = unitPriceInclTax,
-                AmountExcludingTax = unitPriceExclTax,
-                TaxRate = GetTaxRate(unitPriceInclTax, unitPriceExclTax)
-            });
-        }
-
-        var (shippingInclTax, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart, true);
-        var (shippingExclTax, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalAsync(cart, false);
-        if ((shippingInclTax ?? 0) > 0)
-        {
-            var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(
-                customer,
-                NopCustomerDefaults.SelectedShippingOptionAttribute,
-                storeId);
-
-            sources.Add(new PostFinanceLineSource()
-            {
-                Id = "shipping",
-                Name = shippingOption?.Name ?? string.Empty,
-                Quantity = 1,
-                AmountIncludingTax = shippingInclTax ?? 0,
-                AmountExcludingTax = shippingExclTax ?? 0,
-                TaxRate = GetTaxRate(shippingInclTax ?? 0, shippingExclTax ?? 0)
-            });
-        }
-
-        var paymentMethodSystemName = await _genericAttributeService.GetAttributeAsync<string>(
-            customer,
-            NopCustomerDefaults.SelectedPaymentMethodAttribute,
-            storeId);
-        if (!string.IsNullOrEmpty(paymentMethodSystemName))
-        {
-            var fee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, paymentMethodSystemName);
-            var (feeInclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(fee, true, customer);
-            var (feeExclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(fee, false, customer);
-
-            if (feeInclTax > 0)
-            {
-                sources.Add(new PostFinanceLineSource()
-                {
-                    Id = "payment",
-                    Name = "Payment Method Fee",
-                    Quantity = 1,
-                    AmountIncludingTax = feeInclTax,
-                    AmountExcludingTax = feeExclTax,
-                    TaxRate = GetTaxRate(feeInclTax, feeExclTax)
-                });
-            }
-            else if (feeInclTax < 0)
-            {
-                sources.Add(new PostFinanceLineSource()
-                {
-                    Id = "paymentdiscount",
-                    Name = "Payment Method Discount",
-                    Quantity = 1,
-                    AmountIncludingTax = feeInclTax,
-                    AmountExcludingTax = feeExclTax,
-                    TaxRate = GetTaxRate(feeInclTax, feeExclTax)
-                });
-            }
-        }
-
-        return sources;
-    }
-
-    private async Task<List<PostFinanceLineItemCreate>> BuildLineItemsFromCartAsync(
-        IList<ShoppingCartItem> cart,
-        Customer customer,
-        int storeId,
-        int languageId,
-        string currencyCode,
-        decimal rate,
-        decimal amount)
-    {
-        var sources = await GetCartLineSourcesAsync(cart, customer, storeId, languageId);
-        return PostFinanceLineItemBuilder.BuildFromSources(
-            sources,
-            amount,
-            currencyCode,
-            null,
-            1,
-            false,
-            "PostFinance cart item");
     }
 
     private static List<PostFinanceLineItemCreate> BuildSingleCartLine(string orderGuid, decimal amount, string currencyCode)
@@ -699,51 +445,38 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             AutoConfirmationEnabled = true,
             EmailsDisabled = settings.DisableProviderEmails,
             EnvironmentSelectionStrategy = GetEnvironmentStrategy(settings),
-            CustomersPresence = ""
+            CustomersPresence = "VIRTUAL_PRESENT"
         };
     }
 
     /// <summary>
-    /// Create the transaction and persist linking metadata.
+    /// Create the transaction; when PostFinance rejects the line items, retry once with a single line.
     /// </summary>
     private async Task<PostFinanceTransaction> CreateTransactionAsync(
         PostFinanceTransactionCreate request,
         PostFinanceCheckoutSettings settings,
-        Order order,
-        decimal amount,
-        string currencyCode)
+        string reference,
+        Func<List<PostFinanceLineItemCreate>> singleLine)
     {
-        // Keep required fields, drop unexpected blanks before API submit.
-        NormalizeOptionalFields(request);
-
         // First attempt: full items + taxes. If PostFinance rejects optional fields, retry with a simpler order.
-        request.LineItems = await BuildLineItemsFromOrderAsync(order, currencyCode, 1, amount);
-
-        var created = await CreateTransactionWithFallbackAsync(
-            request,
-            settings,
-            PostFinanceCheckoutDefaults.TransactionReferencePrefix + order.Id + PostFinanceCheckoutDefaults.TransactionReferenceSeparator + order.OrderGuid.ToString("N"),
-            () => BuildSingleOrderLine(order, amount, currencyCode));
-
-        order.AuthorizationTransactionId = FormatInt64(created.Id ?? 0);
-
-        await _orderService.UpdateOrderAsync(order);
-
-        if (created.AllowedPaymentMethodConfigurations != null && created.AllowedPaymentMethodConfigurations.Any())
+        PostFinanceTransaction created;
+        try
         {
-            await _genericAttributeService.SaveAttributeAsync(
-                order,
-                PostFinanceCheckoutDefaults.OrderAllowedPaymentMethodsAttribute,
-                JsonConvert.SerializeObject(created.AllowedPaymentMethodConfigurations),
-                order.StoreId);
+            created = await _apiClient.CreateTransactionAsync(request, settings);
+        }
+        catch (PostFinanceException ex) when (ex.IsValidation)
+        {
+            await _logger.WarningAsync($"PostFinance rejected the transaction for {reference}: {ex.Message} Retrying with a single line item.");
+            request.LineItems = singleLine();
+            created = await _apiClient.CreateTransactionAsync(request, settings);
         }
 
-        await LogDebugAsync($"CreateTransaction success. OrderId={order.Id}, TransactionId={created.Id}, State={created.State}, SuccessUrl={request.SuccessUrl}, FailedUrl={request.FailedUrl}");
+        await LogDebugAsync($"CreateTransaction success. Reference={reference}, TransactionId={created?.Id}, State={created?.State}, SuccessUrl={request.SuccessUrl}, FailedUrl={request.FailedUrl}");
         return created;
     }
 
     /// <summary>
-    /// Create transaction from an order, creates the customer and link if missing.
+    /// Create transaction from an order.
     /// </summary>
     public virtual async Task<PostFinanceTransaction> CreateTransactionForOrderAsync(
         Order order,
@@ -752,52 +485,6 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         string successUrl,
         string failedUrl)
     {
-        var settings = await LoadSettingsAsync(order.StoreId);
-        if (!HasCredentials(settings))
-        {
-            throw new InvalidOperationException("Payment provider is not configured.");
-        }
-
-        // 1. Reserve or create the provider customer before the transaction.
-        var linkedCustomerId = await EnsureCustomerForOrderAsync(
-            order,
-            customer,
-            order.StoreId,
-            settings);
-
-        if (settings.CreateCustomersSynced && linkedCustomerId <= 0)
-        {
-            throw new InvalidOperationException(
-                "Could not create or resolve a provider customer. Check SpaceId and API credentials.");
-        }
-
-        // 2. Build the shared transaction payload.
-        var (amount, currency, rate) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, true);
-        var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
-
-        var request = CreateTransactionRequest(settings, null);
-        request.CustomerId = linkedCustomerId > 0 ? linkedCustomerId : null;
-        request.CustomerLanguage = await GetLanguageByIdAsync(customer?.LanguageId ?? order.CustomerLanguageId);
-        request.SuccessUrl = successUrl;
-        request.FailedUrl = failedUrl;
-        request.BillingAddress = await BuildApiAddressAsync(billingAddress);
-        request.CustomerEmailAddress = billingAddress?.Email ?? customer?.Email;
-
-        // 3. Shipping address for transaction display.
-        if (order.PickupInStore && order.PickupAddressId.HasValue)
-        {
-            request.ShippingAddress = await BuildApiAddressAsync(await _addressService.GetAddressByIdAsync(order.PickupAddressId.Value));
-        }
-        else if (order.ShippingAddressId.HasValue)
-        {
-            request.ShippingAddress = await BuildApiAddressAsync(await _addressService.GetAddressByIdAsync(order.ShippingAddressId.Value));
-        }
-
-        return await CreateTransactionAsync(
-            request,
-            settings,
-            order,
-            amount,
-            currency.CurrencyCode);
+        return await CreateTransactionAsync(order, customer, null, null, successUrl, failedUrl);
     }
 }

@@ -14,6 +14,7 @@ public static class PostFinanceTransactionStatus
     public const string Completed = "COMPLETED";
     public const string Fulfill = "FULFILL";
     public const string Decline = "DECLINE";
+    public const string Completing = "COMPLETE_DEFERRED";
 
     public static bool Is(string status, string expected)
         => string.Equals((status ?? "").Trim(), expected, StringComparison.OrdinalIgnoreCase);
