@@ -1,0 +1,9 @@
+// Stand-in for nopCommerce: Nop.Services.Payments.RecurringPaymentType.
+namespace Nop.Services.Payments;
+
+public enum RecurringPaymentType
+{
+    NotSupported = 0,
+    Manual = 10,
+    Automatic = 20
+}

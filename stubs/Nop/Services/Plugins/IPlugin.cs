@@ -1,0 +1,15 @@
+// Stand-in for nopCommerce: Nop.Services.Plugins.IPlugin (a plugin).
+namespace Nop.Services.Plugins;
+
+public partial interface IPlugin
+{
+    string GetConfigurationPageUrl();
+
+    PluginDescriptor PluginDescriptor { get; set; }
+
+    Task InstallAsync();
+
+    Task UninstallAsync();
+
+    Task UpdateAsync(string currentVersion, string targetVersion);
+}

@@ -1,0 +1,14 @@
+// Stand-in for nopCommerce: Nop.Services.Stores.IStoreMappingService (entities limited to stores).
+using Nop.Core;
+using Nop.Core.Domain.Stores;
+
+namespace Nop.Services.Stores;
+
+public partial interface IStoreMappingService
+{
+    /// <summary>Whether the entity may be used in the store: not limited to stores, or mapped to this one.</summary>
+    Task<bool> AuthorizeAsync<TEntity>(TEntity entity, int storeId) where TEntity : BaseEntity, IStoreMappingSupported;
+
+    /// <summary>Maps the entity to the store.</summary>
+    Task InsertStoreMappingAsync<TEntity>(TEntity entity, int storeId) where TEntity : BaseEntity, IStoreMappingSupported;
+}

@@ -1,0 +1,6 @@
+// Stand-in for nopCommerce: Nop.Web.Framework.Controllers.BasePluginController (base of plugin controllers).
+namespace Nop.Web.Framework.Controllers;
+
+public abstract partial class BasePluginController : BaseController
+{
+}

@@ -1,0 +1,16 @@
+// Stand-in for nopCommerce: Nop.Web.Framework.Models.ILocalizedModel / ILocalizedLocaleModel (models with per-language values).
+namespace Nop.Web.Framework.Models;
+
+public partial interface ILocalizedModel
+{
+}
+
+public partial interface ILocalizedModel<TLocalizedModel> : ILocalizedModel
+{
+    IList<TLocalizedModel> Locales { get; set; }
+}
+
+public partial interface ILocalizedLocaleModel
+{
+    int LanguageId { get; set; }
+}
