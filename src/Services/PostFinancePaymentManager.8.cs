@@ -196,19 +196,17 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             var listeners = await _apiClient.GetWebhookListenersAsync(settings);
 
-            var transactionListenerId = await EnsureSubscribedToTransactionStateWebhook(
+            var transactionListenerId = await EnsureSubscribedToTransactionStateWebhook(listeners, unsignedEntities, settings,
                 PostFinanceCheckoutDefaults.TransactionEntityId,
                 webhookUrl,
                 PostFinanceCheckoutDefaults.WebhookListenerNameTransaction,
-                PostFinanceCheckoutDefaults.TransactionListenerStates,
-                listeners, unsignedEntities, settings);
+                PostFinanceCheckoutDefaults.TransactionListenerStates);
 
-            var refundListenerId = await EnsureSubscribedToTransactionStateWebhook(
+            var refundListenerId = await EnsureSubscribedToTransactionStateWebhook(listeners, unsignedEntities, settings,
                 PostFinanceCheckoutDefaults.RefundEntityId,
                 webhookUrl,
                 PostFinanceCheckoutDefaults.WebhookListenerNameRefund,
-                PostFinanceCheckoutDefaults.RefundListenerStates,
-                listeners, unsignedEntities, settings);
+                PostFinanceCheckoutDefaults.RefundListenerStates);
 
             return (webhookUrl.Id, transactionListenerId, refundListenerId, unsignedEntities);
         }

@@ -227,9 +227,8 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     private string BuildMerchantReference(PostFinanceCheckoutSettings settings, string orderNumber)
     {
         var description = string.IsNullOrWhiteSpace(settings.Description) ? "" : settings.Description;
-        const string token = "";
-        var reference = token.Length > 0 && description.Contains(token)
-            ? description.Replace(token, orderNumber ?? string.Empty)
+        var reference = "".Length > 0 && description.Contains("")
+            ? description.Replace("", orderNumber ?? string.Empty)
             : (description + "" + orderNumber).Trim();
 
         return PostFinanceAmountHelper.SanitizeAscii(reference, PostFinanceCheckoutDefaults.MerchantReferenceMaxLength);
@@ -319,7 +318,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             location += "/";
         }
 
-        return location + PostFinanceCheckoutDefaults.WebhookUrl.TrimStart('/') + "?"
+        return location + PostFinanceCheckoutDefaults.WebhookUrl + "?"
                + PostFinanceCheckoutDefaults.WebhookStoreParameter + "="
                + storeId.ToString(CultureInfo.InvariantCulture);
     }
@@ -395,6 +394,89 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         return (currentAmount, primaryAmount, currentCurrency, rate, language, primaryCurrency);
     }
 
+    private async Task<List<PostFinanceLineSource>> GetOrderLineSourcesAsync(Order order)
+    {
+        var sources = new List<PostFinanceLineSource>();
+        foreach (var orderItem in await _orderService.GetOrderItemsAsync(order.Id))
+        {
+            var product = await _productService.GetProductByIdAsync(orderItem.ProductId);
+
+            sources.Add(new PostFinanceLineSource()
+            {
+                UniqueId = "oi" + orderItem.Id,
+                Name = product != null
+                    ? await _localizationService.GetLocalizedAsync(product, x => x.Name, order.CustomerLanguageId)
+                    : orderItem.ProductId.ToString(),
+                Quantity = orderItem.Quantity,
+                AmountInclTax = orderItem.UnitPriceInclTax,
+                AmountExclTax = orderItem.UnitPriceExclTax,
+            });
+        }
+
+        if (order.OrderShippingInclTax > 0 || order.OrderShippingExclTax > 0)
+        {
+            sources.Add(new PostFinanceLineSource()
+            {
+                UniqueId = "shipping",
+                Name = order.ShippingMethod,
+                Quantity = 1,
+                AmountInclTax = order.OrderShippingInclTax,
+                AmountExclTax = order.OrderShippingExclTax,
+            });
+        }
+
+        var discountInclTax = order.OrderSubTotalDiscountInclTax + order.OrderDiscount;
+        var discountExclTax = order.OrderSubTotalDiscountExclTax + order.OrderDiscount;
+        if (discountInclTax > 0)
+        {
+            sources.Add(new PostFinanceLineSource()
+            {
+                UniqueId = "discount",
+                Name = "Discount",
+                Quantity = 1,
+                AmountInclTax = -discountInclTax,
+                AmountExclTax = -discountExclTax,
+            });
+        }
+
+        if (order.PaymentMethodAdditionalFeeInclTax > 0)
+        {
+            sources.Add(new PostFinanceLineSource()
+            {
+                UniqueId = "payment",
+                Name = "Payment Method Fee",
+                Quantity = 1,
+                AmountInclTax = order.PaymentMethodAdditionalFeeInclTax,
+                AmountExclTax = order.PaymentMethodAdditionalFeeExclTax,
+            });
+        }
+        else if (order.PaymentMethodAdditionalFeeInclTax < 0)
+        {
+            sources.Add(new PostFinanceLineSource()
+            {
+                UniqueId = "paymentdiscount",
+                Name = "Payment Method Discount",
+                Quantity = 1,
+                AmountInclTax = order.PaymentMethodAdditionalFeeInclTax,
+                AmountExclTax = order.PaymentMethodAdditionalFeeExclTax,
+            });
+        }
+
+        return sources;
+    }
+
+    private async Task<List<PostFinanceLineItemCreate>> BuildLineItemsFromOrderAsync(Order order, string currencyCode, decimal rate, decimal amount)
+    {
+        // Keep line totals aligned with the real order total.
+        var sources = await GetOrderLineSourcesAsync(order);
+        return PostFinanceLineItemBuilder.Build(
+            sources,
+            1,
+            amount,
+            currencyCode,
+            "PostFinance order item");
+    }
+
     private static List<PostFinanceLineItemCreate> BuildSingleOrderLine(Order order, decimal amount, string currencyCode)
     {
         return PostFinanceLineItemBuilder.BuildSingleLine("oC" + order.CustomOrderNumber, amount, currencyCode);
@@ -413,9 +495,136 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             storeId);
     }
 
+    /// <summary>
+    /// Build API addresses from nopCommerce address entity
+    /// </summary>
+    private async Task<PostFinanceAddressCreate> BuildApiAddressAsync(Address address)
+    {
+        var country = await _countryService.GetCountryByIdAsync(address.CountryId ?? 0);
+        var state = await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId ?? 0);
+
+        return new PostFinanceAddressCreate
+        {
+            City = NormalizeOptional(address.City),
+            Country = country?.TwoLetterIsoCode,
+            FamilyName = NormalizeOptional(address.LastName),
+            GivenName = NormalizeOptional(address.FirstName),
+            OrganizationName = NormalizeOptional(address.Company),
+            Postcode = NormalizeOptional(address.ZipPostalCode),
+            Street = NormalizeOptional(address.Address1),
+            PostalState = state?.Name
+        };
+    }
+
     private static string NormalizeOptional(string value)
     {
         return string.IsNullOrWhiteSpace(value) ? null : value;
+    }
+
+    /// <summary>
+    /// Build line sources from a shopping cart.
+    /// </summary>
+    private async Task<List<PostFinanceLineSource>> GetCartLineSourcesAsync(
+        IList<ShoppingCartItem> cart,
+        Customer customer,
+        int storeId,
+        int languageId)
+    {
+        var sources = new List<PostFinanceLineSource>();
+        foreach (var cartItem in cart)
+        {
+            var product = await _productService.GetProductByIdAsync(cartItem.ProductId);
+            if (product == null)
+            {
+                continue;
+            }
+
+            var unitPrice = await _shoppingCartService.GetUnitPriceAsync(cartItem);
+            var (unitPriceInclTax, _) = await _taxService.GetProductPriceAsync(product, unitPrice, true, customer);
+            var (unitPriceExclTax, _) = await _taxService.GetProductPriceAsync(product, unitPrice, false, customer);
+
+            sources.Add(new PostFinanceLineSource()
+            {
+                UniqueId = "oi" + cartItem.Id,
+                Name = await _localizationService.GetLocalizedAsync(product, x => x.Name, languageId),
+                Quantity = cartItem.Quantity,
+                AmountInclTax = unitPriceInclTax,
+                AmountExclTax = unitPriceExclTax,
+            });
+        }
+
+        var (shippingInclTax, _, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
+        var (_, shippingExclTax, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
+        if ((shippingInclTax ?? 0) > 0)
+        {
+            var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(
+                customer,
+                NopCustomerDefaults.SelectedShippingOptionAttribute,
+                storeId);
+
+            sources.Add(new PostFinanceLineSource()
+            {
+                UniqueId = "shipping",
+                Name = shippingOption?.Name ?? string.Empty,
+                Quantity = 1,
+                AmountInclTax = shippingInclTax ?? 0,
+                AmountExclTax = shippingExclTax ?? 0,
+            });
+        }
+
+        var paymentMethodSystemName = await _genericAttributeService.GetAttributeAsync<string>(
+            customer,
+            NopCustomerDefaults.SelectedPaymentMethodAttribute,
+            storeId);
+        if (!string.IsNullOrEmpty(paymentMethodSystemName))
+        {
+            var fee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, paymentMethodSystemName);
+            var (feeInclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(fee, true, customer);
+            var (feeExclTax, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(fee, false, customer);
+
+            if (feeInclTax > 0)
+            {
+                sources.Add(new PostFinanceLineSource()
+                {
+                    UniqueId = "payment",
+                    Name = "Payment Method Fee",
+                    Quantity = 1,
+                    AmountInclTax = feeInclTax,
+                    AmountExclTax = feeExclTax,
+                });
+            }
+            else if (feeInclTax < 0)
+            {
+                sources.Add(new PostFinanceLineSource()
+                {
+                    UniqueId = "paymentdiscount",
+                    Name = "Payment Method Discount",
+                    Quantity = 1,
+                    AmountInclTax = feeInclTax,
+                    AmountExclTax = feeExclTax,
+                });
+            }
+        }
+
+        return sources;
+    }
+
+    private async Task<List<PostFinanceLineItemCreate>> BuildLineItemsFromCartAsync(
+        IList<ShoppingCartItem> cart,
+        Customer customer,
+        int storeId,
+        int languageId,
+        string currencyCode,
+        decimal rate,
+        decimal amount)
+    {
+        var sources = await GetCartLineSourcesAsync(cart, customer, storeId, languageId);
+        return PostFinanceLineItemBuilder.Build(
+            sources,
+            1,
+            amount,
+            currencyCode,
+            "PostFinance cart item");
     }
 
     private static List<PostFinanceLineItemCreate> BuildSingleCartLine(string orderGuid, decimal amount, string currencyCode)
@@ -447,6 +656,33 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             EnvironmentSelectionStrategy = GetEnvironmentStrategy(settings),
             CustomersPresence = "VIRTUAL_PRESENT"
         };
+    }
+
+    /// <summary>
+    /// Create the transaction and persist linking metadata.
+    /// </summary>
+    private async Task<PostFinanceTransaction> CreateTransactionAsync(
+        PostFinanceTransactionCreate request,
+        PostFinanceCheckoutSettings settings,
+        Order order,
+        decimal amount,
+        string currencyCode)
+    {
+        // First attempt: full items + taxes. If PostFinance rejects optional fields, retry with a simpler order.
+        request.LineItems = await BuildLineItemsFromOrderAsync(order, currencyCode, 1, amount);
+
+        var created = await CreateTransactionAsync(
+            request,
+            settings,
+            order.CustomOrderNumber,
+            () => BuildSingleOrderLine(order, amount, currencyCode));
+
+        order.AuthorizationTransactionId = FormatInt64(created.Id);
+
+        await _orderService.UpdateOrderAsync(order);
+
+        await LogDebugAsync($"CreateTransaction success. OrderId={order.Id}, TransactionId={created.Id}, State={created.State}, SuccessUrl={request.SuccessUrl}, FailedUrl={request.FailedUrl}");
+        return created;
     }
 
     /// <summary>
