@@ -215,7 +215,7 @@ public class PostFinanceCheckoutProcessor : BasePlugin, IPaymentMethod
 
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Admin/PostFinanceCheckoutPayment/Configure";
+        return $"{_webHelper.GetStoreLocation()}Admin/PostFinanceCheckoutSettings/Configure";
     }
 
     public Type GetPublicViewComponent()

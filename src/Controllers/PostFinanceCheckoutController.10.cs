@@ -17,24 +17,24 @@ public partial class PostFinanceCheckoutController : BasePaymentController
     {
         var currentStore = await _storeContext.GetCurrentStoreAsync();
 
-        var retryUrl = differentCustomer ? null : GetRetryUrl();
+        var retryUrl = differentCustomer ? null : GetCheckoutUrl();
         var retryLinkText = await GetRetryLinkTextAsync();
-        var continueUrl = differentCustomer ? null : GetContinueUrl();
+        var continueUrl = differentCustomer ? null : GetCartUrl();
         var continueLinkText = await GetContinueLinkTextAsync();
 
-        var pendingCheckout = await _orderService.GetPendingCheckoutAsync(customer, currentStore.Id);
+        var pendingCheckout = await _paymentManager.GetPendingCheckoutAsync(customer, currentStore.Id);
 
         if (pendingCheckout == null || orderGuid != pendingCheckout.OrderGuid)
         {
-            var existingOrder = await _nopOrderService.GetOrderByGuidAsync(orderGuid);
+            var existingOrder = await _orderService.GetOrderByGuidAsync(orderGuid);
             if (existingOrder != null && !existingOrder.Deleted)
                 return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { customerGuid = customer.CustomerGuid, orderGuid });
 
-            if (_isDebug)
-                await LogDebugAsync($"[Return] orderGuid={orderGuid}, customerId={customer.Id}, PostFinancePendingCheckout.OrderGuid={pendingCheckout?.OrderGuid}. No pending checkout or order found.");
+            if (_showDebugInfo)
+                await LogAsync($"[Return] orderGuid={orderGuid}, customerId={customer.Id}, PostFinancePendingCheckout.OrderGuid={pendingCheckout?.OrderGuid}. No pending checkout or order found.");
 
             var warningNoPaid = await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.WarningNoPaid");
-            return await ReturnErrorAsync(String.Format(warningNoPaid, orderGuid), GetContinueUrl(), continueLinkText);
+            return await ReturnErrorAsync(String.Format(warningNoPaid, orderGuid), GetCartUrl(), continueLinkText);
         }
 
         // get needed objects
@@ -46,16 +46,16 @@ public partial class PostFinanceCheckoutController : BasePaymentController
             {
                 for (var attempt = 0; attempt < PostFinanceCheckoutDefaults.ReturnStatusRetries; attempt++)
                 {
-                    transaction = await _orderService.GetTransactionAsync(pendingCheckout.TransactionId, currentStore.Id);
-                    state = _orderService.ResolveState(transaction);
+                    transaction = await _paymentManager.GetTransactionAsync(pendingCheckout.TransactionId, currentStore.Id);
+                    state = _paymentManager.ResolveState(transaction);
                     // retry only on transient states (PostFinance may report intermediate state during flow)
-                    if (transaction == null || state != PostFinanceTransactionState.Pending)
+                    if (transaction == null || state != PostFinanceTransactionState.Open)
                         break;
                     if (attempt < PostFinanceCheckoutDefaults.ReturnStatusRetries - 1)
                         await Task.Delay(PostFinanceCheckoutDefaults.ReturnStatusDelayMs);
                 }
 
-                if (transaction != null && !TransactionMatches(transaction, orderGuid))
+                if (transaction != null && !IsCreateModeTransaction(transaction, orderGuid))
                 {
                     await _logger.ErrorAsync($"[Bug3] Transaction {transaction.Id} orderGuid mismatch: {PostFinanceCheckoutDefaults.MetadataOrderGuid}='{transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataOrderGuid)}', {PostFinanceCheckoutDefaults.MetadataCreateOrderMode}='{transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode)}', expected {orderGuid}.");
 
@@ -64,7 +64,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                 }
             }
 
-            if (!IsSuccessState(state))
+            if (!IsPaidState(state))
             {
                 // try the previous attempts
                 foreach (var (previousId, _, _, _) in pendingCheckout.ParsePreviousAttempts())
@@ -72,7 +72,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                     PostFinanceTransaction? previousTransaction;
                     try
                     {
-                        previousTransaction = await _orderService.GetTransactionAsync(previousId, currentStore.Id);
+                        previousTransaction = await _paymentManager.GetTransactionAsync(previousId, currentStore.Id);
                     }
                     catch (PostFinanceException previousException)
                     {
@@ -80,8 +80,8 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                         continue;
                     }
 
-                    var previousState = _orderService.ResolveState(previousTransaction);
-                    if (IsSuccessState(previousState) && TransactionMatches(previousTransaction, orderGuid))
+                    var previousState = _paymentManager.ResolveState(previousTransaction);
+                    if (IsPaidState(previousState) && IsCreateModeTransaction(previousTransaction, orderGuid))
                     {
                         transaction = previousTransaction;
                         state = previousState;
@@ -104,28 +104,28 @@ public partial class PostFinanceCheckoutController : BasePaymentController
             return await ReturnErrorAsync(errorAuthorizing, retryUrl, retryLinkText);
         }
 
-        if (_isDebug)
-            await LogDebugAsync($"[Return] orderGuid={orderGuid}, customer={customer.Id}, transactionId={transaction.Id}, state={transaction.State}, resolvedState={state}, pendingCheckout.TransactionId={pendingCheckout.TransactionId}");
+        if (_showDebugInfo)
+            await LogAsync($"[Return] orderGuid={orderGuid}, customer={customer.Id}, transactionId={transaction.Id}, state={transaction.State}, resolvedState={state}, pendingCheckout.TransactionId={pendingCheckout.TransactionId}");
 
-        if (!IsSuccessState(state))
+        if (!IsPaidState(state))
         {
-            if (state == PostFinanceTransactionState.Pending || state == PostFinanceTransactionState.Unknown)
+            if (state == PostFinanceTransactionState.Open || state == PostFinanceTransactionState.Unknown)
             {
                 // PSP says transaction is still processing / transient state: we keep pending checkout alive.
                 var messagePending = await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.Message.Pending");
                 return await ReturnErrorAsync(messagePending, continueUrl, continueLinkText);
             }
 
-            await UnregisterCheckoutAsync(customer, currentStore.Id, orderGuid, transaction.Id);
+            await CancelPendingCheckoutAsync(orderGuid, customer, currentStore.Id, transaction.Id);
 
-            var errorMessage = await GetErrorMessageAsync(state, transaction);
+            var errorMessage = await GetFailureTextAsync(state, transaction);
             return await ReturnErrorAsync(errorMessage, retryUrl, retryLinkText);
         }
 
         PostFinanceCreateOrderResult createResult;
         try
         {
-            createResult = await _orderService.CreateOrderForPaidTransactionAsync(customer, currentStore, orderGuid, transaction, false, differentCustomer);
+            createResult = await _paymentManager.CreateOrderAsync(currentStore, transaction, fromWebhook: false, differentCustomer, orderGuid, customer);
         }
         catch (Exception createException)
         {
@@ -134,7 +134,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
             var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.ErrorPayment"), createException.Message);
             var headers = await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.Header");
 
-            return await ReturnErrorsAsync(new[] { errorMessage, headers }, continueUrl, continueLinkText);
+            return await ErrorMessage2Async(continueUrl, continueLinkText, new[] { errorMessage, headers });
         }
 
         switch (createResult.Status)
@@ -148,7 +148,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 
                 try
                 {
-                    await _orderService.CheckTransactionAsync(transaction, order);
+                    await _paymentManager.CheckTransactionAsync(transaction, order);
                 }
                 catch (Exception checkException)
                 {
@@ -161,7 +161,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                     return await ReturnErrorAsync(string.Format(message, order.CustomOrderNumber), null, null);
                 }
 
-                return RedirectToRoute("CheckoutOrderCompleted", new { orderId = order.Id });
+                return RedirectToRoute("CheckoutCompleted", new { orderId = order.Id });
             }
 
             case PostFinanceCreateOrderStatus.Reversed:
@@ -175,21 +175,21 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                 PostFinanceTransaction? currentTransaction = null;
                 try
                 {
-                    currentTransaction = await _orderService.GetTransactionAsync(transaction.Id, currentStore.Id);
+                    currentTransaction = await _paymentManager.GetTransactionAsync(transaction.Id, currentStore.Id);
                 }
                 catch (PostFinanceException reloadException)
                 {
                     await _logger.WarningAsync($"Could not reload PostFinance transaction {transaction.Id} for order {orderGuid}: {reloadException.Message}", reloadException);
                 }
 
-                var currentState = _orderService.ResolveState(currentTransaction);
-                if (currentTransaction == null || currentState == PostFinanceTransactionState.Pending || currentState == PostFinanceTransactionState.Unknown)
+                var currentState = _paymentManager.ResolveState(currentTransaction);
+                if (currentTransaction == null || currentState == PostFinanceTransactionState.Open || currentState == PostFinanceTransactionState.Unknown)
                 {
                     var messagePending = await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.Message.Pending");
                     return await ReturnErrorAsync(messagePending, continueUrl, continueLinkText);
                 }
 
-                var message = await GetErrorMessageAsync(currentState, currentTransaction);
+                var message = await GetFailureTextAsync(currentState, currentTransaction);
                 return await ReturnErrorAsync(message, retryUrl, retryLinkText);
             }
 
@@ -205,7 +205,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                 var headers = await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.Header");
                 messages.Add(headers);
 
-                return await ReturnErrorsAsync(messages, continueUrl, continueLinkText);
+                return await ErrorMessage2Async(continueUrl, continueLinkText, messages);
             }
         }
     }

@@ -31,7 +31,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
     /// </summary>
     public async Task<IActionResult> RedirectHandler(int orderId)
     {
-        if (!await IsPaymentMethodActiveAsync()) throw new NopException("PostFinance Checkout module cannot be loaded");
+        if (!await IsPluginActiveAsync()) throw new NopException("PostFinance Checkout module cannot be loaded");
         var customer = await _workContext.GetCurrentCustomerAsync();
         var store = await _storeContext.GetCurrentStoreAsync();
         var order = await _orderService.GetOrderByIdAsync(orderId);
@@ -44,23 +44,21 @@ public partial class PostFinanceCheckoutController : BasePaymentController
             return RedirectToRoute("OrderDetails", new { orderId = order.Id });
         }
 
-        if (_detailedDebugEnabled)
+        if (_showDebugInfo)
         {
-            await LogDebugAsync(
+            await LogAsync(
                 $"RedirectHandler: orderId={order.Id}, status={order.PaymentStatus}, transactionId={order.AuthorizationTransactionId}");
         }
 
         if (order.PaymentStatus != PaymentStatus.Pending)
         {
             var message = string.Format(await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.PaymentNotPossible"), order.CustomOrderNumber, order.PaymentStatus);
-            var orderTotalStr = FormateOrderTotal(order.Id);
-            var currency = await GetCurrencyCodeAsync();
-            return await DisplayErrorViewAsync(message, orderTotalStr, currency);
+            return await RenderErrorAsync(message, null, GetCartUrl());
         }
 
         // An earlier redirect already finished: the order was created after the payment.
         // Issuing a new payment page would charge a new transaction under the same order.
-        if (await _postFinancePaymentManager.IsOrderCreatedAfterPaymentAsync(order))
+        if (await _paymentManager.IsOrderCreatedAfterPaymentAsync(order))
         {
             return await RedirectToOrderConfirmationAsync(order, null);
         }
@@ -70,23 +68,23 @@ public partial class PostFinanceCheckoutController : BasePaymentController
             var activeTransactionId = ParseTransactionId(order.AuthorizationTransactionId);
             if (activeTransactionId > 0)
             {
-                var existing = await _postFinancePaymentManager.GetTransactionAsync(activeTransactionId, order.StoreId);
-                if (HasAuthorizedState(existing)) return await RedirectToOrderConfirmationAsync(order, existing);
+                var existing = await _paymentManager.GetTransactionAsync(activeTransactionId, order.StoreId);
+                if (IsPaidState(_paymentManager.ResolveState(existing))) return await RedirectToOrderConfirmationAsync(order, existing);
                 if (existing != null)
                 {
                     // The order is reconciled here in either case: while the transaction is still
                     // active and once the validity window has passed.
-                    await _postFinancePaymentManager.CheckTransactionAsync(existing, order);
-                    var activeState = _postFinancePaymentManager.ResolveState(existing);
+                    await _paymentManager.CheckTransactionAsync(existing, order);
+                    var activeState = _paymentManager.ResolveState(existing);
                     if (IsPaidState(activeState))
                         return RedirectToRoute("CheckoutCompleted", new { orderId = order.Id });
-                    if (activeState == PostFinanceTransactionState.Pending || activeState == PostFinanceTransactionState.Unknown)
+                    if (activeState == PostFinanceTransactionState.Open || activeState == PostFinanceTransactionState.Unknown)
                     {
-                        if (!_postFinancePaymentManager.IsTimedOut(existing))
+                        if (!_paymentManager.IsTimedOut(existing))
                         {
-                            if (_detailedDebugEnabled)
+                            if (_showDebugInfo)
                             {
-                                await LogDebugAsync(
+                                await LogAsync(
                                     $"RedirectHandler: orderId={order.Id}, pending transactionId={existing.Id}, state={existing.State}, redirecting.");
                             }
                             return await RedirectToHostedPageAsync(existing, order);
@@ -96,21 +94,21 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                 }
 
                 // A previous attempt for the order may already be paid or still pending.
-                var previous = await _postFinancePaymentManager.FindActivePreviousAttemptAsync(order, true);
-                if (HasAuthorizedState(previous)) return await RedirectToOrderConfirmationAsync(order, previous);
+                var previous = await _paymentManager.FindActivePreviousAttemptAsync(order, true);
+                if (IsPaidState(_paymentManager.ResolveState(previous))) return await RedirectToOrderConfirmationAsync(order, previous);
                 if (previous != null)
                 {
-                    var previousState = _postFinancePaymentManager.ResolveState(previous);
+                    var previousState = _paymentManager.ResolveState(previous);
                     if (IsPaidState(previousState))
                     {
-                        await _postFinancePaymentManager.CheckTransactionAsync(previous, order);
+                        await _paymentManager.CheckTransactionAsync(previous, order);
                         return RedirectToRoute("CheckoutCompleted", new { orderId = order.Id });
                     }
-                    if (previousState == PostFinanceTransactionState.Pending && !_postFinancePaymentManager.IsTimedOut(previous))
+                    if (previousState == PostFinanceTransactionState.Open && !_paymentManager.IsTimedOut(previous))
                     {
-                        if (_detailedDebugEnabled)
+                        if (_showDebugInfo)
                         {
-                            await LogDebugAsync(
+                            await LogAsync(
                                 $"RedirectHandler: orderId={order.Id}, previous pending attempt transactionId={previous.Id}, redirecting.");
                         }
                         return await RedirectToHostedPageAsync(previous, order);
@@ -120,38 +118,36 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 
             var customerGuid = customer.CustomerGuid;
             var returnUrl = GetReturnUrl(customerGuid, order.OrderGuid);
-            var failureUrl = GetFailureUrl(customerGuid, order.OrderGuid);
+            var failureUrl = GetCancelUrl(customerGuid, order.OrderGuid);
 
-            var transaction = await _postFinancePaymentManager.CreateTransactionForOrderAsync(
+            var transaction = await _paymentManager.CreateTransactionForOrderAsync(
                 order,
                 customer,
                 store,
                 returnUrl,
                 failureUrl);
 
-            var settings = await _postFinancePaymentManager.LoadSettingsAsync(order.StoreId);
+            var settings = await _paymentManager.LoadSettingsAsync(order.StoreId);
             try
             {
                 var integration = settings.IntegrationMode == IntegrationMode.Lightbox
                     ? PostFinanceCheckoutDefaults.LightboxIntegrationMode
                     : PostFinanceCheckoutDefaults.PaymentPageIntegrationMode;
-                var methods = await _postFinancePaymentManager.GetTransactionPaymentMethodsAsync(
+                var methods = await _paymentManager.GetTransactionPaymentMethodsAsync(
                     transaction.Id, integration, order.StoreId);
                 if (methods != null && !methods.Any())
                 {
-                    await _postFinancePaymentManager.SaveOrderNoteAsync(order,
+                    await _paymentManager.SaveOrderNoteAsync(order,
                         $"PostFinance checkout transaction has no possible payment method: transactionId={transaction.Id}, transaction={transaction}, integration={integration}.",
-                        displayToCustomer: true, addToHistory: false);
+                        displayToCustomer: true);
 
                     var message = await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.NoPaymentPossible");
-                    var orderTotalStr = FormateOrderTotal(order.Id);
-                    var currency = await GetCurrencyCodeAsync();
-                    return await DisplayErrorViewAsync(message, orderTotalStr, currency);
+                    return await RenderErrorAsync(message, null, GetCartUrl());
                 }
             }
             catch (PostFinanceException pfe)
             {
-                await LogDebugAsync(
+                await LogAsync(
                     $"RedirectHandler: orderId={order.Id}, could not check possible payment methods for transactionId={transaction.Id}, message={pfe.Message}");
             }
 
@@ -160,23 +156,18 @@ public partial class PostFinanceCheckoutController : BasePaymentController
         catch (PostFinanceException exc)
         {
             await _logger.ErrorAsync($"Error while processing order #{order.Id}: {exc.Message}", exc);
-            await _postFinancePaymentManager.SaveOrderNoteAsync(order, "Error: " + exc.Message,
-                displayToCustomer: false,
-                addToHistory: false);
+            await _paymentManager.SaveOrderNoteAsync(order, "Error: " + exc.Message,
+                displayToCustomer: false);
 
             var message = string.Format(await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.TransactionFailed"), exc.Message);
-            var orderTotalStr = FormateOrderTotal(order.Id);
-            var currency = await GetCurrencyCodeAsync();
-            return await DisplayErrorViewAsync(message, orderTotalStr, currency);
+            return await RenderErrorAsync(message, null, GetCartUrl());
         }
         catch (Exception exc)
         {
             await _logger.ErrorAsync($"Error while processing order #{order.Id}: {exc.Message}", exc);
 
             var message = string.Format(await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.TransactionError"), exc.Message);
-            var orderTotalStr = FormateOrderTotal(order.Id);
-            var currency = await GetCurrencyCodeAsync();
-            return await DisplayErrorViewAsync(message, orderTotalStr, currency);
+            return await RenderErrorAsync(message, null, GetCartUrl());
         }
     }
 }

@@ -28,9 +28,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
-            var settings = await _settingsService.LoadSettingsAsync(store.Id);
-            var backToCheckout = BuildBackUrl();
-            var backToCheckoutText = await GetBackTextAsync();
+            var settings = await _paymentManager.LoadSettingsAsync(store.Id);
+            var backToCheckout = GetCheckoutUrl();
+            var backToCheckoutText = await GetBackToCheckoutTextAsync();
             if (settings.CreateOrderMode != CreateOrderMode.AfterPayment)
             {
                 return RedirectToCheckout(GetCartUrl());
@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                     return RedirectToCheckout(GetCartUrl());
                 }
 
-                if (!_settingsService.HasCredentials(settings))
+                if (!_paymentManager.HasCredentials(settings))
                 {
                     var error = await _localizationService.GetResourceAsync("MelveVo.Plugin.Payments.PostFinanceCheckout.NotConfigured");
                     return await RedirectToStartAsync(error);
@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                     return await RedirectToStartAsync(error);
                 }
 
-                var cartErrors = await _settingsService.ValidateCartForPaymentAsync(cart, customer, store);
+                var cartErrors = await _paymentManager.ValidateCartForPaymentAsync(cart, customer, store);
                 if (cartErrors.Any())
                 {
                     if (isAjax)
@@ -74,19 +74,19 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                         return ErrorJson(string.Join("; ", cartErrors));
                     }
 
-                    return await RenderPageAsync(cartErrors, backToCheckout, backToCheckoutText);
+                    return await ErrorMessage2Async(backToCheckout, backToCheckoutText, cartErrors);
                 }
 
                 try
                 {
-                    var pending = await _settingsService.GetPendingCheckoutAsync(customer, store.Id);
+                    var pending = await _paymentManager.GetPendingCheckoutAsync(customer, store.Id);
                     if (pending != null)
                     {
                         if (pending.StoreId != store.Id ||
                             pending.SpaceId != settings.SpaceId ||
                             pending.CreatedOnUtc < DateTime.UtcNow.AddDays(-PostFinanceCheckoutDefaults.PendingCheckoutMaxAgeDays))
                         {
-                            if (_enableDiagnostics)
+                            if (_showDebugInfo)
                             {
                                 await LogAsync($"Discarding pending checkout for customer {customer.Id}: candidate {pending.OrderGuid}, store {pending.StoreId}, space {pending.SpaceId}, created {pending.CreatedOnUtc:u}.");
                             }
@@ -102,17 +102,17 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                             var pendingOrder = await _orderService.GetOrderByGuidAsync(pending.OrderGuid);
                             if (pendingOrder != null)
                             {
-                                if (_enableDiagnostics)
+                                if (_showDebugInfo)
                                 {
                                     await LogAsync($"Discarding pending checkout for customer {customer.Id}: order {pendingOrder.Id} already exists for order GUID {pending.OrderGuid}.");
                                 }
 
-                                await _settingsService.ClearPendingCheckoutAsync(customer, store.Id);
+                                await _paymentManager.ClearPendingCheckoutAsync(customer, store.Id);
                                 pending = null;
                             }
                             else
                             {
-                                var current = await _settingsService.GetPendingCheckoutAsync(customer, store.Id);
+                                var current = await _paymentManager.GetPendingCheckoutAsync(customer, store.Id);
                                 pending = current != null && current.OrderGuid == pending.OrderGuid ? current : null;
                             }
                         }
@@ -122,30 +122,30 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 
                         if (pending != null && pending.TransactionId > 0)
                         {
-                            var existing = await _settingsService.GetTransactionAsync(pending.TransactionId, store.Id);
-                            var existingState = _settingsService.ResolveState(existing);
-                            if (ShouldRedirectToCompletion(existingState) && TransactionMatchesPending(existing, pending.OrderGuid))
+                            var existing = await _paymentManager.GetTransactionAsync(pending.TransactionId, store.Id);
+                            var existingState = _paymentManager.ResolveState(existing);
+                            if (IsPaidState(existingState) && IsCreateModeTransaction(existing, pending.OrderGuid))
                             {
-                                if (_enableDiagnostics)
+                                if (_showDebugInfo)
                                 {
                                     await LogAsync($"Customer {customer.Id}: existing PostFinance transaction {existing.Id} is completing for order GUID {pending.OrderGuid}, state {existing.State}.");
                                 }
 
-                                return RedirectToCheckout(GetCompletionPath(customer.CustomerGuid, pending.OrderGuid));
+                                return RedirectToCheckout(GetReturnUrl(customer.CustomerGuid, pending.OrderGuid));
                             }
 
                             if (existing != null &&
-                                existingState == PostFinanceTransactionState.Pending &&
-                                !_settingsService.IsTimedOut(existing) &&
+                                existingState == PostFinanceTransactionState.Open &&
+                                !_paymentManager.IsTimedOut(existing) &&
                                 pending.IntegrationMode == (int)settings.IntegrationMode)
                             {
-                                var (orderTotalAmount, amount, amountCurrency, _, language, _) = await _settingsService.GetCartAmountAsync(
+                                var (orderTotalAmount, amount, amountCurrency, _, language, _) = await _paymentManager.GetPaymentTransactionCurrencyAsync(
                                     cart,
                                     customer,
                                     store,
                                     settings.SupportMultiCurrency);
 
-                                var fingerprint = await _settingsService.ComputeCartFingerprintAsync(
+                                var fingerprint = await _paymentManager.ComputeCartFingerprintAsync(
                                     cart,
                                     customer,
                                     store.Id,
@@ -168,23 +168,23 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                         if (transaction == null)
                         {
                             var stableOrderGuid = pending?.OrderGuid ?? Guid.NewGuid();
-                            (transaction, pending) = await _settingsService.CreateTransactionForCartAsync(
+                            (transaction, pending) = await _paymentManager.CreateTransactionForCartAsync(
                                 cart,
                                 customer,
                                 store,
                                 stableOrderGuid,
-                                GetCompletionPath(customer.CustomerGuid, stableOrderGuid),
-                                GetFailedPath(customer.CustomerGuid, stableOrderGuid),
+                                GetReturnUrl(customer.CustomerGuid, stableOrderGuid),
+                                GetCancelUrl(customer.CustomerGuid, stableOrderGuid),
                                 _webHelper.GetCurrentIpAddress(),
                                 pending);
-                            await _settingsService.SavePendingCheckoutAsync(customer, store.Id, pending);
+                            await _paymentManager.SavePendingCheckoutAsync(customer, store.Id, pending);
 
                             try
                             {
                                 var integrationMode = settings.IntegrationMode == IntegrationMode.Lightbox
                                     ? PostFinanceCheckoutDefaults.LightboxIntegrationMode
                                     : PostFinanceCheckoutDefaults.PaymentPageIntegrationMode;
-                                var availableMethods = await _settingsService.GetTransactionPaymentMethodsAsync(transaction.Id, integrationMode, store.Id);
+                                var availableMethods = await _paymentManager.GetTransactionPaymentMethodsAsync(transaction.Id, integrationMode, store.Id);
                                 if (availableMethods is not null && !availableMethods.Any())
                                 {
                                     await _logger.WarningAsync(
@@ -203,21 +203,21 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                         {
                             pending.CustomerIp = _webHelper.GetCurrentIpAddress();
                             pending.UpdatedOnUtc = DateTime.UtcNow;
-                            await _settingsService.SavePendingCheckoutAsync(customer, store.Id, pending);
+                            await _paymentManager.SavePendingCheckoutAsync(customer, store.Id, pending);
                         }
 
-                        if (_enableDiagnostics)
+                        if (_showDebugInfo)
                         {
                             await LogAsync($"Using PostFinance transaction for customer {customer.Id}, order GUID {pending.OrderGuid}, transaction {transaction.Id}, reused {reused}, cart amount {PostFinanceAmountHelper.Format(pending.Amount, pending.Currency)}, integration {settings.IntegrationMode}, attempts {pending.PreviousAttempts}");
                         }
 
                         if (settings.IntegrationMode == IntegrationMode.Lightbox)
                         {
-                            return RedirectToCheckout(GetLightboxPath(pending.OrderGuid));
+                            return RedirectToCheckout(GetLightboxUrl(pending.OrderGuid));
                         }
 
-                        var redirectUrl = await _settingsService.GetPaymentPageUrlAsync(transaction.Id, store.Id);
-                        if (!IsSafePaymentPageUrl(redirectUrl))
+                        var redirectUrl = await _paymentManager.GetPaymentPageUrlAsync(transaction.Id, store.Id);
+                        if (!IsHttpsUrl(redirectUrl))
                         {
                             await _logger.ErrorAsync(
                                 $"PostFinance returned an unsafe payment page URL for transaction {transaction.Id}, order GUID {pending.OrderGuid}.");

@@ -32,7 +32,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
-            var backToCheckout = GetBackToCheckoutUrl();
+            var backToCheckout = GetCheckoutUrl();
             var backToCheckoutText = await GetBackToCheckoutTextAsync();
 
             var pending = await _paymentManager.GetPendingCheckoutAsync(customer, store.Id);
@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                     return RedirectToRoute("OrderDetails", new { orderId = order.Id });
 
                 var notFoundMessage = await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.Lightbox.PageNotFound");
-                return await BuildInvalidPageResultAsync(notFoundMessage, backToCheckout, backToCheckoutText);
+                return await ReturnErrorAsync(notFoundMessage, backToCheckout, backToCheckoutText);
             }
 
             try
@@ -54,35 +54,35 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 if (transaction == null)
                 {
                     var notFoundMessage = await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.Lightbox.PageNotFound");
-                    return await BuildInvalidPageResultAsync(notFoundMessage, backToCheckout, backToCheckoutText);
+                    return await ReturnErrorAsync(notFoundMessage, backToCheckout, backToCheckoutText);
                 }
 
-                if (IsPaid(state))
+                if (IsPaidState(state))
                 {
                     return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute,
                         new { customerGuid = customer.CustomerGuid, orderGuid = orderGuid });
                 }
 
-                if (state != PostFinanceTransactionState.Pending || _paymentManager.IsTimedOut(transaction))
+                if (state != PostFinanceTransactionState.Open || _paymentManager.IsTimedOut(transaction))
                 {
                     string message;
-                    if (state == PostFinanceTransactionState.Pending || state == PostFinanceTransactionState.Unknown)
+                    if (state == PostFinanceTransactionState.Open || state == PostFinanceTransactionState.Unknown)
                         message = await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.Lightbox.PageNotFound");
                     else
-                        message = await ResolveStatusMessageAsync(state, transaction);
+                        message = await GetFailureTextAsync(state, transaction);
 
-                    return await BuildInvalidPageResultAsync(message, backToCheckout, backToCheckoutText);
+                    return await ReturnErrorAsync(message, backToCheckout, backToCheckoutText);
                 }
 
-                var (javaScriptUrl, paymentPageUrl) = await GetTransactionUrlsAsync(
+                var (javaScriptUrl, paymentPageUrl) = await GetCheckoutUrlsAsync(
                     transaction.Id, store.Id,
-                    $"{PostFinanceCheckoutDefaults.OrderDetailsUrl}{orderGuid}");
+                    pending.MerchantReference);
 
-                if (IsLightboxUrlValid(javaScriptUrl))
+                if (IsHttpsUrl(javaScriptUrl))
                 {
-                    if (_paymentDebug)
+                    if (_showDebugInfo)
                     {
-                        await LogDebugAsync($"Showing Lightbox page for customer id {customer.Id} order {orderGuid} " +
+                        await LogAsync($"Showing Lightbox page for customer id {customer.Id} order {orderGuid} " +
                             $"transaction {transaction.Id}, JavaScriptUrl = {javaScriptUrl}");
                     }
 
@@ -108,19 +108,19 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 await _logger.ErrorAsync($"PostFinance: Lightbox resolution failed for transaction {transaction.Id}, " +
                     $"order {orderGuid}, no JavaScriptUrl or PaymentPageUrl.");
                 var processingError = await _localizationService.GetResourceAsync("Errors.ProcessingError");
-                return await BuildInvalidPageResultAsync(string.Format(processingError, "no URL returned"), backToCheckout, backToCheckoutText);
+                return await ReturnErrorAsync(string.Format(processingError, "no URL returned"), backToCheckout, backToCheckoutText);
             }
             catch (PostFinanceException ex)
             {
                 await _logger.ErrorAsync($"PostFinance: Error entering Lightbox page for order {orderGuid}, error: {ex.Message}", ex);
                 var processingError = await _localizationService.GetResourceAsync("Errors.ProcessingError");
-                return await BuildInvalidPageResultAsync(string.Format(processingError, ex.Message), backToCheckout, backToCheckoutText);
+                return await ReturnErrorAsync(string.Format(processingError, ex.Message), backToCheckout, backToCheckoutText);
             }
             catch (Exception ex)
             {
                 await _logger.ErrorAsync($"PostFinance: Error entering Lightbox page for order {orderGuid}, error: {ex.Message}", ex);
                 var error = await _localizationService.GetResourceAsync("Plugins.Payments.PostFinanceCheckout.Payment.Fail");
-                return await BuildInvalidPageResultAsync(string.Format(error, ex.Message), backToCheckout, backToCheckoutText);
+                return await ReturnErrorAsync(string.Format(error, ex.Message), backToCheckout, backToCheckoutText);
             }
         }
 

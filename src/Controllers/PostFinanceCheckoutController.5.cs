@@ -25,25 +25,25 @@ public partial class PostFinanceCheckoutController : BasePaymentController
     public async Task<IActionResult> ReturnHandler(Guid customerGuid, Guid orderGuid)
     {
         //payment plugin isn't chosen as a payment method
-        if (!await IsConfiguredAsPaymentMethodAsync())
-            throw new NopException(await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.PaymentMethodDisabled"));
+        if (!await IsPluginActiveAsync())
+            throw new NopException(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.PaymentMethodDisabled"));
 
-        var (customer, differentCustomer) = await GetCustomerAsync(customerGuid);
+        var (customer, differentCustomer) = await GetTransactionCustomerAsync(customerGuid);
 
         //unknown customer
         if (customer == null)
             return await RenderErrorAsync(
-                string.Format(await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.UnknownCustomer"), customerGuid));
+                string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.UnknownCustomer"), customerGuid));
 
-        if (bfz)
-            await LogDebugAsync($"ReturnHandler: customer guid - {customerGuid}, order guid - {orderGuid}, hijacked - {differentCustomer}");
+        if (_showDebugInfo)
+            await LogAsync($"ReturnHandler: customer guid - {customerGuid}, order guid - {orderGuid}, hijacked - {differentCustomer}");
 
         //get order by identifier
-        var order = await bfm.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
 
         //order not found
         if (order is null || order.Deleted)
-            return await RenderOrderNotFoundAsync(customer, differentCustomer, orderGuid);
+            return await HandleReturnAsync(differentCustomer, customer, orderGuid);
 
         //order doesn't belong to the customer
         if (order.CustomerId != customer.Id)
@@ -56,9 +56,9 @@ public partial class PostFinanceCheckoutController : BasePaymentController
         var transactionId = ParseTransactionId(order.AuthorizationTransactionId);
         if (transactionId <= 0)
         {
-            var missingTransactionMessage = await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.TransactionNotFound");
-            var missingRetryUrl = differentCustomer ? null : ResolveRetryUrl(order.Id);
-            var missingProgressUrl = await GetPaymentProgressUrlAsync();
+            var missingTransactionMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.TransactionNotFound");
+            var missingRetryUrl = differentCustomer ? null : GetTransactionRedirectUrl(order.Id);
+            var missingProgressUrl = GetCartUrl();
             return await RenderErrorAsync(missingTransactionMessage, missingRetryUrl, missingProgressUrl);
         }
 
@@ -70,76 +70,76 @@ public partial class PostFinanceCheckoutController : BasePaymentController
             //allow the gateway a short window to report the final state
             for (var attempt = 0; attempt < PostFinanceCheckoutDefaults.ReturnStatusRetries; attempt++)
             {
-                transaction = await bfk.GetTransactionAsync(transactionId, order.StoreId);
-                state = bfk.ResolveState(transaction);
+                transaction = await _paymentManager.GetTransactionAsync(transactionId, order.StoreId);
+                state = _paymentManager.ResolveState(transaction);
 
-                if (transaction is null || state != PostFinanceTransactionState.Pending)
+                if (transaction is null || state != PostFinanceTransactionState.Open)
                     break;
 
                 if (attempt < PostFinanceCheckoutDefaults.ReturnStatusRetries - 1)
                     await Task.Delay(PostFinanceCheckoutDefaults.ReturnStatusDelayMs);
             }
 
-            if (!IsTerminalState(state))
+            if (!IsPaidState(state))
             {
                 //look for an active previous payment attempt
-                var previousAttempt = await bfk.FindActivePreviousAttemptAsync(order, false);
+                var previousAttempt = await _paymentManager.FindActivePreviousAttemptAsync(order, false);
                 if (previousAttempt != null)
                 {
                     transaction = previousAttempt;
-                    state = bfk.ResolveState(previousAttempt);
+                    state = _paymentManager.ResolveState(previousAttempt);
                 }
             }
 
             //transaction not available locally or via API
             if (transaction is null)
             {
-                var missingTransactionMessage = await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.TransactionNotFound");
-                var missingRetryUrl = differentCustomer ? null : ResolveRetryUrl(order.Id);
-                var missingProgressUrl = await GetPaymentProgressUrlAsync();
+                var missingTransactionMessage = await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.TransactionNotFound");
+                var missingRetryUrl = differentCustomer ? null : GetTransactionRedirectUrl(order.Id);
+                var missingProgressUrl = GetCartUrl();
                 return await RenderErrorAsync(missingTransactionMessage, missingRetryUrl, missingProgressUrl);
             }
 
-            if (bfz)
-                await LogDebugAsync($"ReturnHandler: order Id - {order.Id}, transaction Id - {transaction.Id}, transaction state - {transaction.State}, resolved state - {state}");
+            if (_showDebugInfo)
+                await LogAsync($"ReturnHandler: order Id - {order.Id}, transaction Id - {transaction.Id}, transaction state - {transaction.State}, resolved state - {state}");
 
             //update the order status
-            await bfk.CheckTransactionAsync(transaction, order);
+            await _paymentManager.CheckTransactionAsync(transaction, order);
         }
         catch (PostFinanceException exc)
         {
-            await bfx.ErrorAsync($"PostFinance Payment: error processing return for transaction {transactionId}, order {order.Id}: {exc.Message}", exc);
-            var errorMessage = string.Format(await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.TransactionNotProcessedMessage"), exc.Message);
-            var retryUrl = differentCustomer ? null : ResolveRetryUrl(order.Id);
-            var progressUrl = await GetPaymentProgressUrlAsync();
+            await _logger.ErrorAsync($"PostFinance Payment: error processing return for transaction {transactionId}, order {order.Id}: {exc.Message}", exc);
+            var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.TransactionNotProcessedMessage"), exc.Message);
+            var retryUrl = differentCustomer ? null : GetTransactionRedirectUrl(order.Id);
+            var progressUrl = GetCartUrl();
             return await RenderErrorAsync(errorMessage, retryUrl, progressUrl);
         }
         catch (Exception exc)
         {
-            await bfx.ErrorAsync($"PostFinance Payment: unexpected error processing return for transaction {transaction?.Id ?? transactionId}, order {order.Id}: {exc.Message}", exc);
-            var errorMessage = string.Format(await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.CalculationException"), exc.Message);
-            var retryUrl = differentCustomer ? null : ResolveRetryUrl(order.Id);
-            var progressUrl = await GetPaymentProgressUrlAsync();
+            await _logger.ErrorAsync($"PostFinance Payment: unexpected error processing return for transaction {transaction?.Id ?? transactionId}, order {order.Id}: {exc.Message}", exc);
+            var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.CalculationException"), exc.Message);
+            var retryUrl = differentCustomer ? null : GetTransactionRedirectUrl(order.Id);
+            var progressUrl = GetCartUrl();
             return await RenderErrorAsync(errorMessage, retryUrl, progressUrl);
         }
 
-        if (IsTerminalState(state))
+        if (IsPaidState(state))
         {
             //different customer is viewing this order - show a safe message instead of the order details page
             if (differentCustomer)
                 return await RenderErrorAsync(
-                    string.Format(await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.DifferentCustomer"), order.CustomOrderNumber));
+                    string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.DifferentCustomer"), order.CustomOrderNumber));
 
             return RedirectToRoute("CheckoutCompleted", new { orderId = order.Id });
         }
 
         //refresh order status
-        order = await bfm.GetOrderByIdAsync(order.Id);
+        order = await _orderService.GetOrderByIdAsync(order.Id);
 
         var canRetry = order.PaymentStatus == PaymentStatus.Pending && !differentCustomer;
-        var message = await ResolveReturnNoticeMessageAsync(state, transaction);
-        var retryUrlForView = canRetry ? ResolveRetryUrl(order.Id) : null;
-        var progressUrlForView = await GetPaymentProgressUrlAsync();
+        var message = await GetFailureTextAsync(state, transaction);
+        var retryUrlForView = canRetry ? GetTransactionRedirectUrl(order.Id) : null;
+        var progressUrlForView = GetCartUrl();
         return await RenderErrorAsync(message, retryUrlForView, progressUrlForView);
     }
 
@@ -150,25 +150,25 @@ public partial class PostFinanceCheckoutController : BasePaymentController
     /// <param name="orderGuid">Identifies the order the customer cancelled.</param>
     public async Task<IActionResult> CancelHandler(Guid customerGuid, Guid orderGuid)
     {
-        if (!await IsConfiguredAsPaymentMethodAsync())
-            throw new NopException(await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.PaymentMethodDisabled"));
+        if (!await IsPluginActiveAsync())
+            throw new NopException(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.PaymentMethodDisabled"));
 
-        var (customer, differentCustomer) = await GetCustomerAsync(customerGuid);
+        var (customer, differentCustomer) = await GetTransactionCustomerAsync(customerGuid);
 
         //unknown customer
         if (customer == null)
             return await RenderErrorAsync(
-                string.Format(await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.UnknownCustomer"), customerGuid));
+                string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.UnknownCustomer"), customerGuid));
 
-        if (bfz)
-            await LogDebugAsync($"CancelHandler: customer guid - {customerGuid}, order guid - {orderGuid}, hijacked - {differentCustomer}");
+        if (_showDebugInfo)
+            await LogAsync($"CancelHandler: customer guid - {customerGuid}, order guid - {orderGuid}, hijacked - {differentCustomer}");
 
         //get order by identifier
-        var order = await bfm.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
 
         //order not found
         if (order is null || order.Deleted)
-            return await RenderCancelOrderNotFoundAsync(customer, customerGuid, orderGuid);
+            return await ReturnHandler(customer, orderGuid, customerGuid);
 
         //order doesn't belong to the customer
         if (order.CustomerId != customer.Id)
@@ -186,23 +186,23 @@ public partial class PostFinanceCheckoutController : BasePaymentController
         {
             try
             {
-                transaction = await bfk.GetTransactionAsync(transactionId, order.StoreId);
-                state = bfk.ResolveState(transaction);
+                transaction = await _paymentManager.GetTransactionAsync(transactionId, order.StoreId);
+                state = _paymentManager.ResolveState(transaction);
                 //sync the order with the current transaction state
                 if (transaction != null)
-                    await bfk.CheckTransactionAsync(transaction, order);
+                    await _paymentManager.CheckTransactionAsync(transaction, order);
             }
             catch (Exception exc)
             {
-                await bfx.ErrorAsync($"PostFinance Payment: error checking transaction {transactionId} while processing cancel for order {order.Id}: {exc.Message}", exc);
+                await _logger.ErrorAsync($"PostFinance Payment: error checking transaction {transactionId} while processing cancel for order {order.Id}: {exc.Message}", exc);
             }
 
             //if transaction landed in a terminal state, route the customer to the return handler which owns that logic
-            if (IsTerminalState(state))
+            if (IsPaidState(state))
                 return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
             //record a cancel note for the customer-initiated abort
-            await bfk.SaveOrderNoteAsync(
+            await _paymentManager.SaveOrderNoteAsync(
                 order,
                 $"PostFinance transaction {transactionId} cancelled by customer (state: {transaction?.State ?? "unknown"})",
                 false,
@@ -210,14 +210,14 @@ public partial class PostFinanceCheckoutController : BasePaymentController
         }
 
         //refresh order status
-        order = await bfm.GetOrderByIdAsync(order.Id);
+        order = await _orderService.GetOrderByIdAsync(order.Id);
 
         var canRetry = order.PaymentStatus == PaymentStatus.Pending && !differentCustomer;
         var message = state is PostFinanceTransactionState.Failed or PostFinanceTransactionState.Decline
-            ? await ResolveReturnNoticeMessageAsync(state, transaction)
-            : await bfs.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Callback.CancelNotice");
-        var retryUrl = canRetry ? ResolveRetryUrl(order.Id) : null;
-        var progressUrl = await GetPaymentProgressUrlAsync();
+            ? await GetFailureTextAsync(state, transaction)
+            : await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Callback.CancelNotice");
+        var retryUrl = canRetry ? GetTransactionRedirectUrl(order.Id) : null;
+        var progressUrl = GetCartUrl();
         return await RenderErrorAsync(message, retryUrl, progressUrl);
     }
 

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
         private async Task<IActionResult> ReturnHandler(Customer customer, Guid orderGuid, Guid customerGuid)
         {
             var store = await _storeContext.GetCurrentStoreAsync();
-            var pfPendingCheckout = await _postFinanceCheckoutService.GetPendingCheckoutAsync(customer, store.Id);
+            var pfPendingCheckout = await _paymentManager.GetPendingCheckoutAsync(customer, store.Id);
             if (pfPendingCheckout is null || pfPendingCheckout.OrderGuid != orderGuid)
             {
                 var order = await _orderService.GetOrderByGuidAsync(orderGuid);
@@ -21,10 +21,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                     return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
                 var message = string.Format(await _localizationService.GetResourceAsync("Payment.PostFinanceCheckout.ReturnHandler.Errors.OrderNotFound"), orderGuid);
-                var applicationPath = GetApplicationPath();
-                var checkoutCompletedUrl = await GetCheckoutCompletedUrlAsync();
-
-                return await RedirectToErrorPageAsync(message, applicationPath, checkoutCompletedUrl);
+                return await RenderErrorAsync(message, null, GetCartUrl());
             }
 
             var transactionPayload = default(PostFinanceTransaction);
@@ -34,25 +31,25 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
             {
                 try
                 {
-                    transactionPayload = await _postFinanceCheckoutService.GetTransactionAsync(pfPendingCheckout.TransactionId, store.Id);
-                    transactionState = _postFinanceCheckoutService.ResolveState(transactionPayload);
+                    transactionPayload = await _paymentManager.GetTransactionAsync(pfPendingCheckout.TransactionId, store.Id);
+                    transactionState = _paymentManager.ResolveState(transactionPayload);
                 }
                 catch (Exception exc)
                 {
                     await _logger.WarningAsync($"PostFinance transaction #{pfPendingCheckout.TransactionId} could not be verified for order {orderGuid} on the return page: {exc.Message}", exc);
                 }
 
-                if (IsSuccessState(transactionState) && TransactionBelongsToOrder(transactionPayload, orderGuid))
+                if (IsPaidState(transactionState) && IsCreateModeTransaction(transactionPayload, orderGuid))
                     return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
-                await UpdateStatusCheckoutAsync(customer, store.Id, orderGuid, pfPendingCheckout.TransactionId);
+                await CancelPendingCheckoutAsync(orderGuid, customer, store.Id, pfPendingCheckout.TransactionId);
             }
 
-            if (_debugMode)
-                await LogWarningAsync($"Return for order {orderGuid}, customer #{customer.Id}, PostFinance transaction #{pfPendingCheckout.TransactionId} in status {transactionPayload?.State ?? "unknown"}.");
+            if (_showDebugInfo)
+                await LogAsync($"Return for order {orderGuid}, customer #{customer.Id}, PostFinance transaction #{pfPendingCheckout.TransactionId} in status {transactionPayload?.State ?? "unknown"}.");
 
             var note = transactionState is PostFinanceTransactionState.Failed or PostFinanceTransactionState.Decline
-                ? await PostFinanceFormatErrorsAsync(transactionState, transactionPayload)
+                ? await GetFailureTextAsync(transactionState, transactionPayload)
                 : await _localizationService.GetResourceAsync("Payment.PostFinanceCheckout.Unconfirmed");
 
             _notificationService.WarningNotification(note, false);

@@ -31,50 +31,6 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers;
 /// </summary>
 public partial class PostFinanceCheckoutController : BasePaymentController
 {
-    [Obsolete("Not needed anymore due to secure confirmation")]
-    private async Task<Order?> TryCreateOrderOnceAsync(PostFinanceTransaction transaction, Guid orderGuid, int transactionStoreId)
-    {
-        var state = _orderCreationService.ResolveState(transaction);
-
-        if (orderGuid == Guid.Empty || !ShouldCreateOrder(state))
-        {
-            if (_enableLogging)
-                await LogAsync($"Transaction {transaction.Id}: {PostFinanceCheckoutDefaults.MetadataOrderGuid}={orderGuid}, State={transaction.State}. Not creating order.");
-
-            return null;
-        }
-
-        var store = await _storeService.GetStoreByIdAsync(transactionStoreId);
-
-        if (store is null)
-        {
-            await _logger.ErrorAsync($"PostFinance.Checkout: Transaction {transaction.Id}: {transaction}, State={transaction.State}. Could not resolve store {transactionStoreId} from confirmation request.");
-            return null;
-        }
-
-        Customer? customer = null;
-
-        if (Guid.TryParse(transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCustomerGuid), out var customerGuid) &&
-            customerGuid != Guid.Empty)
-        {
-            customer = await _customerService.GetCustomerByGuidAsync(customerGuid);
-        }
-
-        var result = await _orderCreationService.CreateOrderForPaidTransactionAsync(customer,
-            store,
-            orderGuid,
-            transaction,
-            sendOrderPlacedMessages: true,
-            throwOnError: false);
-
-        if (_enableLogging)
-        {
-            await LogAsync($"Transaction {transaction.Id}: {transaction.State}, creation result for orderGuid={orderGuid}, customerId={customer?.Id}, status={result.Status}, orderId={result.Order?.Id}.");
-        }
-
-        return result.HasOrder ? result.Order : null;
-    }
-
     [Obsolete("Replaced with ErrorMessage2Async")]
     public async Task<IActionResult> ErrorMessageAsync(string returnUrl, string returnText, string warning)
     {

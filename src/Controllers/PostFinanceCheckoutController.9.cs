@@ -9,20 +9,6 @@ using Nop.Web.Framework.Controllers;
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers;
 public partial class PostFinanceCheckoutController : BasePaymentController
 {
-    // ── PayOrder diagnostics ───────────────────────────────────────────
-
-    private async Task<IActionResult> RedirectToPaymentPageAsync(Order order, PostFinanceTransaction? transaction)
-    {
-        var message = $"PostFinance Checkout PayOrder: Order #{order.Id} ajax={IsAjaxRequest()}{(transaction != null ? $" txId={transaction.Id} mode={PostFinanceCheckoutDefaults.MetadataCreateOrderMode}" : "")} paymentStatus={order.PaymentStatus}";
-        await _logger.WarningAsync(message);
-        await LogDebugAsync(message);
-
-        var resultPageUrl = await _localizationService.GetResourceAsync("Plugins.Payments.PostFinanceCheckout.PayOrder.ResultPageUrl");
-        var successUrl = string.Format(resultPageUrl, order.CustomOrderNumber);
-        var failedUrl = GetFailedUrl(order.Id);
-        var languageCode = await GetLanguageCodeAsync();
-        return await CreatePaymentPageResultAsync(successUrl, failedUrl, languageCode);
-    }
     // ── Customer resolution ────────────────────────────────────────────
 
     async Task<(Customer Value, bool ActingCustomerLoggedOut)> GetTransactionCustomerAsync(Guid customerGuid)
@@ -39,8 +25,8 @@ public partial class PostFinanceCheckoutController : BasePaymentController
         if (orderCustomer == null)
             return (currentCustomer, false);
 
-        if (_debugMode)
-            await LogDebugAsync($"PostFinance Checkout PayOrder: customer #{currentCustomer?.Id} signed out, customer #{orderCustomer.Id} signed in");
+        if (_showDebugInfo)
+            await LogAsync($"PostFinance Checkout PayOrder: customer #{currentCustomer?.Id} signed out, customer #{orderCustomer.Id} signed in");
 
         return (orderCustomer, true);
     }

@@ -56,16 +56,16 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 
         public async Task<bool> IsPluginActiveAsync()
         {
-            return await _pluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName)
+            return await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName)
                 is PostFinanceCheckoutProcessor plugin
-                && _pluginManager.IsPluginActive(plugin);
+                && _paymentPluginManager.IsPluginActive(plugin);
         }
 
         public async Task LogMessageAsync(string message)
         {
-            if (_isLoggingEnabled && _webhookLogService != null)
+            if (_showDebugInfo && _zendatraLogger != null)
             {
-                await _webhookLogService.LogMessageAsync(message);
+                await _zendatraLogger.LogMessageAsync(message);
             }
         }
 
@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 
             try
             {
-                javaScriptUrl = await _apiService.GetLightboxJavaScriptUrlAsync(transactionId, storeId);
+                javaScriptUrl = await _paymentManager.GetLightboxJavaScriptUrlAsync(transactionId, storeId);
             }
             catch (PostFinanceException exception)
             {
@@ -93,7 +93,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 
             try
             {
-                paymentPageUrl = await _apiService.GetPaymentPageUrlAsync(transactionId, storeId);
+                paymentPageUrl = await _paymentManager.GetPaymentPageUrlAsync(transactionId, storeId);
             }
             catch (PostFinanceException exception)
             {
@@ -104,7 +104,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 paymentPageUrl = null;
             }
 
-            if (!IsValidAbsoluteUrl(paymentPageUrl))
+            if (!IsHttpsUrl(paymentPageUrl))
             {
                 paymentPageUrl = null;
             }
@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
         {
             using var _lock = await PostFinanceOrderLock.LockAsync(orderGuid, 30000);
 
-            var pending = await _apiService.GetPendingCheckoutAsync(customer, storeId);
+            var pending = await _paymentManager.GetPendingCheckoutAsync(customer, storeId);
 
             if (pending != null &&
                 pending.OrderGuid == orderGuid &&
@@ -129,7 +129,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
             {
                 pending.PushCurrentAttempt();
 
-                await _apiService.SavePendingCheckoutAsync(
+                await _paymentManager.SavePendingCheckoutAsync(
                     customer,
                     storeId,
                     pending);

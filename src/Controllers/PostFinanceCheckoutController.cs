@@ -90,22 +90,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 
     private async Task LogAsync(string message)
     {
-        await _zendatraLogger.LogAsync($"🛒 {message}");
-    }
-
-    private async Task<bool> IsAuthenticatedAsync()
-    {
-        if (!await _paymentPluginManager.IsPluginActiveAsync(PostFinanceCheckoutDefaults.PluginSystemName))
-        {
-            await LogAsync("Failed to activate by simulation");
-            return false;
-        }
-
-        if (await _paymentManager.IsConfiguredAsync())
-            return true;
-
-        await LogAsync("Failed to activate by configuration");
-        return false;
+        await _zendatraLogger.LogMessageAsync($"🛒 {message}");
     }
 
     private static long ParseTransactionId(string? value)
@@ -125,19 +110,6 @@ public partial class PostFinanceCheckoutController : BasePaymentController
                uri.Scheme == Uri.UriSchemeHttps;
     }
 
-    private async Task<IActionResult> WarningAsync(string warning, string? returnUrl = null, string? returnText = null)
-    {
-        var viewModel = new WarningViewModel { Warning = warning, ReturnUrl = returnUrl, ReturnText = returnText };
-        return View($"{PostFinanceCheckoutDefaults.ViewPath}/Warning.cshtml", viewModel);
-    }
-
-    private async Task<IActionResult> WarningAsync(IEnumerable<string> warnings, string? returnUrl = null, string? returnText = null)
-    {
-        var viewModel = new WarningViewModel { Warnings = warnings, ReturnUrl = returnUrl, ReturnText = returnText };
-        return View($"{PostFinanceCheckoutDefaults.ViewPath}/Warning.cshtml", viewModel);
-
-    }
-
     private  IActionResult JsonRedirect(string redirectUrl)
     {
         return Json(new { redirectUrl = redirectUrl });
@@ -145,12 +117,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 
     private  string? GetListenerUrl()
     {
-        return Url.RouteUrl(PostFinanceCheckoutDefaults.WebHookRoute);
-    }
-
-    private async Task<string?> GetBuyNowUrlAsync()
-    {
-        return Url.RouteUrl(PostFinanceCheckoutDefaults.HandlerRoute);
+        return Url.RouteUrl(PostFinanceCheckoutDefaults.WebhookRoute);
     }
 
     private string? GetCheckoutUrl()
@@ -168,19 +135,13 @@ public partial class PostFinanceCheckoutController : BasePaymentController
         return transaction is not null &&
                Guid.TryParse(transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataOrderGuid), out var metadataOrderGuid) &&
                metadataOrderGuid == expectedOrderGuid &&
-               string.Equals(transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode), "1", StringComparison.OrdinalIgnoreCase);
+               string.Equals(transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode), "deferred", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsCreateModeTransaction(PostFinanceTransaction? transaction)
     {
         return transaction is not null &&
                string.Equals(transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode), "0", StringComparison.OrdinalIgnoreCase);
-    }
-
-    private async Task<IActionResult> FinalizePaidTransactionAsync(Order order, PostFinanceTransaction transaction)
-    {
-        var returnUrl = Url.RouteUrl(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { cartOrderGuid = order.OrderGuid, transactionGuid = transaction.Guid }, _webHelper.GetCurrentRequestProtocol());
-        return Redirect(returnUrl ?? "/");
     }
 
     private string GetCurrentRequestProtocol()
@@ -200,17 +161,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 
     private string GetTransactionRedirectUrl(int orderId)
     {
-        return Url.RouteUrl(PostFinanceCheckoutDefaults.TransactionRedirectRoute, new { orderId });
-    }
-
-    private async Task<string> GetPaymentFormHtmlAsync(PostFinanceTransactionState state, PostFinanceTransaction transaction)
-    {
-        string? message = null;
-        if (_showDebugInfo)
-            message = PostFinanceTransactionStateHelper.GetStateInfo(transaction, state).message;
-
-        var cartUrl = (await GetBuyNowUrlAsync())!;
-        return _paymentManager.GetConfirmationHtml(cartUrl, GetTransactionRedirectUrl(transaction.Id), GetLightboxUrl(transaction.Guid), message);
+        return Url.RouteUrl(PostFinanceCheckoutDefaults.RedirectHandlerRoute, new { orderId });
     }
 
     private static bool IsPaidState(PostFinanceTransactionState state)
