@@ -16,27 +16,18 @@ using Nop.Web.Framework.Mvc.Filters;
 
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 {
-    public partial class PostFinanceCheckoutSettingsController(
-            PostFinanceCheckoutService postFinanceCheckoutService,
-            ILanguageService languageService,
-            ILocalizationService localizationService,
-            INotificationService notificationService,
-            ISettingService settingService,
-            IStoreContext storeContext,
-            IStorePluginConfigurationService storePluginConfigurationService,
-            PostFinanceCheckoutPluginManager postFinanceCheckoutPluginManager)
-        : BaseAdminController
+    public partial class PostFinanceCheckoutSettingsController : BaseAdminController
     {
         [AuthorizeAdmin]
         [Area(AreaNames.ADMIN)]
         [AutoValidateAntiforgeryToken]
-        public async Task<IActionResult> ConfigureAsync()
+        public async Task<IActionResult> Configure()
         {
             await InstallLocaleResources.UpdateAsync();
 
-            var activeStoreScopeConfiguration = await storeContext.GetActiveStoreScopeConfigurationAsync();
-            var settings = await settingService.LoadSettingAsync<PostFinanceCheckoutSettings>(activeStoreScopeConfiguration);
-            var storeId = await GetStoreIdAsync(activeStoreScopeConfiguration);
+            var activeStoreScopeConfiguration = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            var settings = await _settingService.LoadSettingAsync<PostFinanceCheckoutSettings>(activeStoreScopeConfiguration);
+            var storeId = await GetActiveStoreScopeConfigurationAsync(activeStoreScopeConfiguration);
 
             var model = new ConfigurationModel
             {
@@ -44,9 +35,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 ApplicationUserId = settings.ApplicationUserId,
                 AuthenticationKey = settings.AuthenticationKey,
                 EnvironmentModeId = (int)settings.EnvironmentMode,
-                HasCredentials = postFinanceCheckoutService.HasCredentials(settings),
+                HasCredentials = _paymentManager.HasCredentials(settings),
 
-                WebhookUrl = await postFinanceCheckoutService.GetWebhookUrlAsync(settings, storeId),
+                WebhookUrl = await _paymentManager.GetWebhookUrlAsync(settings, storeId),
 
                 AllowedPaymentMethodConfigurationIds = settings.AllowedPaymentMethodConfigurationIds,
                 CreateOrderModeId = (int)settings.CreateOrderMode,
@@ -78,67 +69,68 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 TransactModeValues = await settings.TransactMode.ToSelectListAsync(),
             };
 
-            await AddLocalesAsync(languageService, model.Locales, (locale, index) =>
+            foreach (var language in await _languageService.GetAllLanguagesAsync(showHidden: true))
             {
-            });
+                var locale = new ConfigurationModel.ConfigurationLocalizedModel { LanguageId = language.Id };
+                await PrepareLocalesAsync(settings, locale, language.Id);
+                model.Locales.Add(locale);
+            }
 
             model.ActiveStoreScopeConfiguration = activeStoreScopeConfiguration;
 
             model.WebhookStatus = (settings.WebhookListenerTransactionId > 0 ?
-                string.Format(await localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.Webhook.Created"), settings.WebhookUrlId, settings.WebhookListenerTransactionId, settings.WebhookListenerRefundId)
-                : await localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.Webhook.NotCreated"));
+                string.Format(await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.Webhook.Created"), settings.WebhookUrlId, settings.WebhookListenerTransactionId, settings.WebhookListenerRefundId)
+                : await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.Webhook.NotCreated"));
 
-            await SetWebHookListenerAsync(model, settings);
-
-            model.LicenseStatus = await postFinanceCheckoutPluginManager.GetLicenseStatusAsync();
-            model.StoreUrl = await postFinanceCheckoutPluginManager.GetStoreUrlAsync();
-            model.TrialPeriodEnd = postFinanceCheckoutPluginManager.GetTrialPeriodEnd();
+            model.LicenseStatus = await demo.GetLicenseStatusAsync();
+            model.StoreUrl = await demo.GetStoreUrlAsync();
+            model.TrialPeriodEnd = demo.GetTrialPeriodEnd();
 
             if (activeStoreScopeConfiguration > 0)
             {
-                model.SpaceId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SpaceId, activeStoreScopeConfiguration);
-                model.ApplicationUserId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.ApplicationUserId, activeStoreScopeConfiguration);
-                model.AuthenticationKey_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.AuthenticationKey, activeStoreScopeConfiguration);
+                model.SpaceId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SpaceId, activeStoreScopeConfiguration);
+                model.ApplicationUserId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.ApplicationUserId, activeStoreScopeConfiguration);
+                model.AuthenticationKey_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.AuthenticationKey, activeStoreScopeConfiguration);
 
-                model.EnvironmentModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.EnvironmentMode, activeStoreScopeConfiguration);
+                model.EnvironmentModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.EnvironmentMode, activeStoreScopeConfiguration);
 
-                model.AllowedPaymentMethodConfigurationIds_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.AllowedPaymentMethodConfigurationIds, activeStoreScopeConfiguration);
-                model.CreateOrderModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.CreateOrderMode, activeStoreScopeConfiguration);
-                model.RefundWhenOrderFails_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RefundWhenOrderFails, activeStoreScopeConfiguration);
-                model.IntegrationModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.IntegrationMode, activeStoreScopeConfiguration);
-                model.TransactModeId_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.TransactMode, activeStoreScopeConfiguration);
+                model.AllowedPaymentMethodConfigurationIds_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.AllowedPaymentMethodConfigurationIds, activeStoreScopeConfiguration);
+                model.CreateOrderModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.CreateOrderMode, activeStoreScopeConfiguration);
+                model.RefundWhenOrderFails_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RefundWhenOrderFails, activeStoreScopeConfiguration);
+                model.IntegrationModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.IntegrationMode, activeStoreScopeConfiguration);
+                model.TransactModeId_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.TransactMode, activeStoreScopeConfiguration);
 
-                model.SendOrderLines_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SendOrderLines, activeStoreScopeConfiguration);
-                model.SendAddresses_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SendAddresses, activeStoreScopeConfiguration);
-                model.DisableProviderEmails_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.DisableProviderEmails, activeStoreScopeConfiguration);
-                model.RequireSignedWebhooks_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RequireSignedWebhooks, activeStoreScopeConfiguration);
-                model.SkipPaymentInfo_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SkipPaymentInfo, activeStoreScopeConfiguration);
-                model.SupportMultiCurrency_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.SupportMultiCurrency, activeStoreScopeConfiguration);
+                model.SendOrderLines_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SendOrderLines, activeStoreScopeConfiguration);
+                model.SendAddresses_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SendAddresses, activeStoreScopeConfiguration);
+                model.DisableProviderEmails_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.DisableProviderEmails, activeStoreScopeConfiguration);
+                model.RequireSignedWebhooks_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RequireSignedWebhooks, activeStoreScopeConfiguration);
+                model.SkipPaymentInfo_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SkipPaymentInfo, activeStoreScopeConfiguration);
+                model.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.SupportMultiCurrency, activeStoreScopeConfiguration);
 
-                model.Description_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.Description, activeStoreScopeConfiguration);
-                model.RedirectionTip_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.RedirectionTip, activeStoreScopeConfiguration);
+                model.Description_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.Description, activeStoreScopeConfiguration);
+                model.RedirectionTip_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.RedirectionTip, activeStoreScopeConfiguration);
 
-                model.AdditionalFee_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.AdditionalFee, activeStoreScopeConfiguration);
-                model.AdditionalFeePercentage_OverrideForStore = await settingService.SettingExistsAsync(settings, x => x.AdditionalFeePercentage, activeStoreScopeConfiguration);
+                model.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.AdditionalFee, activeStoreScopeConfiguration);
+                model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(settings, x => x.AdditionalFeePercentage, activeStoreScopeConfiguration);
             }
 
-            if (postFinanceCheckoutPluginManager.HasErrors())
+            if (demo.HasErrors())
             {
-                foreach (var it in postFinanceCheckoutPluginManager.GetErrors())
-                    NotifyError(it, true);
+                foreach (var it in demo.GetErrors())
+                    ErrorNotification(it, true);
             }
 
-            await InitializeWebhooksAsync();
+            await PrepareMethodConfigurationsAsync(model, settings);
 
-            if (!IsWebhookUrlCorrect(model.WebhookUrl))
+            if (!IsPubliclyReachableApplicationUrl(model.WebhookUrl))
             {
-                model.WebhookUrlWarning = await localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.WebhookUrl.Warning");
-                NotifyWarning(model.WebhookUrlWarning, logException: true);
+                model.WebhookUrlWarning = await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.WebhookUrl.Warning");
+                WarningNotification(model.WebhookUrlWarning);
             }
 
             if (!model.HasCredentials)
             {
-                NotifyWarning(await localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.CredentialsNotConfigured"), logException: true);
+                WarningNotification(await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.CredentialsNotConfigured"));
             }
             else if (settings.WebhookListenerTransactionId <= 0)
             {
@@ -154,15 +146,15 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                         break;
                 }
 
-                NotifyWarning(await localizationService.GetResourceAsync(webhookTranslationKey), logException: true);
+                WarningNotification(await _localizationService.GetResourceAsync(webhookTranslationKey));
             }
 
             if (!string.IsNullOrWhiteSpace(settings.AuthenticationKey) && !PostFinanceJwtHelper.IsValidAuthenticationKey(settings.AuthenticationKey))
             {
-                NotifyWarning(await localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.InvalidJwt"), logException: true);
+                WarningNotification(await _localizationService.GetResourceAsync("Admin.Plugins.MelveVo.PFC.InvalidJwt"));
             }
 
-            return View(GetViewPath("Configure"), model);
+            return View(await ResolveViewPathHelper.GetViewPathAsync("Configure"), model);
         }
     }
 }

@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
             settings.IntegrationMode = (IntegrationMode)model.IntegrationModeId;
             settings.TransactMode = (TransactMode)model.TransactModeId;
             if (model.MethodListLoaded)
-                settings.AllowedPaymentMethodConfigurationIds = SerializePaymentMethodIds(model.SelectedMethodIds);
+                settings.AllowedPaymentMethodConfigurationIds = NormaliseIdList(model.SelectedMethodIds);
             settings.SendOrderLines = model.SendOrderLines;
             settings.SendAddresses = model.SendAddresses;
             settings.DisableProviderEmails = model.DisableProviderEmails;
@@ -92,14 +92,14 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 await _settingService.SaveSettingAsync(settings, x => x.RedirectionTip, 0, true);
 
             //and now clear cache
-            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _cacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
             foreach (var localized in model.Locales)
                 await _localizationService.SaveLocalizedSettingAsync(settings, x => x.RedirectionTip, localized.LanguageId, (localized.RedirectionTip ?? "").Trim());
 
-            await _syncService.RefreshRegisterAsync();
+            await demo.RefreshRegisterAsync();
 
-            if (settings.TransactMode == TransactMode.Test)
+            if (settings.EnvironmentMode == EnvironmentMode.ForceTest)
             {
                 var authKeyTestMessage =
                     await _localizationService.GetResourceAsync("MelveVo.PostFinanceCheckout.Admin.Plugin.Settings.AuthenticationKey.Test");
@@ -113,8 +113,8 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 WarningNotification(lightboxMessage, true);
             }
 
-            if (_debugEnabledGlobally || model.showDebugInfo)
-                await _logger.LogMessageAsync(
+            if (debug || model.showDebugInfo)
+                await zendatraLogger.LogMessageAsync(
                     $"PostFinanceCheckout settings saved: StoreScope={storeScope}, SpaceId={settings.SpaceId}, AppUser={settings.ApplicationUserId}, AuthKey={PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}, EnvMode={settings.EnvironmentMode}, Create={settings.CreateOrderMode}, " +
                     $"Refund={settings.RefundWhenOrderFails}, Integ={settings.IntegrationMode}, Transact={settings.TransactMode}, MethodCfgIds={settings.AllowedPaymentMethodConfigurationIds}");
 

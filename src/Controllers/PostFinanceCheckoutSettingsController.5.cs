@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
-using MelveVo.Plugin.Payments.PostFinanceCheckout.Factories;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Models;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -30,13 +29,13 @@ public partial class PostFinanceCheckoutSettingsController : BaseAdminController
 
     protected virtual async Task LogMessageAsync(string message)
     {
-        if (_loggingEnabled)
-            await _postFinanceCheckoutSender.LogMessageAsync(message);
+        if (debug)
+            await zendatraLogger.LogMessageAsync(message);
     }
 
     protected virtual async Task DisplayMessageAboutLicenceAsync()
     {
-        var message = await _apiService.GetMessageAboutLicenceAsync();
+        var message = await demo.GetMessageAboutLicenceAsync();
         if (!string.IsNullOrEmpty(message))
             WarningNotification(message, true);
     }
@@ -44,7 +43,7 @@ public partial class PostFinanceCheckoutSettingsController : BaseAdminController
     private async Task PrepareMethodConfigurationsAsync(ConfigurationModel model, PostFinanceCheckoutSettings settings)
     {
         model.MethodListLoaded = false;
-        if (!_configurationModelFactory.HasCredentials(settings))
+        if (!_paymentManager.HasCredentials(settings))
         {
             model.MethodListError = await _localizationService.GetResourceAsync("Admin.PaymentMethods.List.NotLoaded.NoCredentials");
             return;
@@ -53,12 +52,12 @@ public partial class PostFinanceCheckoutSettingsController : BaseAdminController
         IList<PostFinancePaymentMethodConfiguration> configurations;
         try
         {
-            configurations = await _configurationModelFactory.GetPaymentMethodConfigurationsAsync(settings);
+            configurations = await _paymentManager.GetPaymentMethodConfigurationsAsync(settings);
         }
         catch (PostFinanceException pfe)
         {
             await _logger.WarningAsync($"Failed to get the list of PostFinance payment methods for space {settings.SpaceId}: {pfe.Message}", pfe);
-            model.MethodListError = string.Format(await _localizationService.GetResourceAsync("Admin.PaymentMethods.List.NotLoaded.Error"), PrettyApiError(pfe, settings.SpaceId));
+            model.MethodListError = string.Format(await _localizationService.GetResourceAsync("Admin.PaymentMethods.List.NotLoaded.Error"), DescribeApiFailure(pfe, settings.SpaceId));
             return;
         }
         catch (Exception ex)
@@ -68,7 +67,7 @@ public partial class PostFinanceCheckoutSettingsController : BaseAdminController
             return;
         }
 
-        var allowedConfigurationIds = ParseAllowedIds(settings.AllowedPaymentMethodConfigurationIds);
+        var allowedConfigurationIds = ParseNormalisedIdList(settings.AllowedPaymentMethodConfigurationIds);
 
         foreach (var configuration in configurations.Where(m => m != null && m.Id > 0))
         {

@@ -16,25 +16,25 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
         {
             var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
             var settings = await _settingService.LoadSettingAsync<PostFinanceCheckoutSettings>(storeScope);
-            var storeId = await GetStoreIdForScopeAsync(storeScope);
+            var storeId = await GetActiveStoreScopeConfigurationAsync(storeScope);
 
-            if (!_postFinanceCheckoutService.HasCredentials(settings))
+            if (!_paymentManager.HasCredentials(settings))
             {
-                ShowErrorNotification(
+                ErrorNotification(
                     await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.EnterCredentialsFirst"),
                     true
                 );
 
-                return RedirectToConfigure();
+                return redirectToPaymentPostFinanceCheckoutConfigure();
             }
 
             try
 			{
-                var webhookIds = await _postFinanceCheckoutService.RegisterWebhookAsync(settings, storeId);
+                var webhookIds = await _paymentManager.RegisterWebhookAsync(settings, storeId);
 
                 settings.WebhookUrlId = webhookIds.WebhookUrlId;
-				settings.WebhookListenerTransactionId = webhookIds.WebhookListenerTransactionId;
-				settings.WebhookListenerRefundId = webhookIds.WebhookListenerRefundId;
+				settings.WebhookListenerTransactionId = webhookIds.TransactionListenerId;
+				settings.WebhookListenerRefundId = webhookIds.RefundListenerId;
 
                 var overrideSetting = storeScope > 0;
 
@@ -43,33 +43,33 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 				await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.WebhookListenerRefundId, overrideSetting, storeScope, false);
 
 				await _settingService.ClearCacheAsync();
-				await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+				await _cacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
-                var webhookUrl = await _postFinanceCheckoutService.GetWebhookUrlAsync(settings, storeId);
+                var webhookUrl = await _paymentManager.GetWebhookUrlAsync(settings, storeId);
 
-                await LogInformationAsync(
+                await _logger.InformationAsync(
                     string.Format(
                         "PostFinance Checkout plugin configured for store {0} (store scope: {1}). " +
                         "Webhook registered: {5} (urlId: {2}, entityIds: [{3}, {4}]).",
                         storeId,
                         storeScope,
                         webhookIds.WebhookUrlId,
-                        webhookIds.WebhookListenerTransactionId,
-                        webhookIds.WebhookListenerRefundId,
+                        webhookIds.TransactionListenerId,
+                        webhookIds.RefundListenerId,
                         webhookUrl)
                 );
 
-                ShowSuccessNotification(
+                SuccessNotification(
                     string.Format(await _localizationService.GetResourceAsync("Admin.Plugins.Saved"),
                         webhookIds.WebhookUrlId,
-                        webhookIds.WebhookListenerTransactionId,
-                        webhookIds.WebhookListenerRefundId),
+                        webhookIds.TransactionListenerId,
+                        webhookIds.RefundListenerId),
                     true
                 );
 
-                foreach (var deletedSpaceId in webhookIds.DeletedSpaceIds ?? new List<long>())
+                foreach (var deletedSpaceId in webhookIds.UnsignedEntities ?? new List<long>())
                 {
-                    ShowWarningNotification(
+                    WarningNotification(
                         string.Format(
                             await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.WebhookDeleted"),
                             deletedSpaceId
@@ -86,9 +86,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 
                 var displayError = ex.IsForbidden
 					? ex.Message + " The API user needs admin permissions for this space."
-					: PostFinanceCheckoutSettingsController.BuildPostFinanceSetupErrorMessage(ex, settings.SpaceId);
+					: DescribeApiFailure(ex, settings.SpaceId);
 
-				ShowErrorNotification(
+				ErrorNotification(
 					string.Format(await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.ConfigurationError"),
 						displayError),
 					true
@@ -98,14 +98,14 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
             {
                 await _logger.ErrorAsync("PostFinance Checkout configuration error: " + ex.Message, ex);
 
-                ShowErrorNotification(
+                ErrorNotification(
                     string.Format(await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.ConfigurationError"),
                         ex.Message),
                     true
                 );
             }
 
-            return RedirectToConfigure();
+            return redirectToPaymentPostFinanceCheckoutConfigure();
         }
 	}
 }

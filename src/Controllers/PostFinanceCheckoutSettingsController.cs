@@ -22,7 +22,6 @@ using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Services.Stores;
 using Nop.Web.Areas.Admin.Controllers;
-using Nop.Web.Areas.Admin.Factories;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
@@ -87,7 +86,7 @@ public partial class PostFinanceCheckoutSettingsController : BaseAdminController
     {
         if (debug)
         {
-            await demo.AddLogFileAsync("[DEBUG] PostFinanceCheckout: " + message);
+            await zendatraLogger.LogMessageAsync("[DEBUG] PostFinanceCheckout: " + message);
         }
     }
 
@@ -221,109 +220,9 @@ public partial class PostFinanceCheckoutSettingsController : BaseAdminController
         };
     }
 
-    private async Task SaveSettingsAsync(ConfigurationModel model, PostFinanceCheckoutSettings stored)
-    {
-        foreach (ConfigurationModel.ConfigurationLocalizedModel locale in model.Locales)
-        {
-            await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.DisplayName, locale.LanguageId, locale.DisplayName);
-            await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.DescriptionText, locale.LanguageId, locale.DescriptionText);
-            await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.TransactionLimitBelow, locale.LanguageId, locale.TransactionLimitBelow);
-            await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.TransactionLimitAbove, locale.LanguageId, locale.TransactionLimitAbove);
-            await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.DenyOrderID, locale.LanguageId, locale.DenyOrderID);
-            await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.DenyOrderSnipcart, locale.LanguageId, locale.DenyOrderSnipcart);
-        }
-        await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.ShowPaymentMethodImages, 0, model.ShowPaymentMethodImages);
-        await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.ShowPaymentMethodLabels, 0, model.ShowPaymentMethodLabels);
-        await _localizationService.SaveLocalizedSettingAsync(stored, (x) => x.PaymentMethodInstructions, 0, model.PaymentMethodInstructions);
-        await _settingService.SaveSettingAsync(stored, settings => settings.SpaceId, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.ApplicationUserId, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.AuthenticationKey, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.ShowIframe, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.TransactionState, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.ShowTransactionLimits, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.AdditionalFee, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.AdditionalFeePercentage, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.ShippingMethodIds, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.DontAllow, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.Company, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.FirstName, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.LastName, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.FirstTransaction, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.FirstTransactionReference, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.FirstTransactionID, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.PaymentMethodsJson, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.AllowZeroValuePayment, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.CatalogZeroValueMode, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.AllowedCountryIds, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.ProductGrossPriceDisplayMode, 0, false);
-        await _settingService.SaveSettingAsync(stored, settings => settings.showDebugInfo, 0, false);
-        await _settingService.ClearCacheAsync();
-    }
-
     #endregion
 
     #region methods
-
-    /// <summary>
-    /// Opens the settings page.
-    /// </summary>
-    [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
-    public async Task<IActionResult> Configure()
-    {
-        int storeScope = await GetActiveStoreScopeConfiguration(await _storeContext.GetActiveStoreScopeConfigurationAsync());
-        PostFinanceCheckoutSettings settings = await _settingService.LoadSettingAsync<PostFinanceCheckoutSettings>(storeScope);
-
-        ConfigurationModel model = new()
-        {
-            SpaceId = settings.SpaceId,
-            ApplicationUserId = settings.ApplicationUserId,
-            AuthenticationKey = "",
-            HasStoredCredentials = !string.IsNullOrWhiteSpace(settings.AuthenticationKey),
-            CurrentUrl = HttpRequestHelper.GetPath(HttpContext, false),
-            experimental = false,
-            showDebugInfo = settings.showDebugInfo,
-            zendatraLogFilePath = zendatraLogger.GetLogFilePath(),
-            ApplicationUrl = Uri.TryCreate(_webHelper.GetStoreLocation(), UriKind.Absolute, out Uri applicationUri)
-                ? applicationUri.ToString().TrimEnd('/')
-                : _webHelper.GetStoreLocation().TrimEnd('/')
-        };
-
-        //add localized fields for the display name, description text and denial notes
-        foreach (Nop.Core.Domain.Localization.Language language in await _languageService.GetAllLanguagesAsync(showHidden: true))
-        {
-            model.Locales.Add(new ConfigurationModel.ConfigurationLocalizedModel
-            {
-                LanguageId = language.Id,
-                DisplayName = await _localizationService.GetLocalizedSettingAsync(settings, x => x.DisplayName, language.Id, storeScope, false, false),
-                DescriptionText = await _localizationService.GetLocalizedSettingAsync(settings, x => x.DescriptionText, language.Id, storeScope, false, false),
-                TransactionLimitAbove = await _localizationService.GetLocalizedSettingAsync(settings, x => x.TransactionLimitAbove, language.Id, storeScope, false, false),
-                TransactionLimitBelow = await _localizationService.GetLocalizedSettingAsync(settings, x => x.TransactionLimitBelow, language.Id, storeScope, false, false),
-                DenyOrderID = await _localizationService.GetLocalizedSettingAsync(settings, x => x.DenyOrderID, language.Id, storeScope, false, false),
-                DenyOrderSnipcart = await _localizationService.GetLocalizedSettingAsync(settings, x => x.DenyOrderSnipcart, language.Id, storeScope, false, false)
-            });
-        }
-
-        model.ShowPaymentMethodImages = await _localizationService.GetLocalizedSettingAsync(settings, x => x.ShowPaymentMethodImages, 0, storeScope, false, false);
-        model.ShowPaymentMethodLabels = await _localizationService.GetLocalizedSettingAsync(settings, x => x.ShowPaymentMethodLabels, 0, storeScope, false, false);
-        model.PaymentMethodInstructions = await _localizationService.GetLocalizedSettingAsync(settings, x => x.PaymentMethodInstructions, 0, storeScope, true, false);
-
-        return View(model);
-    }
-
-    /// <summary>
-    /// Saves the settings.
-    /// </summary>
-    [HttpPost]
-    [FormValueRequired("save")]
-    [CheckPermission(StandardPermission.Configuration.MANAGE_PAYMENT_METHODS)]
-    public async Task<IActionResult> Configure(ConfigurationModel model)
-    {
-        PostFinanceCheckoutSettings postFinanceCheckoutSettings = MergeWithStored(model, await _settingService.LoadSettingAsync<PostFinanceCheckoutSettings>(await GetActiveStoreScopeConfiguration(await _storeContext.GetActiveStoreScopeConfigurationAsync())));
-
-        await SaveSettingsAsync(model, postFinanceCheckoutSettings);
-
-        return await Configure();
-    }
 
     /// <summary>
     /// Verifies the connection to the space with the typed credentials, without saving them.
