@@ -41,18 +41,18 @@ public static class PostFinanceCheckoutDefaults
     public static int PublicKeyCacheMinutes => 1440;
 
     public static string RedirectHandlerRoute => "Plugins/PostFinanceCheckout/Redirect";
-    public static string RedirectHandlerUrl => "Plugins/PostFinanceCheckout/Redirect";
+    public static string RedirectHandlerUrl => "/Plugins/PostFinanceCheckout/Redirect";
     public static string ReturnHandlerRoute => "Plugins/PostFinanceCheckout/Return";
-    public static string ReturnHandlerUrl => "Plugins/PostFinanceCheckout/Return";
+    public static string ReturnHandlerUrl => "/Plugins/PostFinanceCheckout/Return";
     public static string CancelHandlerRoute => "Plugins/PostFinanceCheckout/Cancel";
-    public static string CancelHandlerUrl => "Plugins/PostFinanceCheckout/Cancel";
+    public static string CancelHandlerUrl => "/Plugins/PostFinanceCheckout/Cancel";
     public static string WebhookRoute => "Plugins/PostFinanceCheckout/WebHook";
-    public static string WebhookUrl => "Plugins/PostFinanceCheckout/WebHook";
+    public static string WebhookUrl => "/Plugins/PostFinanceCheckout/WebHook";
     public static string WebhookStoreParameter => "storeId";
     public static string StartPaymentRoute => "Plugins/PostFinanceCheckout/StartPayment";
-    public static string StartPaymentUrl => "Plugins/PostFinanceCheckout/StartPayment";
+    public static string StartPaymentUrl => "/Plugins/PostFinanceCheckout/StartPayment";
     public static string LightboxRoute => "Plugins/PostFinanceCheckout/Lightbox";
-    public static string LightboxUrl => "Plugins/PostFinanceCheckout/Lightbox";
+    public static string LightboxUrl => "/Plugins/PostFinanceCheckout/Lightbox";
     public static string CheckoutRoute => "Checkout";
 
     public static string PendingCheckoutAttribute => "Payments.PostFinanceCheckout.PendingCheckout";

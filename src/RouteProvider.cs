@@ -9,7 +9,7 @@ public class RouteProvider : BaseRouteProvider, IRouteProvider
 {
     public void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder)
     {
-        var langRoute = GetLanguageRoutePattern() + "/";
+        var langRoute = GetLanguageRoutePattern();
         endpointRouteBuilder.MapControllerRoute(PostFinanceCheckoutDefaults.WebhookRoute, PostFinanceCheckoutDefaults.WebhookUrl, new { controller = "PostFinanceCheckout", action = "Webhook" });
         endpointRouteBuilder.MapControllerRoute(PostFinanceCheckoutDefaults.RedirectHandlerRoute, langRoute + PostFinanceCheckoutDefaults.RedirectHandlerUrl, new { controller = "PostFinanceCheckout", action = "RedirectHandler" });
         endpointRouteBuilder.MapControllerRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, langRoute + PostFinanceCheckoutDefaults.ReturnHandlerUrl, new { controller = "PostFinanceCheckout", action = "ReturnHandler" });

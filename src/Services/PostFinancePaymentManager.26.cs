@@ -17,8 +17,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// </summary>
     public virtual async Task<bool> IsOrderCreatedAfterPaymentAsync(Order order)
     {
-        return order != null
-               && await _genericAttributeService.GetAttributeAsync<bool>(order, PostFinanceCheckoutDefaults.CreatedAfterPaymentAttribute);
+        return await _genericAttributeService.GetAttributeAsync<bool>(order, PostFinanceCheckoutDefaults.CreatedAfterPaymentAttribute);
     }
 
     /// <summary>

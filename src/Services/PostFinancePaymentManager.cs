@@ -318,7 +318,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             location += "/";
         }
 
-        return location + PostFinanceCheckoutDefaults.WebhookUrl + "?"
+        return location + PostFinanceCheckoutDefaults.WebhookUrl.TrimStart('/') + "?"
                + PostFinanceCheckoutDefaults.WebhookStoreParameter + "="
                + storeId.ToString(CultureInfo.InvariantCulture);
     }
