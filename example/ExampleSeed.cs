@@ -69,9 +69,7 @@ public static class ExampleSeed
             Rate = 1m,
             DisplayLocale = "de-CH",
             Published = true,
-            DisplayOrder = 1,
-            CreatedOnUtc = DateTime.UtcNow,
-            UpdatedOnUtc = DateTime.UtcNow
+            DisplayOrder = 1
         };
         await currencyService.InsertCurrencyAsync(chf);
         await currencyService.InsertCurrencyAsync(new Currency
@@ -81,21 +79,16 @@ public static class ExampleSeed
             Rate = 1.07m,
             DisplayLocale = "de-DE",
             Published = true,
-            DisplayOrder = 2,
-            CreatedOnUtc = DateTime.UtcNow,
-            UpdatedOnUtc = DateTime.UtcNow
+            DisplayOrder = 2
         });
         await settingService.SaveSettingAsync(new CurrencySettings
         {
-            PrimaryStoreCurrencyId = chf.Id,
-            PrimaryExchangeRateCurrencyId = chf.Id
+            PrimaryStoreCurrencyId = chf.Id
         });
 
         var language = new Language
         {
-            Name = "English",
             LanguageCulture = "en-US",
-            UniqueSeoCode = "en",
             DefaultCurrencyId = chf.Id,
             Published = true,
             DisplayOrder = 1
@@ -104,25 +97,17 @@ public static class ExampleSeed
 
         var store = new Store
         {
-            Name = "Example shop",
             Url = storeUrl.ToString(),
-            SslEnabled = storeUrl.Scheme == Uri.UriSchemeHttps,
             Hosts = storeUrl.Host,
             DefaultLanguageId = language.Id,
-            DisplayOrder = 1,
-            CompanyName = "Example shop"
+            DisplayOrder = 1
         };
         await services.GetRequiredService<IStoreService>().InsertStoreAsync(store);
 
         var switzerland = new Country
         {
             Name = "Switzerland",
-            TwoLetterIsoCode = "CH",
-            ThreeLetterIsoCode = "CHE",
-            AllowsBilling = true,
-            AllowsShipping = true,
-            Published = true,
-            DisplayOrder = 1
+            TwoLetterIsoCode = "CH"
         };
         await services.GetRequiredService<ICountryService>().InsertCountryAsync(switzerland);
 
@@ -149,16 +134,12 @@ public static class ExampleSeed
             CustomerGuid = Guid.NewGuid(),
             Username = billingAddress.Email,
             Email = billingAddress.Email,
-            FirstName = billingAddress.FirstName,
-            LastName = billingAddress.LastName,
             BillingAddressId = billingAddress.Id,
             ShippingAddressId = shippingAddress.Id,
             LanguageId = language.Id,
             CurrencyId = chf.Id,
-            RegisteredInStoreId = store.Id,
             Active = true,
-            CreatedOnUtc = DateTime.UtcNow,
-            LastActivityDateUtc = DateTime.UtcNow
+            CreatedOnUtc = DateTime.UtcNow
         };
         await services.GetRequiredService<ICustomerService>().InsertCustomerAsync(customer);
 
@@ -176,7 +157,6 @@ public static class ExampleSeed
             Sku = "BOOTS-01",
             Price = 149.00m,
             IsShipEnabled = true,
-            StockQuantity = 100,
             OrderMinimumQuantity = 1,
             OrderMaximumQuantity = 10,
             Published = true
@@ -188,7 +168,6 @@ public static class ExampleSeed
             Sku = "VOUCHER-50",
             Price = 50.00m,
             IsShipEnabled = false,
-            StockQuantity = 1000,
             OrderMinimumQuantity = 1,
             OrderMaximumQuantity = 10,
             Published = true
@@ -200,7 +179,6 @@ public static class ExampleSeed
         await genericAttributeService.SaveAttributeAsync(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, new ShippingOption
         {
             Name = "Standard",
-            Description = "Delivery in 2-3 working days",
             Rate = 9.00m,
             ShippingRateComputationMethodSystemName = "Shipping.FixedByWeightByTotal"
         }, store.Id);

@@ -6,9 +6,11 @@ using MelveVo.Plugin.Payments.PostFinanceCheckout;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Infrastructure;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Nop.Core.Http;
+using Nop.Core.Infrastructure;
 using Nop.Services.Plugins;
 using Nop.Web.Factories;
 using Nop.Web.Framework.Infrastructure.Extensions;
+using Nop.Web.Framework.Mvc.Routing;
 using Nop.Web.Infrastructure;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -45,12 +47,11 @@ builder.Services.AddSingleton(new PluginDescriptor
 {
     SystemName = PluginLog.SystemName,
     FriendlyName = "PostFinance Checkout",
-    Group = "Payment methods",
     Version = PluginLog.ReleaseVersion,
     PluginType = typeof(PostFinanceCheckoutProcessor)
 });
 
-var pluginStartup = new PluginNopStartup();
+INopStartup pluginStartup = new PluginNopStartup();
 pluginStartup.ConfigureServices(builder.Services, builder.Configuration);
 
 //the plugin's API client talks to the API stand-in
@@ -66,7 +67,7 @@ app.UseAuthorization();
 pluginStartup.Configure(app);
 
 app.MapNopHostRoutes();
-new RouteProvider().RegisterRoutes(app);
+((IRouteProvider)new RouteProvider()).RegisterRoutes(app);
 
 await ExampleSeed.SeedAsync(app);
 

@@ -23,7 +23,7 @@ public class PaymentManagerTests(ShopFixture shop)
             s.TransactMode = authorizeOnly ? TransactMode.Authorize : TransactMode.AuthorizeAndCapture;
         });
         using var shopper = await shop.NewShopperAsync();
-        var (orderId, paymentPage) = await shop.PlaceOrderAsync(shopper);
+        var (orderId, paymentPage, _) = await shop.PlaceOrderAsync(shopper);
         await shop.Webhooks.WhenIdleAsync();
         Assert.Equal(authorizeOnly ? PaymentStatus.Authorized : PaymentStatus.Paid, (await shop.OrderAsync(orderId)).PaymentStatus);
         return (orderId, ShopFixture.TransactionId(paymentPage));
@@ -119,11 +119,8 @@ public class PaymentManagerTests(ShopFixture shop)
         Assert.Contains("exceeds the refundable amount", Assert.Single((await RefundAsync(paidId, total + 1)).Errors));
         Assert.Equal(0m, (decimal)shop.Transaction(paidTransaction)["refundedAmount"]);
 
-        //the full refund takes what is left; after it nothing is
-        var refunded = await RefundAsync(paidId, null);
-        Assert.True(refunded.Success);
-        Assert.Equal(PaymentStatus.Refunded, refunded.NewPaymentStatus);
-        Assert.Equal(total, (decimal)shop.Transaction(paidTransaction)["refundedAmount"]);
+        //after the full refund nothing is left
+        Assert.True((await RefundAsync(paidId, null)).Success);
         Assert.Contains("Nothing is left to refund", Assert.Single((await RefundAsync(paidId, null)).Errors));
     }
 

@@ -110,8 +110,7 @@ public sealed class ShopFixture : IAsyncLifetime
         var email = $"shopper-{Guid.NewGuid():N}@example.com";
         var customer = new Customer
         {
-            CustomerGuid = Guid.NewGuid(), Username = email, Email = email, FirstName = "Beat", LastName = "Keller",
-            LanguageId = 1, RegisteredInStoreId = 1, Active = true, CreatedOnUtc = DateTime.UtcNow, LastActivityDateUtc = DateTime.UtcNow
+            CustomerGuid = Guid.NewGuid(), Username = email, Email = email, LanguageId = 1, Active = true, CreatedOnUtc = DateTime.UtcNow
         };
         if (billingAddress)
         {
@@ -143,17 +142,16 @@ public sealed class ShopFixture : IAsyncLifetime
 
     /// <summary>
     /// Order before payment (the settings must say so): the shopper confirms the checkout and is sent through the
-    /// plugin's redirect handler to the hosted payment page; pays there unless asked not to, and returns.
+    /// plugin's redirect handler to the hosted payment page; pays there unless asked not to, and returns (Landed: where).
     /// </summary>
-    public async Task<(int OrderId, Uri PaymentPage)> PlaceOrderAsync(Shopper shopper, bool pay = true)
+    public async Task<(int OrderId, Uri PaymentPage, Page Landed)> PlaceOrderAsync(Shopper shopper, bool pay = true)
     {
         var checkout = await shopper.GetAsync("/checkout");
         var confirmed = await shopper.SubmitAsync(checkout, HtmlForm.Find(checkout.Html, "confirm-order"));
         Assert.Equal("/Plugins/PostFinanceCheckout/Redirect", confirmed.Location?.AbsolutePath);
         var paymentPage = (await shopper.GetAsync(confirmed.Location.ToString())).Location;
-        if (pay)
-            await shopper.FollowAsync(await shopper.PayAsync(paymentPage));
-        return (int.Parse(System.Web.HttpUtility.ParseQueryString(confirmed.Location.Query)["orderId"]!), paymentPage);
+        var landed = pay ? await shopper.FollowAsync(await shopper.PayAsync(paymentPage)) : null;
+        return (int.Parse(System.Web.HttpUtility.ParseQueryString(confirmed.Location.Query)["orderId"]!), paymentPage, landed);
     }
 
     public static long TransactionId(Uri paymentPage) => long.Parse(System.Web.HttpUtility.ParseQueryString(paymentPage.Query)["id"]!);

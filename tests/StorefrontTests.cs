@@ -169,14 +169,8 @@ public class StorefrontTests(ShopFixture shop)
         using var shopper = await shop.NewShopperAsync();
         await using var _ = await shop.ChangeSettingsAsync(s => s.CreateOrderMode = CreateOrderMode.BeforePayment);
 
-        var checkout = await shopper.GetAsync("/checkout");
-        var confirmed = await shopper.SubmitAsync(checkout, HtmlForm.Find(checkout.Html, "confirm-order"));
-        Assert.Equal("/Plugins/PostFinanceCheckout/Redirect", confirmed.Location.AbsolutePath);
-        var paymentPage = (await shopper.GetAsync(confirmed.Location.ToString())).Location;
-        var returned = await shopper.PayAsync(paymentPage);
-        var completed = await shopper.FollowAsync(returned);
+        var (orderId, paymentPage, completed) = await shop.PlaceOrderAsync(shopper);
 
-        var orderId = int.Parse(completed.Url.Segments.Last());
         Assert.Equal($"/checkout/completed/{orderId}", completed.Url.AbsolutePath);
         var order = await shop.OrderAsync(orderId);
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
@@ -196,7 +190,7 @@ public class StorefrontTests(ShopFixture shop)
     {
         using var shopper = await shop.NewShopperAsync();
         await using var _ = await shop.ChangeSettingsAsync(s => s.CreateOrderMode = CreateOrderMode.BeforePayment);
-        var (orderId, paymentPage) = await shop.PlaceOrderAsync(shopper, pay: false);
+        var (orderId, paymentPage, _) = await shop.PlaceOrderAsync(shopper, pay: false);
         Assert.Equal(PaymentStatus.Pending, (await shop.OrderAsync(orderId)).PaymentStatus);
 
         await shopper.PayAsync(paymentPage);
@@ -236,7 +230,7 @@ public class StorefrontTests(ShopFixture shop)
         using var shopper = await shop.NewShopperAsync();
         var cartPage = (await shopper.GetAsync(StartPayment)).Location;
         await using var _ = await shop.ChangeSettingsAsync(s => s.CreateOrderMode = CreateOrderMode.BeforePayment);
-        var (orderId, firstPage) = await shop.PlaceOrderAsync(shopper, pay: false);
+        var (orderId, firstPage, _) = await shop.PlaceOrderAsync(shopper, pay: false);
         var redirect = $"/Plugins/PostFinanceCheckout/Redirect?orderId={orderId}";
 
         //open: the same transaction again

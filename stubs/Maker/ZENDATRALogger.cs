@@ -10,14 +10,7 @@ public class ZENDATRALogger
     //one lock for every instance: they all write the same file
     private static readonly SemaphoreSlim FileLock = new(1, 1);
 
-    private readonly string _logFilePath;
-
-    public ZENDATRALogger(string logFilePath = null)
-    {
-        _logFilePath = string.IsNullOrWhiteSpace(logFilePath)
-            ? Path.Combine(AppContext.BaseDirectory, "App_Data", "Logs", "plugin-debug.log")
-            : logFilePath;
-    }
+    private readonly string _logFilePath = Path.Combine(AppContext.BaseDirectory, "App_Data", "Logs", "plugin-debug.log");
 
     public string GetLogFilePath()
     {

@@ -77,7 +77,6 @@ public partial class HostModelFactory
             var (subTotal, _, _, _) = await _shoppingCartService.GetSubTotalAsync(item, true);
             model.Lines.Add(new CartLineModel
             {
-                ProductId = item.ProductId,
                 ProductName = product?.Name,
                 UnitPrice = await FormatAsync(await _shoppingCartService.GetUnitPriceAsync(item)),
                 Quantity = item.Quantity,
@@ -119,7 +118,6 @@ public partial class HostModelFactory
             var product = await _productService.GetProductByIdAsync(item.ProductId);
             model.Items.Add(new CartLineModel
             {
-                ProductId = item.ProductId,
                 ProductName = product?.Name,
                 UnitPrice = await FormatOrderAmountAsync(item.UnitPriceExclTax, order),
                 Quantity = item.Quantity,

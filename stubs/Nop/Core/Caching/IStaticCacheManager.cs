@@ -14,10 +14,4 @@ public partial interface IStaticCacheManager : ICacheKeyService
 
     /// <summary>Adds or replaces the value under the key.</summary>
     Task SetAsync<T>(CacheKey key, T data);
-
-    /// <summary>Removes every value whose key or one of whose prefixes starts with the (formatted) prefix.</summary>
-    Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-
-    /// <summary>Clears the cache.</summary>
-    Task ClearAsync();
 }

@@ -6,10 +6,7 @@ namespace Nop.Core.Caching;
 
 public partial class MemoryStaticCacheManager : IStaticCacheManager
 {
-    /// <summary>Short-term cache time in minutes.</summary>
-    public const int ShortTermCacheTime = 3;
-
-    private sealed record Entry(object Value, DateTime ExpiresUtc, IReadOnlyList<string> Prefixes);
+    private sealed record Entry(object Value, DateTime ExpiresUtc);
 
     private readonly ConcurrentDictionary<string, Entry> _entries = new(StringComparer.OrdinalIgnoreCase);
 
@@ -37,13 +34,6 @@ public partial class MemoryStaticCacheManager : IStaticCacheManager
         return key;
     }
 
-    public virtual CacheKey PrepareKeyForShortTermCache(CacheKey cacheKey, params object[] cacheKeyParameters)
-    {
-        var key = PrepareKey(cacheKey, cacheKeyParameters);
-        key.CacheTime = ShortTermCacheTime;
-        return key;
-    }
-
     private bool TryGet<T>(CacheKey key, out T value)
     {
         value = default;
@@ -68,7 +58,7 @@ public partial class MemoryStaticCacheManager : IStaticCacheManager
         if (data == null || key.CacheTime <= 0)
             return;
 
-        _entries[key.Key] = new Entry(data, DateTime.UtcNow.AddMinutes(key.CacheTime), key.Prefixes.ToList());
+        _entries[key.Key] = new Entry(data, DateTime.UtcNow.AddMinutes(key.CacheTime));
     }
 
     public virtual async Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire)
@@ -98,27 +88,6 @@ public partial class MemoryStaticCacheManager : IStaticCacheManager
     public virtual Task SetAsync<T>(CacheKey key, T data)
     {
         Store(key, data);
-        return Task.CompletedTask;
-    }
-
-    public virtual Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters)
-    {
-        if (prefixParameters?.Length > 0)
-            prefix = string.Format(prefix, prefixParameters.Select(CreateCacheKeyParameters).ToArray());
-
-        foreach (var pair in _entries)
-        {
-            if (pair.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ||
-                pair.Value.Prefixes.Any(p => p.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
-                _entries.TryRemove(pair);
-        }
-
-        return Task.CompletedTask;
-    }
-
-    public virtual Task ClearAsync()
-    {
-        _entries.Clear();
         return Task.CompletedTask;
     }
 }

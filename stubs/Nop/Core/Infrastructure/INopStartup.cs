@@ -12,7 +12,4 @@ public partial interface INopStartup
 
     /// <summary>Configures the request pipeline.</summary>
     void Configure(IApplicationBuilder application);
-
-    /// <summary>Order of this startup's configuration.</summary>
-    int Order { get; }
 }

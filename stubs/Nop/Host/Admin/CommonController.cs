@@ -42,9 +42,4 @@ public partial class CommonController : BaseAdminController
 
         return View("~/Views/Admin/Common/Warnings.cshtml", model);
     }
-
-    public virtual IActionResult SystemInfo()
-    {
-        return RedirectToAction(nameof(Warnings));
-    }
 }

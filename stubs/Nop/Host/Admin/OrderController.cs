@@ -42,17 +42,19 @@ public partial class OrderController : BaseAdminController
         return View("~/Views/Admin/Order/List.cshtml", model);
     }
 
-    public virtual async Task<IActionResult> Edit(int id)
+    public virtual Task<IActionResult> Edit(int id)
+    {
+        return ProcessAsync(id, _ => Task.FromResult<IList<string>>(new List<string>()));
+    }
+
+    /// <summary>Loads the order, runs the payment action on it and shows the order page with the action's errors.</summary>
+    protected virtual async Task<IActionResult> ProcessAsync(int id, Func<Order, Task<IList<string>>> action)
     {
         var order = await _orderService.GetOrderByIdAsync(id);
         if (order == null || order.Deleted)
             return RedirectToAction(nameof(List));
 
-        return View("~/Views/Admin/Order/Edit.cshtml", await _hostModelFactory.PrepareOrderModelAsync(order, true));
-    }
-
-    protected virtual async Task<IActionResult> ShowResultAsync(Order order, IList<string> errors)
-    {
+        var errors = await action(order);
         var model = await _hostModelFactory.PrepareOrderModelAsync(order, true);
         foreach (var error in errors)
             model.Errors.Add(error);
@@ -62,48 +64,31 @@ public partial class OrderController : BaseAdminController
 
     [HttpPost, ActionName("Edit")]
     [FormValueRequired("captureorder")]
-    public virtual async Task<IActionResult> CaptureOrder(int id)
+    public virtual Task<IActionResult> CaptureOrder(int id)
     {
-        var order = await _orderService.GetOrderByIdAsync(id);
-        if (order == null || order.Deleted)
-            return RedirectToAction(nameof(List));
-
-        return await ShowResultAsync(order, await _orderProcessingService.CaptureAsync(order));
+        return ProcessAsync(id, _orderProcessingService.CaptureAsync);
     }
 
     [HttpPost, ActionName("Edit")]
     [FormValueRequired("refundorder")]
-    public virtual async Task<IActionResult> RefundOrder(int id)
+    public virtual Task<IActionResult> RefundOrder(int id)
     {
-        var order = await _orderService.GetOrderByIdAsync(id);
-        if (order == null || order.Deleted)
-            return RedirectToAction(nameof(List));
-
-        return await ShowResultAsync(order, await _orderProcessingService.RefundAsync(order));
+        return ProcessAsync(id, _orderProcessingService.RefundAsync);
     }
 
     [HttpPost, ActionName("Edit")]
     [FormValueRequired("partialrefundorder")]
-    public virtual async Task<IActionResult> PartiallyRefundOrder(int id, decimal amountToRefund)
+    public virtual Task<IActionResult> PartiallyRefundOrder(int id, decimal amountToRefund)
     {
-        var order = await _orderService.GetOrderByIdAsync(id);
-        if (order == null || order.Deleted)
-            return RedirectToAction(nameof(List));
-
-        if (!ModelState.IsValid || amountToRefund <= decimal.Zero)
-            return await ShowResultAsync(order, new List<string> { "Enter an amount to refund greater than zero." });
-
-        return await ShowResultAsync(order, await _orderProcessingService.PartiallyRefundAsync(order, amountToRefund));
+        return ProcessAsync(id, order => !ModelState.IsValid || amountToRefund <= decimal.Zero
+            ? Task.FromResult<IList<string>>(new List<string> { "Enter an amount to refund greater than zero." })
+            : _orderProcessingService.PartiallyRefundAsync(order, amountToRefund));
     }
 
     [HttpPost, ActionName("Edit")]
     [FormValueRequired("voidorder")]
-    public virtual async Task<IActionResult> VoidOrder(int id)
+    public virtual Task<IActionResult> VoidOrder(int id)
     {
-        var order = await _orderService.GetOrderByIdAsync(id);
-        if (order == null || order.Deleted)
-            return RedirectToAction(nameof(List));
-
-        return await ShowResultAsync(order, await _orderProcessingService.VoidAsync(order));
+        return ProcessAsync(id, _orderProcessingService.VoidAsync);
     }
 }

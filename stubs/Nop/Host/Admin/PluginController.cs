@@ -32,28 +32,24 @@ public partial class PluginController : BaseAdminController
     }
 
     [HttpPost]
-    public virtual async Task<IActionResult> Install(string systemName)
+    public virtual Task<IActionResult> Install(string systemName)
     {
-        try
-        {
-            await _pluginService.InstallPluginAsync(systemName);
-            _notificationService.SuccessNotification($"The plugin {systemName} has been installed.");
-        }
-        catch (Exception exception)
-        {
-            _notificationService.ErrorNotification(exception.Message);
-        }
-
-        return RedirectToAction(nameof(List));
+        return RunAsync(() => _pluginService.InstallPluginAsync(systemName), $"The plugin {systemName} has been installed.");
     }
 
     [HttpPost]
-    public virtual async Task<IActionResult> Uninstall(string systemName)
+    public virtual Task<IActionResult> Uninstall(string systemName)
+    {
+        return RunAsync(() => _pluginService.UninstallPluginAsync(systemName), $"The plugin {systemName} has been uninstalled.");
+    }
+
+    /// <summary>Runs the step, notifies its success or error and goes back to the list.</summary>
+    protected virtual async Task<IActionResult> RunAsync(Func<Task> step, string success)
     {
         try
         {
-            await _pluginService.UninstallPluginAsync(systemName);
-            _notificationService.SuccessNotification($"The plugin {systemName} has been uninstalled.");
+            await step();
+            _notificationService.SuccessNotification(success);
         }
         catch (Exception exception)
         {

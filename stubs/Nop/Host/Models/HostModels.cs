@@ -7,7 +7,6 @@ namespace Nop.Web.Models.Host;
 
 public partial class CartLineModel
 {
-    public int ProductId { get; set; }
     public string ProductName { get; set; }
     public string UnitPrice { get; set; }
     public int Quantity { get; set; }

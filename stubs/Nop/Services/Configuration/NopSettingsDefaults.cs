@@ -5,5 +5,5 @@ namespace Nop.Services.Configuration;
 
 public static partial class NopSettingsDefaults
 {
-    public static CacheKey SettingsAllAsDictionaryCacheKey => new("Nop.setting.all.dictionary.", "Nop.setting.");
+    public static CacheKey SettingsAllAsDictionaryCacheKey => new("Nop.setting.all.dictionary.");
 }

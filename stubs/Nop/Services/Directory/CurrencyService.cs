@@ -90,9 +90,4 @@ public partial class CurrencyService : ICurrencyService
     {
         return await ConvertCurrencyAsync(amount, await GetPrimaryStoreCurrencyAsync(), targetCurrencyCode);
     }
-
-    public virtual async Task<decimal> ConvertToPrimaryStoreCurrencyAsync(decimal amount, Currency sourceCurrencyCode)
-    {
-        return await ConvertCurrencyAsync(amount, sourceCurrencyCode, await GetPrimaryStoreCurrencyAsync());
-    }
 }

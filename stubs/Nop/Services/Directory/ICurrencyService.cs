@@ -17,12 +17,6 @@ public partial interface ICurrencyService
     /// <summary>amount × exchangeRate.</summary>
     decimal ConvertCurrency(decimal amount, decimal exchangeRate);
 
-    /// <summary>Converts between currencies through their rates (Currency.Rate is the rate against the primary exchange rate currency).</summary>
-    Task<decimal> ConvertCurrencyAsync(decimal amount, Currency sourceCurrencyCode, Currency targetCurrencyCode);
-
-    /// <summary>Converts from the primary store currency (CurrencySettings.PrimaryStoreCurrencyId).</summary>
+    /// <summary>Converts from the primary store currency (CurrencySettings.PrimaryStoreCurrencyId) through the currencies' rates.</summary>
     Task<decimal> ConvertFromPrimaryStoreCurrencyAsync(decimal amount, Currency targetCurrencyCode);
-
-    /// <summary>Converts to the primary store currency (CurrencySettings.PrimaryStoreCurrencyId).</summary>
-    Task<decimal> ConvertToPrimaryStoreCurrencyAsync(decimal amount, Currency sourceCurrencyCode);
 }

@@ -6,6 +6,4 @@ namespace Nop.Services.Directory;
 public partial interface IStateProvinceService
 {
     Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId);
-
-    Task InsertStateProvinceAsync(StateProvince stateProvince);
 }

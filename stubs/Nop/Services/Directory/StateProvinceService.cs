@@ -17,9 +17,4 @@ public partial class StateProvinceService : IStateProvinceService
     {
         return await _stateProvinceRepository.GetByIdAsync(stateProvinceId);
     }
-
-    public virtual async Task InsertStateProvinceAsync(StateProvince stateProvince)
-    {
-        await _stateProvinceRepository.InsertAsync(stateProvince);
-    }
 }

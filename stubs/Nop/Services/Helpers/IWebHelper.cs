@@ -6,11 +6,6 @@ public partial interface IWebHelper
     /// <summary>IP address of the client ("" when there is no request).</summary>
     string GetCurrentIpAddress();
 
-    /// <summary>Absolute URL of the current page.</summary>
-    string GetThisPageUrl(bool includeQueryString, bool? useSsl = null, bool lowercaseUrl = false);
-
-    bool IsCurrentConnectionSecured();
-
     /// <summary>scheme://host[/pathbase]/ of the current request (with a trailing slash); the store's URL without a request.</summary>
     string GetStoreLocation(bool? useSsl = null);
 

@@ -43,18 +43,6 @@ public partial class WebHelper : IWebHelper
         return (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address).ToString();
     }
 
-    public virtual string GetThisPageUrl(bool includeQueryString, bool? useSsl = null, bool lowercaseUrl = false)
-    {
-        if (Request == null)
-            return string.Empty;
-
-        var url = $"{GetStoreHost(useSsl ?? IsCurrentConnectionSecured()).TrimEnd('/')}{Request.PathBase}{Request.Path}";
-        if (includeQueryString)
-            url += Request.QueryString;
-
-        return lowercaseUrl ? url.ToLowerInvariant() : url;
-    }
-
     public virtual bool IsCurrentConnectionSecured()
     {
         return Request?.IsHttps ?? false;

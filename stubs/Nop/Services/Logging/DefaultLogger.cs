@@ -1,69 +1,42 @@
-// Stand-in for nopCommerce: Nop.Services.Logging.DefaultLogger
-// (records go to the in-memory Log repository and to the application's console log).
-using Microsoft.AspNetCore.Http;
+// Stand-in for nopCommerce: Nop.Services.Logging.DefaultLogger (records go to the application's console log).
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
-using Nop.Data;
-using Nop.Services.Helpers;
 
 namespace Nop.Services.Logging;
 
 public partial class DefaultLogger : ILogger
 {
-    private readonly IHttpContextAccessor _httpContextAccessor;
-    private readonly IRepository<Log> _logRepository;
-    private readonly IWebHelper _webHelper;
     private readonly Microsoft.Extensions.Logging.ILogger _consoleLogger;
 
-    public DefaultLogger(IHttpContextAccessor httpContextAccessor,
-        IRepository<Log> logRepository,
-        IWebHelper webHelper,
-        Microsoft.Extensions.Logging.ILoggerFactory loggerFactory)
+    public DefaultLogger(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory)
     {
-        _httpContextAccessor = httpContextAccessor;
-        _logRepository = logRepository;
-        _webHelper = webHelper;
         _consoleLogger = loggerFactory.CreateLogger("Nop.Services.Logging");
     }
 
-    public virtual async Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null)
+    protected virtual Task InsertLogAsync(LogLevel logLevel, string shortMessage, Exception exception)
     {
-        var hasRequest = _httpContextAccessor.HttpContext != null;
-
-        await _logRepository.InsertAsync(new Log
-        {
-            LogLevel = logLevel,
-            ShortMessage = shortMessage,
-            FullMessage = fullMessage,
-            IpAddress = hasRequest ? _webHelper.GetCurrentIpAddress() : string.Empty,
-            CustomerId = customer?.Id,
-            PageUrl = hasRequest ? _webHelper.GetThisPageUrl(true) : string.Empty,
-            CreatedOnUtc = DateTime.UtcNow
-        });
-
         var level = logLevel switch
         {
-            LogLevel.Debug => Microsoft.Extensions.Logging.LogLevel.Debug,
             LogLevel.Information => Microsoft.Extensions.Logging.LogLevel.Information,
             LogLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
-            LogLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
-            _ => Microsoft.Extensions.Logging.LogLevel.Critical
+            _ => Microsoft.Extensions.Logging.LogLevel.Error
         };
-        Microsoft.Extensions.Logging.LoggerExtensions.Log(_consoleLogger, level, "{ShortMessage}", shortMessage);
+        Microsoft.Extensions.Logging.LoggerExtensions.Log(_consoleLogger, level, exception, "{ShortMessage}", shortMessage);
+        return Task.CompletedTask;
     }
 
     public virtual Task InformationAsync(string message, Exception exception = null, Customer customer = null)
     {
-        return InsertLogAsync(LogLevel.Information, message, exception?.ToString() ?? string.Empty, customer);
+        return InsertLogAsync(LogLevel.Information, message, exception);
     }
 
     public virtual Task WarningAsync(string message, Exception exception = null, Customer customer = null)
     {
-        return InsertLogAsync(LogLevel.Warning, message, exception?.ToString() ?? string.Empty, customer);
+        return InsertLogAsync(LogLevel.Warning, message, exception);
     }
 
     public virtual Task ErrorAsync(string message, Exception exception = null, Customer customer = null)
     {
-        return InsertLogAsync(LogLevel.Error, message, exception?.ToString() ?? string.Empty, customer);
+        return InsertLogAsync(LogLevel.Error, message, exception);
     }
 }

@@ -1,13 +1,10 @@
 // Stand-in for nopCommerce: Nop.Services.Logging.ILogger (the store's log).
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Logging;
 
 namespace Nop.Services.Logging;
 
 public partial interface ILogger
 {
-    Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
-
     Task InformationAsync(string message, Exception exception = null, Customer customer = null);
 
     Task WarningAsync(string message, Exception exception = null, Customer customer = null);

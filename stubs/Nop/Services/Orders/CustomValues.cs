@@ -31,9 +31,6 @@ public partial class CustomValue
 public enum CustomValueDisplayLocation
 {
     Payment,
-    ShippingMethod,
-    BillingAddress,
-    ShippingAddress,
     Receipt
 }
 

@@ -24,7 +24,6 @@ public partial class OrderProcessingService : IOrderProcessingService
 {
     private readonly CurrencySettings _currencySettings;
     private readonly IAddressService _addressService;
-    private readonly ICountryService _countryService;
     private readonly ICurrencyService _currencyService;
     private readonly ICustomerService _customerService;
     private readonly IGenericAttributeService _genericAttributeService;
@@ -42,7 +41,6 @@ public partial class OrderProcessingService : IOrderProcessingService
 
     public OrderProcessingService(CurrencySettings currencySettings,
         IAddressService addressService,
-        ICountryService countryService,
         ICurrencyService currencyService,
         ICustomerService customerService,
         IGenericAttributeService genericAttributeService,
@@ -60,7 +58,6 @@ public partial class OrderProcessingService : IOrderProcessingService
     {
         _currencySettings = currencySettings;
         _addressService = addressService;
-        _countryService = countryService;
         _currencyService = currencyService;
         _customerService = customerService;
         _genericAttributeService = genericAttributeService;
@@ -122,20 +119,6 @@ public partial class OrderProcessingService : IOrderProcessingService
         return copy;
     }
 
-    protected virtual async Task<Address> CreatePickupAddressAsync(PickupPoint pickupPoint)
-    {
-        var address = new Address
-        {
-            Address1 = pickupPoint.Address,
-            City = pickupPoint.City,
-            ZipPostalCode = pickupPoint.ZipPostalCode,
-            CountryId = (await _countryService.GetCountryByTwoLetterIsoCodeAsync(pickupPoint.CountryCode))?.Id
-        };
-        await _addressService.InsertAddressAsync(address);
-
-        return address;
-    }
-
     protected virtual async Task<Order> SaveOrderAsync(ProcessPaymentRequest request, ProcessPaymentResult processPaymentResult,
         Customer customer, IList<ShoppingCartItem> cart, decimal orderTotal)
     {
@@ -146,19 +129,14 @@ public partial class OrderProcessingService : IOrderProcessingService
             ?? throw new NopException("Billing address is not provided");
 
         Address shippingAddress = null;
-        Address pickupAddress = null;
         ShippingOption shippingOption = null;
         if (requiresShipping)
         {
             shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer,
                 NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
-            var pickupPoint = _shippingSettings.AllowPickupInStore && shippingOption?.IsPickupInStore == true
-                ? await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId)
-                : null;
 
-            if (pickupPoint != null)
-                pickupAddress = await CreatePickupAddressAsync(pickupPoint);
-            else
+            //picked up in store: no shipping address
+            if (!(_shippingSettings.AllowPickupInStore && shippingOption?.IsPickupInStore == true))
                 shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer)
                     ?? throw new NopException("Shipping address is not provided");
         }
@@ -181,8 +159,6 @@ public partial class OrderProcessingService : IOrderProcessingService
             CustomerId = customer.Id,
             BillingAddressId = (await CopyAddressAsync(billingAddress)).Id,
             ShippingAddressId = shippingAddress == null ? null : (await CopyAddressAsync(shippingAddress)).Id,
-            PickupAddressId = pickupAddress?.Id,
-            PickupInStore = pickupAddress != null,
             OrderStatus = OrderStatus.Pending,
             ShippingStatus = requiresShipping ? ShippingStatus.NotYetShipped : ShippingStatus.ShippingNotRequired,
             PaymentStatus = processPaymentResult.NewPaymentStatus,
@@ -199,20 +175,16 @@ public partial class OrderProcessingService : IOrderProcessingService
             OrderShippingExclTax = shipping.shippingTotalExclTax ?? decimal.Zero,
             PaymentMethodAdditionalFeeInclTax = paymentFee,
             PaymentMethodAdditionalFeeExclTax = paymentFee,
-            OrderTax = decimal.Zero,
             OrderDiscount = decimal.Zero,
             OrderTotal = orderTotal,
             RefundedAmount = decimal.Zero,
-            CheckoutAttributesXml = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, storeId),
             AuthorizationTransactionId = processPaymentResult.AuthorizationTransactionId,
             AuthorizationTransactionCode = processPaymentResult.AuthorizationTransactionCode,
             AuthorizationTransactionResult = processPaymentResult.AuthorizationTransactionResult,
             CaptureTransactionId = processPaymentResult.CaptureTransactionId,
             CaptureTransactionResult = processPaymentResult.CaptureTransactionResult,
-            SubscriptionTransactionId = processPaymentResult.SubscriptionTransactionId,
             PaidDateUtc = processPaymentResult.NewPaymentStatus == PaymentStatus.Paid ? DateTime.UtcNow : null,
             ShippingMethod = shippingOption?.Name,
-            ShippingRateComputationMethodSystemName = shippingOption?.ShippingRateComputationMethodSystemName,
             CustomValuesXml = request.CustomValues?.SerializeToXml(),
             CreatedOnUtc = DateTime.UtcNow
         };
@@ -228,17 +200,13 @@ public partial class OrderProcessingService : IOrderProcessingService
 
             await _orderService.InsertOrderItemAsync(new OrderItem
             {
-                OrderItemGuid = Guid.NewGuid(),
                 OrderId = order.Id,
                 ProductId = item.ProductId,
                 Quantity = item.Quantity,
                 UnitPriceInclTax = unitPrice,
                 UnitPriceExclTax = unitPrice,
                 PriceInclTax = lineTotal,
-                PriceExclTax = lineTotal,
-                AttributesXml = item.AttributesXml,
-                RentalStartDateUtc = item.RentalStartDateUtc,
-                RentalEndDateUtc = item.RentalEndDateUtc
+                PriceExclTax = lineTotal
             });
         }
 

@@ -76,7 +76,6 @@ public partial class ShoppingCartService : IShoppingCartService
         if (item != null)
         {
             item.Quantity = newQuantity;
-            item.UpdatedOnUtc = now;
             await _sciRepository.UpdateAsync(item);
 
             return warnings;
@@ -93,8 +92,7 @@ public partial class ShoppingCartService : IShoppingCartService
             Quantity = quantity,
             RentalStartDateUtc = rentalStartDate,
             RentalEndDateUtc = rentalEndDate,
-            CreatedOnUtc = now,
-            UpdatedOnUtc = now
+            CreatedOnUtc = now
         });
 
         return warnings;

@@ -1,5 +1,4 @@
 // Stand-in for nopCommerce: Nop.Services.Payments.IPaymentMethod (a payment method plugin).
-using Microsoft.AspNetCore.Http;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Plugins;
 
@@ -11,8 +10,6 @@ public partial interface IPaymentMethod : IPlugin
 
     Task PostProcessPaymentAsync(PostProcessPaymentRequest postProcessPaymentRequest);
 
-    Task<bool> HidePaymentMethodAsync(IList<ShoppingCartItem> cart);
-
     Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart);
 
     Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest);
@@ -20,16 +17,6 @@ public partial interface IPaymentMethod : IPlugin
     Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest);
 
     Task<VoidPaymentResult> VoidAsync(VoidPaymentRequest voidPaymentRequest);
-
-    Task<ProcessPaymentResult> ProcessRecurringPaymentAsync(ProcessPaymentRequest processPaymentRequest);
-
-    Task<CancelRecurringPaymentResult> CancelRecurringPaymentAsync(CancelRecurringPaymentRequest cancelPaymentRequest);
-
-    Task<bool> CanRePostProcessPaymentAsync(Order order);
-
-    Task<IList<string>> ValidatePaymentFormAsync(IFormCollection form);
-
-    Task<ProcessPaymentRequest> GetPaymentInfoAsync(IFormCollection form);
 
     /// <summary>Type of the view component that shows the payment info in checkout.</summary>
     Type GetPublicViewComponent();
@@ -43,10 +30,4 @@ public partial interface IPaymentMethod : IPlugin
     bool SupportRefund { get; }
 
     bool SupportVoid { get; }
-
-    RecurringPaymentType RecurringPaymentType { get; }
-
-    PaymentMethodType PaymentMethodType { get; }
-
-    bool SkipPaymentInfo { get; }
 }

@@ -13,6 +13,4 @@ public partial interface IPaymentPluginManager
 
     /// <summary>Whether the method is listed in PaymentSettings.ActivePaymentMethodSystemNames (current store).</summary>
     bool IsPluginActive(IPaymentMethod paymentMethod);
-
-    Task<bool> IsPluginActiveAsync(string systemName, Customer customer = null, int storeId = 0);
 }

@@ -3,8 +3,6 @@ namespace Nop.Services.Payments;
 
 public enum PaymentMethodType
 {
-    Unknown = 0,
     Standard = 10,
-    Redirection = 15,
-    Button = 20
+    Redirection = 15
 }

@@ -60,9 +60,4 @@ public partial class PaymentPluginManager : IPaymentPluginManager
         return systemName != null
             && _paymentSettings.ActivePaymentMethodSystemNames.Contains(systemName, StringComparer.InvariantCultureIgnoreCase);
     }
-
-    public virtual async Task<bool> IsPluginActiveAsync(string systemName, Customer customer = null, int storeId = 0)
-    {
-        return IsPluginActive(await LoadPluginBySystemNameAsync(systemName, customer, storeId));
-    }
 }

@@ -24,7 +24,6 @@ public partial class ProcessPaymentResult
 
     public string CaptureTransactionResult { get; set; }
 
-    public string SubscriptionTransactionId { get; set; }
 
     public PaymentStatus NewPaymentStatus { get; set; } = PaymentStatus.Pending;
 }

@@ -3,7 +3,5 @@ namespace Nop.Services.Payments;
 
 public enum RecurringPaymentType
 {
-    NotSupported = 0,
-    Manual = 10,
-    Automatic = 20
+    NotSupported = 0
 }

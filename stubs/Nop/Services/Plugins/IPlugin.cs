@@ -10,6 +10,4 @@ public partial interface IPlugin
     Task InstallAsync();
 
     Task UninstallAsync();
-
-    Task UpdateAsync(string currentVersion, string targetVersion);
 }

@@ -11,7 +11,6 @@ public partial class PluginDescriptor
 
     public string FriendlyName { get; set; }
 
-    public string Group { get; set; }
 
     public string Version { get; set; }
 

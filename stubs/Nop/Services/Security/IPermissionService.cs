@@ -8,9 +8,6 @@ public partial interface IPermissionService
     /// <summary>Whether the current customer has the permission.</summary>
     Task<bool> AuthorizeAsync(string permissionSystemName);
 
-    /// <summary>Whether the customer has the permission.</summary>
-    Task<bool> AuthorizeAsync(string permissionSystemName, Customer customer);
-
     /// <summary>Grants the permission to the customer (the stand-in's replacement for role mappings).</summary>
     Task InsertPermissionGrantAsync(string permissionSystemName, Customer customer);
 }

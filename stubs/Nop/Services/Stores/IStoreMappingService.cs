@@ -6,9 +6,6 @@ namespace Nop.Services.Stores;
 
 public partial interface IStoreMappingService
 {
-    /// <summary>Whether the entity may be used in the store: not limited to stores, or mapped to this one.</summary>
+    /// <summary>Whether the entity may be used in the store: not limited to stores (nothing maps entities to stores here).</summary>
     Task<bool> AuthorizeAsync<TEntity>(TEntity entity, int storeId) where TEntity : BaseEntity, IStoreMappingSupported;
-
-    /// <summary>Maps the entity to the store.</summary>
-    Task InsertStoreMappingAsync<TEntity>(TEntity entity, int storeId) where TEntity : BaseEntity, IStoreMappingSupported;
 }

@@ -69,9 +69,7 @@ public partial class WebWorkContext : IWorkContext
         {
             CustomerGuid = Guid.NewGuid(),
             Active = true,
-            RegisteredInStoreId = (await _storeContext.GetCurrentStoreAsync())?.Id ?? 0,
-            CreatedOnUtc = DateTime.UtcNow,
-            LastActivityDateUtc = DateTime.UtcNow
+            CreatedOnUtc = DateTime.UtcNow
         };
         await _customerService.InsertCustomerAsync(customer);
 

@@ -11,10 +11,8 @@ public partial class Product : BaseEntity, ILocalizedEntity, IStoreMappingSuppor
     public string Sku { get; set; }
     public decimal Price { get; set; }
     public bool IsShipEnabled { get; set; }
-    public bool IsTaxExempt { get; set; }
     public bool IsRecurring { get; set; }
     public bool IsRental { get; set; }
-    public int StockQuantity { get; set; }
     public int OrderMinimumQuantity { get; set; } = 1;
     public int OrderMaximumQuantity { get; set; } = 10000;
     public bool LimitedToStores { get; set; }

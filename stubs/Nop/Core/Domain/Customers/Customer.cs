@@ -6,16 +6,11 @@ public partial class Customer : BaseEntity
     public Guid CustomerGuid { get; set; }
     public string Username { get; set; }
     public string Email { get; set; }
-    public string FirstName { get; set; }
-    public string LastName { get; set; }
     public int? BillingAddressId { get; set; }
     public int? ShippingAddressId { get; set; }
     public int? CurrencyId { get; set; }
     public int? LanguageId { get; set; }
-    public int RegisteredInStoreId { get; set; }
-    public string LastIpAddress { get; set; }
     public bool Active { get; set; }
     public bool Deleted { get; set; }
     public DateTime CreatedOnUtc { get; set; }
-    public DateTime LastActivityDateUtc { get; set; }
 }

@@ -5,9 +5,4 @@ public partial class Country : BaseEntity
 {
     public string Name { get; set; }
     public string TwoLetterIsoCode { get; set; }
-    public string ThreeLetterIsoCode { get; set; }
-    public bool AllowsBilling { get; set; }
-    public bool AllowsShipping { get; set; }
-    public bool Published { get; set; }
-    public int DisplayOrder { get; set; }
 }

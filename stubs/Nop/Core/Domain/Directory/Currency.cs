@@ -14,6 +14,4 @@ public partial class Currency : BaseEntity, ILocalizedEntity, IStoreMappingSuppo
     public bool LimitedToStores { get; set; }
     public bool Published { get; set; }
     public int DisplayOrder { get; set; }
-    public DateTime CreatedOnUtc { get; set; }
-    public DateTime UpdatedOnUtc { get; set; }
 }

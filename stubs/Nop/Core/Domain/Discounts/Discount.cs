@@ -4,5 +4,4 @@ namespace Nop.Core.Domain.Discounts;
 
 public partial class Discount : BaseEntity
 {
-    public string Name { get; set; }
 }

@@ -3,9 +3,7 @@ namespace Nop.Core.Domain.Logging;
 
 public enum LogLevel
 {
-    Debug = 10,
     Information = 20,
     Warning = 30,
-    Error = 40,
-    Fatal = 50
+    Error = 40
 }

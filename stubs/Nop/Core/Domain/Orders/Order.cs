@@ -1,7 +1,6 @@
 // Stand-in for nopCommerce: Nop.Core.Domain.Orders.Order (order entity).
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 
 namespace Nop.Core.Domain.Orders;
 
@@ -13,15 +12,12 @@ public partial class Order : BaseEntity
     public int CustomerId { get; set; }
     public int BillingAddressId { get; set; }
     public int? ShippingAddressId { get; set; }
-    public int? PickupAddressId { get; set; }
-    public bool PickupInStore { get; set; }
     public int OrderStatusId { get; set; }
     public int ShippingStatusId { get; set; }
     public int PaymentStatusId { get; set; }
     public string PaymentMethodSystemName { get; set; }
     public string CustomerCurrencyCode { get; set; }
     public decimal CurrencyRate { get; set; }
-    public int CustomerTaxDisplayTypeId { get; set; }
     public decimal OrderSubtotalInclTax { get; set; }
     public decimal OrderSubtotalExclTax { get; set; }
     public decimal OrderSubTotalDiscountInclTax { get; set; }
@@ -30,12 +26,10 @@ public partial class Order : BaseEntity
     public decimal OrderShippingExclTax { get; set; }
     public decimal PaymentMethodAdditionalFeeInclTax { get; set; }
     public decimal PaymentMethodAdditionalFeeExclTax { get; set; }
-    public decimal OrderTax { get; set; }
     public decimal OrderDiscount { get; set; }
     public decimal OrderTotal { get; set; }
     public decimal RefundedAmount { get; set; }
     public int? RedeemedRewardPointsEntryId { get; set; }
-    public string CheckoutAttributesXml { get; set; }
     public int CustomerLanguageId { get; set; }
     public string CustomerIp { get; set; }
     public string AuthorizationTransactionId { get; set; }
@@ -43,10 +37,8 @@ public partial class Order : BaseEntity
     public string AuthorizationTransactionResult { get; set; }
     public string CaptureTransactionId { get; set; }
     public string CaptureTransactionResult { get; set; }
-    public string SubscriptionTransactionId { get; set; }
     public DateTime? PaidDateUtc { get; set; }
     public string ShippingMethod { get; set; }
-    public string ShippingRateComputationMethodSystemName { get; set; }
     public string CustomValuesXml { get; set; }
     public bool Deleted { get; set; }
     public DateTime CreatedOnUtc { get; set; }
@@ -67,11 +59,5 @@ public partial class Order : BaseEntity
     {
         get => (ShippingStatus)ShippingStatusId;
         set => ShippingStatusId = (int)value;
-    }
-
-    public TaxDisplayType CustomerTaxDisplayType
-    {
-        get => (TaxDisplayType)CustomerTaxDisplayTypeId;
-        set => CustomerTaxDisplayTypeId = (int)value;
     }
 }

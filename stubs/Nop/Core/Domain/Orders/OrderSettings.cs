@@ -8,7 +8,5 @@ public partial class OrderSettings : ISettings
     public decimal MinOrderSubtotalAmount { get; set; }
     public bool MinOrderSubtotalAmountIncludingTax { get; set; }
     public decimal MinOrderTotalAmount { get; set; }
-    public bool TermsOfServiceOnShoppingCartPage { get; set; }
     public bool TermsOfServiceOnOrderConfirmPage { get; set; }
-    public bool DisableOrderCompletedPage { get; set; }
 }

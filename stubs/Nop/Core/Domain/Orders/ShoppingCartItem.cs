@@ -13,7 +13,6 @@ public partial class ShoppingCartItem : BaseEntity
     public DateTime? RentalStartDateUtc { get; set; }
     public DateTime? RentalEndDateUtc { get; set; }
     public DateTime CreatedOnUtc { get; set; }
-    public DateTime UpdatedOnUtc { get; set; }
 
     public ShoppingCartType ShoppingCartType
     {

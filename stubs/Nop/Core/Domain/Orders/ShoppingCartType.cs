@@ -3,6 +3,5 @@ namespace Nop.Core.Domain.Orders;
 
 public enum ShoppingCartType
 {
-    ShoppingCart = 1,
-    Wishlist = 2
+    ShoppingCart = 1
 }

@@ -6,6 +6,5 @@ public partial class ShippingOption
     public string ShippingRateComputationMethodSystemName { get; set; }
     public decimal Rate { get; set; }
     public string Name { get; set; }
-    public string Description { get; set; }
     public bool IsPickupInStore { get; set; }
 }

@@ -3,11 +3,8 @@ namespace Nop.Core.Domain.Stores;
 
 public partial class Store : BaseEntity
 {
-    public string Name { get; set; }
     public string Url { get; set; }
-    public bool SslEnabled { get; set; }
     public string Hosts { get; set; }
     public int DefaultLanguageId { get; set; }
     public int DisplayOrder { get; set; }
-    public string CompanyName { get; set; }
 }

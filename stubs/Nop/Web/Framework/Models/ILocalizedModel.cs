@@ -7,10 +7,8 @@ public partial interface ILocalizedModel
 
 public partial interface ILocalizedModel<TLocalizedModel> : ILocalizedModel
 {
-    IList<TLocalizedModel> Locales { get; set; }
 }
 
 public partial interface ILocalizedLocaleModel
 {
-    int LanguageId { get; set; }
 }

@@ -1,5 +1,5 @@
 // Stand-in for nopCommerce: the host's service registration (Nop.Web.Framework.Infrastructure.Extensions), in one call.
-// Data and stores that must outlive a request are singletons (repositories, settings, store mappings, localized values,
+// Data and stores that must outlive a request are singletons (repositories, settings, localized values,
 // permission grants, plugin descriptors); services working for the current request, store and customer are scoped.
 // Settings classes (every ISettings class in the loaded assemblies and those they reference) are scoped and loaded,
 // as nopCommerce does, from ISettingService for the current store when resolved.

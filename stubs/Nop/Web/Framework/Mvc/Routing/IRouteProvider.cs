@@ -6,6 +6,4 @@ namespace Nop.Web.Framework.Mvc.Routing;
 public partial interface IRouteProvider
 {
     void RegisterRoutes(IEndpointRouteBuilder endpointRouteBuilder);
-
-    int Priority { get; }
 }

@@ -4,8 +4,6 @@ namespace Nop.Web.Areas.Admin.Models.Common;
 public enum SystemWarningLevel
 {
     Pass,
-    Recommendation,
     CopyrightRemovalKey,
-    Warning,
     Fail
 }
