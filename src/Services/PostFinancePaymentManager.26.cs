@@ -154,7 +154,10 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         if (PostFinanceTransactionStatus.Is(transaction.State, PostFinanceTransactionStatus.Fulfill) ||
             PostFinanceTransactionStatus.Is(transaction.State, PostFinanceTransactionStatus.Decline))
         {
-            await SaveOrderNoteAsync(order, $"PostFinance transaction {transaction.Id} delivery decision: {GetNormalizedTransactionState(transaction)}.", false, false);
+            //one note per decision: the state is checked again on every webhook and return
+            var note = $"PostFinance transaction {transaction.Id} delivery decision: {GetNormalizedTransactionState(transaction)}.";
+            if (!(await _orderService.GetOrderNotesByOrderIdAsync(order.Id)).Any(orderNote => orderNote.Note == note))
+                await SaveOrderNoteAsync(order, note, false, false);
         }
     }
 
