@@ -144,8 +144,7 @@ public static class InstallLocaleResources
     /// </summary>
     public static async Task InstallAsync()
     {
-        await EngineContext.Current.Resolve<ILocalizationService>().AddOrUpdateLocaleResourceAsync(Resources);
-        await EngineContext.Current.Resolve<ILocalizationService>().AddOrUpdateLocaleResourceAsync(HostResources);
+        await UpdateAsync();
     }
 
     /// <summary>

@@ -67,14 +67,9 @@ public class AdminTests(ShopFixture shop)
         Assert.Equal(1.50m, settings.AdditionalFee);
         Assert.Equal("3003,3001", settings.AllowedPaymentMethodConfigurationIds);
         Assert.Equal("Pay in English.", await shop.ServiceAsync<ILocalizationService, string>(l => l.GetLocalizedSettingAsync(settings, x => x.RedirectionTip, 1, 1, true, false)));
-        //with one published language the shopper sees the standard tip; the fee is added to the total
+        //with one published language the shopper sees the standard tip
         using (var shopper = await shop.NewShopperAsync())
-        {
-            var checkout = (await shopper.GetAsync("/checkout")).Html;
-            Assert.Contains("Pay with your card at PostFinance.", checkout);
-            Assert.Contains("<td class=\"payment-fee\">CHF 1.50</td>", checkout);
-            Assert.Contains("<td class=\"order-total\">CHF 259.50</td>", checkout);
-        }
+            Assert.Contains("Pay with your card at PostFinance.", (await shopper.GetAsync("/checkout")).Html);
 
         var mistyped = await admin.SubmitAsync(saved, HtmlForm.Find(saved.Html, "name=\"save\"").Set("AuthenticationKey", "not-a-base64-key!"), "save");
 
@@ -173,7 +168,7 @@ public class AdminTests(ShopFixture shop)
     }
 
     [Fact]
-    public async Task Uninstall_removes_settings_resources_and_payment_method_and_install_brings_the_defaults_back()
+    public async Task Uninstall_removes_settings_resources_and_payment_method_update_and_install_bring_them_back()
     {
         await using var restore = await shop.ChangeSettingsAsync(_ => { });
         using var admin = shop.Admin();
@@ -188,6 +183,10 @@ public class AdminTests(ShopFixture shop)
         Assert.False(await ActiveAsync());
         Assert.Equal(0, (await shop.SettingsAsync()).SpaceId);
         Assert.Equal(resource, await shop.ServiceAsync<ILocalizationService, string>(s => s.GetResourceAsync(resource)));
+
+        //an update brings the resource strings back
+        await shop.ServiceAsync<PostFinanceCheckoutProcessor, bool>(async p => { await p.UpdateAsync(PluginLog.ReleaseVersion, PluginLog.ReleaseVersion); return true; });
+        await shop.ResourceAsync(resource);
 
         list = await admin.GetAsync("/Admin/Plugin/List");
         await admin.FollowAsync(await admin.SubmitAsync(list, HtmlForm.Find(list.Html, "Plugin/Install")));

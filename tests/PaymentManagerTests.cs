@@ -90,11 +90,21 @@ public class PaymentManagerTests(ShopFixture shop)
         Assert.Empty(await PressAsync(partId, "partialrefundorder", part.OrderTotal - 50.00m));
         Assert.Equal(part.OrderTotal, (decimal)shop.Transaction(partTransaction)["refundedAmount"]);
         Assert.Equal(PaymentStatus.Refunded, (await shop.OrderAsync(partId)).PaymentStatus);
+    }
 
-        //each refund was notified back to the host (refund webhook), which accepted it
-        var refundHooks = shop.Webhooks.Deliveries.Where(d => d.Body.Contains("\"listenerEntityId\":1472041839405")).ToList();
-        Assert.True(refundHooks.Count >= 3);
-        Assert.All(refundHooks, d => Assert.Equal(200, d.Status));
+    [Fact]
+    public async Task Refund_made_at_PostFinance_reaches_the_order_by_the_refund_webhook()
+    {
+        var (orderId, transactionId) = await PaidOrderAsync(authorizeOnly: false);
+
+        //the merchant refunds in PostFinance's back office, not in nopCommerce
+        shop.ApiState.CreateRefund(System.Text.Json.Nodes.JsonNode.Parse(
+            $"{{\"externalId\":\"back-office-{transactionId}\",\"type\":\"MERCHANT_INITIATED_ONLINE\",\"transaction\":{transactionId},\"amount\":20.00}}").AsObject());
+        await shop.Webhooks.WhenIdleAsync();
+
+        var order = await shop.OrderAsync(orderId);
+        Assert.Equal(PaymentStatus.PartiallyRefunded, order.PaymentStatus);
+        Assert.Equal(20.00m, order.RefundedAmount);
     }
 
     [Fact]

@@ -207,8 +207,6 @@ public sealed class ShopFixture : IAsyncLifetime
         return text;
     }
 
-    public Task<Order> OrderAsync(Guid orderGuid) => ServiceAsync<IOrderService, Order>(s => s.GetOrderByGuidAsync(orderGuid));
-
     public Task<Order> OrderAsync(int orderId) => ServiceAsync<IOrderService, Order>(s => s.GetOrderByIdAsync(orderId));
 
     /// <summary>The transaction as the API stand-in holds it.</summary>

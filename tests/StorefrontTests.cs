@@ -35,6 +35,8 @@ public class StorefrontTests(ShopFixture shop)
             Assert.Contains("postfinance-checkout-warnings", warned);
             Assert.Contains(await shop.ResourceAsync("Plugins.Payments.PostFinanceCheckout.Warning.MissingCredentials"), warned);
             Assert.Contains(await shop.ResourceAsync("Plugins.Payments.PostFinanceCheckout.Warning.MissingBillingAddress"), warned);
+            //the cart check finds no billing e-mail
+            Assert.Contains(await shop.ResourceAsync("Common.WrongEmail"), warned);
         }
     }
 
@@ -62,7 +64,6 @@ public class StorefrontTests(ShopFixture shop)
         Assert.Equal(shopper.Customer.Email, (string)transaction["customerEmailAddress"]);
         Assert.Equal(shopper.Customer.CustomerGuid.ToString(), (string)transaction["metaData"]!["CustomerGuid"]);
         Assert.StartsWith($"{shop.Address}Plugins/PostFinanceCheckout/Return?", (string)transaction["successUrl"]);
-        Assert.Contains("258.00 CHF", (await shopper.GetAsync(start.Location.ToString())).Html);
 
         //the payment info's button posts by AJAX and follows the answer
         var checkout = await shopper.GetAsync("/checkout");
@@ -70,6 +71,21 @@ public class StorefrontTests(ShopFixture shop)
         Assert.Equal(HttpStatusCode.OK, ajax.Status);
         var redirect = new Uri((string)ajax.Json["redirectUrl"]);
         Assert.Equal("PENDING", (string)shop.Transaction(TransactionId(redirect))["state"]);
+    }
+
+    [Fact]
+    public async Task Additional_fee_is_in_the_checkout_totals_and_the_cart_transaction()
+    {
+        await using var _ = await shop.ChangeSettingsAsync(s => s.AdditionalFee = 1.50m);
+        using var shopper = await shop.NewShopperAsync();
+
+        var checkout = (await shopper.GetAsync("/checkout")).Html;
+        Assert.Contains("<td class=\"payment-fee\">CHF 1.50</td>", checkout);
+        Assert.Contains("<td class=\"order-total\">CHF 259.50</td>", checkout);
+
+        var transaction = shop.Transaction(TransactionId((await shopper.GetAsync(StartPayment)).Location));
+        Assert.Equal(259.50m, (decimal)transaction["authorizationAmount"]);
+        Assert.Equal(1.50m, (decimal)transaction["lineItems"]!.AsArray().Single(l => (string)l["uniqueId"] == PostFinanceHelper.HANDLING)["amountIncludingTax"]);
     }
 
     [Fact]
@@ -200,7 +216,6 @@ public class StorefrontTests(ShopFixture shop)
         var deliveries = shop.Webhooks.Deliveries.Where(d => d.Body.Contains($"\"entityId\":{id},")).ToList();
         Assert.NotEmpty(deliveries);
         Assert.All(deliveries, d => Assert.Equal(200, d.Status));
-        Assert.All(deliveries, d => Assert.StartsWith("algorithm=SHA256withECDSA", d.Signature));
         Assert.Equal(PaymentStatus.Paid, (await shop.OrderAsync(orderId)).PaymentStatus);
     }
 

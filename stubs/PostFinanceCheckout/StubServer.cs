@@ -2,6 +2,7 @@
 // the calls the plugin's API client makes (MAC-signed, space-scoped), serves the shopper pages (hosted
 // payment page, lightbox script) over https with a certificate made at start, and keeps all state in
 // memory (StubStore.cs).
+using System.Buffers.Text;
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
@@ -210,11 +211,11 @@ public static class StubServer
         {
             using var hmac = new HMACSHA256(Convert.FromBase64String(o.AuthenticationKey.Trim()));
             var expected = hmac.ComputeHash(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]));
-            if (!CryptographicOperations.FixedTimeEquals(expected, FromBase64Url(parts[2])))
+            if (!CryptographicOperations.FixedTimeEquals(expected, Base64Url.DecodeFromChars(parts[2])))
                 throw new StubError(401, "The MAC signature does not match; check the authentication key.");
 
-            var jwtHeader = JsonNode.Parse(FromBase64Url(parts[0]));
-            var payload = JsonNode.Parse(FromBase64Url(parts[1]));
+            var jwtHeader = JsonNode.Parse(Base64Url.DecodeFromChars(parts[0]));
+            var payload = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1]));
             if (StubStore.Text(jwtHeader?["alg"]) != "HS256" || StubStore.Text(jwtHeader?["v"]) != "1")
                 throw new StubError(401, "Unsupported MAC token header.");
             if (StubStore.Text(payload?["iss"]) != o.ApplicationUserId.ToString(CultureInfo.InvariantCulture))
@@ -242,12 +243,6 @@ public static class StubServer
             throw new StubError(403, $"The application user {o.ApplicationUserId} is not assigned to space {spaceId}.");
         if (spaceId != o.SpaceId)
             throw new StubError(404, $"Space {spaceId} does not exist.");
-    }
-
-    static byte[] FromBase64Url(string value)
-    {
-        var s = value.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
     }
 
     static IResult Json(JsonNode node) => Results.Text(node.ToJsonString(), "application/json", Encoding.UTF8);

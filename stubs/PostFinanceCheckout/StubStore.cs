@@ -754,7 +754,8 @@ public sealed class WebhookDispatcher(StubOptions options, ILogger<WebhookDispat
         else
             log.LogWarning("Webhook URL {Url} is not a loopback http(s) URL; not sent.", url);
 
-        log.LogInformation("Webhook {Body} -> {Url}: HTTP {Status} after {Attempts} attempt(s)", Encoding.UTF8.GetString(body), url, status, attempts);
-        _deliveries.Enqueue(new WebhookDelivery(url, Encoding.UTF8.GetString(body), signature, status, attempts));
+        var text = Encoding.UTF8.GetString(body);
+        log.LogInformation("Webhook {Body} -> {Url}: HTTP {Status} after {Attempts} attempt(s)", text, url, status, attempts);
+        _deliveries.Enqueue(new WebhookDelivery(url, text, signature, status, attempts));
     }
 }

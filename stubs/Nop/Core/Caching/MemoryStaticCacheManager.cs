@@ -1,14 +1,17 @@
-// Stand-in for nopCommerce: Nop.Core.Caching memory cache manager (in-process, honours CacheTime minutes).
-using System.Collections.Concurrent;
+// Stand-in for nopCommerce: Nop.Core.Caching memory cache manager (over ASP.NET Core's IMemoryCache, honours CacheTime minutes).
 using System.Globalization;
+using Microsoft.Extensions.Caching.Memory;
 
 namespace Nop.Core.Caching;
 
 public partial class MemoryStaticCacheManager : IStaticCacheManager
 {
-    private sealed record Entry(object Value, DateTime ExpiresUtc);
+    private readonly IMemoryCache _memoryCache;
 
-    private readonly ConcurrentDictionary<string, Entry> _entries = new(StringComparer.OrdinalIgnoreCase);
+    public MemoryStaticCacheManager(IMemoryCache memoryCache)
+    {
+        _memoryCache = memoryCache;
+    }
 
     protected virtual object CreateCacheKeyParameters(object parameter)
     {
@@ -34,31 +37,12 @@ public partial class MemoryStaticCacheManager : IStaticCacheManager
         return key;
     }
 
-    private bool TryGet<T>(CacheKey key, out T value)
-    {
-        value = default;
-        if (!_entries.TryGetValue(key.Key, out var entry))
-            return false;
-
-        if (entry.ExpiresUtc <= DateTime.UtcNow)
-        {
-            _entries.TryRemove(new KeyValuePair<string, Entry>(key.Key, entry));
-            return false;
-        }
-
-        if (entry.Value is not T typed)
-            return false;
-
-        value = typed;
-        return true;
-    }
-
     private void Store<T>(CacheKey key, T data)
     {
         if (data == null || key.CacheTime <= 0)
             return;
 
-        _entries[key.Key] = new Entry(data, DateTime.UtcNow.AddMinutes(key.CacheTime));
+        _memoryCache.Set(key.Key, data, TimeSpan.FromMinutes(key.CacheTime));
     }
 
     public virtual async Task<T> GetAsync<T>(CacheKey key, Func<Task<T>> acquire)
@@ -66,7 +50,7 @@ public partial class MemoryStaticCacheManager : IStaticCacheManager
         if (key.CacheTime <= 0)
             return await acquire();
 
-        if (TryGet<T>(key, out var value))
+        if (_memoryCache.TryGetValue(key.Key, out T value))
             return value;
 
         var result = await acquire();
@@ -81,7 +65,7 @@ public partial class MemoryStaticCacheManager : IStaticCacheManager
 
     public virtual Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
     {
-        _entries.TryRemove(PrepareKey(cacheKey, cacheKeyParameters).Key, out _);
+        _memoryCache.Remove(PrepareKey(cacheKey, cacheKeyParameters).Key);
         return Task.CompletedTask;
     }
 

@@ -1,10 +1,9 @@
 // Stand-in for nopCommerce: Nop.Services.Common.GenericAttributeService, over the in-memory IRepository<GenericAttribute>
-// (key group = entity class name). Values are strings: types with a string converter in the invariant culture, others as JSON.
-using System.ComponentModel;
-using Newtonsoft.Json;
+// (key group = entity class name). Values are strings, converted as SettingService converts setting values.
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Data;
+using Nop.Services.Configuration;
 
 namespace Nop.Services.Common;
 
@@ -35,15 +34,7 @@ public partial class GenericAttributeService : IGenericAttributeService
         if (attribute == null || string.IsNullOrEmpty(attribute.Value))
             return Task.FromResult(defaultValue);
 
-        var type = typeof(TPropType);
-        if (type == typeof(string))
-            return Task.FromResult((TPropType)(object)attribute.Value);
-
-        var converter = TypeDescriptor.GetConverter(type);
-        if (converter.CanConvertFrom(typeof(string)))
-            return Task.FromResult((TPropType)converter.ConvertFromInvariantString(attribute.Value));
-
-        return Task.FromResult(JsonConvert.DeserializeObject<TPropType>(attribute.Value));
+        return Task.FromResult((TPropType)SettingService.FromStoredValue(attribute.Value, typeof(TPropType)));
     }
 
     public virtual async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
@@ -51,14 +42,7 @@ public partial class GenericAttributeService : IGenericAttributeService
         ArgumentNullException.ThrowIfNull(entity);
         ArgumentNullException.ThrowIfNull(key);
 
-        string valueStr = null;
-        if (value != null)
-        {
-            var converter = TypeDescriptor.GetConverter(typeof(TPropType));
-            valueStr = value is string text ? text
-                : converter.CanConvertTo(typeof(string)) && converter.CanConvertFrom(typeof(string)) ? converter.ConvertToInvariantString(value)
-                : JsonConvert.SerializeObject(value);
-        }
+        var valueStr = SettingService.ToStoredValue(value, typeof(TPropType));
 
         var attribute = FindAttribute(entity, key, storeId);
         if (attribute != null)

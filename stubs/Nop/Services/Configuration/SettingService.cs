@@ -25,7 +25,7 @@ public partial class SettingService : ISettingService
         return $"{type.Name}.{property.Name}".ToLowerInvariant();
     }
 
-    protected static string ToStoredValue(object value, Type type)
+    protected internal static string ToStoredValue(object value, Type type)
     {
         if (value == null)
             return string.Empty;
@@ -40,7 +40,7 @@ public partial class SettingService : ISettingService
         return JsonConvert.SerializeObject(value);
     }
 
-    protected static object FromStoredValue(string value, Type type)
+    protected internal static object FromStoredValue(string value, Type type)
     {
         if (type == typeof(string))
             return value;
@@ -55,7 +55,7 @@ public partial class SettingService : ISettingService
         return JsonConvert.DeserializeObject(value, type);
     }
 
-    protected static PropertyInfo GetProperty<TSettings, T>(Expression<Func<TSettings, T>> keySelector)
+    protected internal static PropertyInfo GetProperty<TSettings, T>(Expression<Func<TSettings, T>> keySelector)
     {
         var body = keySelector.Body is UnaryExpression unary ? unary.Operand : keySelector.Body;
 

@@ -2,7 +2,6 @@
 // (resource strings in the in-memory LocaleStringResource repository, localized values in LocalizedValueStore).
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
-using System.Reflection;
 using Nop.Core;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Localization;
@@ -110,8 +109,7 @@ public partial class LocalizationService : ILocalizationService
     {
         ArgumentNullException.ThrowIfNull(entity);
 
-        var property = (keySelector.Body as MemberExpression)?.Member as PropertyInfo
-            ?? throw new ArgumentException($"Expression '{keySelector}' does not name a property.", nameof(keySelector));
+        var property = SettingService.GetProperty(keySelector);
 
         var result = returnDefaultValue ? keySelector.Compile()(entity) : default;
 

@@ -87,7 +87,8 @@ public partial class OrderProcessingService : IOrderProcessingService
         });
     }
 
-    /// <summary>Pending → Processing once authorized or paid; → Complete once paid and shipping is not needed or delivered.</summary>
+    /// <summary>Sets the paid date once paid; Pending → Processing once authorized or paid; → Complete once paid and shipping is
+    /// not needed or delivered; then saves the order.</summary>
     protected virtual async Task CheckOrderStatusAsync(Order order)
     {
         if (order.PaymentStatus == PaymentStatus.Paid && !order.PaidDateUtc.HasValue)
@@ -183,7 +184,6 @@ public partial class OrderProcessingService : IOrderProcessingService
             AuthorizationTransactionResult = processPaymentResult.AuthorizationTransactionResult,
             CaptureTransactionId = processPaymentResult.CaptureTransactionId,
             CaptureTransactionResult = processPaymentResult.CaptureTransactionResult,
-            PaidDateUtc = processPaymentResult.NewPaymentStatus == PaymentStatus.Paid ? DateTime.UtcNow : null,
             ShippingMethod = shippingOption?.Name,
             CustomValuesXml = request.CustomValues?.SerializeToXml(),
             CreatedOnUtc = DateTime.UtcNow
@@ -328,7 +328,6 @@ public partial class OrderProcessingService : IOrderProcessingService
         ArgumentNullException.ThrowIfNull(order);
 
         order.PaymentStatus = PaymentStatus.Authorized;
-        await _orderService.UpdateOrderAsync(order);
         await AddOrderNoteAsync(order, "Order has been marked as authorized");
         await CheckOrderStatusAsync(order);
     }
@@ -351,8 +350,6 @@ public partial class OrderProcessingService : IOrderProcessingService
             throw new NopException("You can't mark this order as paid");
 
         order.PaymentStatus = PaymentStatus.Paid;
-        order.PaidDateUtc = DateTime.UtcNow;
-        await _orderService.UpdateOrderAsync(order);
         await AddOrderNoteAsync(order, "Order has been marked as paid");
         await CheckOrderStatusAsync(order);
     }
@@ -385,9 +382,6 @@ public partial class OrderProcessingService : IOrderProcessingService
                 order.CaptureTransactionId = result.CaptureTransactionId;
                 order.CaptureTransactionResult = result.CaptureTransactionResult;
                 order.PaymentStatus = result.NewPaymentStatus;
-                if (order.PaymentStatus == PaymentStatus.Paid)
-                    order.PaidDateUtc = DateTime.UtcNow;
-                await _orderService.UpdateOrderAsync(order);
 
                 await AddOrderNoteAsync(order, "Order has been captured");
                 await CheckOrderStatusAsync(order);
@@ -448,7 +442,6 @@ public partial class OrderProcessingService : IOrderProcessingService
         var amountToRefund = order.OrderTotal;
         order.RefundedAmount += amountToRefund;
         order.PaymentStatus = PaymentStatus.Refunded;
-        await _orderService.UpdateOrderAsync(order);
 
         await AddOrderNoteAsync(order, $"Order has been marked as refunded. Amount = {amountToRefund.ToString(CultureInfo.InvariantCulture)}");
         await CheckOrderStatusAsync(order);
@@ -495,7 +488,6 @@ public partial class OrderProcessingService : IOrderProcessingService
 
         order.RefundedAmount += amountToRefund;
         order.PaymentStatus = order.RefundedAmount >= order.OrderTotal ? PaymentStatus.Refunded : PaymentStatus.PartiallyRefunded;
-        await _orderService.UpdateOrderAsync(order);
 
         await AddOrderNoteAsync(order, $"Order has been marked as partially refunded. Amount = {amountToRefund.ToString(CultureInfo.InvariantCulture)}");
         await CheckOrderStatusAsync(order);
@@ -527,7 +519,6 @@ public partial class OrderProcessingService : IOrderProcessingService
             if (result.Success)
             {
                 order.PaymentStatus = result.NewPaymentStatus;
-                await _orderService.UpdateOrderAsync(order);
 
                 await AddOrderNoteAsync(order, "Order has been voided");
                 await CheckOrderStatusAsync(order);
@@ -565,7 +556,6 @@ public partial class OrderProcessingService : IOrderProcessingService
             throw new NopException("You can't void this order");
 
         order.PaymentStatus = PaymentStatus.Voided;
-        await _orderService.UpdateOrderAsync(order);
 
         await AddOrderNoteAsync(order, "Order has been marked as voided");
         await CheckOrderStatusAsync(order);
@@ -591,7 +581,6 @@ public partial class OrderProcessingService : IOrderProcessingService
             {
                 order.RefundedAmount += amountToRefund;
                 order.PaymentStatus = result.NewPaymentStatus;
-                await _orderService.UpdateOrderAsync(order);
 
                 await AddOrderNoteAsync(order, isPartialRefund
                     ? $"Order has been partially refunded. Amount = {amountToRefund.ToString(CultureInfo.InvariantCulture)}"

@@ -24,6 +24,5 @@ public partial class ProcessPaymentResult
 
     public string CaptureTransactionResult { get; set; }
 
-
     public PaymentStatus NewPaymentStatus { get; set; } = PaymentStatus.Pending;
 }

@@ -11,7 +11,6 @@ public partial class PluginDescriptor
 
     public string FriendlyName { get; set; }
 
-
     public string Version { get; set; }
 
     /// <summary>The plugin class (implements IPlugin).</summary>

@@ -48,6 +48,7 @@ public static partial class ServiceCollectionExtensions
 
         //in-memory data
         services.AddSingleton(typeof(IRepository<>), typeof(MemoryRepository<>));
+        services.AddMemoryCache();
         services.AddSingleton<IStaticCacheManager, MemoryStaticCacheManager>();
         services.AddSingleton<INopFileProvider>(new NopFileProvider());
         services.AddSingleton<ISettingService, SettingService>();
@@ -113,21 +114,16 @@ public static partial class ServiceCollectionExtensions
 
         while (pending.TryDequeue(out var assembly))
         {
-            if (assembly.IsDynamic || !seen.Add(assembly.FullName))
+            //only assemblies of the application itself may use the stand-in or lead to one that does
+            if (assembly.IsDynamic || !seen.Add(assembly.FullName) || IsFrameworkAssembly(assembly.GetName()))
                 continue;
 
             var references = assembly.GetReferencedAssemblies();
-            if (assembly != nopAssembly && references.All(reference => reference.Name != nopAssembly.GetName().Name))
-            {
-                //only assemblies of the application itself may lead to one that uses the stand-in
-                if (!IsFrameworkAssembly(assembly.GetName()))
-                    foreach (var reference in references.Where(reference => !IsFrameworkAssembly(reference)))
-                        TryLoad(reference, pending);
-                continue;
-            }
-
             foreach (var reference in references.Where(reference => !IsFrameworkAssembly(reference)))
                 TryLoad(reference, pending);
+
+            if (assembly != nopAssembly && references.All(reference => reference.Name != nopAssembly.GetName().Name))
+                continue;
 
             Type[] assemblyTypes;
             try
