@@ -5,6 +5,7 @@ using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
 using MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Stores;
 
 namespace PostFinanceCheckout.Tests;
 
@@ -157,6 +158,14 @@ public class StorefrontTests(ShopFixture shop)
         var orderGuid = System.Web.HttpUtility.ParseQueryString(paid.Location.Query)["orderGuid"];
         Assert.Equal(HttpStatusCode.OK, landed.Status);
         Assert.Contains(string.Format(await shop.ResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.WarningNoPaid"), orderGuid), WebUtility.HtmlDecode(landed.Html));
+
+        //the order can't be created from the paid transaction: the money is kept (Failed), or given back (Reversed)
+        Task<PostFinanceCreateOrderStatus> CreateOrderAsync() => shop.ServiceAsync<IPostFinancePaymentManager, PostFinanceCreateOrderStatus>(async manager =>
+            (await manager.CreateOrderAsync(new Store { Id = 1 }, await manager.GetTransactionAsync(TransactionId(start.Location), 1), false, false, Guid.Parse(orderGuid!), shopper.Customer)).Status);
+        Assert.Equal(PostFinanceCreateOrderStatus.Failed, await CreateOrderAsync());
+        await using (await shop.ChangeSettingsAsync(s => s.RefundWhenOrderFails = true))
+            Assert.Equal(PostFinanceCreateOrderStatus.Reversed, await CreateOrderAsync());
+        Assert.Equal(258.00m, (decimal)shop.Transaction(TransactionId(start.Location))["refundedAmount"]);
     }
 
     [Fact]

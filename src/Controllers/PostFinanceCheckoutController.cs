@@ -141,7 +141,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
     private static bool IsCreateModeTransaction(PostFinanceTransaction? transaction)
     {
         return transaction is not null &&
-               string.Equals(transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode), "0", StringComparison.OrdinalIgnoreCase);
+               string.Equals(transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode), "deferred", StringComparison.OrdinalIgnoreCase);
     }
 
     private string GetCurrentRequestProtocol()

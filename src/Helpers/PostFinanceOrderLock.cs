@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -21,6 +22,12 @@ public static class PostFinanceOrderLock
     {
         var semaphore = locks.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
         var acquired = await semaphore.WaitAsync(timeoutMs);
+        //a holder that released this semaphore has already taken it out of the map: wait on the current one instead
+        if (acquired && (!locks.TryGetValue(orderGuid, out var current) || current != semaphore))
+        {
+            semaphore.Release();
+            return await LockAsync(orderGuid, timeoutMs);
+        }
         return new Releaser(orderGuid, semaphore, acquired);
     }
 
@@ -44,10 +51,11 @@ public static class PostFinanceOrderLock
             disposed = true;
 
             if (acquired)
+            {
+                //out of the map before the release, so no caller can hold it while a newcomer gets a new one
+                locks.TryRemove(new KeyValuePair<Guid, SemaphoreSlim>(orderGuid, semaphore));
                 semaphore.Release();
-
-            if (semaphore.CurrentCount == 1)
-                locks.TryRemove(orderGuid, out _);
+            }
         }
     }
 }

@@ -32,7 +32,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             string currencyCode)
         {
             var sources = await BuildOrderLineItemsAsync(cart, customer, storeId, languageId);
-            string itemName = await _localizationService.GetResourceAsync("PostFinance.PluginName");
+            string itemName = await _localizationService.GetResourceAsync(PostFinanceCheckoutDefaults.RoundingResourceName);
             return PostFinanceLineItemBuilder.Build(sources, rate, amount, currencyCode, itemName);
         }
 

@@ -184,8 +184,8 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         await LogDebugAsync(sb.ToString());
 
         result.Status = refunded
-            ? PostFinanceCreateOrderStatus.Failed
-            : PostFinanceCreateOrderStatus.NotPaid;
+            ? PostFinanceCreateOrderStatus.Reversed
+            : PostFinanceCreateOrderStatus.Failed;
 
         return result;
     }

@@ -75,12 +75,12 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             if (PostFinanceTransactionStatus.Is(transaction.CompletionBehavior, PostFinanceTransactionStatus.Completing))
             {
                 await SaveOrderNoteAsync(current,
-                    $"PostFinance transaction {transaction.Id} for order {transaction} was authorized, but nopCommerce will not capture the order until {FormatUtcTimestamp(transaction.CompletionTimeoutOn)} UTC (end of the processing period).", false, false);
+                    $"PostFinance transaction {transaction.Id} for order {current.Id} was authorized, but nopCommerce will not capture the order until {FormatUtcTimestamp(transaction.CompletionTimeoutOn)} UTC (end of the processing period).", false, false);
             }
             else
             {
                 await SaveOrderNoteAsync(current,
-                    $"PostFinance transaction {transaction.Id} for order {transaction} was authorized. Completion behavior is {transaction.CompletionBehavior ?? "unknown"}.", false, false);
+                    $"PostFinance transaction {transaction.Id} for order {current.Id} was authorized. Completion behavior is {transaction.CompletionBehavior ?? "unknown"}.", false, false);
             }
         }
     }

@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 _ = stringBuilder.AppendLine($"Environment: {transaction.Environment}");
             if (!string.IsNullOrWhiteSpace(transaction.CompletionBehavior))
                 _ = stringBuilder.AppendLine($"Completion Behavior: {transaction.CompletionBehavior}");
-            _ = stringBuilder.AppendLine($"Version: {transaction}");
+            _ = stringBuilder.AppendLine($"Version: {transaction.Version}");
 
             if (transaction.CompletedAmount > decimal.Zero)
                 _ = stringBuilder.AppendLine($"Completed Amount: {FormatAmount(transaction.CompletedAmount, transaction.Currency)}");

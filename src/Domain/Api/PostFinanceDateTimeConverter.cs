@@ -55,14 +55,14 @@ public class PostFinanceDateTimeConverter : JsonConverter
         else if (reader.TokenType == JsonToken.Date)
         {
             // A DateTimeOffset is reduced to its UTC instant; a DateTime with Local kind is
-            // converted back to UTC, while Utc or Unspecified values are returned unchanged.
+            // converted back to UTC, and an Unspecified one is taken as UTC, as Parse does.
             var utc = reader.Value is DateTimeOffset
                 ? ((DateTimeOffset)reader.Value).UtcDateTime
                 : (DateTime)reader.Value;
 
             return utc.Kind == DateTimeKind.Local
                 ? utc.ToUniversalTime()
-                : utc;
+                : DateTime.SpecifyKind(utc, DateTimeKind.Utc);
         }
 
         // Date missing or unparseable.

@@ -82,10 +82,10 @@ public static class PostFinanceLocalizedText
     /// </summary>
     public static string GetFailureText(JToken failureReason, string language)
     {
-        var message = GetString(GetChild(failureReason, "internalMessage"), language);
+        var message = GetString(GetChild(failureReason, "description"), language);
 
         if (string.IsNullOrWhiteSpace(message))
-            message = GetString(GetChild(failureReason, "description"), language);
+            message = GetString(GetChild(failureReason, "internalMessage"), language);
 
         return message;
     }
