@@ -8,7 +8,7 @@ using Nop.Services.Localization;
 
 namespace PostFinanceCheckout.Tests;
 
-/// <summary>The admin's jobs (issue 5) on the plugin's configuration page and the host's admin pages.</summary>
+/// <summary>The admin's jobs on the plugin's configuration page and the host's admin pages.</summary>
 [Collection(ShopCollection.Name)]
 public class AdminTests(ShopFixture shop)
 {

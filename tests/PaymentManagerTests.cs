@@ -7,7 +7,7 @@ using Nop.Services.Payments;
 namespace PostFinanceCheckout.Tests;
 
 /// <summary>
-/// The payment manager's jobs (issue 3) as the host's admin order page runs them: capture, refund, partial refund and
+/// The payment manager's jobs as the host's admin order page runs them: capture, refund, partial refund and
 /// void change the transaction at the API stand-in and the order's payment status; then the rules they rest on.
 /// The cart and order transactions and the webhook path are in <see cref="StorefrontTests"/>.
 /// </summary>

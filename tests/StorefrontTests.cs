@@ -9,7 +9,7 @@ using Nop.Core.Domain.Stores;
 
 namespace PostFinanceCheckout.Tests;
 
-/// <summary>The shopper's jobs (issue 4) run through the example host and the API stand-in, as a browser runs them.</summary>
+/// <summary>The shopper's jobs run through the example host and the API stand-in, as a browser runs them.</summary>
 [Collection(ShopCollection.Name)]
 public class StorefrontTests(ShopFixture shop)
 {
@@ -115,8 +115,8 @@ public class StorefrontTests(ShopFixture shop)
             var start = await shopper.GetAsync(StartPayment);
 
             Assert.Equal("/Plugins/PostFinanceCheckout/Lightbox", start.Location.AbsolutePath);
-            //Known limitation (manager map §7): the cart's lightbox page reads the pending checkout back under the hidden
-            //key group (PostFinancePaymentManager.18.cs:23, a.bzj = ""), never finds it and shows its "page not found"
+            //Known limitation: the cart's lightbox page reads the pending checkout back under the hidden
+            //key group (PostFinancePaymentManager.GetPendingCheckoutAttributesAsync, a.bzj = ""), never finds it and shows its "page not found"
             //message instead of the script; the test stops at what the program does.
             var lightbox = await shopper.GetAsync(start.Location.ToString());
             Assert.Contains(await shop.ResourceAsync("MelveVo.PostFinanceCheckout.Lightbox.PageNotFound"), WebUtility.HtmlDecode(lightbox.Html));
@@ -151,8 +151,8 @@ public class StorefrontTests(ShopFixture shop)
 
         Assert.Equal("FULFILL", (string)shop.Transaction(TransactionId(start.Location))["state"]);
         Assert.Equal("/Plugins/PostFinanceCheckout/Return", paid.Location.AbsolutePath);
-        //Known limitation (manager map §7): the order is created from the pending checkout, which is never read back
-        //(hidden key group at PostFinancePaymentManager.18.cs:23, a.bzj = ""), so the return finds neither pending
+        //Known limitation: the order is created from the pending checkout, which is never read back
+        //(hidden key group in PostFinancePaymentManager.GetPendingCheckoutAttributesAsync, a.bzj = ""), so the return finds neither pending
         //checkout nor order and shows the plugin's "not paid" page instead of checkout completed.
         var landed = await shopper.FollowAsync(paid);
         var orderGuid = System.Web.HttpUtility.ParseQueryString(paid.Location.Query)["orderGuid"];
@@ -178,8 +178,8 @@ public class StorefrontTests(ShopFixture shop)
 
         Assert.Equal("FAILED", (string)shop.Transaction(TransactionId(start.Location))["state"]);
         Assert.Equal("/Plugins/PostFinanceCheckout/Cancel", cancelled.Location.AbsolutePath);
-        //Known limitation (manager map §7): the cancel handler looks for the pending checkout, which is never read back
-        //(PostFinancePaymentManager.18.cs:23), so it shows its "order not found" page with the link to the cart instead
+        //Known limitation: the cancel handler looks for the pending checkout, which is never read back
+        //(PostFinancePaymentManager.GetPendingCheckoutAttributesAsync), so it shows its "order not found" page with the link to the cart instead
         //of clearing the pending checkout with the cancel notice.
         var landed = await shopper.FollowAsync(cancelled);
         var orderGuid = System.Web.HttpUtility.ParseQueryString(cancelled.Location.Query)["orderGuid"];

@@ -1,8 +1,8 @@
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 
 /// <summary>
-/// Line item ids and the resource keys of their names for the cart transaction (PostFinancePaymentManager.15);
-/// the ids and keys are those the order transaction (PostFinancePaymentManager.17) uses for the same lines
+/// Line item ids and the resource keys of their names for the cart transaction (PostFinancePaymentManager.CartLineSources.cs);
+/// the ids and keys are those the order transaction (PostFinancePaymentManager.OrderLineSources.cs) uses for the same lines
 /// </summary>
 public static class PostFinanceHelper
 {

@@ -1,101 +1,168 @@
-/*
- * Describes the provider's replies to a capture and to a void of a transaction, read with
- * Newtonsoft.Json. The linked transaction and the failure reason stay as raw JToken values. The
- * success and failure times go through PostFinanceDateTimeConverter, so they arrive in UTC.
- * GetFailureText on each type passes the raw failure reason and a language code to
- * PostFinanceLocalizedText.
- */
-using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Domain.Api;
 
 /// <summary>
-/// Result of a capture (transaction completion).
+/// Represents a PostFinance Checkout transaction as returned by the Transaction endpoints.
 /// </summary>
-public class PostFinanceTransactionCompletion
+public class PostFinanceTransaction
 {
     [JsonProperty("id")]
     public long Id { get; set; }
 
+    [JsonProperty("version")]
+    public int Version { get; set; }
+
     [JsonProperty("state")]
     public string State { get; set; }
 
-    [JsonProperty("amount")]
-    public decimal Amount { get; set; }
+    [JsonProperty("currency")]
+    public string Currency { get; set; }
 
-    [JsonProperty("lastCompletion")]
-    public bool? LastCompletion { get; set; }
+    [JsonProperty("authorizationAmount")]
+    public decimal AuthorizationAmount { get; set; }
 
-    /// <summary>
-    /// Left as a raw JToken, so this class imposes no fixed shape on the linked transaction.
-    /// </summary>
-    [JsonProperty("linkedTransaction")]
-    public JToken LinkedTransaction { get; set; }
+    [JsonProperty("completedAmount")]
+    public decimal CompletedAmount { get; set; }
 
-    [JsonProperty("mode")]
-    public string Mode { get; set; }
+    [JsonProperty("refundedAmount")]
+    public decimal RefundedAmount { get; set; }
+
+    [JsonProperty("totalSettledAmount")]
+    public decimal TotalSettledAmount { get; set; }
+
+    [JsonProperty("merchantReference")]
+    public string MerchantReference { get; set; }
+
+    [JsonProperty("metaData")]
+    public Dictionary<string, string> MetaData { get; set; }
+
+    [JsonProperty("customerId")]
+    public string CustomerId { get; set; }
+
+    [JsonProperty("customerEmailAddress")]
+    public string CustomerEmailAddress { get; set; }
+
+    [JsonProperty("language")]
+    public string Language { get; set; }
+
+    [JsonProperty("completionBehavior")]
+    public string CompletionBehavior { get; set; }
+
+    [JsonProperty("userFailureMessage")]
+    public string UserFailureMessage { get; set; }
+
+    [JsonProperty("paymentConnectorConfiguration")]
+    public JToken PaymentConnectorConfiguration { get; set; }
+
+    [JsonProperty("lineItems")]
+    public List<PostFinanceLineItem> LineItems { get; set; }
+
+    [JsonProperty("token")]
+    public JToken Token { get; set; }
+
+    [JsonProperty("group")]
+    public JToken Group { get; set; }
+
+    [JsonProperty("parent")]
+    public JToken Parent { get; set; }
+
+    [JsonProperty("terminal")]
+    public JToken Terminal { get; set; }
+
+    [JsonProperty("createdOn"), JsonConverter(typeof(PostFinanceDateTimeConverter))]
+    public DateTime? CreatedOn { get; set; }
+
+    [JsonProperty("authorizedOn"), JsonConverter(typeof(PostFinanceDateTimeConverter))]
+    public DateTime? AuthorizedOn { get; set; }
+
+    [JsonProperty("completedOn"), JsonConverter(typeof(PostFinanceDateTimeConverter))]
+    public DateTime? CompletedOn { get; set; }
+
+    [JsonProperty("failedOn"), JsonConverter(typeof(PostFinanceDateTimeConverter))]
+    public DateTime? FailedOn { get; set; }
+
+    [JsonProperty("authorizationTimeoutOn"), JsonConverter(typeof(PostFinanceDateTimeConverter))]
+    public DateTime? AuthorizationTimeoutOn { get; set; }
+
+    [JsonProperty("completionTimeoutOn"), JsonConverter(typeof(PostFinanceDateTimeConverter))]
+    public DateTime? CompletionTimeoutOn { get; set; }
+
+    [JsonProperty("endOfLife"), JsonConverter(typeof(PostFinanceDateTimeConverter))]
+    public DateTime? EndOfLife { get; set; }
 
     [JsonProperty("failureReason")]
     public JToken FailureReason { get; set; }
 
-    [JsonProperty("externalId")]
-    public string ExternalId { get; set; }
+    [JsonProperty("successUrl")]
+    public string SuccessUrl { get; set; }
+
+    [JsonProperty("failedUrl")]
+    public string FailedUrl { get; set; }
+
+    [JsonProperty("environment")]
+    public string Environment { get; set; }
+
+    [JsonProperty("authorizationEnvironment")]
+    public string AuthorizationEnvironment { get; set; }
 
     /// <summary>
-    /// A missing or unreadable time stays null, because the converter returns null for a nullable
-    /// target.
+    /// Gets the metadata value stored under the specified key, or null when the key is not present.
     /// </summary>
-    [JsonProperty("succeededOn")]
-    [JsonConverter(typeof(PostFinanceDateTimeConverter))]
-    public DateTime? SucceededOn { get; set; }
-
-    [JsonProperty("failedOn")]
-    [JsonConverter(typeof(PostFinanceDateTimeConverter))]
-    public DateTime? FailedOn { get; set; }
-
-    /// <summary>
-    /// Failure text in the given language ("en-us").
-    /// </summary>
-    public string GetFailureText(string language)
+    public string GetMetadata(string key)
     {
-        // Captures, voids and refunds all pass through this same helper, so their failure texts
-        // are resolved the same way.
-        return PostFinanceLocalizedText.GetFailureText(FailureReason, language);
+        if (MetaData == null || string.IsNullOrEmpty(key))
+            return null;
+
+        return MetaData.TryGetValue(key, out var value) ? value : null;
     }
-}
 
-/// <summary>
-/// Result of a void (release of an authorized transaction).
-/// </summary>
-public class PostFinanceTransactionVoid
-{
-    [JsonProperty("id")]
-    public long Id { get; set; }
+    /// <summary>
+    /// Gets the name of the PostFinance Checkout payment connector configuration that processed the order.
+    /// </summary>
+    public string GetConnectorName()
+    {
+        return PostFinanceLocalizedText.GetString(PostFinanceLocalizedText.GetChild(PaymentConnectorConfiguration, "name"));
+    }
 
-    [JsonProperty("state")]
-    public string State { get; set; }
+    /// <summary>
+    /// Gets the name of the PostFinance Checkout payment method (such as a credit card brand):
+    /// the configured name, otherwise the custom title, otherwise the payment method entity name.
+    /// </summary>
+    public string GetPaymentMethodName()
+    {
+        var paymentMethodConfiguration = PostFinanceLocalizedText.GetChild(PaymentConnectorConfiguration, "paymentMethodConfiguration");
 
-    [JsonProperty("linkedTransaction")]
-    public JToken LinkedTransaction { get; set; }
+        var name = PostFinanceLocalizedText.GetString(PostFinanceLocalizedText.GetChild(paymentMethodConfiguration, "name"));
+        if (!string.IsNullOrWhiteSpace(name))
+            return name;
 
-    [JsonProperty("mode")]
-    public string Mode { get; set; }
+        name = PostFinanceLocalizedText.GetString(PostFinanceLocalizedText.GetChild(paymentMethodConfiguration, "resolvedTitle"));
+        if (!string.IsNullOrWhiteSpace(name))
+            return name;
 
-    [JsonProperty("failureReason")]
-    public JToken FailureReason { get; set; }
+        var paymentMethod = PostFinanceLocalizedText.GetChild(paymentMethodConfiguration, "paymentMethod");
 
-    [JsonProperty("succeededOn")]
-    [JsonConverter(typeof(PostFinanceDateTimeConverter))]
-    public DateTime? SucceededOn { get; set; }
+        return PostFinanceLocalizedText.GetString(PostFinanceLocalizedText.GetChild(paymentMethod, "name"));
+    }
 
-    [JsonProperty("failedOn")]
-    [JsonConverter(typeof(PostFinanceDateTimeConverter))]
-    public DateTime? FailedOn { get; set; }
-
+    /// <summary>
+    /// Gets the customer-facing failure message from the transaction's failure reason,
+    /// falling back to the plain <see cref="UserFailureMessage"/>.
+    /// </summary>
     public string GetFailureText(string language)
     {
-        return PostFinanceLocalizedText.GetFailureText(FailureReason, language);
+        var failureText = PostFinanceLocalizedText.GetFailureText(FailureReason, language);
+
+        return !string.IsNullOrWhiteSpace(failureText) ? failureText : UserFailureMessage?.Trim();
+    }
+
+    /// <summary>
+    /// Gets the authorization amount formatted with the transaction currency.
+    /// </summary>
+    public override string ToString()
+    {
+        return MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers.PostFinanceAmountHelper.Format(AuthorizationAmount, Currency);
     }
 }
