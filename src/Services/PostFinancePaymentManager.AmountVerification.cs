@@ -26,13 +26,13 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     public async Task VerifyTransactionAmountAsync(Order order, PostFinanceTransaction transaction)
     {
         //get transaction amount and currency attributes
-        var transactionAmount = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.TransactionAmountAttribute);
+        var transactionAmount = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.TransactionAmountAttribute);
         var transactionCurrency = await _genericAttributeService.GetAttributeAsync<string>(order, PostFinanceCheckoutDefaults.TransactionCurrencyAttribute);
         //if there is no stored amount or currency, calculate them from the order
         if (!transactionAmount.HasValue || transactionAmount <= decimal.Zero || string.IsNullOrWhiteSpace(transactionCurrency))
         {
             //get currency rate attribute that was used to convert order total to PostFinance customer currency
-            var currencyRate = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
+            var currencyRate = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
             if (currencyRate.HasValue && currencyRate.Value > decimal.Zero && !string.IsNullOrWhiteSpace(transactionCurrency))
             {
                 //calculate amount
@@ -51,7 +51,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
 
         //verbose logging
-        if (_customerDebugLogging)
+        if (_showDebugInfo)
             await LogDebugAsync($"Order '{order.Id}': comparing settings: order total: '{order.OrderTotal}', transaction amount: '{FormatAmount(transactionAmount.Value, transactionCurrency)}', transaction retrieved: '{transaction}'");
 
         //compare amounts and currencies

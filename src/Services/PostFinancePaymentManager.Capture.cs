@@ -51,7 +51,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
             var transactionState = ResolveState(transaction);
 
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync($"Capturing order {order.Id}, transaction {transactionId}, state {transaction.State}");
             }
@@ -66,7 +66,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                 catch (PostFinanceException ex) when (ex.IsConflict)
                 {
                     transaction = await GetTransactionAsync(transactionId, order.StoreId);
-                    if (IsCompleteDoneState(ResolveState(transaction)))
+                    if (IsCompletedOrFulfilledState(ResolveState(transaction)))
                     {
                         result.NewPaymentStatus = PaymentStatus.Paid;
                         await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {GetNormalizedTransactionState(transaction)}.", false, false);
@@ -98,7 +98,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                     }
                 }
             }
-            else if (IsCompleteDoneState(transactionState))
+            else if (IsCompletedOrFulfilledState(transactionState))
             {
                 result.NewPaymentStatus = PaymentStatus.Paid;
                 await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {GetNormalizedTransactionState(transaction)}.", false, false);
@@ -110,7 +110,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
         catch (PostFinanceException ex)
         {
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync($"Unable to capture order {order.Id}: {ex.Message}");
             }
@@ -119,7 +119,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
         catch (Exception ex)
         {
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync($"Unable to capture order {order.Id}: {ex.Message}");
             }
@@ -166,7 +166,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// </summary>
     private Task<bool> IsInFinalStateAsync(Order order)
     {
-        return Task.FromResult(IsConfirmableStatus(order.PaymentStatus) || order.PaymentStatus == PaymentStatus.Voided);
+        return Task.FromResult(IsPaidOrRefundedStatus(order.PaymentStatus) || order.PaymentStatus == PaymentStatus.Voided);
     }
 
     /// <summary>
@@ -180,7 +180,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         try
         {
-            if (IsCompleteDoneState(state))
+            if (IsCompletedOrFulfilledState(state))
             {
                 var refund = await _apiClient.CreateRefundAsync(new PostFinanceRefundCreate
                 {

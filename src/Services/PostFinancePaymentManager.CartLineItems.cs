@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             decimal amount,
             string currencyCode)
         {
-            var sources = await BuildOrderLineItemsAsync(cart, customer, storeId, languageId);
+            var sources = await BuildCartLineSourcesAsync(cart, customer, storeId, languageId);
             string itemName = await _localizationService.GetResourceAsync(PostFinanceCheckoutDefaults.RoundingResourceName);
             return PostFinanceLineItemBuilder.Build(sources, rate, amount, currencyCode, itemName);
         }

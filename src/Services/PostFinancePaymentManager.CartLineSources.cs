@@ -20,7 +20,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
     public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     {
         #region LineItems
-        public async Task<List<PostFinanceLineSource>> BuildOrderLineItemsAsync(IList<ShoppingCartItem> cart, Customer customer, int storeId, int languageId)
+        public async Task<List<PostFinanceLineSource>> BuildCartLineSourcesAsync(IList<ShoppingCartItem> cart, Customer customer, int storeId, int languageId)
         {
             var sources = new List<PostFinanceLineSource>();
             decimal itemsInclSum = 0m, itemsExclSum = 0m;

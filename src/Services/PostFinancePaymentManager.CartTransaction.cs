@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             //Pass shipping method as the checkout selection, sanitised and truncated.
             request.ShippingMethod = PostFinanceAmountHelper.SanitizeAscii(PostFinanceAmountHelper.Truncate(await GetSelectedShippingNameAsync(customer, store.Id), PostFinanceCheckoutDefaults.ShippingMethodMaxLength), PostFinanceCheckoutDefaults.ShippingMethodMaxLength);
 
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync($"Creating transaction for cart: customer {customer.Id}, order guid {orderGuid}, cart total {orderTotal}, authorization {FormatAmount(amount, currencyCode)} (rate {rate}), line items {request.LineItems.Count} summing {FormatAmount(PostFinanceLineItemBuilder.Sum(request.LineItems), currencyCode)}, completion {request.CompletionBehavior}, strategy {request.EnvironmentSelectionStrategy}, language {request.Language}, space {settings.SpaceId}, user {settings.ApplicationUserId}, key {PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}, methods [{string.Join(", ", allowed)}], replacing transaction {replaced?.TransactionId}");
             }
@@ -217,7 +217,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             }
             catch (PostFinanceException ex) when (ex.IsNotFound)
             {
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                 {
                     await LogDebugAsync($"PostFinance reports no such transaction {transactionId} (store {storeId}, space {settings.SpaceId}): {ex.Message}");
                 }
@@ -263,7 +263,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             }
             catch (PostFinanceException ex) when (ex.IsNotFound)
             {
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                 {
                     await LogDebugAsync($"PostFinance reports no such refund {refundId} (store {storeId}): {ex.Message}");
                 }

@@ -51,7 +51,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         {
             if (!(await GetPreviousTransactionAttemptsAsync(order)).Any(stored => stored.Item1 == transaction.Id))
             {
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                     await LogDebugAsync($"Unmatched PostFinance transaction {transaction.Id} is not stored for order {order.Id}, so it was ignored.");
 
                 return;
@@ -59,7 +59,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
             if (!IsSuccessfullyPaidState(state))
             {
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                     await LogDebugAsync($"Unmatched PostFinance transaction {transaction.Id} on order {order.Id} was ignored because it has weak state {transaction.State}; the reference and stored transaction ids do not match {order.AuthorizationTransactionId}.");
 
                 return;
@@ -67,7 +67,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
             if (order.PaymentStatus != PaymentStatus.Pending)
             {
-                if (IsCompleteDoneState(state) && !HasInt64Value(order.CaptureTransactionId, transaction.Id))
+                if (IsCompletedOrFulfilledState(state) && !HasInt64Value(order.CaptureTransactionId, transaction.Id))
                 {
                     await SaveOrderNoteAsync(order,
                         $"PostFinance transaction {transaction.Id} ({transaction}) was received while the nopCommerce order already has a final payment status. Transaction state: {GetNormalizedTransactionState(transaction)}; stored status: {order.PaymentStatus}; stored references: {order.AuthorizationTransactionId}. The reference contains a different PostFinance transaction id, so the nopCommerce payment status was not changed.",
@@ -93,8 +93,8 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var changed = !string.Equals(order.AuthorizationTransactionResult ?? string.Empty, statusText, StringComparison.OrdinalIgnoreCase);
         var doublePayment = false;
 
-        if (IsCompleteDoneState(state)
-            && IsConfirmableStatus(order.PaymentStatus)
+        if (IsCompletedOrFulfilledState(state)
+            && IsPaidOrRefundedStatus(order.PaymentStatus)
             && IsValidInt64(order.CaptureTransactionId)
             && !HasInt64Value(order.CaptureTransactionId, transaction.Id))
         {
@@ -105,7 +105,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var methodName = transaction.GetPaymentMethodName();
         var connectorName = transaction.GetConnectorName();
 
-        if (_customerDebugLogging)
+        if (_showDebugInfo)
             await LogDebugAsync($"Order {order.Id} received a PostFinance transaction. Order payment status: {order.PaymentStatus}; transaction id: {transaction.Id}; transaction Authorization: {statusText}; stored Authorization: {order.AuthorizationTransactionResult}; transaction state: {state}; changed: {changed}; double payment: {doublePayment}; transaction: {transaction}; completed amount: {transaction.CompletedAmount}; refunded amount: {transaction.RefundedAmount}");
 
         if (changed)
@@ -116,7 +116,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             if (string.IsNullOrWhiteSpace(order.AuthorizationTransactionCode) && !string.IsNullOrWhiteSpace(methodName))
                 order.AuthorizationTransactionCode = methodName;
 
-            if (IsCompleteDoneState(state) && !doublePayment)
+            if (IsCompletedOrFulfilledState(state) && !doublePayment)
             {
                 // The first Completed/Fulfill transaction becomes the nop capture transaction.
                 // In case of double payment the nop transaction reference keeps the first transaction.

@@ -57,7 +57,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var order = await _orderService.GetOrderByGuidAsync(orderGuid);
         if (order is not null)
         {
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
                 await LogDebugAsync($"PostFinancePayment_Information_LF_1002:{order.Id},{orderGuid},{source},{transaction.Id}");
 
             result.Status = PostFinanceCreateOrderStatus.Existing;

@@ -45,7 +45,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         if (!hasRefund)
         {
-            var refundAmountWithTransaction = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute) ?? 0;
+            var refundAmountWithTransaction = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute) ?? 0;
             var missingRefundAmount = PostFinanceAmountHelper.Round(refundedAmount - refundAmountWithTransaction, currencyCode);
             if (missingRefundAmount < PostFinanceAmountHelper.SmallestUnit(currencyCode))
                 return;
@@ -62,7 +62,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             if (isFullRefund || refundAmount > maxRefundAmount)
                 refundAmount = maxRefundAmount;
 
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
                 await LogDebugAsync($"  {order.Id} new transaction: missing refund amount: {FormatAmount(refundedAmount, currencyCode)} - {FormatAmount(refundAmountWithTransaction, currencyCode)} = {FormatAmount(missingRefundAmount, currencyCode)}, order rate: {refundRatio}, computed refund amount: {refundAmount}, full transaction: {isFullRefund}, old refunded amount: {order.RefundedAmount}, payment status: {order.PaymentStatus}");
 
             if (isFullRefund && order.RefundedAmount <= 0 && _orderProcessingService.CanRefundOffline(order))

@@ -68,7 +68,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         sb.AppendLine($"- Updated amount after rounding according to the currency requirements: '{FormatAmount(amount, currency.CurrencyCode)}'.");
 
-        if (_customerDebugLogging)
+        if (_showDebugInfo)
         {
             await LogDebugAsync(sb.ToString());
         }
@@ -77,18 +77,18 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     }
 
     /// <summary>
-    /// Gets the values from the order which are required to create the web user interface URL.
+    /// Gets the order's current transaction attempt: the values stored on the order for its transaction.
     /// </summary>
     /// <param name="order">The order to process the data.</param>
     /// <returns>
     /// A task representing a tuple including the transaction ID, the transaction amount,
     /// the transaction currency code, and the currency rate.
     /// </returns>
-    public async Task<(long transactionId, decimal? transactionAmountAttribute, string transactionCurrencyAttribute, decimal? currencyRateAttribute)> CreateOrderMetadataAsync(Order order)
+    public async Task<(long transactionId, decimal? transactionAmountAttribute, string transactionCurrencyAttribute, decimal? currencyRateAttribute)> GetCurrentTransactionAttemptAsync(Order order)
     {
         long authorizationTransactionId = GetInt64Value(order.AuthorizationTransactionId);
 
-        decimal? transactionAmountAttribute = await GetNullableDecimalProductAttributeSafelyAsync(
+        decimal? transactionAmountAttribute = await GetDecimalAttributeAsync(
             order: order,
             key: PostFinanceCheckoutDefaults.TransactionAmountAttribute);
 
@@ -96,7 +96,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             entity: order,
             key: PostFinanceCheckoutDefaults.TransactionCurrencyAttribute);
 
-        decimal? currencyRateAttribute = await GetNullableDecimalProductAttributeSafelyAsync(
+        decimal? currencyRateAttribute = await GetDecimalAttributeAsync(
             order: order,
             key: PostFinanceCheckoutDefaults.CurrencyRateAttribute);
 
@@ -122,7 +122,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         return language?.LanguageCulture;
     }
 
-    private async Task<decimal?> GetNullableDecimalProductAttributeSafelyAsync(Order order, string key)
+    private async Task<decimal?> GetDecimalAttributeAsync(Order order, string key)
     {
         string value = await _genericAttributeService.GetAttributeAsync<string>(entity: order, key: key);
 

@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 
 public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 {
-    private async Task<List<PostFinanceLineSource>> BuildLineItemsAsync(Order order)
+    private async Task<List<PostFinanceLineSource>> BuildOrderLineSourcesAsync(Order order)
     {
         var result = new List<PostFinanceLineSource>();
         var productsTotal = decimal.Zero;

@@ -15,7 +15,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             var paymentAuthorized = order.PaymentStatus == PaymentStatus.Authorized && await IsCaptureInProgressAsync(order);
             if (paymentAuthorized)
             {
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                     await LogDebugAsync($"ProcessWebhook: authorized order found, the order stays authorized. Order ID: {order.Id}");
             }
             else
@@ -51,7 +51,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
     private async Task RefreshOrderPaymentDataAsync(Nop.Core.Domain.Orders.Order order)
     {
-        var current = await CreateOrderMetadataAsync(order);
+        var current = await GetCurrentTransactionAttemptAsync(order);
         if (current.transactionId <= 0)
             return;
 
@@ -61,6 +61,6 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             .ToList();
         otherOrderData.Insert(0, current);
 
-        await SaveAttempts(order, otherOrderData);
+        await SaveAttemptsAsync(order, otherOrderData);
     }
 }

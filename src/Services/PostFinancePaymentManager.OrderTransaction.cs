@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 			};
 			transactionCreate.ShippingMethod = PostFinanceAmountHelper.SanitizeAscii(PostFinanceAmountHelper.Truncate(order.ShippingMethod, PostFinanceCheckoutDefaults.ShippingMethodMaxLength), PostFinanceCheckoutDefaults.ShippingMethodMaxLength);
 
-			if (_customerDebugLogging)
+			if (_showDebugInfo)
 			{
 				await LogDebugAsync($"Create PostFinance Checkout transaction for order #{order.Id}. Amount: {FormatAmount(paymentCurrencyAmount, currencyCode)}, exchangeRate: {exchangeRate}, lines: {transactionCreate.LineItems.Count}, linesTotal: {FormatAmount(PostFinanceLineItemBuilder.Sum(transactionCreate.LineItems), currencyCode)}, completionBehavior: {transactionCreate.CompletionBehavior}, environmentSelectionStrategy: {transactionCreate.EnvironmentSelectionStrategy}, language: {transactionCreate.Language}, spaceId: {settings.SpaceId}, applicationUserId: {settings.ApplicationUserId}, authenticationKey: {PostFinanceJwtHelper.MaskKey(settings.AuthenticationKey)}, allowedPaymentMethodConfigurationIds: {string.Join(",", allowedPaymentMethodConfigurationIds)}.");
 			}

@@ -46,12 +46,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (confirmed.TransactionId <= 0)
                 return false;
 
-            var current = await CreateOrderMetadataAsync(order);
+            var current = await GetCurrentTransactionAttemptAsync(order);
             var remaining = attempts.Where(attempt => attempt.TransactionId != transactionId).ToList();
             if (current.transactionId > 0)
                 remaining.Insert(0, current);
 
-            await SaveAttempts(order, remaining);
+            await SaveAttemptsAsync(order, remaining);
 
             order.AuthorizationTransactionId = FormatInt64(confirmed.TransactionId);
             order.AuthorizationTransactionResult = "";
@@ -92,7 +92,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
         /// </summary>
         /// <param name="order">Order.</param>
         /// <param name="attempts">Attempts to save.</param>
-        private async Task SaveAttempts(Order order,
+        private async Task SaveAttemptsAsync(Order order,
             IEnumerable<(long,decimal?,string?,decimal?)> attempts)
         {
             var serialized = PostFinancePendingCheckout.FormatAttempts(attempts);
@@ -106,7 +106,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
         /// <param name="transactionId">PostFinance Checkout transaction id.</param>
         /// <param name="order">Current order.</param>
         /// <param name="fallbackState">Fallback transaction state.</param>
-        private async Task SaveTransactionState(long transactionId, Order order, string? fallbackState)
+        private async Task SaveTransactionStateAsync(long transactionId, Order order, string? fallbackState)
         {
             string? state = null;
 

@@ -114,7 +114,7 @@ public partial class PostFinancePaymentManager
         await RecordCartChangedPaymentAsync(order, attempt, transaction, pending, source, versionChanged);
         await ClearPendingCheckoutAsync(customer, pending.StoreId);
 
-        if (_customerDebugLogging)
+        if (_showDebugInfo)
             await LogDebugAsync($"Order {order.Id} (number {order.CustomOrderNumber}, guid {order.OrderGuid}, total {order.OrderTotal}) was created for PostFinance transaction {transaction.Id} ({transaction}). State: {transaction.State}. Version change: {versionChanged}. Source: {source}.");
 
         return (order, warnings);

@@ -55,7 +55,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
     private async Task<List<PostFinanceLineItemCreate>> BuildLineItemsAsync(Order order, decimal rate, decimal amount, string currencyCode)
     {
-        var sources = await BuildLineItemsAsync(order);
+        var sources = await BuildOrderLineSourcesAsync(order);
         var roundingDescription = await _localizationService.GetResourceAsync(PostFinanceCheckoutDefaults.RoundingResourceName);
         return PostFinanceLineItemBuilder.Build(sources, rate, amount, currencyCode, roundingDescription);
     }

@@ -51,7 +51,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     }
 
                     var state = ResolveState(transaction);
-                    if (!IsCompleteDoneState(state))
+                    if (!IsCompletedOrFulfilledState(state))
                     {
                         result.AddError(PostFinanceCheckoutDefaults.Localizable("CannotRefund", transactionId, GetNormalizedTransactionState(transaction)));
                         return result;
@@ -142,7 +142,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                         refund = await _apiClient.CreateRefundAsync(request, settings);
                     }
 
-                    if (_customerDebugLogging)
+                    if (_showDebugInfo)
                     {
                         await LogDebugAsync($"Refund {order.Id}: transaction {transactionId} created #{refund?.Id} state {refund?.State}, amount {FormatAmount(amount, currencyCode)}, refunded now {FormatAmount(refundedBefore, currencyCode)}, paid {FormatAmount(paid, currencyCode)}, rate {rate}");
                     }
@@ -173,7 +173,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     }
 
                     var refundedAmount = refund.Amount > 0 ? PostFinanceAmountHelper.Round(refund.Amount, currencyCode) : amount;
-                    var stored = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute);
+                    var stored = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute);
                     var recordedBefore = stored.GetValueOrDefault();
                     await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, recordedBefore + refundedAmount);
 
@@ -192,7 +192,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 }
                 catch (PostFinanceException exc)
                 {
-                    if (_customerDebugLogging)
+                    if (_showDebugInfo)
                     {
                         await LogDebugAsync($"Refund {order.Id}: failed {exc.Message}");
                     }
@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 }
                 catch (Exception exc)
                 {
-                    if (_customerDebugLogging)
+                    if (_showDebugInfo)
                     {
                         await LogDebugAsync($"Refund {order.Id}: failed {exc.Message}");
                     }

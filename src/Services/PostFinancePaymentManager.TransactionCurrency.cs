@@ -91,7 +91,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         transactionAmount = PostFinanceAmountHelper.Round(transactionAmount, transactionCurrency.CurrencyCode);
         paymentTransactionComment.AppendLine($"Rounded according to the currency decimal digits: {FormatAmount(transactionAmount, transactionCurrency.CurrencyCode)}");
 
-        if (_customerDebugLogging)
+        if (_showDebugInfo)
             await LogDebugAsync(paymentTransactionComment.ToString());
 
         return (amount, transactionAmount, transactionCurrency, multicurrencyRate, currentLanguage, currentCurrency);
@@ -110,7 +110,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// </summary>
     private async Task<decimal> GetOrderCurrencyRateAsync(Order order)
     {
-        var currencyRate = await GetNullableDecimalProductAttributeSafelyAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
+        var currencyRate = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.CurrencyRateAttribute);
         return currencyRate.HasValue && currencyRate.Value > decimal.Zero ? currencyRate.Value : decimal.One;
     }
 }

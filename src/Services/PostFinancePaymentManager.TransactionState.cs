@@ -74,7 +74,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         order = await _orderService.GetOrderByIdAsync(order.Id);
         if (!await IsTransactionOfOrderAsync(order, transaction.Id))
         {
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
                 await LogDebugAsync($"Transaction {transaction.Id} does not match Nop order {order.Id} (authorization trx {order.AuthorizationTransactionId}).");
             return null;
         }

@@ -67,7 +67,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
     private async Task LogDebugAsync(string message)
     {
-        if (_customerDebugLogging && _zendatraLogger != null)
+        if (_showDebugInfo && _zendatraLogger != null)
         {
             await _zendatraLogger.LogMessageAsync(message);
         }

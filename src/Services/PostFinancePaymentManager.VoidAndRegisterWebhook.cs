@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
                 var transactionState = ResolveState(transaction);
 
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                 {
                     await LogDebugAsync($"Marking failed authorization order {order.Id}, transaction {transactionId}, state {transaction.State}");
                 }
@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                             result.NewPaymentStatus = PaymentStatus.Voided;
                             await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {GetNormalizedTransactionState(transaction)}.", false, false);
                         }
-                        else if (IsCompleteDoneState(transactionState))
+                        else if (IsCompletedOrFulfilledState(transactionState))
                         {
                             result.AddError($"Unable to void PostFinance authorization {transactionId}. Transaction already completed.");
                         }
@@ -100,7 +100,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     result.NewPaymentStatus = PaymentStatus.Voided;
                     await SaveOrderNoteAsync(order, $"PostFinance transaction {transactionId} is already {GetNormalizedTransactionState(transaction)}.", false, false);
                 }
-                else if (IsCompleteDoneState(transactionState) || transactionState == PostFinanceTransactionState.Decline)
+                else if (IsCompletedOrFulfilledState(transactionState) || transactionState == PostFinanceTransactionState.Decline)
                 {
                     result.AddError($"Unable to void PostFinance authorization {transactionId}. Transaction already completed.");
                 }
@@ -111,12 +111,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
                 if (result.Success)
                 {
-                    await SaveTransactionState(transactionId, order, "[SR_C_002]");
+                    await SaveTransactionStateAsync(transactionId, order, "[SR_C_002]");
                 }
             }
             catch (PostFinanceException ex)
             {
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                 {
                     await LogDebugAsync($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
                 }
@@ -125,7 +125,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             }
             catch (Exception ex)
             {
-                if (_customerDebugLogging)
+                if (_showDebugInfo)
                 {
                     await LogDebugAsync($"Unable to mark failed authorization order {order.Id}: {ex.Message}");
                 }
@@ -196,13 +196,13 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             var listeners = await _apiClient.GetWebhookListenersAsync(settings);
 
-            var transactionListenerId = await EnsureSubscribedToTransactionStateWebhook(listeners, unsignedEntities, settings,
+            var transactionListenerId = await EnsureWebhookListenerAsync(listeners, unsignedEntities, settings,
                 PostFinanceCheckoutDefaults.TransactionEntityId,
                 webhookUrl,
                 PostFinanceCheckoutDefaults.WebhookListenerNameTransaction,
                 PostFinanceCheckoutDefaults.TransactionListenerStates);
 
-            var refundListenerId = await EnsureSubscribedToTransactionStateWebhook(listeners, unsignedEntities, settings,
+            var refundListenerId = await EnsureWebhookListenerAsync(listeners, unsignedEntities, settings,
                 PostFinanceCheckoutDefaults.RefundEntityId,
                 webhookUrl,
                 PostFinanceCheckoutDefaults.WebhookListenerNameRefund,

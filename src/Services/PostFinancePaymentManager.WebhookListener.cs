@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services {
     public partial class PostFinancePaymentManager : IPostFinancePaymentManager {
-        private async Task<long> EnsureSubscribedToTransactionStateWebhook(IList<PostFinanceWebhookListener> listeners, IList<long> unsigned, PostFinanceCheckoutSettings settings, long entityId, PostFinanceWebhookUrl webhookUrl, string name, string[] states) {
+        private async Task<long> EnsureWebhookListenerAsync(IList<PostFinanceWebhookListener> listeners, IList<long> unsigned, PostFinanceCheckoutSettings settings, long entityId, PostFinanceWebhookUrl webhookUrl, string name, string[] states) {
             var existing = listeners.Where(l => l != null && l.Id > 0 && l.Entity == entityId && l.UrlId == webhookUrl.Id && PostFinanceTransactionStatus.Is(l.State, PostFinanceCheckoutDefaults.WebhookStateActive))
                 .OrderByDescending(l => l.EnablePayloadSignatureAndState).ThenBy(l => l.Id)
                 .FirstOrDefault();

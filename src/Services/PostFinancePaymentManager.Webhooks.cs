@@ -51,7 +51,7 @@ public partial class PostFinancePaymentManager
             !int.TryParse(transactionStoreId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var originStoreId) ||
             (originStoreId != storeId && (await LoadSettingsAsync(originStoreId)).SpaceId != (await LoadSettingsAsync(storeId)).SpaceId))
         {
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync(
                     $"PostFinance refund webhook ignored: transaction {transactionId} did not originate from this nopCommerce store/space. " +
@@ -63,7 +63,7 @@ public partial class PostFinancePaymentManager
         var order = await GetNopOrderForTransactionAsync(transaction);
         if (order is null)
         {
-            if (_customerDebugLogging)
+            if (_showDebugInfo)
             {
                 await LogDebugAsync(
                     $"PostFinance refund webhook ignored: no local nopCommerce order found for transaction {transactionId}. " +
@@ -72,7 +72,7 @@ public partial class PostFinancePaymentManager
             return;
         }
 
-        if (_customerDebugLogging)
+        if (_showDebugInfo)
         {
             await LogDebugAsync(
                 $"PostFinance refund webhook: received webhookEntityId={refund.Id}, state={refund.State}, " +

@@ -76,8 +76,8 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     private readonly OrderSettings _orderSettings;
     private readonly ShippingSettings _shippingSettings;
     private readonly ShoppingCartSettings _shoppingCartSettings;
-    private readonly PostFinanceCheckoutSettings _customerSettings;
-    private readonly bool _customerDebugLogging;
+    private readonly PostFinanceCheckoutSettings _postFinanceCheckoutSettings;
+    private readonly bool _showDebugInfo;
     private readonly ZENDATRALogger _zendatraLogger;
 
     public PostFinancePaymentManager(IPostFinanceApiClient apiClient,
@@ -149,8 +149,8 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         _orderSettings = orderSettings;
         _shippingSettings = shippingSettings;
         _shoppingCartSettings = shoppingCartSettings;
-        _customerSettings = postFinanceCheckoutSettings;
-        _customerDebugLogging = postFinanceCheckoutSettings.showDebugInfo;
+        _postFinanceCheckoutSettings = postFinanceCheckoutSettings;
+        _showDebugInfo = postFinanceCheckoutSettings.showDebugInfo;
         _zendatraLogger = zendatraLogger;
     }
 
@@ -199,7 +199,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         return PostFinanceAmountHelper.Format(value, currencyCode);
     }
 
-    private static bool IsConfirmableStatus(PaymentStatus status)
+    private static bool IsPaidOrRefundedStatus(PaymentStatus status)
     {
         return status == PaymentStatus.Paid
                || status == PaymentStatus.PartiallyRefunded
@@ -213,7 +213,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
                || state == PostFinanceTransactionState.Fulfill;
     }
 
-    private static bool IsCompleteDoneState(PostFinanceTransactionState state)
+    private static bool IsCompletedOrFulfilledState(PostFinanceTransactionState state)
     {
         return state == PostFinanceTransactionState.Completed
                || state == PostFinanceTransactionState.Fulfill;
@@ -291,7 +291,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     /// </summary>
     public virtual bool HasCredentials(PostFinanceCheckoutSettings settings)
     {
-        settings ??= _customerSettings;
+        settings ??= _postFinanceCheckoutSettings;
         return settings.SpaceId > 0
                && settings.ApplicationUserId > 0
                && !string.IsNullOrWhiteSpace(settings.AuthenticationKey);
