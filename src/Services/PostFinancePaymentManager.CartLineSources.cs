@@ -32,9 +32,9 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 if (product is null)
                     continue;
 
-                var (subInclTax, _, _, _) = await _shoppingCartService.GetSubTotalAsync(item, true);
-                var priceIncl = (await _taxService.GetProductPriceAsync(product, subInclTax, true, customer)).price;
-                var priceExcl = (await _taxService.GetProductPriceAsync(product, subInclTax, false, customer)).price;
+                var (itemSubTotal, _, _, _) = await _shoppingCartService.GetSubTotalAsync(item, true);
+                var priceIncl = (await _taxService.GetProductPriceAsync(product, itemSubTotal, true, customer)).price;
+                var priceExcl = (await _taxService.GetProductPriceAsync(product, itemSubTotal, false, customer)).price;
                 var localizedName = await _localizationService.GetLocalizedAsync(product, p => p.Name, languageId, true, true);
 
                 sources.Add(new PostFinanceLineSource
@@ -53,22 +53,21 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 itemsExclSum += priceExcl;
             }
 
-            var totals = await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
-            var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalWithoutDiscountInclTax, subTotalWithoutDiscountExclTax, _, _, _) = totals;
+            var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalWithoutDiscountInclTax, subTotalWithoutDiscountExclTax, _, _, _) = await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
 
-            var discountInclDiff = subTotalWithoutDiscountInclTax - itemsInclSum;
+            var roundingDifference = subTotalWithoutDiscountInclTax - itemsInclSum;
 
-            if (discountInclDiff > 0.005m)
+            if (roundingDifference > 0.005m)
             {
-                var discountDescription = await _localizationService.GetResourceAsync(
+                var roundingDescription = await _localizationService.GetResourceAsync(
                 PostFinanceHelper.PM_SUBTOTAL_DISCOUNT_LF);
 
                 sources.Add(new PostFinanceLineSource
                 {
-                    UniqueId = $"{PostFinanceHelper.PM_SUBTOTAL_DISCOUNT_PREFIX}",
-                    Name = discountDescription,
+                    UniqueId = PostFinanceHelper.PM_SUBTOTAL_DISCOUNT_PREFIX,
+                    Name = roundingDescription,
                     Quantity = 1,
-                    AmountInclTax = discountInclDiff,
+                    AmountInclTax = roundingDifference,
                     AmountExclTax = Math.Max(0m, subTotalWithoutDiscountExclTax - itemsExclSum),
                     Type = PostFinanceLineItem.TypeFee
                 });
@@ -81,7 +80,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
                 sources.Add(new PostFinanceLineSource
                 {
-                    UniqueId = $"{PostFinanceHelper.SUBTOTAL_DISCOUNT_PREFIX}",
+                    UniqueId = PostFinanceHelper.SUBTOTAL_DISCOUNT_PREFIX,
                     Name = discountDescription,
                     Quantity = 1,
                     AmountInclTax = -subTotalDiscountInclTax,
@@ -146,7 +145,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 });
             }
 
-            var rewardDescription = await _localizationService.GetResourceAsync(PostFinanceHelper.GIFT_CARD_PM_LF);
+            var giftCardDescription = await _localizationService.GetResourceAsync(PostFinanceHelper.GIFT_CARD_PM_LF);
 
             foreach (var giftCard in appliedGiftCards ?? [])
             {
@@ -155,7 +154,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     sources.Add(new PostFinanceLineSource
                     {
                         UniqueId = $"{PostFinanceHelper.giftCardsPrefix}{FormatInt64(giftCard.GiftCard.Id)}",
-                        Name = rewardDescription,
+                        Name = giftCardDescription,
                         Quantity = 1,
                         AmountInclTax = -giftCard.AmountCanBeUsed,
                         AmountExclTax = -giftCard.AmountCanBeUsed,

@@ -60,8 +60,8 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                PluginLog.SystemName, store.Id);
 
             // cart totals -> the authorization amount
-            var (orderTotal, amount, baseCurrency, rate, language, customerCurrency) = await GetPaymentTransactionCurrencyAsync(cart, customer, store, settings.SupportMultiCurrency);
-            var currencyCode                                                         = baseCurrency.CurrencyCode.Trim().ToUpperInvariant();
+            var (orderTotal, amount, transactionCurrency, rate, language, customerCurrency) = await GetPaymentTransactionCurrencyAsync(cart, customer, store, settings.SupportMultiCurrency);
+            var currencyCode                                                         = transactionCurrency.CurrencyCode.Trim().ToUpperInvariant();
 
             if (amount <= decimal.Zero)
             {

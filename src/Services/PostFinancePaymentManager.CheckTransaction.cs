@@ -49,7 +49,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         if (!HasInt64Value(order.AuthorizationTransactionId, transaction.Id))
         {
-            if (!(await GetPreviousTransactionAttemptsAsync(order)).Any(stored => stored.Item1 == transaction.Id))
+            if (!(await GetPreviousTransactionAttemptsAsync(order)).Any(stored => stored.TransactionId == transaction.Id))
             {
                 if (_showDebugInfo)
                     await LogDebugAsync($"Unmatched PostFinance transaction {transaction.Id} is not stored for order {order.Id}, so it was ignored.");
@@ -99,7 +99,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             && !HasInt64Value(order.CaptureTransactionId, transaction.Id))
         {
             var captureId = GetInt64Value(order.CaptureTransactionId);
-            doublePayment = (await GetPreviousTransactionAttemptsAsync(order)).Any(stored => stored.Item1 == captureId);
+            doublePayment = (await GetPreviousTransactionAttemptsAsync(order)).Any(stored => stored.TransactionId == captureId);
         }
 
         var methodName = transaction.GetPaymentMethodName();

@@ -159,11 +159,11 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
         if (settings.RefundWhenOrderFails)
         {
-            var afterRefundDelete = "";
+            var refundMessage = "";
 
-            (refunded, afterRefundDelete) = await RefundAndCancelAsync(tx, store.Id, orderGuid);
+            (refunded, refundMessage) = await RefundAndCancelAsync(tx, store.Id, orderGuid);
 
-            sb.AppendLine(refunded ? $"Refund succeeded: {afterRefundDelete}" : $"Refund failed: {afterRefundDelete}");
+            sb.AppendLine(refunded ? $"Refund succeeded: {refundMessage}" : $"Refund failed: {refundMessage}");
 
             //if refunded we clear the pending checkout altogether
             if (refunded && pendingCheckout is not null)

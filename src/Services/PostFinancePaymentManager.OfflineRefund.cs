@@ -41,34 +41,34 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         var refundedAmount = PostFinanceAmountHelper.Round(transaction.RefundedAmount, currencyCode);
         if (refundedAmount <= 0)
             return;
-        var hasRefund = await IsRefundInProgressAsync(order);
+        var refundInProgress = await IsRefundInProgressAsync(order);
 
-        if (!hasRefund)
+        if (!refundInProgress)
         {
-            var refundAmountWithTransaction = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute) ?? 0;
-            var missingRefundAmount = PostFinanceAmountHelper.Round(refundedAmount - refundAmountWithTransaction, currencyCode);
+            var recordedRefundedAmount = await GetDecimalAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute) ?? 0;
+            var missingRefundAmount = PostFinanceAmountHelper.Round(refundedAmount - recordedRefundedAmount, currencyCode);
             if (missingRefundAmount < PostFinanceAmountHelper.SmallestUnit(currencyCode))
                 return;
 
             order = await _orderService.GetOrderByIdAsync(order.Id);
-            var formatPostFinanceAmount = FormatAmount(refundedAmount, currencyCode);
-            var refundRatio = await GetOrderCurrencyRateAsync(order);
+            var formattedRefundedAmount = FormatAmount(refundedAmount, currencyCode);
+            var currencyRate = await GetOrderCurrencyRateAsync(order);
 
             var transactionTotal = transaction.CompletedAmount > 0 ? transaction.CompletedAmount : transaction.AuthorizationAmount;
             var isFullRefund = transactionTotal > 0
                 && refundedAmount >= PostFinanceAmountHelper.Round(transactionTotal, currencyCode) - PostFinanceAmountHelper.SmallestUnit(currencyCode) / 2m;
             var maxRefundAmount = order.OrderTotal - order.RefundedAmount;
-            var refundAmount = Math.Round(missingRefundAmount / refundRatio, 2, MidpointRounding.AwayFromZero);
+            var refundAmount = Math.Round(missingRefundAmount / currencyRate, 2, MidpointRounding.AwayFromZero);
             if (isFullRefund || refundAmount > maxRefundAmount)
                 refundAmount = maxRefundAmount;
 
             if (_showDebugInfo)
-                await LogDebugAsync($"  {order.Id} new transaction: missing refund amount: {FormatAmount(refundedAmount, currencyCode)} - {FormatAmount(refundAmountWithTransaction, currencyCode)} = {FormatAmount(missingRefundAmount, currencyCode)}, order rate: {refundRatio}, computed refund amount: {refundAmount}, full transaction: {isFullRefund}, old refunded amount: {order.RefundedAmount}, payment status: {order.PaymentStatus}");
+                await LogDebugAsync($"  {order.Id} new transaction: missing refund amount: {FormatAmount(refundedAmount, currencyCode)} - {FormatAmount(recordedRefundedAmount, currencyCode)} = {FormatAmount(missingRefundAmount, currencyCode)}, order rate: {currencyRate}, computed refund amount: {refundAmount}, full transaction: {isFullRefund}, old refunded amount: {order.RefundedAmount}, payment status: {order.PaymentStatus}");
 
             if (isFullRefund && order.RefundedAmount <= 0 && _orderProcessingService.CanRefundOffline(order))
             {
                 await _orderProcessingService.RefundOfflineAsync(order);
-                await SaveOrderNoteAsync(order, $"PostFinance Checkout transaction #{transaction.Id}: Offline refund processed for {formatPostFinanceAmount}", false, false);
+                await SaveOrderNoteAsync(order, $"PostFinance Checkout transaction #{transaction.Id}: Offline refund processed for {formattedRefundedAmount}", false, false);
             }
             else if (refundAmount >= 0.01m && _orderProcessingService.CanPartiallyRefundOffline(order, refundAmount))
             {
@@ -78,7 +78,7 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             else
             {
                 await SaveOrderNoteAsync(order,
-                    $"PostFinance Checkout transaction #{transaction.Id}: Amount refunded: {FormatAmount(missingRefundAmount, currencyCode)}. It seems that the order was refunded partially. Please refund the order with the amount Order-Total - {formatPostFinanceAmount} @ the Payment Provider (if possible) or mark the order as Refunded and manually adjust the order. Payment status : {order.PaymentStatus}, Refunded amount {order.RefundedAmount.ToString(System.Globalization.CultureInfo.InvariantCulture)} Total:{order.OrderTotal.ToString(System.Globalization.CultureInfo.InvariantCulture)}", true, false);
+                    $"PostFinance Checkout transaction #{transaction.Id}: Amount refunded: {FormatAmount(missingRefundAmount, currencyCode)}. It seems that the order was refunded partially. Please refund the order with the amount Order-Total - {formattedRefundedAmount} @ the Payment Provider (if possible) or mark the order as Refunded and manually adjust the order. Payment status : {order.PaymentStatus}, Refunded amount {order.RefundedAmount.ToString(System.Globalization.CultureInfo.InvariantCulture)} Total:{order.OrderTotal.ToString(System.Globalization.CultureInfo.InvariantCulture)}", true, false);
             }
 
             await SaveAttributeAsync(order, PostFinanceCheckoutDefaults.RefundedAmountAttribute, refundedAmount);

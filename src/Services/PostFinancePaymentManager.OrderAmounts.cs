@@ -45,10 +45,10 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         decimal currencyRate = decimal.One;
         if (supportMultiCurrency && !string.IsNullOrWhiteSpace(order.CustomerCurrencyCode))
         {
-            Currency costumerCurrency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode);
-            if (costumerCurrency != null)
+            Currency customerCurrency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode);
+            if (customerCurrency != null)
             {
-                currency = costumerCurrency;
+                currency = customerCurrency;
                 currencyRate = order.CurrencyRate > decimal.Zero ? order.CurrencyRate : decimal.One;
 
                 amount = amount * currencyRate;

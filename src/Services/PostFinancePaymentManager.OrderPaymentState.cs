@@ -6,14 +6,14 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 
 public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 {
-    private async Task ProcessPendingOrAuthorizedOrderAsync(Nop.Core.Domain.Orders.Order order, PostFinanceTransaction transaction)
+    private async Task ProcessPendingOrAuthorizedOrderAsync(Order order, PostFinanceTransaction transaction)
     {
         order = await _orderService.GetOrderByIdAsync(order.Id);
 
         if (order.PaymentStatus is PaymentStatus.Pending or PaymentStatus.Authorized && _orderProcessingService.CanMarkOrderAsPaid(order))
         {
-            var paymentAuthorized = order.PaymentStatus == PaymentStatus.Authorized && await IsCaptureInProgressAsync(order);
-            if (paymentAuthorized)
+            var captureInProgress = order.PaymentStatus == PaymentStatus.Authorized && await IsCaptureInProgressAsync(order);
+            if (captureInProgress)
             {
                 if (_showDebugInfo)
                     await LogDebugAsync($"ProcessWebhook: authorized order found, the order stays authorized. Order ID: {order.Id}");
@@ -34,14 +34,14 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
     }
 
-    private async Task VoidAuthorizedOrderAsync(Nop.Core.Domain.Orders.Order order, PostFinanceTransaction transaction)
+    private async Task VoidAuthorizedOrderAsync(Order order, PostFinanceTransaction transaction)
     {
         order = await _orderService.GetOrderByIdAsync(order.Id);
 
         if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order))
         {
-            var isAlreadyAuthorized = await IsCaptureInProgressAsync(order);
-            if (!isAlreadyAuthorized)
+            var captureInProgress = await IsCaptureInProgressAsync(order);
+            if (!captureInProgress)
             {
                 await _orderProcessingService.VoidOfflineAsync(order);
                 await SaveOrderNoteAsync(order, $"Paid order voided. Transaction '{transaction.Id}' is fulfilled, no further actions are performed on it.", false, false);
@@ -49,18 +49,18 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         }
     }
 
-    private async Task RefreshOrderPaymentDataAsync(Nop.Core.Domain.Orders.Order order)
+    private async Task RefreshOrderPaymentDataAsync(Order order)
     {
         var current = await GetCurrentTransactionAttemptAsync(order);
         if (current.transactionId <= 0)
             return;
 
-        var uploaded = await GetPreviousTransactionAttemptsAsync(order);
-        var otherOrderData = uploaded
+        var previousAttempts = await GetPreviousTransactionAttemptsAsync(order);
+        var attempts = previousAttempts
             .Where(t => t.TransactionId > 0 && t.TransactionId != current.transactionId)
             .ToList();
-        otherOrderData.Insert(0, current);
+        attempts.Insert(0, current);
 
-        await SaveAttemptsAsync(order, otherOrderData);
+        await SaveAttemptsAsync(order, attempts);
     }
 }

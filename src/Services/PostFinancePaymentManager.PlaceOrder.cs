@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 
 public partial class PostFinancePaymentManager
 {
-    public async Task<(Nop.Core.Domain.Orders.Order Order, IList<string> Warnings)> CreateOrderFromCheckoutTransactionAsync(
+    public async Task<(Order Order, IList<string> Warnings)> CreateOrderFromCheckoutTransactionAsync(
         PostFinancePendingCheckout pending,
         PostFinanceTransaction transaction,
         Customer customer,
@@ -38,8 +38,7 @@ public partial class PostFinancePaymentManager
         try
         {
             settings = await LoadSettingsAsync(pending.StoreId);
-            var amountData = await GetPaymentTransactionCurrencyAsync(shoppingCart, customer, store, settings.SupportMultiCurrency);
-            (orderTotal, _, currency, _, activeLanguage, _) = amountData;
+            (orderTotal, _, currency, _, activeLanguage, _) = await GetPaymentTransactionCurrencyAsync(shoppingCart, customer, store, settings.SupportMultiCurrency);
             var currentFingerprint = await ComputeCartFingerprintAsync(
                 shoppingCart,
                 customer,

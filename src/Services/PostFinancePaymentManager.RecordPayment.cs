@@ -37,11 +37,10 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             await _genericAttributeService.SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.PreviousTransactionsAttribute, others);
 
         await SaveOrderNoteAsync(currentOrder, $"{PostFinanceCheckoutDefaults.CreatedAfterPaymentNotePrefix}{source}" + $". Transaction ID: {transaction.Id}" + $". Submitted Amount: {FormatAmount(submittedAmount, submittedCurrency)}" + $". Space ID: {pending.SpaceId}" + $". Merchant Reference: {pending.MerchantReference}" + ".");
-        var (baseAmount, baseCurrency, _) = await AmountCalculationAsync(currentOrder.OrderTotal, currentOrder, settings.SupportMultiCurrency);
-        var capturedAmount = baseAmount;
-        var capturedCurrency = baseCurrency.CurrencyCode.Trim().ToUpperInvariant();
-        var currencyMatches = PostFinanceAmountHelper.AreEqual(capturedAmount, submittedAmount, submittedCurrency) && string.Equals(capturedCurrency, submittedCurrency, StringComparison.OrdinalIgnoreCase);
-        if (!currencyMatches)
+        var (capturedAmount, paymentCurrency, _) = await AmountCalculationAsync(currentOrder.OrderTotal, currentOrder, settings.SupportMultiCurrency);
+        var capturedCurrency = paymentCurrency.CurrencyCode.Trim().ToUpperInvariant();
+        var totalMatches = PostFinanceAmountHelper.AreEqual(capturedAmount, submittedAmount, submittedCurrency) && string.Equals(capturedCurrency, submittedCurrency, StringComparison.OrdinalIgnoreCase);
+        if (!totalMatches)
         {
             await SaveOrderNoteAsync(currentOrder, "PostFinance transaction " + $"{transaction.Id} " + $"was created for {FormatAmount(submittedAmount, submittedCurrency)}." + $" The final order total is {FormatAmount(capturedAmount, capturedCurrency)}" + $" {currentOrder.OrderTotal.ToString("0.00", CultureInfo.InvariantCulture)}." + $"{(cartChanged ? " The cart changed during checkout." : "")}", true);
             await SaveAttributeAsync(currentOrder, PostFinanceCheckoutDefaults.TransactionAmountAttribute, capturedAmount);

@@ -22,15 +22,15 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
     {
         string keyGroup = a.bzj("", 61985);
         string key = PostFinanceCheckoutDefaults.PendingCheckoutAttribute;
-        IList<GenericAttribute> attributes = await _genericAttributeRepository.GetAllAsync((IQueryable<GenericAttribute> query) =>
-            query.Where((GenericAttribute ga) => ga.EntityId == customerId && ga.KeyGroup == keyGroup && ga.Key == key && (ga.StoreId == storeId || ga.StoreId == 0)),
-            (Func<ICacheKeyService, CacheKey>)null, true);
-        return Enumerable.ToList<GenericAttribute>(Enumerable.OrderByDescending<GenericAttribute, int>(attributes, (GenericAttribute ga) => ga.Id));
+        IList<GenericAttribute> attributes = await _genericAttributeRepository.GetAllAsync(query =>
+            query.Where(ga => ga.EntityId == customerId && ga.KeyGroup == keyGroup && ga.Key == key && (ga.StoreId == storeId || ga.StoreId == 0)),
+            null, true);
+        return attributes.OrderByDescending(ga => ga.Id).ToList();
     }
 
     private async Task<IList<(long TransactionId, decimal? Amount, string Currency, decimal? Rate)>> GetPreviousTransactionAttemptsAsync(Order order)
     {
-        return PostFinancePendingCheckout.ParseAttempts(await _genericAttributeService.GetAttributeAsync<string>((BaseEntity)order, PostFinanceCheckoutDefaults.PreviousTransactionsAttribute, 0, (string)null));
+        return PostFinancePendingCheckout.ParseAttempts(await _genericAttributeService.GetAttributeAsync<string>(order, PostFinanceCheckoutDefaults.PreviousTransactionsAttribute));
     }
 
     private async Task<PickupPoint> GetSelectedPickupPointAsync(Customer customer, int storeId)
@@ -39,30 +39,30 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
         {
             return null;
         }
-        return await _genericAttributeService.GetAttributeAsync<PickupPoint>((BaseEntity)customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId, (PickupPoint)null);
+        return await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId);
     }
 
     private async Task<string> GetSelectedShippingNameAsync(Customer customer, int storeId)
     {
-        PickupPoint val = await GetSelectedPickupPointAsync(customer, storeId);
-        if (!string.IsNullOrWhiteSpace(val?.Name))
+        PickupPoint pickupPoint = await GetSelectedPickupPointAsync(customer, storeId);
+        if (!string.IsNullOrWhiteSpace(pickupPoint?.Name))
         {
-            return val.Name.Trim();
+            return pickupPoint.Name.Trim();
         }
-        ShippingOption val2 = await _genericAttributeService.GetAttributeAsync<ShippingOption>((BaseEntity)customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId, (ShippingOption)null);
-        return string.IsNullOrWhiteSpace(val2?.Name) ? null : val2.Name.Trim();
+        ShippingOption shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId);
+        return string.IsNullOrWhiteSpace(shippingOption?.Name) ? null : shippingOption.Name.Trim();
     }
 
     private async Task<bool> IsCaptureInProgressAsync(Order order)
     {
         CacheKey cacheKey = new CacheKey(string.Format(PostFinanceCheckoutDefaults.CaptureInProgressCacheKey, order.Id));
-        return await _staticCacheManager.GetAsync<bool>(cacheKey, (Func<bool>)(() => false));
+        return await _staticCacheManager.GetAsync<bool>(cacheKey, () => false);
     }
 
     private async Task<bool> IsRefundInProgressAsync(Order order)
     {
         CacheKey cacheKey = new CacheKey(string.Format(PostFinanceCheckoutDefaults.RefundInProgressCacheKey, order.Id));
-        return await _staticCacheManager.GetAsync<bool>(cacheKey, (Func<bool>)(() => false));
+        return await _staticCacheManager.GetAsync<bool>(cacheKey, () => false);
     }
 
     private async Task LogDebugAsync(string message)
@@ -75,38 +75,16 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
 
     private async Task<PostFinanceAddressCreate> CreateAddressAsync(Address address)
     {
-        if ((object)address == null)
+        if (address == null)
         {
             return null;
         }
-        Country obj;
-        if (!address.CountryId.HasValue)
-        {
-            obj = null;
-        }
-        else
-        {
-            ICountryService obj2 = _countryService;
-            int? countryId = address.CountryId;
-            obj = await obj2.GetCountryByIdAsync(countryId.Value);
-        }
-        Country country = obj;
-        if ((object)country == null || string.IsNullOrWhiteSpace(country.TwoLetterIsoCode) || string.IsNullOrWhiteSpace(address.City))
+        Country country = address.CountryId.HasValue ? await _countryService.GetCountryByIdAsync(address.CountryId.Value) : null;
+        if (country == null || string.IsNullOrWhiteSpace(country.TwoLetterIsoCode) || string.IsNullOrWhiteSpace(address.City))
         {
             return null;
         }
-        StateProvince obj3;
-        if (!address.StateProvinceId.HasValue)
-        {
-            obj3 = null;
-        }
-        else
-        {
-            IStateProvinceService obj4 = _stateProvinceService;
-            int? stateProvinceId = address.StateProvinceId;
-            obj3 = await obj4.GetStateProvinceByIdAsync(stateProvinceId.Value);
-        }
-        StateProvince stateProvince = obj3;
+        StateProvince stateProvince = address.StateProvinceId.HasValue ? await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.Value) : null;
         string text = (address.Address1 ?? "").Trim();
         if (!string.IsNullOrWhiteSpace(address.Address2))
         {

@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             if (webhookUrl == null)
             {
-                var created = await _apiClient.CreateWebhookUrlAsync(new PostFinanceWebhookUrlCreate
+                webhookUrl = await _apiClient.CreateWebhookUrlAsync(new PostFinanceWebhookUrlCreate
                 {
                     Name = PostFinanceAmountHelper.Truncate(
                         $"{PostFinanceCheckoutDefaults.WebhookUrlName} Store {storeId}",
@@ -181,7 +181,6 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     State = PostFinanceCheckoutDefaults.WebhookStateActive
                 }, settings);
 
-                webhookUrl = created;
                 if (webhookUrl == null || webhookUrl.Id <= 0)
                 {
                     throw new PostFinanceException("PostFinance returned an invalid webhook URL id.", null);

@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services {
                     Entity = entityId,
                     Url = webhookUrl.Id,
                     Name = PostFinanceAmountHelper.Truncate(name, PostFinanceCheckoutDefaults.WebhookNameMaxLength),
-                    State = "ACTIVE",
+                    State = PostFinanceCheckoutDefaults.WebhookStateActive,
                     EntityStates = states.ToList(),
                     NotifyEveryChange = false,
                     EnablePayloadSignatureAndState = true

@@ -627,9 +627,9 @@ public partial class PostFinancePaymentManager : IPostFinancePaymentManager
             "PostFinance cart item");
     }
 
-    private static List<PostFinanceLineItemCreate> BuildSingleCartLine(string orderGuid, decimal amount, string currencyCode)
+    private static List<PostFinanceLineItemCreate> BuildSingleCartLine(string reference, decimal amount, string currencyCode)
     {
-        return PostFinanceLineItemBuilder.BuildSingleLine("oC" + orderGuid, amount, currencyCode);
+        return PostFinanceLineItemBuilder.BuildSingleLine("oC" + reference, amount, currencyCode);
     }
 
     private static bool RequiresPayerConfirmChoice(PostFinanceTransactionCreate request)
