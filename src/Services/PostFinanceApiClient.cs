@@ -104,14 +104,14 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             return Uri.EscapeDataString(value ?? string.Empty);
         }
 
-        private static string Path(string path, string name, string value)
+        private static string AppendQueryParameter(string path, string name, string value)
         {
             return string.IsNullOrEmpty(value)
                 ? path
                 : path + (path.Contains('?') ? '&' : '?') + name + '=' + Encode(value);
         }
 
-        private static string Id(string prefix, long id, string suffix = null)
+        private static string PathWithId(string prefix, long id, string suffix = null)
         {
             if (id <= 0)
                 throw new PostFinanceException(400, "InvalidArgument", $"Invalid PostFinance identifier {id}.");
@@ -127,7 +127,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
         private Task<T> SendWithExpandAsync<T>(HttpMethod method, string relativePath, string expand, object body, PostFinanceCheckoutSettings settings)
         {
-            return SendAsync<T>(method, Path(relativePath, "expand", expand), body, settings);
+            return SendAsync<T>(method, AppendQueryParameter(relativePath, "expand", expand), body, settings);
         }
 
         private async Task<T> SendCoreAsync<T>(HttpMethod method,
@@ -139,10 +139,10 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             bool versionAsString,
             bool allowRetryOn429)
         {
-            PostFinanceApiClient.ValidateSettings(settings);
+            ValidateSettings(settings);
 
             var uri = new Uri(PostFinanceCheckoutDefaults.ApiBaseUrl.TrimEnd('/') + relativePath);
-            var json = body != null ? JsonConvert.SerializeObject(body, PostFinanceApiClient.JsonSettings) : null;
+            var json = body != null ? JsonConvert.SerializeObject(body, JsonSettings) : null;
             if (_developerMode)
             {
                 await LogToZendatraAsync(
@@ -229,7 +229,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             response.Dispose();
             if (statusCode >= 400)
-                throw PostFinanceApiClient.BuildException(statusCode, raw, settings);
+                throw BuildException(statusCode, raw, settings);
 
             if (typeof(T) == typeof(object))
                 return default;
@@ -257,7 +257,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
             try
             {
-                return JsonConvert.DeserializeObject<T>(raw, PostFinanceApiClient.JsonSettings);
+                return JsonConvert.DeserializeObject<T>(raw, JsonSettings);
             }
             catch (Exception ex)
             {
@@ -273,7 +273,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             {
                 if (!string.IsNullOrWhiteSpace(raw) && raw.TrimStart().StartsWith("{", StringComparison.Ordinal))
                 {
-                    error = JsonConvert.DeserializeObject<PostFinanceError>(raw, PostFinanceApiClient.JsonSettings);
+                    error = JsonConvert.DeserializeObject<PostFinanceError>(raw, JsonSettings);
                 }
             }
             catch
@@ -290,7 +290,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                     401 => "Invalid or expired PostFinance application user credentials.",
                     403 => $"The application user is not permitted to manage delivery space {settings?.SpaceId}.",
                     404 => "The requested PostFinance resource no longer exists.",
-                    _ => error == null && !string.IsNullOrWhiteSpace(raw) ? PostFinanceApiClient.Truncate(raw, LogTruncateMessageLength) : message
+                    _ => error == null && !string.IsNullOrWhiteSpace(raw) ? Truncate(raw, LogTruncateMessageLength) : message
                 };
             }
 
@@ -303,7 +303,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (data == null || data.Type == JTokenType.Null)
                 return (new List<T>(), false);
 
-            var serializer = JsonSerializer.Create(PostFinanceApiClient.JsonSettings);
+            var serializer = JsonSerializer.Create(JsonSettings);
             if (data is JArray plain)
                 return (plain.ToObject<List<T>>(serializer) ?? new List<T>(), false);
 
@@ -320,12 +320,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             //pages continue from the last entity's id while the response allows it – always on a capped page count
             var results = new List<T>();
             long? startId = null;
-            for (var page = 0; page < PostFinanceApiClient.MaxListPages; page++)
+            for (var page = 0; page < MaxListPages; page++)
             {
-                var requestPath = Path(path, "limit", ListPageSize.ToString(CultureInfo.InvariantCulture));
+                var requestPath = AppendQueryParameter(path, "limit", ListPageSize.ToString(CultureInfo.InvariantCulture));
                 if (startId is > 0)
                 {
-                    requestPath = Path(requestPath, "startId", startId.Value.ToString(CultureInfo.InvariantCulture));
+                    requestPath = AppendQueryParameter(requestPath, "startId", startId.Value.ToString(CultureInfo.InvariantCulture));
                 }
 
                 var token = await SendWithExpandAsync<JToken>(HttpMethod.Get, requestPath, expand, null, settings);
@@ -361,7 +361,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
         public virtual async Task<PostFinanceTransaction> GetTransactionAsync(long transactionId,
             PostFinanceCheckoutSettings settings)
         {
-            return await SendWithExpandAsync<PostFinanceTransaction>(HttpMethod.Get, PostFinanceApiClient.Id("/transaction/read?id=", transactionId), PostFinanceCheckoutDefaults.ReadExpand, null, settings);
+            return await SendWithExpandAsync<PostFinanceTransaction>(HttpMethod.Get, PathWithId("/transaction/read?id=", transactionId), PostFinanceCheckoutDefaults.ReadExpand, null, settings);
         }
 
         public virtual async Task<PostFinanceTransaction> ConfirmTransactionAsync(long transactionId,
@@ -371,42 +371,42 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (pending == null)
                 throw new ArgumentNullException(nameof(pending));
 
-            return await SendAsync<PostFinanceTransaction>(HttpMethod.Post, PostFinanceApiClient.Id("/transaction/confirm?id=", transactionId, "&failOnPossibleDuplicate=false"),
+            return await SendAsync<PostFinanceTransaction>(HttpMethod.Post, PathWithId("/transaction/confirm?id=", transactionId, "&failOnPossibleDuplicate=false"),
                 pending, settings);
         }
 
         public virtual async Task<string> GetPaymentPageUrlAsync(long transactionId, PostFinanceCheckoutSettings settings)
         {
-            return await SendAsync<string>(HttpMethod.Get, PostFinanceApiClient.Id("/transaction/paymentPageUrl?id=", transactionId), null, settings, textResponse: true);
+            return await SendAsync<string>(HttpMethod.Get, PathWithId("/transaction/paymentPageUrl?id=", transactionId), null, settings, textResponse: true);
         }
 
         public virtual async Task<string> GetLightboxJavaScriptUrlAsync(long transactionId, PostFinanceCheckoutSettings settings)
         {
-            return await SendAsync<string>(HttpMethod.Get, PostFinanceApiClient.Id("/transaction/javascriptUrl?id=", transactionId), null, settings, textResponse: true);
+            return await SendAsync<string>(HttpMethod.Get, PathWithId("/transaction/javascriptUrl?id=", transactionId), null, settings, textResponse: true);
         }
 
         public virtual async Task<IList<PostFinancePaymentMethodConfiguration>> GetTransactionPaymentMethodsAsync(long transactionId,
             string integrationMode,
             PostFinanceCheckoutSettings settings)
         {
-            var path = PostFinanceApiClient.Path(PostFinanceApiClient.Id("/transaction/paymentMethods?id=", transactionId), "expand", PostFinanceCheckoutDefaults.PaymentMethodConfigurationExpand);
-            path = PostFinanceApiClient.Path(path, "integrationMode", integrationMode);
+            var path = AppendQueryParameter(PathWithId("/transaction/paymentMethods?id=", transactionId), "expand", PostFinanceCheckoutDefaults.PaymentMethodConfigurationExpand);
+            path = AppendQueryParameter(path, "integrationMode", integrationMode);
             var token = await SendAsync<JToken>(HttpMethod.Get, path, null, settings);
-            return PostFinanceApiClient.ReadData<PostFinancePaymentMethodConfiguration>(token).Items;
+            return ReadData<PostFinancePaymentMethodConfiguration>(token).Items;
         }
 
         public virtual async Task<PostFinanceTransactionCompletion> CompleteOnlineAsync(long transactionId,
             PostFinanceCheckoutSettings settings)
         {
             return await SendAsync<PostFinanceTransactionCompletion>(HttpMethod.Post,
-                PostFinanceApiClient.Id("/transaction/completeOnline?id=", transactionId), null, settings);
+                PathWithId("/transaction/completeOnline?id=", transactionId), null, settings);
         }
 
         public virtual async Task<PostFinanceTransactionVoid> VoidOnlineAsync(long transactionId,
             PostFinanceCheckoutSettings settings)
         {
             return await SendAsync<PostFinanceTransactionVoid>(HttpMethod.Post,
-                PostFinanceApiClient.Id("/transaction/voidOnline?id=", transactionId), null, settings);
+                PathWithId("/transaction/voidOnline?id=", transactionId), null, settings);
         }
 
         public virtual async Task<PostFinanceRefund> CreateRefundAsync(PostFinanceRefundCreate request,
@@ -421,7 +421,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
 
         public virtual async Task<PostFinanceRefund> GetRefundAsync(long refundId, PostFinanceCheckoutSettings settings)
         {
-            return await SendWithExpandAsync<PostFinanceRefund>(HttpMethod.Get, PostFinanceApiClient.Id("/refund/read?id=", refundId), PostFinanceCheckoutDefaults.RefundExpand, null, settings);
+            return await SendWithExpandAsync<PostFinanceRefund>(HttpMethod.Get, PathWithId("/refund/read?id=", refundId), PostFinanceCheckoutDefaults.RefundExpand, null, settings);
         }
 
         public virtual async Task<IList<PostFinancePaymentMethodConfiguration>> GetPaymentMethodConfigurationsAsync(PostFinanceCheckoutSettings settings)
