@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
 {
     public partial class PostFinanceCheckoutController : BasePaymentController
     {
-        private async Task<IActionResult> ReturnHandler(Customer customer, Guid orderGuid, Guid customerGuid)
+        private async Task<IActionResult> HandleCancelAsync(Customer customer, Guid orderGuid, Guid customerGuid)
         {
             var store = await _storeContext.GetCurrentStoreAsync();
             var pfPendingCheckout = await _paymentManager.GetPendingCheckoutAsync(customer, store.Id);
@@ -24,32 +24,32 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 return await RenderErrorAsync(message, null, GetCartUrl());
             }
 
-            var transactionPayload = default(PostFinanceTransaction);
+            var transaction = default(PostFinanceTransaction);
             var transactionState = PostFinanceTransactionState.Unknown;
 
             if (pfPendingCheckout.TransactionId > 0)
             {
                 try
                 {
-                    transactionPayload = await _paymentManager.GetTransactionAsync(pfPendingCheckout.TransactionId, store.Id);
-                    transactionState = _paymentManager.ResolveState(transactionPayload);
+                    transaction = await _paymentManager.GetTransactionAsync(pfPendingCheckout.TransactionId, store.Id);
+                    transactionState = _paymentManager.ResolveState(transaction);
                 }
                 catch (Exception exc)
                 {
                     await _logger.WarningAsync($"PostFinance transaction #{pfPendingCheckout.TransactionId} could not be verified for order {orderGuid} on the return page: {exc.Message}", exc);
                 }
 
-                if (IsPaidState(transactionState) && IsCreateModeTransaction(transactionPayload, orderGuid))
+                if (IsPaidState(transactionState) && IsCreateModeTransaction(transaction, orderGuid))
                     return RedirectToRoute(PostFinanceCheckoutDefaults.ReturnHandlerRoute, new { customerGuid, orderGuid });
 
                 await CancelPendingCheckoutAsync(orderGuid, customer, store.Id, pfPendingCheckout.TransactionId);
             }
 
             if (_showDebugInfo)
-                await LogAsync($"Return for order {orderGuid}, customer #{customer.Id}, PostFinance transaction #{pfPendingCheckout.TransactionId} in status {transactionPayload?.State ?? "unknown"}.");
+                await LogAsync($"Return for order {orderGuid}, customer #{customer.Id}, PostFinance transaction #{pfPendingCheckout.TransactionId} in status {transaction?.State ?? "unknown"}.");
 
             var note = transactionState is PostFinanceTransactionState.Failed or PostFinanceTransactionState.Decline
-                ? await GetFailureTextAsync(transactionState, transactionPayload)
+                ? await GetFailureTextAsync(transactionState, transaction)
                 : await _localizationService.GetResourceAsync("Payment.PostFinanceCheckout.Unconfirmed");
 
             _notificationService.WarningNotification(note, false);

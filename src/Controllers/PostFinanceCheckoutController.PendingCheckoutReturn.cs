@@ -57,7 +57,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 
                 if (transaction != null && !IsCreateModeTransaction(transaction, orderGuid))
                 {
-                    await _logger.ErrorAsync($"[Bug3] Transaction {transaction.Id} orderGuid mismatch: {PostFinanceCheckoutDefaults.MetadataOrderGuid}='{transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataOrderGuid)}', {PostFinanceCheckoutDefaults.MetadataCreateOrderMode}='{transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode)}', expected {orderGuid}.");
+                    await _logger.ErrorAsync($"Transaction {transaction.Id} orderGuid mismatch: {PostFinanceCheckoutDefaults.MetadataOrderGuid}='{transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataOrderGuid)}', {PostFinanceCheckoutDefaults.MetadataCreateOrderMode}='{transaction.GetMetadata(PostFinanceCheckoutDefaults.MetadataCreateOrderMode)}', expected {orderGuid}.");
 
                     var errorAuthorizing = await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.ErrorAuthorizing");
                     return await ReturnErrorAsync(errorAuthorizing, retryUrl, retryLinkText);
@@ -129,7 +129,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
         }
         catch (Exception createException)
         {
-            await _logger.ErrorAsync($"[Bug2] Order creation failed for PostFinance transaction {transaction.Id}, orderGuid={orderGuid}: {createException.Message}", createException);
+            await _logger.ErrorAsync($"Order creation failed for PostFinance transaction {transaction.Id}, orderGuid={orderGuid}: {createException.Message}", createException);
 
             var errorMessage = string.Format(await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.ErrorPayment"), createException.Message);
             var headers = await _localizationService.GetResourceAsync("Plugins.MelveVo.PostFinanceCheckout.Message.Header");

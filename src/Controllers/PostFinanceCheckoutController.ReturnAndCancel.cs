@@ -168,7 +168,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 
         //order not found
         if (order is null || order.Deleted)
-            return await ReturnHandler(customer, orderGuid, customerGuid);
+            return await HandleCancelAsync(customer, orderGuid, customerGuid);
 
         //order doesn't belong to the customer
         if (order.CustomerId != customer.Id)

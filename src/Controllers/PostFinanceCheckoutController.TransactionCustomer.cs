@@ -11,7 +11,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 {
     // ── Customer resolution ────────────────────────────────────────────
 
-    async Task<(Customer Value, bool ActingCustomerLoggedOut)> GetTransactionCustomerAsync(Guid customerGuid)
+    async Task<(Customer Customer, bool DifferentCustomer)> GetTransactionCustomerAsync(Guid customerGuid)
     {
         var currentCustomer = await _workContext.GetCurrentCustomerAsync();
 

@@ -19,7 +19,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
     [HttpPost, IgnoreAntiforgeryToken]
     public async Task<IActionResult> Webhook(int storeId)
     {
-        if (Request.ContentLength > ProxyMaxBodyBytes)
+        if (Request.ContentLength > WebhookMaxBodyBytes)
             return StatusCode(StatusCodes.Status413PayloadTooLarge);
 
         byte[] body;

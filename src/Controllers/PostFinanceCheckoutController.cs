@@ -23,7 +23,7 @@ public partial class PostFinanceCheckoutController : BasePaymentController
 {
     #region Fields
 
-    private const int ProxyMaxBodyBytes = 65536;
+    private const int WebhookMaxBodyBytes = 65536;
 
     private readonly IPostFinancePaymentManager _paymentManager;
     private readonly IPaymentPluginManager _paymentPluginManager;

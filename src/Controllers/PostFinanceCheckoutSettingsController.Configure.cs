@@ -69,7 +69,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                 TransactModeValues = await settings.TransactMode.ToSelectListAsync(),
             };
 
-            foreach (Nop.Core.Domain.Localization.Language language in await _languageService.GetAllLanguagesAsync(showHidden: true))
+            foreach (var language in await _languageService.GetAllLanguagesAsync(showHidden: true))
             {
                 var locale = new ConfigurationModel.ConfigurationLocalizedModel { LanguageId = language.Id };
                 await PrepareLocalesAsync(settings, locale, language.Id);

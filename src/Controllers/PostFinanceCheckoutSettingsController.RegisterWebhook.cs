@@ -67,12 +67,12 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
                     true
                 );
 
-                foreach (var deletedSpaceId in webhookIds.UnsignedEntities ?? new List<long>())
+                foreach (var unsignedListenerId in webhookIds.UnsignedEntities ?? new List<long>())
                 {
                     WarningNotification(
                         string.Format(
                             await _localizationService.GetResourceAsync("Plugins.FNS.PFCHKO.Notifications.WebhookDeleted"),
-                            deletedSpaceId
+                            unsignedListenerId
                         ),
                         true
                     );

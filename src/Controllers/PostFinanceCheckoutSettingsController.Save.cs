@@ -39,7 +39,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Controllers
             }
 
             settings.EnvironmentMode = (EnvironmentMode)model.EnvironmentModeId;
-            settings.CreateOrderMode = (CreateOrderMode)(Enum.IsDefined(typeof(CreateOrderMode), model.CreateOrderModeId) ? model.CreateOrderModeId : 0);
+            settings.CreateOrderMode = Enum.IsDefined(typeof(CreateOrderMode), model.CreateOrderModeId) ? (CreateOrderMode)model.CreateOrderModeId : CreateOrderMode.BeforePayment;
             settings.RefundWhenOrderFails = model.RefundWhenOrderFails;
             settings.IntegrationMode = (IntegrationMode)model.IntegrationModeId;
             settings.TransactMode = (TransactMode)model.TransactModeId;
