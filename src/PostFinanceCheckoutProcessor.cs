@@ -65,7 +65,7 @@ public class PostFinanceCheckoutProcessor : BasePlugin, IPaymentMethod
         _paymentSettings = paymentSettings;
         _postFinanceCheckoutSettings = postFinanceCheckoutSettings;
 
-        showDebugInfo = postFinanceCheckoutSettings.showDebugInfo ? true : false;
+        showDebugInfo = postFinanceCheckoutSettings.showDebugInfo;
 
         this.zendatraLogger = zendatraLogger;
     }

@@ -66,9 +66,8 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers
         public static decimal? ParseInvariant(string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return null;
-            decimal d;
-            return decimal.TryParse(value.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out d)
-                ? (decimal?)d : null;
+            return decimal.TryParse(value.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out var d)
+                ? d : null;
         }
 
         /// <summary>
@@ -86,7 +85,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Helpers
             var sb = new StringBuilder(value.Length);
             foreach (char c in value)
             {
-                if (c == '\t' || (c >= ' ' && c <= (char)126))
+                if (c == '\t' || (c >= ' ' && c <= '~'))
                     sb.Append(c);
                 else
                     sb.Append('?');

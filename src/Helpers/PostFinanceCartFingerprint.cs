@@ -37,7 +37,7 @@ public static class PostFinanceCartFingerprint
             // instead of settling at the stale amount.
             parts.Add(Field(
                 "item", Id(item.ProductId), Id(item.Quantity), Id(item.AttributesHashCode), item.ReservationKey,
-                Amount(item.UnitPriceAmount), Seconds(item.RentalStart), Seconds(item.RentalEnd)));
+                Amount(item.UnitPriceAmount), Timestamp(item.RentalStart), Timestamp(item.RentalEnd)));
         }
 
         parts.Add(Field("attributes", checkoutAttributesXml));
@@ -61,5 +61,5 @@ public static class PostFinanceCartFingerprint
     private static string Amount(decimal value) =>
         Math.Round(value, 6, MidpointRounding.AwayFromZero).ToString("0.############", System.Globalization.CultureInfo.InvariantCulture);
 
-    private static string Seconds(DateTime? value) => value?.ToString("O", System.Globalization.CultureInfo.InvariantCulture) ?? "";
+    private static string Timestamp(DateTime? value) => value?.ToString("O", System.Globalization.CultureInfo.InvariantCulture) ?? "";
 }

@@ -155,16 +155,16 @@ public static class PostFinanceLineItemBuilder
     /// </summary>
     static void AppendRoundingLine(List<PostFinanceLineItemCreate> lines, decimal amount, string currencyCode, string roundingName)
     {
-        var lineSum = PostFinanceAmountHelper.Round(PostFinanceAmountHelper.Round(amount, currencyCode) - Sum(lines), currencyCode);
-        if (Math.Abs(lineSum) < PostFinanceAmountHelper.SmallestUnit(currencyCode))
+        var residual = PostFinanceAmountHelper.Round(PostFinanceAmountHelper.Round(amount, currencyCode) - Sum(lines), currencyCode);
+        if (Math.Abs(residual) < PostFinanceAmountHelper.SmallestUnit(currencyCode))
             return;
         lines.Add(new PostFinanceLineItemCreate
         {
             UniqueId = PostFinanceCheckoutDefaults.RoundingLineUniqueId,
             Name = DisplayName(roundingName, PostFinanceCheckoutDefaults.FeeLineType),
             Quantity = 1,
-            AmountIncludingTax = lineSum,
-            Type = lineSum > 0 ? PostFinanceCheckoutDefaults.FeeLineType : PostFinanceCheckoutDefaults.DiscountLineType
+            AmountIncludingTax = residual,
+            Type = residual > 0 ? PostFinanceCheckoutDefaults.FeeLineType : PostFinanceCheckoutDefaults.DiscountLineType
         });
     }
 }

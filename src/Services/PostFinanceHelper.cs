@@ -7,19 +7,19 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 public static class PostFinanceHelper
 {
     public const string productPrefix = "oi";
-    public const string PM_SUBTOTAL_DISCOUNT_PREFIX = "rounding_adjustment";
+    public const string ROUNDING_ADJUSTMENT = "rounding_adjustment";
     public const string SUBTOTAL_DISCOUNT_PREFIX = "order_total_discount";
     public const string SHIPPING = "shipping";
     public const string HANDLING = "payment_method_fee";
-    public const string GIFT_CARD = "order_discount";
+    public const string ORDER_DISCOUNT = "order_discount";
     public const string giftCardsPrefix = "giftcard";
     public const string REWARD_POINTS = "rewardpoints";
 
-    public const string PM_SUBTOTAL_DISCOUNT_LF = "rounding.closed";
+    public const string ROUNDING_ADJUSTMENT_LF = "rounding.closed";
     public const string SUBTOTAL_DISCOUNT_LF = "order.summary.orderdiscount";
     public const string SHIPPING_LF = "order.summary.shipping";
     public const string PAYMENT_FEE_LF = "order.summary.paymentmethodadditionalfee";
-    public const string GIFT_CARD_LF = "plugins.payments.postfinancecheckout.fields.orderDiscount";
-    public const string GIFT_CARD_PM_LF = "plugins.payments.postfinancecheckout.fields." + giftCardsPrefix;
+    public const string ORDER_DISCOUNT_LF = "plugins.payments.postfinancecheckout.fields.orderDiscount";
+    public const string GIFT_CARD_LF = "plugins.payments.postfinancecheckout.fields." + giftCardsPrefix;
     public const string REWARD_POINTS_LF = "plugins.payments.postfinancecheckout.fields." + REWARD_POINTS;
 }

@@ -60,11 +60,11 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             if (roundingDifference > 0.005m)
             {
                 var roundingDescription = await _localizationService.GetResourceAsync(
-                PostFinanceHelper.PM_SUBTOTAL_DISCOUNT_LF);
+                PostFinanceHelper.ROUNDING_ADJUSTMENT_LF);
 
                 sources.Add(new PostFinanceLineSource
                 {
-                    UniqueId = PostFinanceHelper.PM_SUBTOTAL_DISCOUNT_PREFIX,
+                    UniqueId = PostFinanceHelper.ROUNDING_ADJUSTMENT,
                     Name = roundingDescription,
                     Quantity = 1,
                     AmountInclTax = roundingDifference,
@@ -136,8 +136,8 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
             {
                 sources.Add(new PostFinanceLineSource
                 {
-                    UniqueId = PostFinanceHelper.GIFT_CARD,
-                    Name = await _localizationService.GetResourceAsync(PostFinanceHelper.GIFT_CARD_LF),
+                    UniqueId = PostFinanceHelper.ORDER_DISCOUNT,
+                    Name = await _localizationService.GetResourceAsync(PostFinanceHelper.ORDER_DISCOUNT_LF),
                     Quantity = 1,
                     AmountInclTax = -orderTotalDiscountAmount,
                     AmountExclTax = -orderTotalDiscountAmount,
@@ -145,7 +145,7 @@ namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services
                 });
             }
 
-            var giftCardDescription = await _localizationService.GetResourceAsync(PostFinanceHelper.GIFT_CARD_PM_LF);
+            var giftCardDescription = await _localizationService.GetResourceAsync(PostFinanceHelper.GIFT_CARD_LF);
 
             foreach (var giftCard in appliedGiftCards ?? [])
             {

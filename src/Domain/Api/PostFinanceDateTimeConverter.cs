@@ -56,13 +56,13 @@ public class PostFinanceDateTimeConverter : JsonConverter
         {
             // A DateTimeOffset is reduced to its UTC instant; a DateTime with Local kind is
             // converted back to UTC, and an Unspecified one is taken as UTC, as Parse does.
-            var utc = reader.Value is DateTimeOffset
-                ? ((DateTimeOffset)reader.Value).UtcDateTime
+            var date = reader.Value is DateTimeOffset offset
+                ? offset.UtcDateTime
                 : (DateTime)reader.Value;
 
-            return utc.Kind == DateTimeKind.Local
-                ? utc.ToUniversalTime()
-                : DateTime.SpecifyKind(utc, DateTimeKind.Utc);
+            return date.Kind == DateTimeKind.Local
+                ? date.ToUniversalTime()
+                : DateTime.SpecifyKind(date, DateTimeKind.Utc);
         }
 
         // Date missing or unparseable.
@@ -72,11 +72,11 @@ public class PostFinanceDateTimeConverter : JsonConverter
 
     public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
     {
-        if (value is DateTime)
+        if (value is DateTime dateTime)
         {
             // ToUniversalTime treats an Unspecified kind as local time, so such a value is shifted
             // by the machine's offset before it is written.
-            var utc = ((DateTime)value).ToUniversalTime();
+            var utc = dateTime.ToUniversalTime();
             // Only milliseconds are written, so ticks below a millisecond are lost when the value
             // is written and read back.
             writer.WriteValue(utc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture));

@@ -138,11 +138,9 @@ public class PostFinanceRefund
     /// <summary>The metaData value, or null.</summary>
     public string GetMetadata(string key)
     {
-        string value;
-
         // A null dictionary, a null or empty key and an absent key all give null; TryGetValue
         // avoids the exception an indexer would throw.
-        return MetaData != null && !string.IsNullOrEmpty(key) && MetaData.TryGetValue(key, out value) ? value : null;
+        return MetaData != null && !string.IsNullOrEmpty(key) && MetaData.TryGetValue(key, out var value) ? value : null;
     }
 
     public string GetFailureText(string language)
