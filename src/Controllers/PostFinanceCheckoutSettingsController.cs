@@ -90,7 +90,7 @@ public partial class PostFinanceCheckoutSettingsController : BaseAdminController
         }
     }
 
-    private string SetLogFilePath(string name)
+    private string BuildLogFilePath(string name)
     {
         return PluginLog.Folder + "/" + name + "-" + PluginLog.Name;
     }
