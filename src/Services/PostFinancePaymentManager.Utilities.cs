@@ -12,7 +12,6 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
-using Nop.Services.Directory;
 
 namespace MelveVo.Plugin.Payments.PostFinanceCheckout.Services;
 
